@@ -1,0 +1,15 @@
+using Microsoft.CodeAnalysis;
+using Microsoft.CodeAnalysis.CSharp;
+using Microsoft.CodeAnalysis.CSharp.Syntax;
+using PostSharp.Patterns.Contracts;
+
+#pragma warning disable CA1852
+
+namespace PostSharp.VisualStudio.SollaRen.Services.QuickAction.Actions.Domain.Contracts;
+
+/// <summary>
+/// Adds no members; all behaviour comes from ContractQuickAction.
+/// </summary>
+internal class StrictlyLessThanQuickAction : ContractQuickAction
+{
+}

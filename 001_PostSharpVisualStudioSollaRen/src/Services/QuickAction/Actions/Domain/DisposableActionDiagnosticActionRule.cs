@@ -1,0 +1,29 @@
+using Microsoft.CodeAnalysis.CodeActions;
+using PostSharp.Patterns.Threading;
+using PostSharp.Settings.Utilities.ValueTaskConversion;
+using PostSharp.VisualStudio.Backstage.Services.QuickAction;
+using PostSharp.VisualStudio.SollaRen.Services.Language.Features.AssemblyAnnotation;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace PostSharp.VisualStudio.SollaRen.Services.QuickAction.Actions.Domain
+{
+    /// <summary>
+    /// Marked immutable, so instances hold no mutable state and can be shared between editor
+    /// requests; any field added here must keep that rule.
+    /// </summary>
+    [Immutable]
+    internal sealed class DisposableActionDiagnosticActionRule : AggregatableAttributeQuickActionDiagnosticActionRule
+    {
+        [Immutable]
+        private sealed class DisposableAction : CustomAttributeQuickAction
+        {
+            /// <summary>
+            /// Each call builds a fresh instance bound to the given context, completing
+            /// synchronously without allocating a task; the cancellation token is not consulted.
+            /// </summary>
+            public override ValueTask<IQuickActionInstance> CreateInstanceAsync( QuickActionContext context, CancellationToken cancellationToken ) =>
+                new AggregatableClientActionInstance( this, context ).ToValueTask<IQuickActionInstance>();
+        }
+    }
+}

@@ -1,0 +1,26 @@
+using System;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace PostSharp.VisualStudio.Abstractions.View
+{
+    /// <summary>
+    /// Super-class of commands that are defined by an ascychronous task.
+    /// </summary>
+	public abstract class AsyncStaticMenuCommandBase : StaticMenuCommandBase
+    {
+        /// <inheritdoc />
+        protected sealed override async void OnInvoked()
+        {
+            // Async void means exceptions from the task are not observed by the caller; the token
+            // passed is the one signalled when the application closes.
+            await this.OnInvokedAsync(PostSharp.Settings.ApplicationClosingCancellation.Token);
+        }
+
+        /// <summary>
+        /// Defines the behavior of the command upon activation.
+        /// </summary>
+        /// <param name="cancellationToken">Cancellation token marking the moment when the extension is deactivated.</param>
+        protected abstract Task OnInvokedAsync(CancellationToken cancellationToken);
+	}
+}

@@ -1,0 +1,39 @@
+using PostSharp.Patterns.Threading;
+using System;
+using System.Windows;
+using System.Windows.Controls;
+
+namespace PostSharp.VisualStudio.Abstractions.View
+{
+    /// <summary>
+    /// Window used to display a PostSharp Wizard
+    /// </summary>
+    [ThreadAffine]
+    public partial class VsWizardWindow
+    {
+        protected override Size MeasureOverride(Size availableSize)
+        {
+            return base.MeasureOverride(availableSize);
+        }
+        public bool ShowAsDialog { get; init; }
+
+        protected override void OnClosing(System.ComponentModel.CancelEventArgs e)
+        {
+            if (ShowAsDialog)
+            {
+                // Setting DialogResult is only valid when the window was opened with ShowDialog,
+                // so this copy is guarded by ShowAsDialog.
+                DialogResult = control.DialogResult;
+            }
+            base.OnClosing(e);
+        }
+
+        protected override void OnActivated(EventArgs e)
+        {
+            base.OnActivated(e);
+            // Runs on every activation, so returning to the window also sends focus back to the
+            // first control.
+            this.MoveFocus(new System.Windows.Input.TraversalRequest(System.Windows.Input.FocusNavigationDirection.First));
+        }
+    }
+}

@@ -1,0 +1,25 @@
+using PostSharp.Patterns.Threading;
+using PostSharp.VisualStudio.Abstractions.Options;
+
+namespace PostSharp.VisualStudio.Package.Services.Configuration;
+
+/// <summary>
+/// PostSharp's Synchronized aspect wraps each get and set in a lock, so a reader on another thread
+/// never interleaves with a writer.
+/// </summary>
+[Synchronized]
+internal class AspectExplorerOptions : Options, IAspectExplorerOptions
+{
+    /// <summary>
+    /// Default enum values apply until the settings are loaded or set.
+    /// </summary>
+    private CodeSortOrder upperPanelSortOrder;
+    private CodeGrouping upperPanelGrouping;
+    private CodeSortOrder lowerPanelSortOrder;
+
+    public CodeSortOrder UpperPanelSortOrder { get => upperPanelSortOrder; set => upperPanelSortOrder = value; }
+
+    public CodeGrouping UpperPanelGrouping { get => upperPanelGrouping; set => upperPanelGrouping = value; }
+
+    public CodeSortOrder LowerPanelSortOrder { get => lowerPanelSortOrder; set => lowerPanelSortOrder = value; }
+}

@@ -1,0 +1,76 @@
+using PostSharp.Patterns.Threading;
+using PostSharp.VisualStudio.Abstractions.Options;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace PostSharp.VisualStudio.Package.Services.Configuration;
+
+/// <summary>
+/// Synchronized serializes access to the fields across threads.
+/// </summary>
+[Synchronized]
+internal class CodeEditorOptions : Options, IEditorOptions
+{
+    private bool _ShowTextMarkers;
+    public bool ShowTextMarkers
+    {
+        get { return this._ShowTextMarkers; }
+        set { this._ShowTextMarkers = value; }
+    }
+
+    private bool _ShowTextMarkersDisabledAfterUpdate;
+
+    private bool ShowTextMarkersDisabledAfterUpdate
+    {
+        get { return this._ShowTextMarkersDisabledAfterUpdate; }
+        set { this._ShowTextMarkersDisabledAfterUpdate = value; }
+    }
+
+    protected override async Task InitializeAsync(CancellationToken cancellationToken)
+    {
+        await base.InitializeAsync(cancellationToken);
+
+        // The flag is false until this block saves it, so text markers are turned off once; after
+        // that a user who turns them back on keeps that choice.
+        if (!this.ShowTextMarkersDisabledAfterUpdate)
+        {
+            // Changes go through the editable copy from GetEditable and are stored by Save, not
+            // written to this instance.
+            var mutable = (CodeEditorOptions)this.GetEditable();
+
+            mutable.ShowTextMarkers = false;
+            // Set together with ShowTextMarkers so both values are stored by the same Save.
+            mutable.ShowTextMarkersDisabledAfterUpdate = true;
+
+            mutable.Save();
+        }
+    }
+
+    private bool _ShowSmartTags;
+    public bool ShowSmartTags
+    {
+        get { return this._ShowSmartTags; }
+        set { this._ShowSmartTags = value; }
+    }
+
+    private bool _ShowTooltips;
+    public bool ShowTooltips
+    {
+        get { return this._ShowTooltips; }
+        set { this._ShowTooltips = value; }
+    }
+
+    private bool _ShowAssistant;
+    public bool ShowAssistant
+    {
+        get { return this._ShowAssistant; }
+        set { this._ShowAssistant = value; }
+    }
+
+    private bool _ShowLinesOfCodeSaved;
+    public bool ShowLinesOfCodeSaved
+    {
+        get { return this._ShowLinesOfCodeSaved; }
+        set { this._ShowLinesOfCodeSaved = value; }
+    }
+}

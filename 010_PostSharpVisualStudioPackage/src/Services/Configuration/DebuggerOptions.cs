@@ -1,0 +1,47 @@
+using PostSharp.Patterns.Threading;
+using PostSharp.Settings;
+using PostSharp.VisualStudio.Abstractions.Options;
+
+namespace PostSharp.VisualStudio.Package.Services.Configuration
+{
+    /// <summary>
+    /// The Synchronized aspect makes each public member run under the object's lock, so a settings
+    /// read never overlaps a write from another thread; members added here get the same lock.
+    /// </summary>
+    [Synchronized]
+    internal class DebuggerOptions : Options, IDebuggerOptions
+    {
+        /// <summary>
+        /// Fields stay private and are touched only through the properties, which is where the lock
+        /// applies.
+        /// </summary>
+        private bool filterCallStack;
+        private bool debuggerExtensionsDisabled;
+        private bool allowDebuggedProcessInterop;
+        private bool stepOverAspects;
+
+        public bool FilterCallStack
+        {
+            get => this.filterCallStack;
+            set => this.filterCallStack = value;
+        }
+
+        public bool DebuggerExtensionsDisabled
+        {
+            get => this.debuggerExtensionsDisabled;
+            set => this.debuggerExtensionsDisabled = value;
+        }
+
+        public bool StepOverAspects
+        {
+            get => this.stepOverAspects;
+            set => this.stepOverAspects = value;
+        }
+
+        public bool AllowDebuggedProcessInterop
+        {
+            get => this.allowDebuggedProcessInterop;
+            set => this.allowDebuggedProcessInterop = value;
+        }
+    }
+}

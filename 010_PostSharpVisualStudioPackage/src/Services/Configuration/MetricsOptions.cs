@@ -1,0 +1,33 @@
+using PostSharp.Patterns.Threading;
+using PostSharp.VisualStudio.Abstractions.DependencyInjection;
+using PostSharp.VisualStudio.Abstractions.Options;
+
+namespace PostSharp.VisualStudio.Package.Services.Configuration
+{
+    /// <summary>
+    /// [Synchronized] makes each accessor body run under the object's lock, so reads and writes of
+    /// the two flags from different threads never overlap.
+    /// </summary>
+    [Synchronized]
+    internal class MetricsOptions : Options, IMetricsOptions
+    {
+        /// <summary>
+        /// Both flags default to false, so neither ratio shows until set.
+        /// </summary>
+        private bool showAvoidedRatio;
+        private bool showSavedRatio;
+
+
+        public bool ShowAvoidedRatio
+        {
+            get { return this.showAvoidedRatio; }
+            set { this.showAvoidedRatio = value; }
+        }
+
+        public bool ShowSavedRatio
+        {
+            get { return this.showSavedRatio; }
+            set { this.showSavedRatio = value; }
+        }
+    }
+}

@@ -1,0 +1,15 @@
+using PostSharp.Patterns.Threading;
+using PostSharp.VisualStudio.Abstractions.View;
+
+namespace PostSharp.VisualStudio.Package.View.MenuCommands;
+
+[Immutable]
+public sealed class ParentMenu : StaticMenuCommandBase
+{
+    /// <summary>
+    /// Intentionally does nothing; the entry only groups its sub-commands.
+    /// </summary>
+    protected override void OnInvoked()
+    {
+    }
+}
