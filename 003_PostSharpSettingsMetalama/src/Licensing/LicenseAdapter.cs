@@ -8,7 +8,6 @@ using PostSharp.Constraints;
 using PostSharp.Extensibility;
 using PostSharp.Patterns.Threading;
 using PostSharp.Patterns.Model;
-using PostSharp.Patterns.Recording;
 using PostSharp.Settings.Abstractions;
 
 namespace PostSharp.Settings.Metalama.Licensing;
@@ -19,7 +18,7 @@ internal class LicenseAdapter : ILicense
     private readonly ILicenseRegistrationService _licenseRegistrationService;
     private readonly LicenseRegistrationProperties _registrationProperties;
 
-    protected LicenseAdapter( ILicenseRegistrationService licenseRegistrationService, LicenseRegistrationProperties registrationProperties, [Optional] bool isPrototype )
+    public LicenseAdapter( ILicenseRegistrationService licenseRegistrationService, LicenseRegistrationProperties registrationProperties, [Optional] bool isPrototype )
     {
         this._licenseRegistrationService = licenseRegistrationService;
         this._registrationProperties = registrationProperties;

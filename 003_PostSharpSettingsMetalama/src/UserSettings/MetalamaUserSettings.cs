@@ -8,7 +8,6 @@ using Metalama.Backstage.Infrastructure;
 using Metalama.Backstage.Telemetry;
 using Metalama.Backstage.UserInterface;
 using Metalama.Backstage.Welcome;
-using PostSharp.Patterns.Aggregation;
 using PostSharp.Settings.Metalama;
 using PostSharp.Settings.Profiling;
 using PostSharp.Patterns.Threading;
@@ -50,7 +49,6 @@ namespace PostSharp.Settings.Metalama.UserSettings
 
     public class MetalamaUserSettings : IUserSettings
     {
-        private readonly ToastNotificationsConfiguration _toastNotificationsConfiguration;
         private readonly IConfigurationManager _configurationManager;
         private readonly IDateTimeProvider _dateTimeProvider;
         private readonly ITelemetryConfigurationService _telemetryConfigurationService;
@@ -63,9 +61,6 @@ namespace PostSharp.Settings.Metalama.UserSettings
             // Any change to a configuration file raises PropertyChanged for the whole object, so
             // bound views re-read every property.
             this._configurationManager.ConfigurationFileChanged += this.OnConfigurationChanged;
-            // The toast configuration is read once here, so the getters below keep using this
-            // instance after the file changes.
-            this._toastNotificationsConfiguration = this._configurationManager.Get<ToastNotificationsConfiguration>();
             this._telemetryConfigurationService = serviceProvider.GetRequiredBackstageService<ITelemetryConfigurationService>();
             this._dateTimeProvider = serviceProvider.GetRequiredBackstageService<IDateTimeProvider>();
             this._welcomeService = serviceProvider.GetRequiredBackstageService<WelcomeService>();
@@ -76,6 +71,9 @@ namespace PostSharp.Settings.Metalama.UserSettings
         /// contents.
         /// </summary>
         private TelemetryConfiguration TelemetryConfiguration => this._configurationManager.Get<TelemetryConfiguration>();
+
+        // Fetched on every access too, so the notification settings reflect the last update.
+        private ToastNotificationsConfiguration ToastNotificationsConfiguration => this._configurationManager.Get<ToastNotificationsConfiguration>();
 
         private void OnConfigurationChanged( ConfigurationFile file )
         {
@@ -116,7 +114,7 @@ namespace PostSharp.Settings.Metalama.UserSettings
         /// </summary>
         private bool? IsToastNotificationEnabled( ToastNotificationKind kind )
         {
-            if ( !this._toastNotificationsConfiguration.Notifications.TryGetValue( kind.Name, out var notification ) )
+            if ( !this.ToastNotificationsConfiguration.Notifications.TryGetValue( kind.Name, out var notification ) )
             {
                 return true;
             }

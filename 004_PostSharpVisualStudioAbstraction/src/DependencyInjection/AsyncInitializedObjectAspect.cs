@@ -12,7 +12,6 @@ using PostSharp.Serialization;
 using PostSharp.Settings;
 using PostSharp.Settings.Profiling;
 using PostSharp.VisualStudio.Abstractions.Threading;
-using PostSharp.VisualStudio.CodeLens;
 
 namespace PostSharp.VisualStudio.Abstractions.DependencyInjection
 {

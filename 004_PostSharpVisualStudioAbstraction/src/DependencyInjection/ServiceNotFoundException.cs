@@ -17,6 +17,8 @@ namespace PostSharp.VisualStudio.Abstractions.DependencyInjection
     /// </summary>
     /// <param name="info">Serialization info.</param>
     /// <param name="context">Serialization context.</param>
+    public ServiceNotFoundException( string message ) : base( message ) { }
+
     protected ServiceNotFoundException( SerializationInfo info, StreamingContext context ) : base( info, context ) { }
   }
 }

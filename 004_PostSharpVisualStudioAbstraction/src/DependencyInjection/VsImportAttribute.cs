@@ -24,9 +24,9 @@ public sealed class VsImportAttribute : AsyncImportAttribute
 
         // Matches by simple type name only, so any type with this name is rejected whatever its
         // namespace.
-        if ( this.ContractType.Name == nameof(VsServiceProviderFactory.SVsServiceProvider ))
+        if ( this.ContractType.Name == nameof(Microsoft.VisualStudio.Shell.SVsServiceProvider ))
         {
-            Message.Write( locationInfo, SeverityType.Error, "MY014", "Cannot import service of type {0} for {1}. Use {2}.{3} instead.", nameof(VsServiceProviderFactory.SVsServiceProvider), locationInfo, nameof(VsServiceProviderFactory), nameof(VsServiceProviderFactory.SyncServiceProvider) );
+            Message.Write( locationInfo, SeverityType.Error, "MY014", "Cannot import service of type {0} for {1}. Use {2}.{3} instead.", nameof(Microsoft.VisualStudio.Shell.SVsServiceProvider), locationInfo, nameof(VsServiceProviderFactory), nameof(VsServiceProviderFactory.SyncServiceProvider) );
 
             return false;
         }

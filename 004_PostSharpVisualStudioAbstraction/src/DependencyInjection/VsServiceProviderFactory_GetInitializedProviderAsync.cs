@@ -14,7 +14,7 @@ public partial class VsServiceProviderFactory
     /// <summary>
     /// Completes once setup succeeds, or faults if setup failed or an error was signalled.
     /// </summary>
-    public static Task<VsServiceProviderFactory> GetInitializedProviderAsync(CancellationToken cancellationToken) =>
+    public static Task<VsServiceProviderFactory> GetInitializedProviderAsync(CancellationToken cancellationToken = default) =>
         _instance.GetInitializedServiceProviderCoreAsync(cancellationToken);
 
     /// <summary>

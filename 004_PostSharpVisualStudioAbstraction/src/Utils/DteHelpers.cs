@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.Immutable;
 using EnvDTE;
+using Microsoft.VisualStudio;
 using Microsoft.VisualStudio.Shell;
 // ReSharper disable InconsistentNaming
 #pragma warning disable 1591
@@ -125,7 +126,7 @@ namespace PostSharp.VisualStudio.Abstractions.Utils
 		/// </summary>
 		/// <param name="project"></param>
 		/// <returns></returns>
-		public static bool IsSupportedProjectKind( Project project )
+		public static bool IsSupportedProjectKind( this Project project )
 		{
 			// A null project or one whose kind cannot be read is reported as unsupported.
 			string kind = project.GetKindSafe();

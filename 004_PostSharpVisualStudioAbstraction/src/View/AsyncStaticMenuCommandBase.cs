@@ -9,6 +9,10 @@ namespace PostSharp.VisualStudio.Abstractions.View
     /// </summary>
 	public abstract class AsyncStaticMenuCommandBase : StaticMenuCommandBase
     {
+        protected AsyncStaticMenuCommandBase(System.ComponentModel.Design.CommandID commandId) : base(commandId)
+        {
+        }
+
         /// <inheritdoc />
         protected sealed override async void OnInvoked()
         {

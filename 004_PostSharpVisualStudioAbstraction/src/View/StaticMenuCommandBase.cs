@@ -13,6 +13,10 @@ namespace PostSharp.VisualStudio.Abstractions.View
 	/// </remarks>
 	public abstract class StaticMenuCommandBase : MenuCommandBase
 	{
+		protected StaticMenuCommandBase(CommandID commandId) : base(commandId)
+		{
+		}
+
         /// <inheritdoc />
 #pragma warning disable SA1009 // Closing parenthesis should be spaced correctly
         protected sealed override MenuCommand CreateMenuCommand(CommandID commandId)

@@ -1,5 +1,4 @@
 #nullable disable
-using PostSharp.Models.Structures;
 
 namespace PostSharp.VisualStudio.Abstractions.Model.Code
 {

@@ -1,5 +1,4 @@
 #nullable disable
-using PostSharp.Models.Structures;
 using System;
 
 namespace PostSharp.VisualStudio.Abstractions.Model.Code

@@ -52,6 +52,17 @@ namespace PostSharp.VisualStudio.Abstractions.Services.Dependencies
             return sb.ToString();
         }
 
+        public DependencySpec(System.String name, System.Version minVersion, System.String publicKeyToken = null) : this(name, minVersion, publicKeyToken, default(PostSharp.Aspects.ConstructorDepth))
+        {
+        }
+
+        // Gives this instance its own copies of the aspects bound to the type.
+        private void InitializeAspectInstances(PostSharp.Aspects.Advices.AspectInitializationReason reason)
+        {
+            _aggregatableAspect = (PostSharp.Patterns.Model.AggregatableAttribute)_aggregatableAspect.CreateInstance(new PostSharp.Aspects.AdviceArgs(this));
+            _immutableAspect = (PostSharp.Patterns.Threading.ImmutableAttribute)_immutableAspect.CreateInstance(new PostSharp.Aspects.AdviceArgs(this));
+        }
+
         // Public key token defaults to null when the argument is left out. The depth argument
         // keeps OnInstanceConstructed for the most derived constructor only.
         protected DependencySpec(System.String name, System.Version minVersion, [System.Runtime.InteropServices.Optional] System.String publicKeyToken, PostSharp.Aspects.ConstructorDepth __depth)

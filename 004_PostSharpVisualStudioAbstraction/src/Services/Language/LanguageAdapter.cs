@@ -1,5 +1,6 @@
 using Microsoft.CodeAnalysis;
 using PostSharp.VisualStudio.Abstractions.Model.Code;
+using PostSharp.VisualStudio.Abstractions.Services.Language.TransformationSpecs;
 using System.Threading;
 using System.Threading.Tasks;
 

@@ -181,7 +181,7 @@ namespace PostSharp.VisualStudio.Abstractions.Services.Language
             {
                 if (_syntaxNode != null)
                 {
-                    LanguageAdapter.ToCodeElementKind( _syntaxNode);
+                    return LanguageAdapter.ToCodeElementKind( _syntaxNode);
                 }
 
                 return ToCodeElementKind(Symbol.Kind);

@@ -37,6 +37,17 @@ namespace PostSharp.VisualStudio.Abstractions.Services.Language.TransformationSp
             }
         }
 
+        public AddCustomAttributeSpec(System.String elementName, AttributeDescription attribute, ICodeElement codeElement) : this(elementName, attribute, codeElement, default(PostSharp.Aspects.ConstructorDepth))
+        {
+        }
+
+        // Gives this instance its own copies of the aspects bound to the type.
+        private void InitializeAspectInstances(PostSharp.Aspects.Advices.AspectInitializationReason reason)
+        {
+            _aggregatableAspect = (PostSharp.Patterns.Model.AggregatableAttribute)_aggregatableAspect.CreateInstance(new PostSharp.Aspects.AdviceArgs(this));
+            _immutableAspect = (PostSharp.Patterns.Threading.ImmutableAttribute)_immutableAspect.CreateInstance(new PostSharp.Aspects.AdviceArgs(this));
+        }
+
         // The depth argument tells this constructor whether it is the most derived one; only at
         // depth zero does it fire OnInstanceConstructed, so a subclass constructor must finish
         // assigning its own fields before that hook runs.

@@ -1,0 +1,19 @@
+using System;
+using System.Runtime.InteropServices;
+
+namespace PostSharp.VisualStudio.Abstractions.View.PropertyPages;
+
+/// <summary>
+/// The COM class factory interface, with the HRESULTs returned as they are.
+/// </summary>
+[ComImport]
+[Guid( "00000001-0000-0000-C000-000000000046" )]
+[InterfaceType( ComInterfaceType.InterfaceIsIUnknown )]
+internal interface IClassFactory
+{
+    [PreserveSig]
+    int CreateInstance( IntPtr pUnkOuter, ref Guid riid, out IntPtr ppvObject );
+
+    [PreserveSig]
+    int LockServer( [MarshalAs( UnmanagedType.Bool )] bool fLock );
+}

@@ -1,0 +1,56 @@
+// Small working replacement of the second framework's backstage toast notifications and welcome page
+// state (Metalama.Backstage.UserInterface, Metalama.Backstage.Welcome), written from their callers.
+using System;
+using System.Collections.Immutable;
+using Metalama.Backstage.Configuration;
+
+namespace Metalama.Backstage.UserInterface
+{
+    public sealed class ToastNotificationKind
+    {
+        public ToastNotificationKind( string name ) => this.Name = name;
+
+        public string Name { get; }
+    }
+
+    public static class ToastNotificationKinds
+    {
+        public static readonly ToastNotificationKind SubscriptionExpiring = new( nameof(SubscriptionExpiring) );
+        public static readonly ToastNotificationKind LicenseExpiring = new( nameof(LicenseExpiring) );
+    }
+
+    public record ToastNotificationConfiguration
+    {
+        public bool Disabled { get; init; }
+
+        public DateTime? SnoozeUntil { get; init; }
+    }
+
+    public record ToastNotificationsConfiguration : ConfigurationFile
+    {
+        public ImmutableDictionary<string, ToastNotificationConfiguration> Notifications { get; init; }
+            = ImmutableDictionary<string, ToastNotificationConfiguration>.Empty;
+    }
+}
+
+namespace Metalama.Backstage.Welcome
+{
+    public record WelcomeConfiguration : ConfigurationFile
+    {
+        public bool WelcomePageDisplayed { get; init; }
+    }
+
+    /// <summary>Remembers whether the welcome page was shown.</summary>
+    public sealed class WelcomeService
+    {
+        private readonly IConfigurationManager _configurationManager;
+
+        public WelcomeService( IConfigurationManager configurationManager ) => this._configurationManager = configurationManager;
+
+        public bool WelcomePageDisplayed
+        {
+            get => this._configurationManager.Get<WelcomeConfiguration>().WelcomePageDisplayed;
+            set => this._configurationManager.Update<WelcomeConfiguration>( c => c with { WelcomePageDisplayed = value } );
+        }
+    }
+}

@@ -1,0 +1,335 @@
+// Stand-in for the aspect framework's aspect base classes and advice arguments (PostSharp.Aspects).
+// Nothing weaves these: an args object does the plain work of calling the target by reflection.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Threading.Tasks;
+using PostSharp.Extensibility;
+using PostSharp.Reflection;
+
+namespace PostSharp.Aspects
+{
+    public interface IAspect
+    {
+    }
+
+    public interface ICloneAwareAspect
+    {
+    }
+
+    public interface IAspectProvider
+    {
+        IEnumerable<AspectInstance> ProvideAspects( object targetElement );
+    }
+
+    public abstract class Aspect : MulticastAttribute, IAspect
+    {
+    }
+
+    public sealed class AspectInfo
+    {
+    }
+
+    /// <summary>An aspect to put on a target, given as an instance or as a construction.</summary>
+    public sealed class AspectInstance
+    {
+        public AspectInstance( object targetElement, IAspect aspect )
+        {
+            this.TargetElement = targetElement;
+            this.Aspect = aspect;
+        }
+
+        public AspectInstance( object targetElement, ObjectConstruction aspectConstruction )
+        {
+            this.TargetElement = targetElement;
+            this.AspectConstruction = aspectConstruction;
+        }
+
+        public object TargetElement { get; }
+
+        public IAspect? Aspect { get; }
+
+        public ObjectConstruction? AspectConstruction { get; }
+    }
+
+    public abstract class TypeLevelAspect : Aspect
+    {
+        public virtual bool CompileTimeValidate( Type type ) => true;
+
+        public virtual void CompileTimeInitialize( Type type, AspectInfo aspectInfo ) { }
+
+        public virtual void RuntimeInitialize( Type type ) { }
+    }
+
+    public abstract class InstanceLevelAspect : TypeLevelAspect, ICloneAwareAspect
+    {
+        public object? Instance { get; set; }
+
+        public virtual object CreateInstance( AdviceArgs adviceArgs )
+        {
+            var copy = (InstanceLevelAspect) this.MemberwiseClone();
+            copy.Instance = adviceArgs.Instance;
+            return copy;
+        }
+
+        public virtual void OnCloned( ICloneAwareAspect source ) { }
+
+        public virtual void RuntimeInitializeInstance() { }
+    }
+
+    public abstract class MethodLevelAspect : Aspect
+    {
+        public virtual bool CompileTimeValidate( MethodBase method ) => true;
+
+        public virtual void CompileTimeInitialize( MethodBase method, AspectInfo aspectInfo ) { }
+
+        public virtual void RuntimeInitialize( MethodBase method ) { }
+    }
+
+    public abstract class MethodInterceptionAspect : MethodLevelAspect
+    {
+        public virtual void OnInvoke( MethodInterceptionArgs args ) => args.Proceed();
+
+        public virtual Task OnInvokeAsync( MethodInterceptionArgs args ) => args.ProceedAsync();
+    }
+
+    public abstract class OnMethodBoundaryAspect : MethodLevelAspect
+    {
+        public virtual void OnEntry( MethodExecutionArgs args ) { }
+
+        public virtual void OnExit( MethodExecutionArgs args ) { }
+
+        public virtual void OnSuccess( MethodExecutionArgs args ) { }
+
+        public virtual void OnException( MethodExecutionArgs args ) { }
+
+        public virtual void OnResume( MethodExecutionArgs args ) { }
+
+        public virtual void OnYield( MethodExecutionArgs args ) { }
+    }
+
+    public abstract class OnExceptionAspect : MethodLevelAspect
+    {
+        public virtual void OnException( MethodExecutionArgs args ) { }
+
+        public virtual Type? GetExceptionType( MethodBase targetMethod ) => null;
+    }
+
+    public abstract class LocationLevelAspect : Aspect
+    {
+        public virtual bool CompileTimeValidate( LocationInfo locationInfo ) => true;
+
+        public virtual void CompileTimeInitialize( LocationInfo targetLocation, AspectInfo aspectInfo ) { }
+
+        public virtual void RuntimeInitialize( LocationInfo locationInfo ) { }
+    }
+
+    public abstract class LocationInterceptionAspect : LocationLevelAspect
+    {
+        public virtual void OnGetValue( LocationInterceptionArgs args ) => args.ProceedGetValue();
+
+        public virtual void OnSetValue( LocationInterceptionArgs args ) => args.ProceedSetValue();
+    }
+
+    public abstract class EventLevelAspect : Aspect
+    {
+        public virtual bool CompileTimeValidate( EventInfo targetEvent ) => true;
+
+        public virtual void RuntimeInitialize( EventInfo eventInfo ) { }
+    }
+
+    public abstract class EventInterceptionAspect : EventLevelAspect
+    {
+        public virtual void OnAddHandler( EventInterceptionArgs args ) => args.ProceedAddHandler();
+
+        public virtual void OnRemoveHandler( EventInterceptionArgs args ) => args.ProceedRemoveHandler();
+
+        public virtual void OnInvokeHandler( EventInterceptionArgs args ) => args.ProceedInvokeHandler();
+    }
+
+    /// <summary>Arguments of a method or handler call.</summary>
+    public class Arguments : List<object?>
+    {
+        public static readonly Arguments Empty = new();
+
+        public Arguments() { }
+
+        public Arguments( IEnumerable<object?> values ) : base( values ) { }
+
+        public static Arguments Create( params object?[] values ) => new( values );
+
+        public object?[] ToArray() => base.ToArray();
+
+        public object? GetArgument( int index ) => this[index];
+
+        public void SetArgument( int index, object? value ) => this[index] = value;
+    }
+
+    public enum FlowBehavior { Default, Continue, RethrowException, Return, ThrowException, Yield }
+
+    /// <summary>Tells a woven constructor whether it is the most derived one.</summary>
+    public readonly struct ConstructorDepth
+    {
+        private readonly int _depth;
+
+        public ConstructorDepth( int depth ) => this._depth = depth;
+
+        public bool IsZero => this._depth == 0;
+
+        public ConstructorDepth Increment() => new( this._depth + 1 );
+    }
+
+    public class AdviceArgs
+    {
+        public AdviceArgs( object? instance ) => this.Instance = instance;
+
+        public object? Instance { get; set; }
+    }
+
+    public class MethodExecutionArgs : AdviceArgs
+    {
+        public MethodExecutionArgs( object? instance, Arguments arguments ) : base( instance ) => this.Arguments = arguments;
+
+        public MethodBase? Method { get; set; }
+
+        public Arguments Arguments { get; }
+
+        public object? ReturnValue { get; set; }
+
+        public Exception? Exception { get; set; }
+
+        public FlowBehavior FlowBehavior { get; set; }
+
+        public object? MethodExecutionTag { get; set; }
+
+        public object? YieldValue { get; set; }
+    }
+
+    /// <summary>Arguments of an intercepted call. Proceeding calls the target method by reflection.</summary>
+    public class MethodInterceptionArgs : AdviceArgs
+    {
+        public MethodInterceptionArgs( object? instance, MethodBase method, Arguments arguments ) : base( instance )
+        {
+            this.Method = method;
+            this.Arguments = arguments;
+        }
+
+        public MethodBase Method { get; }
+
+        public Arguments Arguments { get; }
+
+        public object? ReturnValue { get; set; }
+
+        public object? AwaitableResult { get; set; }
+
+        public bool IsAsync => this.Method is MethodInfo m && typeof(Task).IsAssignableFrom( m.ReturnType );
+
+        public virtual void Proceed() => this.ReturnValue = this.Invoke( this.Arguments );
+
+        public virtual async Task ProceedAsync()
+        {
+            this.Proceed();
+
+            if ( this.ReturnValue is Task task )
+            {
+                await task;
+                var resultProperty = task.GetType().GetProperty( "Result" );
+                this.AwaitableResult = resultProperty != null && resultProperty.PropertyType.Name != "VoidTaskResult" ? resultProperty.GetValue( task ) : null;
+            }
+        }
+
+        public virtual object? Invoke( Arguments arguments )
+        {
+            try
+            {
+                return this.Method.Invoke( this.Instance, arguments.ToArray() );
+            }
+            catch ( TargetInvocationException e ) when ( e.InnerException != null )
+            {
+                System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture( e.InnerException ).Throw();
+                throw;
+            }
+        }
+    }
+
+    public interface ILocationBinding
+    {
+        object? GetValue( ref object? instance, Arguments index );
+
+        void SetValue( ref object? instance, Arguments index, object? value );
+    }
+
+    public interface ILocationBinding<T>
+    {
+        T GetValue( ref object instance, Arguments index );
+
+        void SetValue( ref object instance, Arguments index, T value );
+    }
+
+    public class LocationInterceptionArgs : AdviceArgs
+    {
+        public LocationInterceptionArgs( object? instance, LocationInfo location ) : base( instance ) => this.Location = location;
+
+        public LocationInfo Location { get; }
+
+        public object? Value { get; set; }
+
+        public string LocationName => this.Location.Name;
+
+        public void ProceedGetValue() => this.Value = this.Location.GetValue( this.Instance );
+
+        public void ProceedSetValue() => this.Location.SetValue( this.Instance, this.Value );
+
+        public object? GetCurrentValue() => this.Location.GetValue( this.Instance );
+
+        public void SetNewValue( object? value ) => this.Location.SetValue( this.Instance, value );
+    }
+
+    public interface IEventBinding
+    {
+        object? InvokeHandler( ref object? instance, Delegate handler, Arguments arguments );
+    }
+
+    /// <summary>Arguments of an intercepted event: the handler and the arguments it is called with.</summary>
+    public class EventInterceptionArgs : AdviceArgs, IEventBinding
+    {
+        public EventInterceptionArgs( object? instance, EventInfo @event, Delegate handler, Arguments arguments ) : base( instance )
+        {
+            this.Event = @event;
+            this.Handler = handler;
+            this.Arguments = arguments;
+        }
+
+        public EventInfo Event { get; }
+
+        public Delegate Handler { get; }
+
+        public Arguments Arguments { get; }
+
+        public object? ReturnValue { get; set; }
+
+        public IEventBinding Binding => this;
+
+        public void ProceedAddHandler() => this.Event.AddEventHandler( this.Instance, this.Handler );
+
+        public void ProceedRemoveHandler() => this.Event.RemoveEventHandler( this.Instance, this.Handler );
+
+        public void ProceedInvokeHandler()
+        {
+            var instance = this.Instance;
+            this.ReturnValue = this.InvokeHandler( ref instance, this.Handler, this.Arguments );
+        }
+
+        public object? InvokeHandler( ref object? instance, Delegate handler, Arguments arguments ) => handler.DynamicInvoke( arguments.ToArray() );
+    }
+
+    [AttributeUsage( AttributeTargets.Class | AttributeTargets.Method | AttributeTargets.Assembly, AllowMultiple = true )]
+    public sealed class LinesOfCodeAvoidedAttribute : Attribute
+    {
+        public LinesOfCodeAvoidedAttribute( int linesOfCodeAvoided ) => this.LinesOfCodeAvoided = linesOfCodeAvoided;
+
+        public int LinesOfCodeAvoided { get; }
+    }
+}

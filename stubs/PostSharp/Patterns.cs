@@ -1,0 +1,339 @@
+// Stand-in for the aspect framework's pattern libraries (PostSharp.Patterns.*): threading models, the
+// aggregation model, contracts and dynamic advising. Nothing weaves them into classes here: the aspects
+// hold a parent and answer queries as plain objects, and thread checks do not run.
+using System;
+using System.Collections.Generic;
+using PostSharp.Aspects;
+
+namespace PostSharp
+{
+    /// <summary>Casts that the weaver checks at build time: here a plain run-time cast.</summary>
+    public static class Post
+    {
+        public static TTarget Cast<TSource, TTarget>( TSource source ) where TSource : class where TTarget : class => (TTarget) (object) source;
+
+        public static T GetMutableThis<T>( T value ) => value;
+
+        public static bool IsNull<T>( T value ) where T : class => value == null;
+    }
+}
+
+namespace PostSharp.Patterns
+{
+    public class AssertionFailedException : Exception
+    {
+        public AssertionFailedException() : base( "Assertion failed." ) { }
+
+        public AssertionFailedException( string message ) : base( message ) { }
+
+        public AssertionFailedException( string message, Exception inner ) : base( message, inner ) { }
+    }
+}
+
+namespace PostSharp.Patterns.DynamicAdvising
+{
+    public interface IQueryInterface
+    {
+        T QueryInterface<T>() where T : class;
+    }
+}
+
+namespace PostSharp.Patterns.Contracts
+{
+    [AttributeUsage( AttributeTargets.Parameter | AttributeTargets.Property | AttributeTargets.Field | AttributeTargets.ReturnValue )]
+    public class LocationContractAttribute : Attribute
+    {
+        public string? ErrorMessage { get; set; }
+    }
+
+    public sealed class RequiredAttribute : LocationContractAttribute { }
+
+    public sealed class NotNullAttribute : LocationContractAttribute { }
+
+    public sealed class NotEmptyAttribute : LocationContractAttribute { }
+
+    public sealed class PositiveAttribute : LocationContractAttribute { }
+
+    public sealed class StrictlyPositiveAttribute : LocationContractAttribute { }
+}
+
+namespace PostSharp.Patterns.Model
+{
+    public enum RelationshipKind { Default, Child, Reference, Parent, Composition }
+
+    [Flags]
+    public enum ChildVisitorOptions { None = 0, IgnoreWeakReferences = 1, RecursiveVisit = 2 }
+
+    public delegate bool ChildVisitor( object child, ChildInfo childInfo, object? state );
+
+    /// <summary>How a child is held by its parent: the field or property and the relationship.</summary>
+    public sealed class ChildInfo
+    {
+        public ChildInfo( string? memberName, RelationshipKind relationship = RelationshipKind.Child )
+        {
+            this.MemberName = memberName;
+            this.Relationship = relationship;
+        }
+
+        public string? MemberName { get; }
+
+        public RelationshipKind Relationship { get; }
+    }
+
+    public sealed class RelationshipInfo
+    {
+        public RelationshipInfo( string? parentMemberName, RelationshipKind kind = RelationshipKind.Child )
+        {
+            this.ParentMemberName = parentMemberName;
+            this.Kind = kind;
+        }
+
+        public string? ParentMemberName { get; }
+
+        public RelationshipKind Kind { get; }
+    }
+
+    public class AncestorChangedEventArgs : EventArgs
+    {
+        public AncestorChangedEventArgs( object? oldAncestor, object? newAncestor )
+        {
+            this.OldAncestor = oldAncestor;
+            this.NewAncestor = newAncestor;
+        }
+
+        public object? OldAncestor { get; }
+
+        public object? NewAncestor { get; }
+    }
+
+    public interface IAttacher
+    {
+    }
+
+    public interface IAggregatable
+    {
+        object? Parent { get; }
+
+        RelationshipKind ParentRelationship { get; }
+
+        event EventHandler ParentChanged;
+
+        event EventHandler<AncestorChangedEventArgs> AncestorChanged;
+
+        bool VisitChildren( ChildVisitor visitor, ChildVisitorOptions options = ChildVisitorOptions.None, object? state = null );
+    }
+
+    public interface IAttachable : IAggregatable
+    {
+        bool AttachToParent( RelationshipInfo relationshipInfo, IAttacher? attacher = null, object? attacherState = null );
+
+        bool DetachFromParent();
+
+        void OnDeserialization( object caller );
+    }
+
+    [AttributeUsage( AttributeTargets.Field | AttributeTargets.Property )]
+    public sealed class ChildAttribute : Attribute
+    {
+        public RelationshipKind ItemsRelationship { get; set; }
+    }
+
+    [AttributeUsage( AttributeTargets.Field | AttributeTargets.Property )]
+    public sealed class ReferenceAttribute : Attribute { }
+
+    [AttributeUsage( AttributeTargets.Field | AttributeTargets.Property )]
+    public sealed class ParentAttribute : Attribute { }
+
+    [AttributeUsage( AttributeTargets.All )]
+    public sealed class SafeForDependencyAnalysisAttribute : Attribute { }
+
+    /// <summary>Aspect of a class that takes part in a parent-child tree: it holds the parent.</summary>
+    public class AggregatableAttribute : InstanceLevelAspect, IAttachable
+    {
+        private object? _parent;
+        private RelationshipKind _relationship;
+
+        public event EventHandler? ParentChanged;
+
+        public event EventHandler<AncestorChangedEventArgs>? AncestorChanged;
+
+        object? IAggregatable.Parent => this._parent;
+
+        RelationshipKind IAggregatable.ParentRelationship => this._relationship;
+
+        bool IAttachable.AttachToParent( RelationshipInfo relationshipInfo, IAttacher? attacher, object? attacherState )
+        {
+            if ( this._parent != null )
+            {
+                return false;
+            }
+
+            this._parent = attacherState ?? attacher;
+            this._relationship = relationshipInfo.Kind;
+            this.OnParentChanged();
+            return true;
+        }
+
+        bool IAttachable.DetachFromParent()
+        {
+            if ( this._parent == null )
+            {
+                return false;
+            }
+
+            this._parent = null;
+            this.OnParentChanged();
+            return true;
+        }
+
+        void IAttachable.OnDeserialization( object caller ) { }
+
+        public virtual void OnChildAttached( object child, ChildInfo childInfo ) { }
+
+        public virtual void OnChildDetached( object child, ChildInfo childInfo ) { }
+
+        public virtual bool VisitChildren( ChildVisitor visitor, ChildVisitorOptions options = ChildVisitorOptions.None, object? state = null ) => this.VisitChildrenCore( visitor, options, state );
+
+        public virtual bool VisitChildrenCore( ChildVisitor visitor, ChildVisitorOptions options, object? state ) => true;
+
+        public virtual void OnAncestorChanged( AncestorChangedEventArgs args ) => this.AncestorChanged?.Invoke( this.Instance ?? this, args );
+
+        public virtual void OnParentChanged() => this.ParentChanged?.Invoke( this.Instance ?? this, EventArgs.Empty );
+
+        public AggregatableAttribute __GetCanonicalAggregatableAttribute() => this;
+
+        public virtual void OnInstanceConstructed() { }
+    }
+
+    /// <summary>Base of the aspects that need their class to be aggregatable.</summary>
+    public abstract class AggregatableClientAttribute : InstanceLevelAspect
+    {
+        public virtual void OnChildAttached( object child, ChildInfo childInfo ) { }
+
+        public virtual void OnInstanceConstructed() { }
+    }
+
+    public sealed class NotifyPropertyChangedAttribute : InstanceLevelAspect { }
+
+    [AttributeUsage( AttributeTargets.Field | AttributeTargets.Property | AttributeTargets.Class )]
+    public sealed class IgnoreAutoChangeNotificationAttribute : Attribute { }
+}
+
+namespace PostSharp.Patterns.Threading
+{
+    public interface IConcurrencyController
+    {
+    }
+
+    public interface IThreadAware
+    {
+        IConcurrencyController? ConcurrencyController { get; }
+
+        void OnParentControllerChanged( IConcurrencyController? parentController );
+    }
+
+    public interface IThreadAwareImplementationProvider
+    {
+        IThreadAware __ThreadAwareImplementation { get; }
+    }
+
+    public interface IImmutable : IThreadAware
+    {
+    }
+
+    public interface IFreezable : IThreadAware
+    {
+        void Freeze();
+    }
+
+    /// <summary>Base of the threading-model aspects. Without the weaver no thread check runs.</summary>
+    public abstract class ThreadAwareAttribute : Model.AggregatableClientAttribute, IThreadAware, IThreadAwareImplementationProvider, DynamicAdvising.IQueryInterface
+    {
+        public IConcurrencyController? ConcurrencyController { get; private set; }
+
+        public IThreadAware __ThreadAwareImplementation => this;
+
+        public void OnParentControllerChanged( IConcurrencyController? parentController ) => this.ConcurrencyController = parentController;
+
+        public virtual void OnParentChanged() { }
+
+        public ThreadAwareAttribute __GetThreadAwareImpl() => this;
+
+        public object? QueryInterface( Type type ) => type.IsInstanceOfType( this.Instance ) ? this.Instance : type.IsInstanceOfType( this ) ? this : null;
+
+        public T QueryInterface<T>() where T : class => (T) this.QueryInterface( typeof(T) )!;
+    }
+
+    public sealed class ImmutableAttribute : ThreadAwareAttribute { }
+
+    public sealed class FreezableAttribute : ThreadAwareAttribute { }
+
+    public sealed class ThreadAffineAttribute : ThreadAwareAttribute { }
+
+    public sealed class SynchronizedAttribute : ThreadAwareAttribute { }
+
+    public sealed class ReaderWriterSynchronizedAttribute : ThreadAwareAttribute { }
+
+    [AttributeUsage( AttributeTargets.Class | AttributeTargets.Method | AttributeTargets.Property | AttributeTargets.Field | AttributeTargets.Event | AttributeTargets.Constructor )]
+    public sealed class ExplicitlySynchronizedAttribute : Attribute { }
+
+    [AttributeUsage( AttributeTargets.Method | AttributeTargets.Property | AttributeTargets.Event | AttributeTargets.Constructor )]
+    public sealed class EntryPointAttribute : Attribute { }
+
+    [AttributeUsage( AttributeTargets.Class | AttributeTargets.Method | AttributeTargets.Property | AttributeTargets.Constructor | AttributeTargets.Assembly )]
+    public sealed class NoThreadMonitoringAttribute : Attribute { }
+
+    [AttributeUsage( AttributeTargets.Method | AttributeTargets.Property )]
+    public sealed class ReaderAttribute : Attribute { }
+
+    [AttributeUsage( AttributeTargets.Method | AttributeTargets.Property )]
+    public sealed class WriterAttribute : Attribute { }
+
+    /// <summary>Dispatches a method to the object's synchronization context; here the call proceeds where it is.</summary>
+    public sealed class DispatchedAttribute : MethodInterceptionAspect
+    {
+        public DispatchedAttribute() { }
+
+        public DispatchedAttribute( bool isAsync ) => this.IsAsync = isAsync;
+
+        public bool IsAsync { get; }
+    }
+
+    [AttributeUsage( AttributeTargets.Method )]
+    public sealed class BackgroundAttribute : MethodInterceptionAspect { }
+}
+
+namespace PostSharp.Patterns.Collections
+{
+    /// <summary>Dictionary whose changes the weaver can observe; here a plain dictionary.</summary>
+    public class AdvisableDictionary<TKey, TValue> : Dictionary<TKey, TValue>
+    {
+        public AdvisableDictionary() { }
+
+        public AdvisableDictionary( int capacity ) : base( capacity ) { }
+
+        public AdvisableDictionary( IEqualityComparer<TKey> comparer ) : base( comparer ) { }
+
+        public AdvisableDictionary( IDictionary<TKey, TValue> dictionary ) : base( dictionary ) { }
+    }
+
+    /// <summary>Collection whose changes the weaver can observe; here a plain list.</summary>
+    public class AdvisableCollection<T> : List<T>
+    {
+        public AdvisableCollection() { }
+
+        public AdvisableCollection( int capacity ) : base( capacity ) { }
+
+        public AdvisableCollection( IEnumerable<T> items ) : base( items ) { }
+    }
+
+    /// <summary>Hash set whose changes the weaver can observe; here a plain hash set.</summary>
+    public class AdvisableHashSet<T> : HashSet<T>
+    {
+        public AdvisableHashSet() { }
+
+        public AdvisableHashSet( IEnumerable<T> items ) : base( items ) { }
+
+        public AdvisableHashSet( IEqualityComparer<T> comparer ) : base( comparer ) { }
+    }
+}
