@@ -41,6 +41,8 @@ namespace Metalama.Backstage.Application
 
         public abstract ProcessKind ProcessKind { get; }
 
+        public Version AssemblyVersion => this._assembly.GetName().Version!;
+
         public virtual bool IsLongRunningProcess => false;
 
         public virtual bool IsLicenseAuditEnabled => false;

@@ -270,17 +270,23 @@ namespace PostSharp.Aspects
 
     public class LocationInterceptionArgs : AdviceArgs
     {
-        public LocationInterceptionArgs( object? instance, LocationInfo location ) : base( instance ) => this.Location = location;
+        private readonly LocationInfo _location;
 
-        public LocationInfo Location { get; }
+        public LocationInterceptionArgs( object? instance, LocationInfo location ) : base( instance ) => this._location = location;
 
-        public object? Value { get; set; }
+        public virtual LocationInfo CurrentLocation => this._location;
 
-        public string LocationName => this.Location.Name;
+        public virtual string CurrentLocationName => this._location.Name;
 
-        public void ProceedGetValue() => this.Value = this.Location.GetValue( this.Instance );
+        public LocationInfo Location => this.CurrentLocation;
 
-        public void ProceedSetValue() => this.Location.SetValue( this.Instance, this.Value );
+        public virtual object? Value { get; set; }
+
+        public string LocationName => this.CurrentLocationName;
+
+        public virtual void ProceedGetValue() => this.Value = this.Location.GetValue( this.Instance );
+
+        public virtual void ProceedSetValue() => this.Location.SetValue( this.Instance, this.Value );
 
         public object? GetCurrentValue() => this.Location.GetValue( this.Instance );
 
@@ -331,5 +337,58 @@ namespace PostSharp.Aspects
         public LinesOfCodeAvoidedAttribute( int linesOfCodeAvoided ) => this.LinesOfCodeAvoided = linesOfCodeAvoided;
 
         public int LinesOfCodeAvoided { get; }
+    }
+}
+
+namespace PostSharp.Aspects.Internals
+{
+    using PostSharp.Reflection;
+
+    /// <summary>Woven access to a field or property, without the aspects.</summary>
+    public abstract class LocationBinding<T>
+    {
+        public abstract DeclarationIdentifier DeclarationIdentifier { get; }
+
+        public abstract LocationInfo LocationInfo { get; }
+
+        public abstract T GetValue( ref object instance, Arguments index, object aspectArgs );
+
+        public abstract void SetValue( ref object instance, Arguments index, T value, object aspectArgs );
+    }
+
+    /// <summary>Arguments of an intercepted location access in woven code: proceeding goes through the binding.</summary>
+    public sealed class LocationInterceptionArgsImpl<T> : LocationInterceptionArgs
+    {
+        public LocationInterceptionArgsImpl( object instance, Arguments index ) : base( instance, null! ) => this.Index = index;
+
+        public Arguments Index { get; }
+
+        public new LocationInfo Location { get => this._location ?? this.TypedBinding.LocationInfo; set => this._location = value; }
+
+        private LocationInfo? _location;
+
+        public LocationBinding<T> TypedBinding { get; set; } = null!;
+
+        public new string LocationName { get; set; } = "";
+
+        public T TypedValue { get; set; } = default!;
+
+        public override object? Value { get => this.TypedValue; set => this.TypedValue = (T) value!; }
+
+        public override LocationInfo CurrentLocation => this.Location;
+
+        public override string CurrentLocationName => this.LocationName;
+
+        public override void ProceedGetValue()
+        {
+            var instance = this.Instance!;
+            this.TypedValue = this.TypedBinding.GetValue( ref instance, this.Index, this );
+        }
+
+        public override void ProceedSetValue()
+        {
+            var instance = this.Instance!;
+            this.TypedBinding.SetValue( ref instance, this.Index, this.TypedValue, this );
+        }
     }
 }

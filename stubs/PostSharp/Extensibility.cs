@@ -155,3 +155,37 @@ namespace PostSharp.Platform.NetFramework
         public static void Initialize() => IsInitialized = true;
     }
 }
+
+namespace PostSharp.Sdk.User
+{
+    using System;
+
+    /// <summary>The aspect framework's exception packaging: here it only keeps the application it reports for.</summary>
+    public static class ExceptionPackager
+    {
+        public static string? ApplicationName { get; private set; }
+
+        public static Version? ApplicationVersion { get; private set; }
+
+        public static void SetApplicationInfo( string applicationName, Version? applicationVersion, string? sessionId )
+        {
+            ApplicationName = applicationName;
+            ApplicationVersion = applicationVersion;
+        }
+    }
+
+    /// <summary>The aspect framework's user settings, as the extension updates them.</summary>
+    public static class UserSettings
+    {
+        public static Version? LatestStartedVsxVersion { get; private set; }
+
+        /// <summary>Records the version of the extension that started, when it is the newest seen.</summary>
+        public static void UpdateLatestStartedVsxVersion( Version version )
+        {
+            if ( LatestStartedVsxVersion == null || version > LatestStartedVsxVersion )
+            {
+                LatestStartedVsxVersion = version;
+            }
+        }
+    }
+}

@@ -59,7 +59,7 @@ namespace PostSharp.Patterns.Contracts
 
 namespace PostSharp.Patterns.Model
 {
-    public enum RelationshipKind { Default, Child, Reference, Parent, Composition }
+    public enum RelationshipKind { Default, Child, Reference, Parent, Composition, DependencyComposition }
 
     [Flags]
     public enum ChildVisitorOptions { None = 0, IgnoreWeakReferences = 1, RecursiveVisit = 2 }
@@ -136,6 +136,8 @@ namespace PostSharp.Patterns.Model
     public sealed class ChildAttribute : Attribute
     {
         public RelationshipKind ItemsRelationship { get; set; }
+
+        public bool DisableBehaviorPropagation { get; set; }
     }
 
     [AttributeUsage( AttributeTargets.Field | AttributeTargets.Property )]
@@ -213,7 +215,10 @@ namespace PostSharp.Patterns.Model
         public virtual void OnInstanceConstructed() { }
     }
 
-    public sealed class NotifyPropertyChangedAttribute : InstanceLevelAspect { }
+    public sealed class NotifyPropertyChangedAttribute : InstanceLevelAspect
+    {
+        public bool PreventFalsePositives { get; set; }
+    }
 
     [AttributeUsage( AttributeTargets.Field | AttributeTargets.Property | AttributeTargets.Class )]
     public sealed class IgnoreAutoChangeNotificationAttribute : Attribute { }
@@ -249,6 +254,13 @@ namespace PostSharp.Patterns.Threading
     /// <summary>Base of the threading-model aspects. Without the weaver no thread check runs.</summary>
     public abstract class ThreadAwareAttribute : Model.AggregatableClientAttribute, IThreadAware, IThreadAwareImplementationProvider, DynamicAdvising.IQueryInterface
     {
+        /// <summary>Woven at the entry of each member; no access control runs here, so the token holds nothing.</summary>
+        public void OnMethodEntry( Reflection.DeclarationIdentifier member, object instance, out ConcurrentAccessToken token ) => token = ConcurrentAccessToken.Null;
+
+        public static void OnMethodSuccess( ref ConcurrentAccessToken token ) => token.Complete();
+
+        public static void OnMethodException( ref ConcurrentAccessToken token ) => token.Complete();
+
         public IConcurrencyController? ConcurrencyController { get; private set; }
 
         public IThreadAware __ThreadAwareImplementation => this;
@@ -265,6 +277,31 @@ namespace PostSharp.Patterns.Threading
     }
 
     public sealed class ImmutableAttribute : ThreadAwareAttribute { }
+
+    public enum ObjectAccessLevel { None, Read, UpgradeableRead, Write }
+
+    /// <summary>A held access to a thread-aware object; completing it releases the access.</summary>
+    public struct ConcurrentAccessToken
+    {
+        private IDisposable? _release;
+
+        public static ConcurrentAccessToken Null => default;
+
+        internal ConcurrentAccessToken( IDisposable release ) => this._release = release;
+
+        public bool IsNull => this._release == null;
+
+        public void Complete()
+        {
+            this._release?.Dispose();
+            this._release = null;
+        }
+    }
+
+    public sealed class ActorAttribute : ThreadAwareAttribute { }
+
+    [AttributeUsage( AttributeTargets.Class | AttributeTargets.Struct )]
+    public sealed class ThreadUnsafeAttribute : Attribute { }
 
     public sealed class FreezableAttribute : ThreadAwareAttribute { }
 
@@ -335,5 +372,21 @@ namespace PostSharp.Patterns.Collections
         public AdvisableHashSet( IEnumerable<T> items ) : base( items ) { }
 
         public AdvisableHashSet( IEqualityComparer<T> comparer ) : base( comparer ) { }
+    }
+}
+
+namespace PostSharp.Patterns.Caching
+{
+    using System.Threading.Tasks;
+
+    /// <summary>The caching service of the pattern library: nothing is cached here, so there is nothing to invalidate.</summary>
+    public static class CachingServices
+    {
+        public static CachingInvalidation Invalidation { get; } = new();
+
+        public sealed class CachingInvalidation
+        {
+            public Task InvalidateAsync( object value ) => Task.CompletedTask;
+        }
     }
 }

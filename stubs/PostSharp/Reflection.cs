@@ -24,6 +24,8 @@ namespace PostSharp.Reflection
 
         public Type? DeclaringType => this.Member.DeclaringType;
 
+        public MemberInfo MemberInfo => this.Member;
+
         public Type LocationType => this.PropertyInfo?.PropertyType ?? this.FieldInfo!.FieldType;
 
         public object? GetValue( object? instance ) => this.PropertyInfo != null ? this.PropertyInfo.GetValue( instance ) : this.FieldInfo!.GetValue( instance );
@@ -41,6 +43,22 @@ namespace PostSharp.Reflection
         }
 
         public override string ToString() => $"{this.DeclaringType}.{this.Name}";
+    }
+
+    /// <summary>Identifies a declaration in woven code.</summary>
+    public readonly struct DeclarationIdentifier
+    {
+        public DeclarationIdentifier( long value ) => this.Value = value;
+
+        public long Value { get; }
+    }
+
+    public static class ReflectionHelper
+    {
+        /// <summary>The property whose accessors are given.</summary>
+        public static LocationInfo GetLocation( Type type, MethodInfo? getter, MethodInfo? setter )
+            => new( type.GetProperties( BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static )
+                        .Single( p => p.GetGetMethod( true ) == getter && p.GetSetMethod( true ) == setter ) );
     }
 
     /// <summary>How to build an object: its type and constructor arguments, and named values.</summary>

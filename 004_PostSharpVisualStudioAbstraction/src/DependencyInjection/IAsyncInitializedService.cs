@@ -8,6 +8,8 @@ namespace PostSharp.VisualStudio.Abstractions.DependencyInjection
     /// </summary>
     public interface IAsyncInitializedService
     {
+        event System.EventHandler Initialized;
+
         bool IsInitialized { get; }
 
         Task WhenInitializedAsync( CancellationToken cancellationToken );

@@ -18,6 +18,10 @@ namespace PostSharp.VisualStudio.Abstractions.Utils
         /// Only a serialization constructor is declared, so code outside derived types cannot
         /// create this exception directly.
         /// </summary>
+        public TransientCodeModelException() { }
+
+        public TransientCodeModelException(string message, Exception innerException) : base(message, innerException) { }
+
         protected TransientCodeModelException(SerializationInfo info, StreamingContext context) : base(info, context)
         {
         }

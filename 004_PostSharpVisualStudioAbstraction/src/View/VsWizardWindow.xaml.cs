@@ -1,5 +1,8 @@
 using PostSharp.Patterns.Threading;
 using System;
+using System.Collections.Generic;
+using PostSharp.Settings;
+using PostSharp.Settings.Wizard;
 using System.Windows;
 using System.Windows.Controls;
 
@@ -11,6 +14,16 @@ namespace PostSharp.VisualStudio.Abstractions.View
     [ThreadAffine]
     public partial class VsWizardWindow
     {
+        /// <summary>
+        /// Runs the processes in the window's wizard; the window closes when the wizard finishes.
+        /// </summary>
+        public VsWizardWindow(BrandingResources resources, IEnumerable<IWizardProcess> processes)
+        {
+            this.InitializeComponent();
+            this.control.Finished += (_, _) => this.Close();
+            _ = this.control.StartAsync(resources, processes);
+        }
+
         protected override Size MeasureOverride(Size availableSize)
         {
             return base.MeasureOverride(availableSize);

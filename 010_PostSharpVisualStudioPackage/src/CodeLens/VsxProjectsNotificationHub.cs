@@ -7,6 +7,7 @@ using Metalama.Framework.DesignTime.Rpc;
 using Metalama.Framework.DesignTime.Rpc.Notifications;
 using PostSharp.VisualStudio.Abstractions.DependencyInjection;
 using PostSharp.VisualStudio.Abstractions.Services;
+using PostSharp.VisualStudio.Abstractions.Services.CodeLens;
 using Microsoft.CodeAnalysis;
 using PostSharp.VisualStudio.Abstractions.Model.ProjectSystem;
 

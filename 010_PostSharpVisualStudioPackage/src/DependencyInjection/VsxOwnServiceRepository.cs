@@ -2,7 +2,6 @@ using System.ComponentModel.Composition;
 using PostSharp.VisualStudio.Abstractions;
 using PostSharp.VisualStudio.Abstractions.DependencyInjection;
 using PostSharp.VisualStudio.Abstractions.Services;
-using IServiceProvider = PostSharp.VisualStudio.Abstractions.DependencyInjection.IServiceProvider;
 
 namespace PostSharp.VisualStudio.Package.DependencyInjection
 {

@@ -67,7 +67,7 @@ namespace PostSharp.Settings.Abstractions
     {
         void ReportFeatureUsage( string feature );
 
-        void FlushFeatureUsage( bool isIntermediate );
+        void FlushFeatureUsage( bool forceFlush );
 
         void IncrementExceptionsPerSessionCount();
     }

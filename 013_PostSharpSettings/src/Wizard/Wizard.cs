@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
@@ -14,6 +15,9 @@ namespace PostSharp.Settings.Wizard
         private int _current = -1;
 
         public bool? DialogResult { get; private set; }
+
+        /// <summary>Raised when the wizard is closed, after its last part or when a part closes it.</summary>
+        public event EventHandler? Finished;
 
         public BrandingResources? Resources { get; private set; }
 
@@ -52,6 +56,7 @@ namespace PostSharp.Settings.Wizard
         {
             this.DialogResult = result;
             this.Content = null;
+            this.Finished?.Invoke( this, EventArgs.Empty );
         }
     }
 }

@@ -69,3 +69,79 @@ namespace PostSharp.VisualStudio.Abstractions.Model.Code
         Struct
     }
 }
+
+namespace PostSharp.VisualStudio.Abstractions.Model.Code
+{
+    /// <summary>
+    /// The operator that a method implements. Conversions are flags under <see cref="ConversionOperatorMask"/>;
+    /// the names that Visual Basic gives the same operators stand beside the C# ones.
+    /// </summary>
+    public enum OperatorSemantic
+    {
+        None,
+        Addition,
+        Subtraction,
+        Multiply,
+        Division,
+        Modulus,
+        ExclusiveOr,
+        BitwiseAnd,
+        BitwiseOr,
+        LogicalAnd,
+        LogicalOr,
+        Assignment,
+        LeftShift,
+        RightShift,
+        Equality,
+        GreaterThan,
+        LessThan,
+        Inequality,
+        GreaterThanOrEqual,
+        LessThanOrEqual,
+        MemberSelection,
+        RightShiftAssignment,
+        MultiplicationAssignment,
+        PointerToMemberOperator,
+        SubtractionAssignment,
+        ExclusiveOrAssignment,
+        LeftShiftAssignment,
+        ModulusAssignment,
+        AdditionAssignment,
+        BitwiseAndAssignment,
+        BitwiseOrAssignment,
+        Comma,
+        DivisionAssignment,
+        Decrement,
+        Increment,
+        UnaryNegation,
+        UnaryPlus,
+        LogicalNot,
+        True,
+        False,
+        AddressOf,
+        OnesComplement,
+        PointerDereference,
+        ConditionalAnd,
+        ConditionalOr,
+        Implicit = 0x100,
+        Explicit = 0x200,
+        ConversionOperatorMask = Implicit | Explicit,
+
+        ArithmeticExclusiveOr = ExclusiveOr,
+        ArithmeticAnd = BitwiseAnd,
+        ArithmeticOr = BitwiseOr,
+        Assign = Assignment,
+        MemberAccess = MemberSelection,
+        PointerToMemberIndirection = PointerToMemberOperator,
+        Multiplication = Multiply,
+        Equal = Equality,
+        NotEqual = Inequality,
+        AndAssignment = BitwiseAndAssignment,
+        OrAssignment = BitwiseOrAssignment,
+        ImplicitConversion = Implicit,
+        ExplicitConversion = Explicit,
+        ImplicitConversionOperator = Implicit,
+        ExplicitConversionOperator = Explicit,
+        Conversion = ConversionOperatorMask
+    }
+}

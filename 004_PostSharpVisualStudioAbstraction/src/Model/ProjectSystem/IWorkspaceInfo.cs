@@ -1,6 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
+using Microsoft.CodeAnalysis;
+using Microsoft.VisualStudio.Shell.Interop;
+using PostSharp.VisualStudio.Abstractions.Services.AspectFramework;
 
 namespace PostSharp.VisualStudio.Abstractions.Model.ProjectSystem
 {
@@ -9,6 +13,23 @@ namespace PostSharp.VisualStudio.Abstractions.Model.ProjectSystem
     /// </summary>
     public interface IProjectInfo
     {
+        PsProjectId Id { get; }
+
+        string? Name { get; }
+
+        string? FilePath { get; }
+
+        string? Language { get; }
+
+        ISolutionInfo? Solution { get; }
+
+        IEnumerable<IProjectTargetInfo> Targets { get; }
+
+        bool IsMultiTargeting { get; }
+
+        /// <summary>Whether the project references a licensed product.</summary>
+        bool IsVsxLicensed { get; }
+
         /// <summary>Reads the MSBuild project under the project's lock.</summary>
         ValueTask<T> ReadAsync<T>( Func<Microsoft.Build.Evaluation.Project, T> read );
 
@@ -17,10 +38,40 @@ namespace PostSharp.VisualStudio.Abstractions.Model.ProjectSystem
     }
 
     /// <summary>
+    /// One target framework of a project: a Roslyn project, with the aspect framework that serves it.
+    /// </summary>
+    public interface IProjectTargetInfo
+    {
+        PsProjectTargetId Id { get; }
+
+        string Name { get; }
+
+        IProjectInfo Project { get; }
+
+        ProjectId RoslynProjectId { get; }
+
+        IAspectFramework AspectFramework { get; }
+    }
+
+    /// <summary>
     /// The open solution and its projects.
     /// </summary>
     public interface ISolutionInfo
     {
+        IEnumerable<IProjectInfo> Projects { get; }
+
+        IEnumerable<IAspectDatabase> AspectDatabases { get; }
+
+        event Action<string?>? AspectClassesChanged;
+
+        event Action<string?>? AspectInstancesChanged;
+
+        IProjectTargetInfo GetProjectTarget( ProjectId id );
+
+        IProjectTargetInfo GetProjectTarget( PsProjectTargetId projectTargetId );
+
+        IProjectInfo GetProject( IVsHierarchy hierarchy );
+
         ValueTask<IProjectInfo> WaitForProjectAsync( PsProjectId projectId, CancellationToken cancellationToken );
     }
 
@@ -29,6 +80,14 @@ namespace PostSharp.VisualStudio.Abstractions.Model.ProjectSystem
     /// </summary>
     public interface IWorkspaceInfo
     {
+        /// <summary>The solution, or null until it is loaded.</summary>
+        ISolutionInfo? Solution { get; }
+
+        event EventHandler SolutionUpdated;
+
         Task<ISolutionInfo> GetSolutionAsync( CancellationToken cancellationToken );
+
+        /// <summary>Runs the action each time a solution starts opening.</summary>
+        void RegisterSolutionOpeningAction( Action action );
     }
 }

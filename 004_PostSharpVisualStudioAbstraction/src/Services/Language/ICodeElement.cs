@@ -42,7 +42,19 @@ namespace PostSharp.VisualStudio.Abstractions.Services.Language
     /// </summary>
     public interface ILanguageService
     {
+        LanguageAdapter DefaultLanguageAdapter { get; }
+
         LanguageAdapter GetLanguageAdapter( string language );
+
+        LanguageAdapter GetLanguageAdapter( DeclarationInfo declaration );
+
+        LanguageAdapter GetLanguageAdapter( Model.ProjectSystem.IProjectInfo project );
+
+        /// <summary>Applies the changes of the enhancers to the IDE's workspace.</summary>
+        System.Threading.Tasks.ValueTask ApplyCodeRewritesAsync( IEnumerable<ICodeEnhancer> rewriters, System.Threading.CancellationToken cancellationToken );
+
+        /// <summary>Gives the solution as the enhancers change it, without applying it.</summary>
+        System.Threading.Tasks.ValueTask<Microsoft.CodeAnalysis.Solution> TransformSolutionAsync( IEnumerable<ICodeEnhancer> rewriters, System.Threading.CancellationToken cancellationToken );
     }
 
     /// <summary>
@@ -51,6 +63,14 @@ namespace PostSharp.VisualStudio.Abstractions.Services.Language
     public interface ICodeEnhancer
     {
         string Title { get; }
+    }
+
+    /// <summary>
+    /// A change of the code made on a Roslyn solution.
+    /// </summary>
+    public interface IRoslynCodeEnhancer : ICodeEnhancer
+    {
+        System.Threading.Tasks.ValueTask<Microsoft.CodeAnalysis.Solution> RewriteAsync( Microsoft.CodeAnalysis.Solution solution, System.Threading.CancellationToken cancellationToken );
     }
 }
 

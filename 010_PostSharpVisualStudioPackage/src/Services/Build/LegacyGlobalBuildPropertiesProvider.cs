@@ -1,7 +1,6 @@
 using PostSharp.Patterns.Model;
 using PostSharp.Patterns.Threading;
 using PostSharp.Settings;
-using PostSharp.Settings.AbstractUI.Utilities;
 using PostSharp.VisualStudio.Abstractions.DependencyInjection;
 using System;
 using System.Collections.Generic;

@@ -1,5 +1,4 @@
 using PostSharp.Aspects;
-using PostSharp.Patterns.Aggregation;
 using PostSharp.Patterns.Threading;
 using PostSharp.Sdk.User;
 using PostSharp.Settings.Profiling;

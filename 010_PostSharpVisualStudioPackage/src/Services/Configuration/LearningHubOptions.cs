@@ -3,11 +3,9 @@ using PostSharp.Aspects;
 using PostSharp.Aspects.Advices;
 using PostSharp.Aspects.Internals;
 using PostSharp.ImplementationDetails.AspectInitializers;
-using PostSharp.Patterns.Aggregation;
 using PostSharp.Patterns.Model;
 using PostSharp.Patterns.Threading;
 using PostSharp.Reflection;
-using PostSharp.VisualStudio.Abstractions.Configuration;
 using PostSharp.VisualStudio.Abstractions.DependencyInjection;
 using PostSharp.VisualStudio.Abstractions.Options;
 
@@ -68,7 +66,7 @@ namespace PostSharp.VisualStudio.Package.Services.Configuration
                     // the handler could not fall through to the stored value.
                     args.TypedBinding = OpenOnStartupBinding.singleton;
                     args.LocationName = "OpenOnStartup";
-                    LearningHubOptionsAspects.ProductOptionAspect.OnGetValue(args);
+                    LearningHubOptionsAspects.OpenOnStartupOptionAspect.OnGetValue(args);
                     // The result is taken from the arguments only after the handler runs, because
                     // the handler may replace TypedValue instead of reading the field.
                     result = args.TypedValue;
@@ -99,7 +97,7 @@ namespace PostSharp.VisualStudio.Package.Services.Configuration
                     args.TypedBinding = OpenOnStartupBinding.singleton;
                     args.LocationName = "OpenOnStartup";
                     args.TypedValue = value;
-                    LearningHubOptionsAspects.ProductOptionAspect.OnSetValue(args);
+                    LearningHubOptionsAspects.OpenOnStartupOptionAspect.OnSetValue(args);
                     ThreadAwareAttribute.OnMethodSuccess(ref accessToken);
                 }
                 catch (Exception)
@@ -124,7 +122,7 @@ namespace PostSharp.VisualStudio.Package.Services.Configuration
                     args.Location = LearningHubOptionsAspects.AreasOfInterestLocation;
                     args.TypedBinding = AreasOfInterestBinding.singleton;
                     args.LocationName = "AreasOfInterest";
-                    LearningHubOptionsAspects.OpenOnStartupOptionAspect.OnGetValue(args);
+                    LearningHubOptionsAspects.AreasOfInterestOptionAspect.OnGetValue(args);
                     result = args.TypedValue;
                     ThreadAwareAttribute.OnMethodSuccess(ref accessToken);
                 }
@@ -148,7 +146,7 @@ namespace PostSharp.VisualStudio.Package.Services.Configuration
                     args.TypedBinding = AreasOfInterestBinding.singleton;
                     args.LocationName = "AreasOfInterest";
                     args.TypedValue = value;
-                    LearningHubOptionsAspects.OpenOnStartupOptionAspect.OnSetValue(args);
+                    LearningHubOptionsAspects.AreasOfInterestOptionAspect.OnSetValue(args);
                     ThreadAwareAttribute.OnMethodSuccess(ref accessToken);
                 }
                 catch (Exception)
@@ -173,7 +171,7 @@ namespace PostSharp.VisualStudio.Package.Services.Configuration
                     args.Location = LearningHubOptionsAspects.ProductLocation;
                     args.TypedBinding = ProductBinding.singleton;
                     args.LocationName = "Product";
-                    LearningHubOptionsAspects.AreasOfInterestOptionAspect.OnGetValue(args);
+                    LearningHubOptionsAspects.ProductOptionAspect.OnGetValue(args);
                     result = args.TypedValue;
                     ThreadAwareAttribute.OnMethodSuccess(ref accessToken);
                 }
@@ -197,7 +195,7 @@ namespace PostSharp.VisualStudio.Package.Services.Configuration
                     args.TypedBinding = ProductBinding.singleton;
                     args.LocationName = "Product";
                     args.TypedValue = value;
-                    LearningHubOptionsAspects.AreasOfInterestOptionAspect.OnSetValue(args);
+                    LearningHubOptionsAspects.ProductOptionAspect.OnSetValue(args);
                     ThreadAwareAttribute.OnMethodSuccess(ref accessToken);
                 }
                 catch (Exception)

@@ -23,9 +23,10 @@ namespace PostSharp.VisualStudio.Package.Services.Configuration
     /// A set of options that can be read or edited.
     /// </summary>
     [Synchronized]
-    internal abstract class Options : AsyncInitializedObject, IOptions
+    internal abstract partial class Options : AsyncInitializedObject, IOptions
     {
-        string directory = null;
+        // Each options class keeps its values under a subkey named after the class.
+        string directory => this.GetType().Name;
         Options _peer;
 
         [Import]
@@ -55,7 +56,7 @@ namespace PostSharp.VisualStudio.Package.Services.Configuration
         public bool IsEditable { get; private set; }
 
         [Child]
-        public AdvisableDictionary<string, string> Values { get; set; }
+        public AdvisableDictionary<string, string> Values { get; set; } = new();
 
         public virtual IOptions GetEditable()
         {

@@ -203,7 +203,7 @@ internal class GoToDeclarationService : IGoToDeclarationService
     {
         symbol = null;
 
-        var type = compilation.GetTypeByMetadataName( GetTypeName( declaration.Parent ) );
+        var type = compilation.GetTypeByMetadataName( GetTypeName( declaration.DeclaringType ) );
 
         if ( type == null )
             return false;
@@ -232,7 +232,7 @@ internal class GoToDeclarationService : IGoToDeclarationService
     {
         symbol = null;
 
-        var type = compilation.GetTypeByMetadataName( GetTypeName( declaration.Parent ) );
+        var type = compilation.GetTypeByMetadataName( GetTypeName( declaration.DeclaringType ) );
 
         if ( type == null )
             return false;

@@ -8,6 +8,8 @@ namespace PostSharp.VisualStudio.Package.Services.Language
     [Immutable]
     internal class AccessorCodeLocator : PropertyCodeLocator
     {
+        public AccessorCodeLocator( BaseCodeParser parser ) : base( parser ) { }
+
         /// <summary>
         /// Returns null when the header can't be read or holds no keyword; the last keyword in the
         /// header is taken as the accessor keyword.

@@ -239,7 +239,7 @@ namespace PostSharp.VisualStudio.Package.Services.Language
                         {
                             // namespacePart and shortNamePart are reused across segments. Only
                             // shortNamePart is written.
-                            NameUtils.SplitDottedName(namePart, ref namespacePart, ref shortNamePart);
+                            NameUtils.SplitDottedName(namePart, out namespacePart, out shortNamePart);
                             stringBuilder.Append(shortNamePart);
                         }    
                     }

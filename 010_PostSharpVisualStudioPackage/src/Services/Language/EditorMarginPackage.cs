@@ -37,6 +37,8 @@ namespace PostSharp.VisualStudio.Package.Services.Language
     [Immutable]
     internal class OperatorCodeLocator : MethodCodeLocator
     {
+        public OperatorCodeLocator( BaseCodeParser parser ) : base( parser ) { }
+
         public override TextBufferRange GetCodeLocation(CodeElement codeElement)
         {
             // Returns null when no header is found or no operator keyword is parsed from it.

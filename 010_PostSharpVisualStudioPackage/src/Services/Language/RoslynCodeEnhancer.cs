@@ -2,6 +2,7 @@ using PostSharp.Patterns.Collections;
 using PostSharp.Patterns.Model;
 using PostSharp.Patterns.Threading;
 using PostSharp.VisualStudio.Abstractions.Services.Language;
+using PostSharp.VisualStudio.Abstractions.Services.Language.TransformationSpecs;
 using System.Threading;
 using System.Threading.Tasks;
 using Solution = Microsoft.CodeAnalysis.Solution;

@@ -1,13 +1,9 @@
 using Microsoft.VisualStudio.Threading;
-using PostSharp.Patterns.Aggregation;
 using PostSharp.Patterns.Caching;
 using PostSharp.Patterns.Threading;
 using PostSharp.VisualStudio.CodeLens.Common;
-using PostSharp.VisualStudio.Package.ServiceHub;
 using PostSharp.VisualStudio.Package.View.Options;
 using PostSharp.VisualStudio.Abstractions.DependencyInjection;
-using PostSharp.VisualStudio.Abstractions.Logging;
-using PostSharp.VisualStudio.Abstractions.Model.Diagnostics;
 using PostSharp.VisualStudio.Abstractions.Model.InfoBars;
 using PostSharp.VisualStudio.Abstractions.Model.ProjectSystem;
 using PostSharp.VisualStudio.Abstractions.Services;

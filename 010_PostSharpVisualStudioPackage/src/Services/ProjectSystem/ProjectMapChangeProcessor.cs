@@ -4,7 +4,6 @@ using PostSharp.Aspects;
 using PostSharp.Constraints;
 using PostSharp.Extensibility;
 using PostSharp.Patterns.Collections;
-using PostSharp.Patterns.Diagnostics;
 using PostSharp.Patterns.Model;
 using PostSharp.Patterns.Threading;
 using PostSharp.Settings;

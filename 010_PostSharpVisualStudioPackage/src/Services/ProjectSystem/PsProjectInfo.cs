@@ -13,7 +13,7 @@ namespace PostSharp.VisualStudio.Package.Services.ProjectSystem;
 [NotifyPropertyChanged( PreventFalsePositives = true )]
 public sealed class PsProjectInfo : IProjectInfo
 {
-    protected PsProjectInfo(
+    internal PsProjectInfo(
         string name,
         string fileName,
         string? configurationName = null,
@@ -31,7 +31,7 @@ public sealed class PsProjectInfo : IProjectInfo
         this.Language = language;
     }
 
-    protected PsProjectInfo(
+    internal PsProjectInfo(
         Project dteProject,
         PsProjectId id,
         string? name,

@@ -18,6 +18,11 @@ namespace PostSharp.VisualStudio.Package.Services.Language.CSharp
     {
         private readonly Workspace _workspace;
 
+        public CSharpAddCommandEnhancer( AddCommandSpec specification, Workspace workspace ) : base( specification )
+        {
+            this._workspace = workspace;
+        }
+
         public override string Title { get; } = "Make a XAML command";
 
         protected override CSharpSyntaxRewriter GetRewriter(SyntaxNode syntaxNode,

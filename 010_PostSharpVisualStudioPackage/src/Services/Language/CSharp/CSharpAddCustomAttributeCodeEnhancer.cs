@@ -6,7 +6,6 @@ using Microsoft.CodeAnalysis.CSharp.Syntax;
 using PostSharp.Patterns.Model;
 using PostSharp.Patterns.Threading;
 using PostSharp.VisualStudio.Abstractions;
-using PostSharp.VisualStudio.Abstractions.Helpers;
 using PostSharp.VisualStudio.Abstractions.Services.Language;
 using PostSharp.VisualStudio.Abstractions.Services.Language.TransformationSpecs;
 
@@ -15,6 +14,8 @@ namespace PostSharp.VisualStudio.Package.Services.Language.CSharp
     [Immutable]
     internal class CSharpAddCustomAttributeCodeEnhancer : RoslynCodeEnhancer<AddCustomAttributeSpec>
     {
+        public CSharpAddCustomAttributeCodeEnhancer( AddCustomAttributeSpec specification ) : base( specification ) { }
+
         /// <summary>
         /// The spec's caption serves as the title shown for this code fix.
         /// </summary>

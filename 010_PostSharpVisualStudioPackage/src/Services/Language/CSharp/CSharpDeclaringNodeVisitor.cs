@@ -2,7 +2,6 @@ using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.CSharp;
 using Microsoft.CodeAnalysis.CSharp.Syntax;
 using PostSharp.Constraints;
-using PostSharp.Patterns.Diagnostics;
 using PostSharp.Patterns.Threading;
 
 namespace PostSharp.VisualStudio.Package.Services.Language.CSharp;

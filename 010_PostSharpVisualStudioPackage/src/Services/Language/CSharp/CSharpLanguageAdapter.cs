@@ -1,3 +1,4 @@
+using System.Linq;
 using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.CSharp;
 using Microsoft.VisualStudio.LanguageServices;
@@ -122,6 +123,14 @@ namespace PostSharp.VisualStudio.Package.Services.Language.CSharp
         {
             return node.IsKind( SyntaxKind.InterfaceDeclaration );
         }
+
+        /// <summary>
+        /// A property has auto accessors when it is declared with accessors that have no body.
+        /// </summary>
+        public override bool HasAutoAccessor( IPropertySymbol propertySymbol, CancellationToken cancellationToken )
+            => propertySymbol.DeclaringSyntaxReferences.Select( r => r.GetSyntax( cancellationToken ) )
+                .OfType<Microsoft.CodeAnalysis.CSharp.Syntax.PropertyDeclarationSyntax>()
+                .Any( p => p.AccessorList != null && p.AccessorList.Accessors.All( a => a.Body == null && a.ExpressionBody == null ) );
 
         public override ISymbol ToSymbol( SyntaxNode node, SemanticModel semanticModel, bool findSymbolInAncestors, CancellationToken cancellationToken )
         {

@@ -10,8 +10,6 @@ using PostSharp.Patterns.Threading;
 using PostSharp.VisualStudio.Abstractions;
 using PostSharp.VisualStudio.Abstractions.Services.Language;
 using PostSharp.VisualStudio.Abstractions.Services.Language.TransformationSpecs;
-using PostSharp.VisualStudio.Backstage.Services.Language;
-using PostSharp.VisualStudio.Backstage.Services.Language.CodeEnhancement;
 
 namespace PostSharp.VisualStudio.Package.Services.Language.CSharp
 {
@@ -19,6 +17,8 @@ namespace PostSharp.VisualStudio.Package.Services.Language.CSharp
     internal abstract class CSharpSyntaxRewriterEnhancer<T> : RoslynCodeEnhancer<T>
         where T : ICodeEnhancementSpec
     {
+        protected CSharpSyntaxRewriterEnhancer( T specification ) : base( specification ) { }
+
         public CompilationUnitSyntax Rewrite( CompilationUnitSyntax oldRoot, CancellationToken cancellationToken )
         {
             RoslynCodeElement codeElement = (RoslynCodeElement)this.Specification.CodeElement;

@@ -10,6 +10,8 @@ namespace PostSharp.VisualStudio.Package.Services.Language.VisualBasic
     [RequireAnyThread]
     internal class VisualBasicAddCustomAttributeEnhancer : RoslynCodeEnhancer<AddCustomAttributeSpec>
     {
+        public VisualBasicAddCustomAttributeEnhancer( AddCustomAttributeSpec specification ) : base( specification ) { }
+
         /// <summary>
         /// The title shown for this rewrite is taken directly from the specification caption.
         /// </summary>

@@ -150,7 +150,7 @@ namespace PostSharp.VisualStudio.Package.Services.Language.VisualBasic
                     // annotation lets Formatter.Format on line 173 lay it out.
                     newRoot = compilationUnitSyntax.AddImports(
                         SyntaxFactory.ImportsStatement(
-                            SyntaxFactory.SeparatedList(new []
+                            SyntaxFactory.SeparatedList(new ImportsClauseSyntax[]
                             {
                                 SyntaxFactory.SimpleImportsClause(
                                     SyntaxFactory.ParseName( ns ) )
@@ -221,6 +221,12 @@ namespace PostSharp.VisualStudio.Package.Services.Language.VisualBasic
 
             builder.Append( attribute.Name );
 
+            // The brackets escape the name only, so they close before the argument list.
+            if (isKeyword)
+            {
+                builder.Append(']');
+            }
+
             var properties = attribute.Properties ?? Enumerable.Empty<AttributePropertyDescription>();
             // Positional arguments come first and named properties follow as "Name:=Value", since
             // Visual Basic requires named arguments after positional ones. For example, arguments
@@ -233,11 +239,6 @@ namespace PostSharp.VisualStudio.Package.Services.Language.VisualBasic
                 builder.Append( '(' );
                 builder.Append( string.Join( @", ", arguments ) );
                 builder.Append( ')' );
-            }
-
-            if (isKeyword)
-            {
-                builder.Append(']');
             }
 
             builder.Append( '>' );

@@ -1,3 +1,4 @@
+using System.Linq;
 using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.VisualBasic;
 using PostSharp.Patterns;
@@ -44,6 +45,14 @@ sealed class VisualBasicLanguageAdapter : LanguageAdapter
     }
 
     public override SyntaxNode? GetDeclaringNode(SyntaxNode node) => _declaringNodeVisitor.Visit(node);
+
+    /// <summary>
+    /// An auto-implemented property is declared by a property statement alone, with no property block.
+    /// </summary>
+    public override bool HasAutoAccessor(IPropertySymbol propertySymbol, CancellationToken cancellationToken)
+        => propertySymbol.DeclaringSyntaxReferences.Select(r => r.GetSyntax(cancellationToken))
+            .OfType<Microsoft.CodeAnalysis.VisualBasic.Syntax.PropertyStatementSyntax>()
+            .Any(p => p.Parent is not Microsoft.CodeAnalysis.VisualBasic.Syntax.PropertyBlockSyntax);
 
     public override Microsoft.CodeAnalysis.Location GetIdentifierLocation(SyntaxNode node)
     {

@@ -1,0 +1,146 @@
+using System;
+using System.Collections;
+using System.ComponentModel.Composition.Primitives;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Microsoft.VisualStudio.Shell;
+using PostSharp.Serialization;
+
+namespace PostSharp.VisualStudio.Abstractions.DependencyInjection
+{
+    /// <summary>
+    /// Imports a service from the extension's own services or, failing that, from the IDE's MEF exports. A
+    /// replaceable import asks MEF first, so an export can replace the own service; a non-exclusive
+    /// collection import gathers the services of both.
+    /// </summary>
+    [PSerializable]
+    public sealed class ImportAttribute : AsyncImportAttribute
+    {
+        /// <summary>With no contract type, the contract is the type of the property.</summary>
+        public ImportAttribute( params Type[] contractTypes ) : base( contractTypes.Length == 1 ? contractTypes[0] : null! ) { }
+
+        public bool IsReplaceable { get; set; }
+
+        public bool IsExclusive { get; set; } = true;
+
+        public bool Required
+        {
+            get => !this.IsOptional;
+            set => this.IsOptional = !value;
+        }
+
+        protected override async Task<object?> GetServiceCoreAsync( CancellationToken cancellationToken )
+        {
+            if ( this.IsReplaceable )
+            {
+                return await GetMefExportsAsync( this.ContractType, ImportCardinality.ZeroOrOne, cancellationToken ) is { Length: > 0 } exports
+                    ? exports[0]
+                    : await OwnServiceProvider.Instance.GetServiceAsync( this.ContractType );
+            }
+
+            return await OwnServiceProvider.Instance.GetServiceAsync( this.ContractType )
+                   ?? ( await GetMefExportsAsync( this.ContractType, ImportCardinality.ZeroOrOne, cancellationToken ) ).FirstOrDefault();
+        }
+
+        protected override async Task GetServicesCoreAsync( IList list, CancellationToken cancellationToken )
+        {
+            await OwnServiceProvider.Instance.GetServicesAsync( this.ContractType, list );
+
+            if ( !this.IsExclusive || list.Count == 0 )
+            {
+                foreach ( var export in await GetMefExportsAsync( this.ContractType, ImportCardinality.ZeroOrMore, cancellationToken ) )
+                {
+                    list.Add( export );
+                }
+            }
+        }
+
+        internal static async Task<object[]> GetMefExportsAsync( Type contractType, ImportCardinality cardinality, CancellationToken cancellationToken )
+        {
+            var serviceProvider = await VsServiceProviderFactory.GetInitializedProviderAsync( cancellationToken );
+
+            if ( serviceProvider.ComponentModel == null )
+            {
+                return Array.Empty<object>();
+            }
+
+            await ThreadHelper.JoinableTaskFactory.SwitchToMainThreadAsync( cancellationToken );
+            var import = new ImportDefinition( _ => true, contractType.FullName!, cardinality, false, false );
+
+            return serviceProvider.ComponentModel.DefaultExportProvider.GetExports( import ).Select( e => e.Value ).ToArray();
+        }
+    }
+
+    /// <summary>
+    /// Imports every service of a contract, from the extension's own services and from MEF.
+    /// </summary>
+    [PSerializable]
+    public sealed class ImportManyAttribute : AsyncImportAttribute
+    {
+        public ImportManyAttribute( Type contractType ) : base( contractType ) { }
+
+        public ImportManyAttribute() { }
+
+        protected override async Task<object?> GetServiceCoreAsync( CancellationToken cancellationToken )
+            => await OwnServiceProvider.Instance.GetServiceAsync( this.ContractType );
+
+        protected override async Task GetServicesCoreAsync( IList list, CancellationToken cancellationToken )
+        {
+            await OwnServiceProvider.Instance.GetServicesAsync( this.ContractType, list );
+
+            foreach ( var export in await ImportAttribute.GetMefExportsAsync( this.ContractType, ImportCardinality.ZeroOrMore, cancellationToken ) )
+            {
+                list.Add( export );
+            }
+        }
+    }
+
+    /// <summary>
+    /// Imports a service of the IDE, by its service type.
+    /// </summary>
+    [PSerializable]
+    public sealed class ImportServiceAttribute : AsyncImportAttribute
+    {
+        public ImportServiceAttribute( Type contractType ) : base( contractType ) { }
+
+        public ImportServiceAttribute() { }
+
+        protected override async Task<object?> GetServiceCoreAsync( CancellationToken cancellationToken )
+            => await ( await VsServiceProviderFactory.GetInitializedProviderAsync( cancellationToken ) ).AsyncServiceProvider!.GetServiceAsync( this.ContractType );
+
+        protected override Task GetServicesCoreAsync( IList list, CancellationToken cancellationToken ) => throw new NotSupportedException();
+    }
+
+    /// <summary>
+    /// Marks an import whose service is created only when it is first used.
+    /// </summary>
+    [AttributeUsage( AttributeTargets.Property )]
+    public sealed class LazyAttribute : Attribute
+    {
+    }
+
+    /// <summary>
+    /// Marks a class whose instances finish their initialization asynchronously.
+    /// </summary>
+    [AttributeUsage( AttributeTargets.Class )]
+    public sealed class AsyncInitializedAttribute : Attribute
+    {
+    }
+
+    /// <summary>
+    /// A service that starts with the package.
+    /// </summary>
+    public interface IAutoStartService
+    {
+        void StartService();
+    }
+
+    /// <summary>
+    /// A service that starts asynchronously with the package.
+    /// </summary>
+    public interface IAsyncAutoStartService
+    {
+        Task StartServiceAsync( CancellationToken cancellationToken );
+    }
+}

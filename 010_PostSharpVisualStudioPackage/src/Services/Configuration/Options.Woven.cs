@@ -1,0 +1,109 @@
+// The members that the aspect weaver adds to Options for its threading and aggregation aspects; the
+// woven halves of AdvancedOptions and LearningHubOptions override them.
+using System;
+using PostSharp.Patterns.Model;
+using PostSharp.Patterns.Threading;
+
+namespace PostSharp.VisualStudio.Package.Services.Configuration
+{
+    internal abstract partial class Options
+    {
+        protected Options()
+        {
+            this.InitializeAspects();
+            this.OnInstanceConstructed();
+        }
+
+        protected virtual void InitializeAspects() { }
+
+        protected virtual void OnInstanceConstructed() { }
+
+        protected new virtual object MemberwiseClone() => base.MemberwiseClone();
+
+        protected virtual void OnParentChanged() { }
+
+        protected virtual void OnChildAttached( object child, ChildInfo childInfo ) { }
+
+        protected virtual object QueryInterface( Type type ) => type.IsInstanceOfType( this ) ? this : null!;
+
+        protected virtual bool VisitChildren( ChildVisitor visitor, ChildVisitorOptions options, object state ) => this.VisitChildrenCore( visitor, options, state );
+
+        protected virtual bool VisitChildrenCore( ChildVisitor visitor, ChildVisitorOptions options, object state ) => true;
+
+        /// <summary>Takes access to the object at the given level until the token is completed.</summary>
+        private void AcquireAccess( ObjectAccessLevel level, ref ConcurrentAccessToken token ) => token = ConcurrentAccessToken.Null;
+    }
+
+    partial class AdvancedOptions
+    {
+        private void dbv( PostSharp.Aspects.Advices.AspectInitializationReason reason )
+        {
+            var args = new PostSharp.Aspects.AdviceArgs( this );
+            this.asyncInitializedObjectAspect = (PostSharp.VisualStudio.Abstractions.DependencyInjection.AsyncInitializedObjectAspect) ( this.asyncInitializedObjectAspect ?? new() ).CreateInstance( args );
+            this.synchronizedAspect = (SynchronizedAttribute) ( this.synchronizedAspect ?? new() ).CreateInstance( args );
+            this.aggregatableAspect = (AggregatableAttribute) ( this.aggregatableAspect ?? new() ).CreateInstance( args );
+        }
+    }
+
+    partial class LearningHubOptions
+    {
+        private void dgg( PostSharp.Aspects.Advices.AspectInitializationReason reason )
+        {
+            var args = new PostSharp.Aspects.AdviceArgs( this );
+            this.asyncInitializedAspect = (PostSharp.VisualStudio.Abstractions.DependencyInjection.AsyncInitializedObjectAspect) ( this.asyncInitializedAspect ?? new() ).CreateInstance( args );
+            this.synchronizedAspect = (SynchronizedAttribute) ( this.synchronizedAspect ?? new() ).CreateInstance( args );
+            this.aggregatableAspect = (AggregatableAttribute) ( this.aggregatableAspect ?? new() ).CreateInstance( args );
+        }
+    }
+}
+
+namespace PostSharp.ImplementationDetails.AspectInitializers
+{
+    using PostSharp.Reflection;
+    using PostSharp.VisualStudio.Package.Services.Configuration;
+
+    /// <summary>The option aspects of the properties of AdvancedOptions, with their locations.</summary>
+    internal static class AdvancedOptionsAspects
+    {
+        public static LocationInfo DebuggerLogEnabledLocation = null!;
+        public static LocationInfo DelayAfterSymbolFileChangedLocation = null!;
+        public static Options.OptionsPropertyAttribute DebuggerLogEnabledOptionAspect = null!;
+        public static Options.OptionsPropertyAttribute DelayAfterSymbolFileChangedOptionAspect = null!;
+
+        public static void Initialize()
+        {
+            DebuggerLogEnabledLocation = new LocationInfo( typeof(AdvancedOptions).GetProperty( nameof(AdvancedOptions.DebuggerLogEnabled) )! );
+            DelayAfterSymbolFileChangedLocation = new LocationInfo( typeof(AdvancedOptions).GetProperty( nameof(AdvancedOptions.DelayAfterSymbolFileChanged) )! );
+            DebuggerLogEnabledOptionAspect = OptionAspect( DebuggerLogEnabledLocation );
+            DelayAfterSymbolFileChangedOptionAspect = OptionAspect( DelayAfterSymbolFileChangedLocation );
+        }
+
+        internal static Options.OptionsPropertyAttribute OptionAspect( LocationInfo location )
+        {
+            var aspect = new Options.OptionsPropertyAttribute();
+            aspect.CompileTimeInitialize( location, new PostSharp.Aspects.AspectInfo() );
+            return aspect;
+        }
+    }
+
+    /// <summary>The option aspects of the properties of LearningHubOptions, with their locations.</summary>
+    internal static class LearningHubOptionsAspects
+    {
+        public static LocationInfo OpenOnStartupLocation = null!;
+        public static LocationInfo AreasOfInterestLocation = null!;
+        public static LocationInfo ProductLocation = null!;
+        public static Options.OptionsPropertyAttribute OpenOnStartupOptionAspect = null!;
+        public static Options.OptionsPropertyAttribute AreasOfInterestOptionAspect = null!;
+        public static Options.OptionsPropertyAttribute ProductOptionAspect = null!;
+
+        public static void Initialize()
+        {
+            OpenOnStartupLocation = new LocationInfo( typeof(LearningHubOptions).GetProperty( nameof(LearningHubOptions.OpenOnStartup) )! );
+            AreasOfInterestLocation = new LocationInfo( typeof(LearningHubOptions).GetProperty( nameof(LearningHubOptions.AreasOfInterest) )! );
+            ProductLocation = new LocationInfo( typeof(LearningHubOptions).GetProperty( nameof(LearningHubOptions.Product) )! );
+            OpenOnStartupOptionAspect = AdvancedOptionsAspects.OptionAspect( OpenOnStartupLocation );
+            AreasOfInterestOptionAspect = AdvancedOptionsAspects.OptionAspect( AreasOfInterestLocation );
+            ProductOptionAspect = AdvancedOptionsAspects.OptionAspect( ProductLocation );
+        }
+    }
+}
