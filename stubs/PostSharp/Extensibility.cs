@@ -174,17 +174,29 @@ namespace PostSharp.Sdk.User
         }
     }
 
-    /// <summary>The aspect framework's user settings, as the extension updates them.</summary>
+    /// <summary>The aspect framework's user settings, kept in the user's registry.</summary>
     public static class UserSettings
     {
-        public static Version? LatestStartedVsxVersion { get; private set; }
+        private const string _keyName = @"Software\PostSharp\UserSettings";
+        private const string _latestStartedVsxVersion = "LatestStartedVsxVersion";
+
+        public static Version? LatestStartedVsxVersion
+        {
+            get
+            {
+                using var key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey( _keyName );
+
+                return Version.TryParse( key?.GetValue( _latestStartedVsxVersion ) as string, out var version ) ? version : null;
+            }
+        }
 
         /// <summary>Records the version of the extension that started, when it is the newest seen.</summary>
         public static void UpdateLatestStartedVsxVersion( Version version )
         {
             if ( LatestStartedVsxVersion == null || version > LatestStartedVsxVersion )
             {
-                LatestStartedVsxVersion = version;
+                using var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey( _keyName );
+                key.SetValue( _latestStartedVsxVersion, version.ToString() );
             }
         }
     }

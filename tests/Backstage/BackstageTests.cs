@@ -100,4 +100,15 @@ public class BackstageTests
             ExceptionHandler.ShowUserViewableException -= handler;
         }
     }
+
+    [Fact]
+    public void TheSerializationBinderFindsTypesInLoadedAssembliesByExactName()
+    {
+        var binder = new VisualStudioSerializationBinder();
+        var assemblyName = typeof(VsxBackstageInitializer).Assembly.FullName;
+
+        Assert.Same( typeof(VsxBackstageInitializer), binder.BindToType( typeof(VsxBackstageInitializer).FullName!, assemblyName ) );
+        Assert.Throws<InvalidOperationException>( () => binder.BindToType( "PostSharp.VisualStudio.Backstage.Missing", assemblyName ) );
+        Assert.Throws<System.IO.FileNotFoundException>( () => binder.BindToType( "X", "Missing.Assembly, Version=1.0.0.0" ) );
+    }
 }

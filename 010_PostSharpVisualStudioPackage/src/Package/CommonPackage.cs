@@ -40,6 +40,9 @@ namespace PostSharp.VisualStudio.Package
             {
                 repository.Initialize();
             }
+
+            // Builds read which version of the extension started last.
+            Services.Build.PostSharpVsxPresenceNotifier.UpdateLatestStartedVsxVersion();
         }
     }
 }

@@ -25,8 +25,9 @@ namespace PostSharp.VisualStudio.Package.Package
         
         public async ValueTask ShowContextMenuAsync( ContextMenuId contextMenuId, System.Windows.Point position, CancellationToken cancellationToken )
         {
-            // Any menu id other than About falls back to the main menu command id.
-            uint commandId = contextMenuId == ContextMenuId.About ? 4101u : 4098u;
+            // Nodes of the lower pane (aspect effects) open the lower context menu; any other id opens the
+            // upper one.
+            uint commandId = contextMenuId == ContextMenuId.AspectEffectNode ? 4101u : 4098u;
             // Coordinates are truncated to short because POINTS holds 16-bit values; a screen
             // position outside the short range would wrap.
             POINTS[] points = new[] { new POINTS() { x = (short) position.X, y = (short) position.Y } };

@@ -85,7 +85,8 @@ namespace PostSharp.VisualStudio.Package.Utils
                 {
                     TraceUtility.TraceInformation("Scheduling XSD schema re-check, retry interval is {0} ms.", _retryTimer.Interval);
                     // reschedule - the token list may be regenerated later in the view's lifetime
-                    _retryTimer.Interval = RetryIntervalMilliseconds;
+                    // Each retry waits one interval more, until the limit ends the chain.
+                    _retryTimer.Interval += RetryIntervalMilliseconds;
                     _retryTimer.Start();
                     return;
                 }

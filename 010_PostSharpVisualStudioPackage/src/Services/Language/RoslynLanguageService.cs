@@ -34,10 +34,14 @@ namespace PostSharp.VisualStudio.Package.Services.Language
         [Import] private VisualStudioWorkspace? RoslynWorkspace { get; set; }
 
         [Child]
-        private AdvisableDictionary<string, LanguageAdapter> _languageAdaptersByRoslynName { get; set; } = new();
+        private AdvisableDictionary<string, LanguageAdapter> _languageAdaptersByRoslynName { get; set; } = new()
+        {
+            [CSharp.CSharpLanguageAdapter.Instance.LanguageName] = CSharp.CSharpLanguageAdapter.Instance,
+            [VisualBasic.VisualBasicLanguageAdapter.Instance.LanguageName] = VisualBasic.VisualBasicLanguageAdapter.Instance
+        };
 
         [Reference]
-        public override LanguageAdapter DefaultLanguageAdapter { get; }
+        public override LanguageAdapter DefaultLanguageAdapter { get; } = CSharp.CSharpLanguageAdapter.Instance;
 
         /// <summary>
         /// Matches the declaration's assembly full name against project assembly names and takes

@@ -94,8 +94,9 @@ namespace PostSharp.VisualStudio.Package.Services.Licencing
             {
                 isEvaluationOpenChanged = true;
                 this.IsEvaluationOpen = isEvaluationOpen;
-            } 
-            else if ( isLicensed != this.IsLicensed )
+            }
+
+            if ( isLicensed != this.IsLicensed )
             {
                 anyPropertyChanged = true;
                 this.IsLicensed = isLicensed;

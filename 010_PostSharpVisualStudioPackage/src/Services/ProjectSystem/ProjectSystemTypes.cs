@@ -7,7 +7,6 @@ using Microsoft.Build.Evaluation;
 using Project = Microsoft.Build.Evaluation.Project;
 using Microsoft.CodeAnalysis;
 using Microsoft.VisualStudio.ProjectSystem.Properties;
-using Microsoft.VisualStudio.Shell;
 using NuGet.Frameworks;
 using PostSharp.Patterns.Threading;
 using PostSharp.VisualStudio.Abstractions.Model.Collections;
@@ -42,8 +41,6 @@ namespace PostSharp.VisualStudio.Package.Services.ProjectSystem
         /// <summary>Gives false for a project of a kind that is not supported or that has no file.</summary>
         public static bool TryCreate( EnvDTE.Project dteProject, out PsDteProjectInfo info )
         {
-            ThreadHelper.ThrowIfNotOnUIThread();
-
             var path = dteProject.IsSupportedProjectKind() ? dteProject.FileName : null;
 
             if ( string.IsNullOrEmpty( path ) )

@@ -40,7 +40,7 @@ internal sealed class SolutionSource
     : AsyncInitializedObject, IAsyncAutoStartService, IProjectMapChangedEventsListener, ISolutionSourceIncomingEventsListener
 {
     [Reference]    
-    private readonly ILogger _logger;
+    private readonly ILogger _logger = Metalama.Backstage.Extensibility.ServiceProviderExtensions.GetLoggerFactory( Metalama.Backstage.Extensibility.BackstageServiceFactory.ServiceProvider ).GetLogger( nameof(SolutionSource) );
 
     private PsSolutionInfo? _solution;
 
@@ -137,6 +137,11 @@ internal sealed class SolutionSource
         // Initialize the timer.
         this._quietPeriodTimer = new QuietPeriodTimer( TimeSpan.FromSeconds( this.AdvancedOptions.DelayAfterSymbolFileChanged ), this._logger );
         this._quietPeriodTimer.Tick += this.OnTimerTick;
+        this._quietPeriodTimerPauseCookies = new();
+
+        // Coalesces the changes that come in a burst into one OnSolutionUpdated notification.
+        this._changedEventTimer = new QuietPeriodTimer( TimeSpan.FromSeconds( 1 ), this._logger );
+        this._changedEventTimer.Tick += this.OnChangedDelayed;
         this.AdvancedOptions.Changed += this.OnOptionsChanged;
 
         // Subscribe to IActor events.

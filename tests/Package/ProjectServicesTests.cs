@@ -1,0 +1,130 @@
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+using System.Threading;
+using System.Threading.Tasks;
+using Microsoft.Build.Evaluation;
+using Microsoft.CodeAnalysis;
+using Microsoft.VisualStudio.Shell.Interop;
+using Microsoft.Win32;
+using PostSharp.VisualStudio.Abstractions.Model.Code;
+using PostSharp.VisualStudio.Abstractions.Options;
+using PostSharp.VisualStudio.Package.Services.Build;
+using PostSharp.VisualStudio.Package.Services.Configuration;
+using PostSharp.VisualStudio.Package.Services.GoToDeclaration;
+using PostSharp.VisualStudio.Package.Services.ProjectSystem;
+using Xunit;
+
+namespace PostSharp.VisualStudio.Tests.Package;
+
+public class ProjectServicesTests
+{
+    private static Task InitializeAsync( object service )
+        => (Task) service.GetType().GetMethod( "InitializeAsync", BindingFlags.Instance | BindingFlags.NonPublic )!.Invoke( service, new object[] { CancellationToken.None } );
+
+    private sealed class TestOptionsService : IOptionsService, IDisposable
+    {
+        private readonly string _keyName = @"Software\PostSharpTests\Options-" + Guid.NewGuid();
+
+        public TestOptionsService() => this.RegistryKey = Registry.CurrentUser.CreateSubKey( this._keyName );
+
+        public RegistryKey? RegistryKey { get; }
+
+        public void ResetAll() { }
+
+        public void Dispose()
+        {
+            this.RegistryKey!.Dispose();
+            Registry.CurrentUser.DeleteSubKeyTree( this._keyName, false );
+        }
+    }
+
+    [Fact]
+    public async Task OptionsAreSavedToTheRegistryAndReadBack()
+    {
+        TestSupport.StartBackstage();
+        using var optionsService = new TestOptionsService();
+
+        async Task<AdvancedOptions> LoadAsync()
+        {
+            var loaded = new AdvancedOptions();
+            TestSupport.SetImport<IOptionsService>( loaded, "OptionsService", optionsService );
+            await InitializeAsync( loaded );
+            return loaded;
+        }
+
+        var options = await LoadAsync();
+        Assert.False( options.DebuggerLogEnabled );
+        Assert.Throws<InvalidOperationException>( () => options.DelayAfterSymbolFileChanged = 3 );
+
+        var editable = (IAdvancedOptions) options.GetEditable();
+        var changed = 0;
+        options.Changed += ( _, _ ) => changed++;
+        editable.DebuggerLogEnabled = true;
+        editable.DelayAfterSymbolFileChanged = 7;
+        editable.Save();
+
+        Assert.Equal( 1, changed );
+        Assert.Equal( 7, options.DelayAfterSymbolFileChanged );
+        Assert.Equal( "7", optionsService.RegistryKey!.OpenSubKey( nameof(AdvancedOptions) )!.GetValue( "DelayAfterSymbolFileChanged" ) );
+
+        var reloaded = await LoadAsync();
+        Assert.True( reloaded.DebuggerLogEnabled );
+        Assert.Equal( 7, reloaded.DelayAfterSymbolFileChanged );
+    }
+
+    [Fact]
+    public async Task ABuildStartedFromTheIdeGetsTheExtensionsGlobalProperties()
+    {
+        TestSupport.StartBackstage();
+        System.Environment.SetEnvironmentVariable( "MSBUILD_EXE_PATH", System.IO.Directory.GetFiles( System.IO.Path.GetDirectoryName( typeof(ProjectCollection).Assembly.Location )!, "Microsoft.Build.dll" )[0] );
+        var observer = new BuildEventsObserver();
+        var provider = new LegacyGlobalBuildPropertiesProvider();
+        TestSupport.SetImport( provider, "BuildEventsObserver", observer );
+        TestSupport.SetImport<IReadOnlyList<IBuildPropertiesSource>>( provider, "BuildPropertiesSources", new IBuildPropertiesSource[] { new PostSharpVsxPresenceNotifier(), null! } );
+        await InitializeAsync( provider );
+
+        var cancel = 0;
+        ( (IVsUpdateSolutionEvents) observer ).UpdateSolution_Begin( ref cancel );
+
+        Assert.Equal( "2026.0.2.0", ProjectCollection.GlobalProjectCollection.GlobalProperties["PostSharpVsixVersion"] );
+        Assert.False( ProjectCollection.GlobalProjectCollection.DisableMarkDirty );
+    }
+
+    [Fact]
+    public async Task GoToDeclarationFindsTheSymbolOfADeclarationInItsProject()
+    {
+        using var workspace = new TestSupport.TestWorkspace();
+        workspace.AddDocument(
+            LanguageNames.CSharp,
+            "namespace N { public class Cache { public string Get(string key, int ttl) => key; public int this[int i] => i; public event System.EventHandler Changed; } }",
+            "Lib" );
+        var service = new GoToDeclarationService();
+        TestSupport.SetImport<Microsoft.VisualStudio.LanguageServices.VisualStudioWorkspace>( service, "Workspace", workspace );
+
+        var type = new TypeDeclarationInfo( "N.Cache", "N", "Cache", new AssemblyDeclarationInfo( "Lib", default ) );
+        var get = new MethodDeclarationInfo( DeclarationKind.Method, "N.Cache.Get(System.String, System.Int32)", "Get", null, new[] { "System.String", "System.Int32" }, type );
+        var wrongGet = new MethodDeclarationInfo( DeclarationKind.Method, "N.Cache.Get(System.String)", "Get", null, new[] { "System.String" }, type );
+        var indexer = new PropertyDeclarationInfo( "N.Cache.Item(System.Int32)", "Item", null, new[] { "System.Int32" }, type );
+        var changed = new EventDeclarationInfo( "N.Cache.Changed", "Changed", null, type );
+        var otherAssembly = new TypeDeclarationInfo( "N.Cache", "N", "Cache", new AssemblyDeclarationInfo( "Other", default ) );
+
+        Assert.True( await service.IsGoToDeclarationAvailableAsync( type, CancellationToken.None ) );
+        Assert.True( await service.IsGoToDeclarationAvailableAsync( get, CancellationToken.None ) );
+        Assert.True( await service.IsGoToDeclarationAvailableAsync( indexer, CancellationToken.None ) );
+        Assert.True( await service.IsGoToDeclarationAvailableAsync( changed, CancellationToken.None ) );
+        Assert.False( await service.IsGoToDeclarationAvailableAsync( wrongGet, CancellationToken.None ) );
+        Assert.False( await service.IsGoToDeclarationAvailableAsync( otherAssembly, CancellationToken.None ) );
+    }
+
+    [Fact]
+    public void TheTargetFrameworkIsTakenFromTheRoslynProjectName()
+    {
+        using var workspace = new AdhocWorkspace();
+        Microsoft.CodeAnalysis.Project Named( string name ) => workspace.AddProject( name, LanguageNames.CSharp );
+
+        Assert.Equal( "net6.0", SolutionSource.ExtractTargetFramework( Named( "Lib(net6.0)" ) ) );
+        Assert.Null( SolutionSource.ExtractTargetFramework( Named( "Lib" ) ) );
+        Assert.Null( SolutionSource.ExtractTargetFramework( Named( "(net6.0)" ) ) );
+    }
+}

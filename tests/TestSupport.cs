@@ -1,0 +1,58 @@
+using System;
+using System.Linq;
+using System.Reflection;
+using System.Threading.Tasks;
+using Microsoft.CodeAnalysis;
+using Microsoft.CodeAnalysis.Host.Mef;
+using Microsoft.VisualStudio.LanguageServices;
+using Microsoft.VisualStudio.Shell.Interop;
+using PostSharp.VisualStudio.Abstractions.DependencyInjection;
+using PostSharp.VisualStudio.Abstractions.Services.Language;
+using PostSharp.VisualStudio.Backstage;
+
+namespace PostSharp.VisualStudio.Tests;
+
+/// <summary>
+/// Helpers of the tests: a workspace with one document, the code element of a symbol in it, and the
+/// assignment of an import, which the aspect weaver would otherwise do.
+/// </summary>
+internal static class TestSupport
+{
+    public static void StartBackstage() => VsxBackstageInitializer.Initialize( "Tests" );
+
+    public sealed class TestWorkspace : VisualStudioWorkspace
+    {
+        public TestWorkspace() : base( MefHostServices.DefaultHost ) { }
+
+        public Document AddDocument( string language, string source, string assemblyName = "A" )
+        {
+            var project = this.CurrentSolution.AddProject( assemblyName, assemblyName, language )
+                .AddMetadataReference( MetadataReference.CreateFromFile( typeof(object).Assembly.Location ) );
+            var document = project.AddDocument( language == LanguageNames.CSharp ? "Test.cs" : "Test.vb", source );
+            this.SetCurrentSolution( document.Project.Solution );
+
+            return this.CurrentSolution.GetDocument( document.Id )!;
+        }
+
+        public override IVsHierarchy? GetHierarchy( ProjectId projectId ) => null;
+    }
+
+    public static async Task<RoslynCodeElement> GetCodeElementAsync( Document document, Func<SyntaxNode, bool> isDeclaration, ILanguageService languageService )
+    {
+        var root = ( await document.GetSyntaxRootAsync() )!;
+        var node = root.DescendantNodes().First( isDeclaration );
+        var model = ( await document.GetSemanticModelAsync() )!;
+
+        return new RoslynCodeElement( model.GetDeclaredSymbol( node )!, node, document, languageService );
+    }
+
+    public static void SetImport<T>( object service, string propertyName, T value ) where T : class
+    {
+        var property = service.GetType().GetProperty( propertyName, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public )!;
+        property = property.DeclaringType!.GetProperty( propertyName, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public )!;
+        object assigned = property.PropertyType == typeof(AsyncRef<T>)
+            ? new AsyncRef<T>( Task.FromResult( value ), service.GetType(), false )
+            : value;
+        property.SetValue( service, assigned );
+    }
+}
