@@ -35,6 +35,10 @@ internal static class TestSupport
         }
 
         public override IVsHierarchy? GetHierarchy( ProjectId projectId ) => null;
+
+        public override bool TryGoToDefinition( ISymbol symbol, Project project, System.Threading.CancellationToken cancellationToken ) => false;
+
+        public override Task<bool> TryGoToDefinitionAsync( ISymbol symbol, Project project, System.Threading.CancellationToken cancellationToken ) => Task.FromResult( false );
     }
 
     public static async Task<RoslynCodeElement> GetCodeElementAsync( Document document, Func<SyntaxNode, bool> isDeclaration, ILanguageService languageService )

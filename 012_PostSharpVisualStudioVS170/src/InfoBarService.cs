@@ -22,8 +22,10 @@ internal class InfoBarService : IInfoBarService, IThreadAffineService
     [Child( ItemsRelationship = RelationshipKind.Reference )]
     private AdvisableDictionary<IVsInfoBarUIElement, Guid> _openedInfoBars = new();
 
+    [Import]
     private AsyncRef<IVsShell> Shell { get; set; }
 
+    [Import]
     private AsyncRef<IVsInfoBarUIFactory> InfoBarFactory { get; set; }
 
     public ValueTask ShowInfoBarAsync( string message, Guid category, CancellationToken cancellationToken, params InfoBarAction[] actions )

@@ -14,5 +14,11 @@ namespace Microsoft.VisualStudio.LanguageServices
 
         /// <summary>Gets the IDE hierarchy of a project, or null when the project has none.</summary>
         public abstract IVsHierarchy? GetHierarchy( ProjectId projectId );
+
+        /// <summary>Opens the definition of a symbol in the editor; gives false when there is none to open.</summary>
+        public abstract bool TryGoToDefinition( ISymbol symbol, Project project, System.Threading.CancellationToken cancellationToken );
+
+        /// <summary>Opens the definition of a symbol in the editor; gives false when there is none to open.</summary>
+        public abstract System.Threading.Tasks.Task<bool> TryGoToDefinitionAsync( ISymbol symbol, Project project, System.Threading.CancellationToken cancellationToken );
     }
 }

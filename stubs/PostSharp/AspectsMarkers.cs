@@ -204,3 +204,15 @@ namespace PostSharp.Aspects.Internals
     [AttributeUsage( AttributeTargets.Class | AttributeTargets.Struct )]
     public sealed class HasOnInstanceConstructedAttribute : Attribute { }
 }
+
+namespace PostSharp.Aspects
+{
+    /// <summary>Marks a static method that the weaver calls when the module loads, in the given order.</summary>
+    [AttributeUsage( AttributeTargets.Method )]
+    public sealed class ModuleInitializerAttribute : Attribute
+    {
+        public ModuleInitializerAttribute( int order ) => this.Order = order;
+
+        public int Order { get; }
+    }
+}

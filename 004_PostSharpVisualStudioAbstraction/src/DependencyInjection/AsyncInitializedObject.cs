@@ -206,6 +206,19 @@ public abstract class AsyncInitializedObject : IAsyncInitializedService, IDispos
         locationsList.Add(import);
     }
 
+    /// <summary>
+    /// What this service shares with the other services of the process.
+    /// </summary>
+    protected DependencyInjectionContext DependencyInjectionContext => DependencyInjectionContext.Default;
+
+    /// <summary>
+    /// Where the aspect weaver initializes the aspects of a class; a class may call it once its imported
+    /// services are available.
+    /// </summary>
+    protected virtual void InitializeAspects()
+    {
+    }
+
     protected AsyncInitializedObject()
     {
         _initializeTask = new TaskCompletionSource<bool>();

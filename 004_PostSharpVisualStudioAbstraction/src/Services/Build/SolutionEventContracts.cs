@@ -58,5 +58,8 @@ namespace PostSharp.VisualStudio.Abstractions.Services.Build
         void OnSolutionChanged( SolutionRefreshPauseCookie solutionRefreshPauseCookie, SolutionRefreshMode solutionRefreshMode );
 
         void OnSolutionClosed();
+
+        /// <summary>Makes sure the listener is started, and waits until it is.</summary>
+        void ActivateAndWait();
     }
 }

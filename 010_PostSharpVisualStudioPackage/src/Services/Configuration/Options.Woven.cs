@@ -14,7 +14,7 @@ namespace PostSharp.VisualStudio.Package.Services.Configuration
             this.OnInstanceConstructed();
         }
 
-        protected virtual void InitializeAspects() { }
+        protected override void InitializeAspects() { }
 
         protected virtual void OnInstanceConstructed() { }
 

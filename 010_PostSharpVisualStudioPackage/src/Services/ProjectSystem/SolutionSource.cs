@@ -578,6 +578,9 @@ internal sealed class SolutionSource
         return null;
     }
 
+    void ISolutionSourceIncomingEventsListener.ActivateAndWait()
+        => ThreadHelper.JoinableTaskFactory.Run( () => this.WhenInitializedAsync( ApplicationClosingCancellation.Token ) );
+
     void ISolutionSourceIncomingEventsListener.OnSolutionOpened( bool reset )
     {
         if ( reset )

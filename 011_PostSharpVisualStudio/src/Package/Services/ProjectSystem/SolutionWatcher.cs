@@ -189,6 +189,19 @@ namespace PostSharp.VisualStudio.Package.Services.ProjectSystem
 
             this._adviseSolutionEventsCookie?.Dispose();
             this._adviseUpdateSolutionEventsCookie?.Dispose();
+
+            if ( this._solutionEvents != null )
+            {
+                this._solutionEvents.ProjectRenamed -= this.OnProjectRenamed;
+                this._solutionEvents.ProjectRemoved -= this.OnProjectRemoved;
+                this._solutionEvents.ProjectAdded -= this.OnProjectAdded;
+            }
+
+            if ( this._buildEvents != null )
+            {
+                this._buildEvents.OnBuildBegin -= this.OnBuildBegin;
+                this._buildEvents.OnBuildDone -= this.OnBuildDone;
+            }
         }
 
         #region IAsyncAutoStartService Members
@@ -231,6 +244,10 @@ namespace PostSharp.VisualStudio.Package.Services.ProjectSystem
                 this._solutionEvents.ProjectRenamed += this.OnProjectRenamed;
                 this._solutionEvents.ProjectRemoved += this.OnProjectRemoved;
                 this._solutionEvents.ProjectAdded += this.OnProjectAdded;
+
+                this._buildEvents = this.Dte.Events.BuildEvents;
+                this._buildEvents.OnBuildBegin += this.OnBuildBegin;
+                this._buildEvents.OnBuildDone += this.OnBuildDone;
 
                 // Covers projects that were loaded before this service subscribed, since no add or
                 // load event will ever arrive for them.
@@ -380,7 +397,7 @@ namespace PostSharp.VisualStudio.Package.Services.ProjectSystem
 
         int IVsSolutionEvents2.OnAfterOpenSolution(object pUnkReserved, int fNewSolution)
         {
-            TraceUtility.TraceInformation("IVsSolutionEvents.OnAfterCloseSolution");
+            TraceUtility.TraceInformation("IVsSolutionEvents2.OnAfterOpenSolution");
             // reset is true for an explicit open. After a background load completes, the open is
             // raised with reset false.
             this.RaiseSolutionOpened(reset: true);

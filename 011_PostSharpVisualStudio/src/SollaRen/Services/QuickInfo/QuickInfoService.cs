@@ -17,6 +17,7 @@ namespace PostSharp.VisualStudio.SollaRen.Services.QuickInfo
     [HasOnInstanceConstructed]
     internal class QuickInfoService : AsyncInitializedObject, IQuickInfoService
     {
+        [Import]
         [Reference] private DTE Dte { get; set; }
 
         public void NavigateTo( FileLocation fileLocation )
