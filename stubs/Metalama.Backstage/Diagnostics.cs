@@ -23,6 +23,12 @@ namespace Metalama.Backstage.Diagnostics
         ILogger WithPrefix( string prefix );
     }
 
+    public static class LoggerFactoryExtensions
+    {
+        public static ILoggerFactory GetLoggerFactory( this IServiceProvider serviceProvider )
+            => (ILoggerFactory?) serviceProvider.GetService( typeof(ILoggerFactory) ) ?? throw new InvalidOperationException( "No logger factory is registered." );
+    }
+
     public interface ILoggerFactory
     {
         ILogger GetLogger( string category );

@@ -38,8 +38,6 @@ namespace Metalama.Backstage.Extensibility
 
         public static T GetRequiredBackstageService<T>( this IServiceProvider serviceProvider ) where T : class
             => serviceProvider.GetBackstageService<T>() ?? throw new InvalidOperationException( $"The backstage service {typeof(T).Name} is not registered." );
-
-        public static ILoggerFactory GetLoggerFactory( this IServiceProvider serviceProvider ) => serviceProvider.GetRequiredBackstageService<ILoggerFactory>();
     }
 
     /// <summary>The process-wide backstage services.</summary>
@@ -84,6 +82,9 @@ namespace Metalama.Backstage.Extensibility
         public bool AddSupportServices { get; set; }
 
         public bool AddUserInterface { get; set; }
+
+        /// <summary>Whether this process looks for toast notifications to show; none are shown here.</summary>
+        public bool DetectToastNotifications { get; set; } = true;
 
         public Action<BackstageServiceCollectionBuilder>? AddToolsExtractor { get; set; }
 

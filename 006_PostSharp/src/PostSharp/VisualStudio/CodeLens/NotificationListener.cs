@@ -104,8 +104,10 @@ namespace PostSharp.VisualStudio.CodeLens
                     if ( oldInitializeTask != null )
                     {
                         // Waits for the previous initialization so it is no longer adding
-                        // endpoints to the unsynchronized list before Unsubscribe clears it.
-                        await oldInitializeTask;
+                        // endpoints to the unsynchronized list before Unsubscribe clears it. A
+                        // failure of the previous initialization was reported by it and does not
+                        // stop this one, which already holds the published task.
+                        await oldInitializeTask.ContinueWith( _ => { }, TaskScheduler.Default );
                         this.Unsubscribe();
                     }
                 }
