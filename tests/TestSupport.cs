@@ -1,13 +1,20 @@
 using System;
+using System.Collections.Generic;
+using System.ComponentModel.Composition;
+using System.ComponentModel.Composition.Hosting;
+using System.ComponentModel.Composition.Primitives;
 using System.Linq;
+using System.Threading;
 using System.Reflection;
 using System.Threading.Tasks;
 using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.Host.Mef;
+using Microsoft.VisualStudio.ComponentModelHost;
 using Microsoft.VisualStudio.LanguageServices;
 using Microsoft.VisualStudio.Shell.Interop;
 using PostSharp.VisualStudio.Abstractions.DependencyInjection;
 using PostSharp.VisualStudio.Abstractions.Services.Language;
+using PostSharp.VisualStudio.Abstractions.Services.ProjectSystem;
 using PostSharp.VisualStudio.Backstage;
 
 namespace PostSharp.VisualStudio.Tests;
@@ -24,10 +31,11 @@ internal static class TestSupport
     {
         public TestWorkspace() : base( MefHostServices.DefaultHost ) { }
 
-        public Document AddDocument( string language, string source, string assemblyName = "A" )
+        public Document AddDocument( string language, string source, string assemblyName = "A", params MetadataReference[] references )
         {
             var project = this.CurrentSolution.AddProject( assemblyName, assemblyName, language )
-                .AddMetadataReference( MetadataReference.CreateFromFile( typeof(object).Assembly.Location ) );
+                .AddMetadataReference( MetadataReference.CreateFromFile( typeof(object).Assembly.Location ) )
+                .AddMetadataReferences( references );
             var document = project.AddDocument( language == LanguageNames.CSharp ? "Test.cs" : "Test.vb", source );
             this.SetCurrentSolution( document.Project.Solution );
 
@@ -48,6 +56,36 @@ internal static class TestSupport
         var model = ( await document.GetSemanticModelAsync() )!;
 
         return new RoslynCodeElement( model.GetDeclaredSymbol( node )!, node, document, languageService );
+    }
+
+    /// <summary>The IDE's component model, as far as the workspace provider reads it.</summary>
+    private sealed class ComponentModel : IComponentModel
+    {
+        private readonly VisualStudioWorkspace _workspace;
+
+        public ComponentModel( VisualStudioWorkspace workspace ) => this._workspace = workspace;
+
+        public T GetService<T>() where T : class => this._workspace as T ?? throw new NotSupportedException();
+
+        public IEnumerable<T> GetExtensions<T>() where T : class => Array.Empty<T>();
+
+        public ComposablePartCatalog DefaultCatalog => throw new NotSupportedException();
+
+        public ExportProvider DefaultExportProvider => throw new NotSupportedException();
+
+        public ICompositionService DefaultCompositionService => throw new NotSupportedException();
+
+        public ComposablePartCatalog GetCatalog( string catalogName ) => throw new NotSupportedException();
+    }
+
+    /// <summary>The workspace provider of the extension, started on the given workspace.</summary>
+    public static WorkspaceProvider StartWorkspaceProvider( VisualStudioWorkspace workspace )
+    {
+        var provider = new WorkspaceProvider();
+        SetImport<IComponentModel>( provider, "ComponentModel", new ComponentModel( workspace ) );
+        provider.BeginInitialize( CancellationToken.None );
+
+        return provider;
     }
 
     public static void SetImport<T>( object service, string propertyName, T value ) where T : class

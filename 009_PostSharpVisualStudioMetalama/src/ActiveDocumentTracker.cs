@@ -133,7 +133,9 @@ namespace PostSharp.VisualStudio.Metalama
             }
         }
 
+        [Import]
         private IVsEditorAdaptersFactoryService? EditorAdaptersFactoryService {get;set;}
+        [ImportService( typeof(SVsShellMonitorSelection) )]
         private IVsMonitorSelection? VsMonitorSelection {get;set;}
 
         private ImmutableList<FrameListener> _visibleFrames = ImmutableList<FrameListener>.Empty;

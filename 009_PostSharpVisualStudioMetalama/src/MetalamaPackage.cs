@@ -6,7 +6,6 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
 using PostSharp.Aspects;
-using PostSharp.Aspects.Advised;
 using PostSharp.Settings;
 using PostSharp.Settings.Profiling;
 using PostSharp.VisualStudio.Abstractions.DependencyInjection;

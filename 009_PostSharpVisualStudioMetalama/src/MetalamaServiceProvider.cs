@@ -1,6 +1,5 @@
 using Metalama.Backstage.Diagnostics;
 using Metalama.Backstage.Extensibility;
-using Metalama.Backstage.Traces;
 using Metalama.Framework.DesignTime.Contracts.EntryPoint;
 using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.CSharp;
@@ -10,8 +9,11 @@ using PostSharp.Settings.Profiling;
 using PostSharp.VisualStudio.Abstractions.DependencyInjection;
 using PostSharp.VisualStudio.Abstractions.Services.ProjectSystem;
 using PostSharp.VisualStudio.Abstractions.Threading;
-using PostSharp.VisualStudio.Abstractions.Threading.Timer;
+using System;
 using System.Collections.Concurrent;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using System.Diagnostics.CodeAnalysis;
 using System.Reflection;
 
@@ -40,6 +42,12 @@ internal class MetalamaServiceProvider : AsyncInitializedObject
     private readonly ConcurrentQueue<ProjectId> _changedProjectBuffer = new();
 
     private readonly QuietPeriodTimer _quietPeriodTimer;
+
+    public MetalamaServiceProvider()
+    {
+        this._quietPeriodTimer = new QuietPeriodTimer( TimeSpan.FromSeconds( 1 ), _logger );
+        this._quietPeriodTimer.Tick += this.OnTimerTick;
+    }
 
     // ReSharper disable once HeapView.ObjectAllocation.Evident
     [ImportWorkspace]

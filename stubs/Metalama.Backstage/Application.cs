@@ -1,5 +1,5 @@
 // Small working replacement of the second framework's backstage application description
-// (Metalama.Backstage.Application), written from its callers.
+// (Metalama.Backstage.Application) and path utilities (Metalama.Backstage.Utilities), written from its callers.
 using System;
 using System.Reflection;
 using Metalama.Backstage.Diagnostics;
@@ -61,5 +61,16 @@ namespace Metalama.Backstage.Diagnostics
         VisualStudioCodeLens,
         RoslynCodeAnalysisService,
         BackstageWorker
+    }
+}
+
+namespace Metalama.Backstage.Utilities
+{
+    using System.IO;
+
+    public static class MetalamaPathUtilities
+    {
+        /// <summary>The folder for the temporary files of the second framework's tools.</summary>
+        public static string GetTempPath() => Path.GetTempPath();
     }
 }

@@ -16,6 +16,15 @@ namespace Metalama.Backstage.Configuration
         T Get<T>() where T : ConfigurationFile, new();
 
         void Update<T>( Func<T, T> update ) where T : ConfigurationFile, new();
+
+        /// <summary>Updates the record only when <paramref name="condition"/> holds for it; returns whether it did.</summary>
+        bool UpdateIf<T>( Func<T, bool> condition, Func<T, T> update ) where T : ConfigurationFile, new();
+    }
+
+    /// <summary>Which IDE extensions of the second framework are installed.</summary>
+    public record IdeExtensionsStatusConfiguration : ConfigurationFile
+    {
+        public bool IsVisualStudioExtensionInstalled { get; init; }
     }
 
     internal sealed class ConfigurationManager : IConfigurationManager
@@ -36,24 +45,33 @@ namespace Metalama.Backstage.Configuration
             }
         }
 
-        public void Update<T>( Func<T, T> update ) where T : ConfigurationFile, new()
+        public void Update<T>( Func<T, T> update ) where T : ConfigurationFile, new() => this.UpdateIf( _ => true, update );
+
+        public bool UpdateIf<T>( Func<T, bool> condition, Func<T, T> update ) where T : ConfigurationFile, new()
         {
             T newFile;
 
             lock ( this._files )
             {
                 var oldFile = this._files.TryGetValue( typeof(T), out var file ) ? (T) file : new T();
+                if ( !condition( oldFile ) )
+                {
+                    return false;
+                }
+
                 newFile = update( oldFile );
 
                 if ( Equals( oldFile, newFile ) )
                 {
-                    return;
+                    return false;
                 }
 
                 this._files[typeof(T)] = newFile;
             }
 
             this.ConfigurationFileChanged?.Invoke( newFile );
+
+            return true;
         }
     }
 }

@@ -23,7 +23,7 @@ namespace Metalama.Backstage.Diagnostics
         ILogger WithPrefix( string prefix );
     }
 
-    public static class LoggerFactoryExtensions
+    public static class TracingExtensions
     {
         public static ILoggerFactory GetLoggerFactory( this IServiceProvider serviceProvider )
             => (ILoggerFactory?) serviceProvider.GetService( typeof(ILoggerFactory) ) ?? throw new InvalidOperationException( "No logger factory is registered." );

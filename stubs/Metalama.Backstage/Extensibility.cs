@@ -117,7 +117,8 @@ namespace Metalama.Backstage.Extensibility
 
             if ( this.AddLicensing )
             {
-                builder.Add<ILicenseRegistrationService>( new LicenseRegistrationService() );
+                builder.Add<ILicenseRegistrationService>( new LicenseRegistrationService() )
+                    .Add<Licensing.Consumption.ILicenseConsumptionService>( new Licensing.Consumption.LicenseConsumptionService() );
             }
 
             this.AddToolsExtractor?.Invoke( builder );

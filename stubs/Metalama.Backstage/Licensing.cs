@@ -13,7 +13,7 @@ namespace Metalama.Backstage.Licensing
 
     public enum LicenseGeneration { Unknown, First, Second }
 
-    public enum CommunityLicenseReason { None, NonCommercial, Individual, SmallBusiness }
+    public enum CommunityLicenseReason { NotSpecified, Individual, EducationalOrNonCommercial, SmallBusiness, OpenSource }
 }
 
 namespace Metalama.Backstage.Licensing.Registration
@@ -105,5 +105,68 @@ namespace Metalama.Backstage.Licensing.Registration
         public LicenseRegistrationResult RegisterCommunityEdition( CommunityLicenseReason reason ) => LicenseRegistrationResult.Failure( _unavailable );
 
         public void RemoveLicenses() => this.PropertyChanged?.Invoke( this, new PropertyChangedEventArgs( nameof(this.RegisteredLicenses) ) );
+    }
+}
+
+namespace Metalama.Backstage.Licensing
+{
+    /// <summary>What a feature requires of the user's licence.</summary>
+    public sealed class LicenseRequirement
+    {
+        private LicenseRequirement( string name ) => this.Name = name;
+
+        public string Name { get; }
+
+        /// <summary>Met by any licence, the free community edition included.</summary>
+        public static LicenseRequirement Free { get; } = new( nameof(Free) );
+    }
+}
+
+namespace Metalama.Backstage.Licensing.Consumption.Sources
+{
+    /// <summary>Where a licence comes from; a flag set.</summary>
+    [Flags]
+    public enum LicenseSourceKind { None = 0, UserProfile = 1, Environment = 2, Project = 4, Unattended = 8 }
+}
+
+namespace Metalama.Backstage.Licensing.Consumption
+{
+    using Metalama.Backstage.Licensing.Consumption.Sources;
+
+    /// <summary>How licences are looked for and consumed.</summary>
+    public sealed record LicenseConsumptionOptions
+    {
+        public static LicenseConsumptionOptions Default { get; } = new();
+
+        public TimeSpan SubscriptionGracePeriod { get; init; }
+
+        public string? ProjectName { get; init; }
+
+        public string? ProjectLicenseKey { get; init; }
+
+        public LicenseSourceKind IgnoredLicenseSources { get; init; }
+    }
+
+    public interface ILicenseConsumer
+    {
+        /// <summary>Whether a licence meets the requirement; <paramref name="suppressConsumption"/> checks without recording.</summary>
+        bool TryConsume( LicenseRequirement requirement, bool suppressConsumption = false );
+    }
+
+    public interface ILicenseConsumptionService
+    {
+        event Action? Changed;
+
+        ILicenseConsumer CreateConsumer( LicenseConsumptionOptions options );
+    }
+
+    /// <summary>The licence consumption as it is here: no licence is found, so no requirement is met.</summary>
+    internal sealed class LicenseConsumptionService : ILicenseConsumptionService, ILicenseConsumer
+    {
+        public event Action? Changed;
+
+        public ILicenseConsumer CreateConsumer( LicenseConsumptionOptions options ) => this;
+
+        public bool TryConsume( LicenseRequirement requirement, bool suppressConsumption = false ) => false;
     }
 }

@@ -30,6 +30,13 @@ namespace PostSharp.VisualStudio.Abstractions.DependencyInjection
             set => this.IsOptional = !value;
         }
 
+        /// <summary>Whether the property may stay null when no service is found.</summary>
+        public bool AllowNull
+        {
+            get => this.IsOptional;
+            set => this.IsOptional = value;
+        }
+
         protected override async Task<object?> GetServiceCoreAsync( CancellationToken cancellationToken )
         {
             if ( this.IsReplaceable )

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 
 namespace PostSharp.VisualStudio.Metalama.AspectExplorer;
 
-internal class AspectInstance : IAspectInstance
+internal class AspectInstance : IAspectInstance, IAspectTarget, IAspectReference
 {
     public AspectInstance(
         DeclarationInfo aspectDeclaration,

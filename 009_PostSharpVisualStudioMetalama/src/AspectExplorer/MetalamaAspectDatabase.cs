@@ -2,7 +2,6 @@ using Metalama.Backstage.Diagnostics;
 using Microsoft.CodeAnalysis;
 using Microsoft.VisualStudio.LanguageServices;
 using Microsoft.VisualStudio.Shell;
-using PostSharp.Patterns.Common;
 using PostSharp.Patterns.Model;
 using PostSharp.Patterns.Threading;
 using PostSharp.VisualStudio.Abstractions;
@@ -32,7 +31,7 @@ namespace PostSharp.VisualStudio.Metalama.AspectExplorer;
 
 internal class MetalamaAspectDatabase : AsyncInitializedObject, IAspectDatabase
 {
-    private readonly ILogger _logger;
+    private readonly ILogger _logger = global::Metalama.Backstage.Extensibility.BackstageServiceFactory.ServiceProvider.GetLoggerFactory().GetLogger( nameof(MetalamaAspectDatabase) );
 
     [Import]
     private MetalamaServiceProvider MetalamaServiceProvider { get; set; }

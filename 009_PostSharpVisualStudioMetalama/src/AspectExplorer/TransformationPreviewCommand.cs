@@ -32,7 +32,7 @@ internal class TransformationPreviewCommand : ITransformationCommand
     public Task ExecuteAsync()
     {
         // Key, the generated file's path, selects what the preview command shows.
-        return this.openPreviewMenuCommand.ExecuteAsync(this.project, this.Key);
+        return this.openPreviewMenuCommand.ExecuteAsync(this.project, this.Key, PostSharp.Settings.ApplicationClosingCancellation.Token);
     }
 
     private readonly DeclarationInfo transformedDeclaration;
@@ -42,9 +42,9 @@ internal class TransformationPreviewCommand : ITransformationCommand
     private readonly Project project;
 
     /// <summary>
-    /// Protected, so only derived types create instances; every field is set once here.
+    /// Every field is set once here.
     /// </summary>
-    protected TransformationPreviewCommand(
+    internal TransformationPreviewCommand(
         DeclarationInfo transformedDeclaration,
         string transformedFilePath,
         bool isNewFile,

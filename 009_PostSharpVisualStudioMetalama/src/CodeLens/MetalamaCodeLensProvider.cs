@@ -20,7 +20,7 @@ namespace PostSharp.VisualStudio.Metalama.CodeLens
 {
     internal class MetalamaCodeLensProvider : AsyncInitializedObject, IAspectCodeLensProvider
     {
-        private readonly ILogger _logger;
+        private readonly ILogger _logger = global::Metalama.Backstage.Extensibility.BackstageServiceFactory.ServiceProvider.GetLoggerFactory().GetLogger( nameof(MetalamaCodeLensProvider) );
 
         [Import]
         private WorkspaceProvider WorkspaceProvider { get; set; }
@@ -49,7 +49,7 @@ namespace PostSharp.VisualStudio.Metalama.CodeLens
 
             // Both lookups index Properties directly, so a missing key throws instead of returning
             // default, and the Guid constructor throws if the value is not a valid GUID.
-            var roslynProjectId = ProjectId.CreateFromSerialized(new Guid(descriptorContext.Properties["RoslynProjectIdGuid"]));
+            var roslynProjectId = ProjectId.CreateFromSerialized(new Guid((string)descriptorContext.Properties["RoslynProjectIdGuid"]));
             var project = workspace.CurrentSolution.GetProject(roslynProjectId);
 
             if (project == null)
@@ -68,7 +68,7 @@ namespace PostSharp.VisualStudio.Metalama.CodeLens
                 return default;
             }
 
-            var roslynDocumentId = DocumentId.CreateFromSerialized(roslynProjectId, new Guid(descriptorContext.Properties["RoslynDocumentIdGuid"]));
+            var roslynDocumentId = DocumentId.CreateFromSerialized(roslynProjectId, new Guid((string)descriptorContext.Properties["RoslynDocumentIdGuid"]));
             var document = project.GetDocument(roslynDocumentId);
 
             if (document == null)

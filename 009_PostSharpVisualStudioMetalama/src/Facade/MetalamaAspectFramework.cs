@@ -8,7 +8,7 @@ using PostSharp.VisualStudio.Abstractions.Services;
 using PostSharp.VisualStudio.Abstractions.Services.AspectFramework;
 using PostSharp.VisualStudio.Abstractions.Services.Metrics;
 using PostSharp.VisualStudio.Metalama.AspectExplorer;
-using PostSharp.VisualStudio.Metalama.Discovery;
+using PostSharp.VisualStudio.Metalama.DataSources;
 using PostSharp.VisualStudio.Metalama.Licensing;
 using System;
 using System.Threading;
@@ -77,17 +77,17 @@ namespace PostSharp.VisualStudio.Metalama.Facade
         [Import]
         private MetalamaAspectDatabase MetalamaAspectDatabase { get; set; } = null!;
 
-        public IBuildOutputLoader BuildOutputLoader { get; }
+        public IBuildOutputLoader BuildOutputLoader { get; } = new BuildOutputLoader();
 
         public IAspectFrameworkLicensing Licensing => this.MetalamaLicensing;
 
-        public IProjectMetricsFactory Metrics { get; }
+        public IProjectMetricsFactory Metrics { get; } = new MetalamaMetrics();
 
         [Import]
         public IAspectCodeLensProvider CodeLensProvider { get; private set; } = null!;
 
         /// <summary>
-        /// Metrics is never assigned here, so callers should check this flag before using it.
+        /// The metrics of every project say that they are not computed.
         /// </summary>
         public bool AreMetricsSupported => false;
 

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
+using Metalama.Backstage.Extensibility;
 using Metalama.Backstage.Licensing;
 using Metalama.Backstage.Licensing.Consumption;
 using Metalama.Backstage.Licensing.Consumption.Sources;
@@ -30,6 +31,13 @@ internal sealed class MetalamaLicensing : AsyncInitializedObject, IAspectFramewo
     private readonly ILicenseConsumptionService _licenseConsumptionService;
     private readonly ILicenseRegistrationService _licenseRegistrationService;
     private readonly LicenseRequirement _licenseRequirement;
+
+    public MetalamaLicensing()
+    {
+        this._licenseConsumptionService = BackstageServiceFactory.ServiceProvider.GetRequiredBackstageService<ILicenseConsumptionService>();
+        this._licenseRegistrationService = BackstageServiceFactory.ServiceProvider.GetRequiredBackstageService<ILicenseRegistrationService>();
+        this._licenseRequirement = LicenseRequirement.Free;
+    }
 
     /// <summary>
     /// Computed on each read from the registered licences, so it only changes for listeners when

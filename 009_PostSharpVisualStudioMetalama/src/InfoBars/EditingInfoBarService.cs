@@ -1,4 +1,7 @@
 using Metalama.Framework.DesignTime.Contracts.EntryPoint;
+using Microsoft.VisualStudio.Imaging;
+using Microsoft.VisualStudio.Shell;
+using Microsoft.VisualStudio.Shell.Interop;
 using System;
 using System.Threading;
 using System.Threading.Tasks;
@@ -15,6 +18,16 @@ namespace PostSharp.VisualStudio.Metalama.InfoBars
         {
             service.IsEditingChanged += this.OnIsEditingChanged;
         }
+
+        protected override IVsInfoBar CreateInfoBarModel()
+            => new InfoBarModel(
+                new IVsInfoBarTextSpan[]
+                {
+                    new InfoBarTextSpan( "Metalama paused the analysis while compile-time code is being edited. " ),
+                    new InfoBarHyperlink( "Resume the analysis", null )
+                },
+                KnownMonikers.StatusInformation,
+                isCloseButtonVisible: true );
 
         private void OnIsEditingChanged( bool value )
         {

@@ -20,6 +20,12 @@ namespace PostSharp.VisualStudio.Metalama.Licensing
         /// </summary>
         private readonly RegisterLicenseProcess _process;
 
+        public AskCommunityReasonPage( IWizardController controller, RegisterLicenseProcess process ) : base( controller, process, "Community edition" )
+        {
+            this._process = process;
+            this.InitializeComponent();
+        }
+
         public bool IsIndividual { get; set; }
 
         public bool IsNonCommercial { get; set; }

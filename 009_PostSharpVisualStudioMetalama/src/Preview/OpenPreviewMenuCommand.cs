@@ -24,6 +24,8 @@ using System.Linq;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using Document = Microsoft.CodeAnalysis.Document;
+using Project = Microsoft.CodeAnalysis.Project;
 
 namespace PostSharp.VisualStudio.Metalama.Preview
 {
@@ -35,6 +37,13 @@ namespace PostSharp.VisualStudio.Metalama.Preview
         private readonly ILogger _logger;
 
         private readonly ImportedServices? _services;
+
+        public OpenPreviewMenuCommand()
+            : base( new System.ComponentModel.Design.CommandID( VSCommandTable.MetalamaPackageCommands.Guid, VSCommandTable.MetalamaPackageCommands.ShowTransformedDiffCommand ) )
+        {
+            this._logger = global::Metalama.Backstage.Extensibility.BackstageServiceFactory.ServiceProvider.GetLoggerFactory().GetLogger( nameof(OpenPreviewMenuCommand) );
+            this._services = new ImportedServices();
+        }
 
         private async Task<(Document? Document, SyntaxTree? SyntaxTree, string[]? ErrorMessages)> TryGetActiveDocumentAsync( CancellationToken cancellationToken )
         {

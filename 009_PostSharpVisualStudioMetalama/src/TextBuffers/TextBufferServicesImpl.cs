@@ -223,6 +223,7 @@ internal sealed partial class TextBufferServicesImpl : IClassifier, IAsyncQuickI
         // Two seconds of quiet is the debounce window for buffer changes.
         this._bufferChangedQuietPeriodTimer = new QuietPeriodTimer( TimeSpan.FromSeconds( 2 ), this._logger );
         this._bufferChangedQuietPeriodTimer.Tick += this.OnBufferChangedQuietPeriodTimerTick;
+        textBuffer.Changed += this.OnBufferTextChanged;
 
         // Initialization waits on shared services and may do project work, so it runs off the
         // constructor's thread; the disposing token stops it if the buffer closes first.

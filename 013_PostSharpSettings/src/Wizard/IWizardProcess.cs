@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Threading.Tasks;
 
 namespace PostSharp.Settings.Wizard
@@ -11,10 +12,27 @@ namespace PostSharp.Settings.Wizard
     }
 
     /// <summary>
-    /// One part (page) of a wizard.
+    /// A part of a wizard: a page, or a sequence of parts.
     /// </summary>
     public interface IWizardPart
     {
+    }
+
+    /// <summary>
+    /// The parts of a process, shown one after the other.
+    /// </summary>
+    public sealed class WizardPartSequence : IWizardPart
+    {
+        public WizardPartSequence( IReadOnlyList<IWizardPart> parts ) => this.Parts = parts;
+
+        public IReadOnlyList<IWizardPart> Parts { get; }
+    }
+
+    public static class WizardProcessExtensions
+    {
+        /// <summary>Gives the parts of the process as one part.</summary>
+        public static async Task<IWizardPart> ToWizardPartAsync( this IWizardProcess process, IWizardController controller )
+            => new WizardPartSequence( await process.GetPartsAsync( controller ) );
     }
 
     /// <summary>
@@ -22,7 +40,11 @@ namespace PostSharp.Settings.Wizard
     /// </summary>
     public interface IWizardController
     {
+        /// <summary>Shows the next page; closes the wizard after the last one.</summary>
         bool MoveNext();
+
+        /// <summary>Replaces the pages after the current one by the given part, and shows its first page.</summary>
+        Task BranchAsync( IWizardPart part );
 
         void Close( bool result );
     }

@@ -58,6 +58,32 @@ namespace PostSharp.VisualStudio.Abstractions.Services.AspectFramework
     public interface IAspectInstance
     {
         ICodeLocation DefinedOn { get; }
+
+        IEnumerable<IAspectTarget> Targets { get; }
+    }
+
+    /// <summary>
+    /// A declaration that an aspect instance applies to, and the transformations made there.
+    /// </summary>
+    public interface IAspectTarget
+    {
+        DeclarationInfo TargetDeclaration { get; }
+
+        IEnumerable<IAspectTransformation> Transformations { get; }
+    }
+
+    /// <summary>
+    /// A change that an aspect class made to a declaration, with the command that shows it, if any.
+    /// </summary>
+    public interface IAspectTransformation
+    {
+        DeclarationInfo TargetDeclaration { get; }
+
+        TypeDeclarationInfo AspectClass { get; }
+
+        string Description { get; }
+
+        ITransformationCommand? Command { get; }
     }
 
     /// <summary>
@@ -91,6 +117,21 @@ namespace PostSharp.VisualStudio.Abstractions.Services.AspectFramework
     }
 
     /// <summary>
+    /// The CodeLens content of an aspect framework.
+    /// </summary>
+    public interface IAspectCodeLensProvider
+    {
+        Task<CodeLensDataPointDescriptor> GetDataPointSummaryAsync( CodeLensDescriptor descriptor, CodeLensDescriptorContext descriptorContext, CancellationToken cancellationToken );
+
+        Task<CodeLensDetailsDescriptor> GetDataPointDetailsAsync( CodeLensDescriptor descriptor, CodeLensDescriptorContext descriptorContext, CancellationToken cancellationToken );
+
+        Task<NotificationHubInfo> GetNotificationHubInfoAsync( Guid projectGuid, CancellationToken cancellationToken );
+    }
+}
+
+namespace PostSharp.VisualStudio.Abstractions.Model.ProjectSystem
+{
+    /// <summary>
     /// Loads what the build of a project target produced for the extension.
     /// </summary>
     public interface IBuildOutputLoader
@@ -118,17 +159,6 @@ namespace PostSharp.VisualStudio.Abstractions.Services.AspectFramework
         void Refresh();
     }
 
-    /// <summary>
-    /// The CodeLens content of an aspect framework.
-    /// </summary>
-    public interface IAspectCodeLensProvider
-    {
-        Task<CodeLensDataPointDescriptor> GetDataPointSummaryAsync( CodeLensDescriptor descriptor, CodeLensDescriptorContext descriptorContext, CancellationToken cancellationToken );
-
-        Task<CodeLensDetailsDescriptor> GetDataPointDetailsAsync( CodeLensDescriptor descriptor, CodeLensDescriptorContext descriptorContext, CancellationToken cancellationToken );
-
-        Task<NotificationHubInfo> GetNotificationHubInfoAsync( Guid projectGuid, CancellationToken cancellationToken );
-    }
 }
 
 namespace PostSharp.VisualStudio.Abstractions.Services.Metrics

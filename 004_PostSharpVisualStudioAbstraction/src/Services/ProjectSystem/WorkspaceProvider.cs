@@ -1,5 +1,6 @@
 using Microsoft.CodeAnalysis;
 using Microsoft.VisualStudio.ComponentModelHost;
+using Microsoft.VisualStudio.LanguageServices;
 using Microsoft.VisualStudio.Threading;
 using PostSharp.VisualStudio.Abstractions.DependencyInjection;
 using System;
@@ -15,9 +16,20 @@ namespace PostSharp.VisualStudio.Abstractions.Services.ProjectSystem;
 /// </summary>
 public class WorkspaceProvider : AsyncInitializedObject
 {
-    private readonly TaskCompletionSource<Workspace> _tcs;
+    private readonly TaskCompletionSource<Workspace> _tcs = new();
 
+    [ImportService( typeof(SComponentModel) )]
     private IComponentModel ComponentModel { get; set; }
+
+    /// <summary>
+    /// Completes the workspace task once the IDE's workspace is final.
+    /// </summary>
+    protected override async Task InitializeAsync( CancellationToken cancellationToken )
+    {
+        await base.InitializeAsync( cancellationToken );
+
+        this._tcs.TrySetResult( await this.GetFinalWorkspaceAsync( () => this.ComponentModel.GetService<VisualStudioWorkspace>(), cancellationToken ) );
+    }
 
     /// <summary>
     /// Matches by type name rather than by type, so no reference to the workspace's declaring

@@ -40,7 +40,7 @@ internal sealed class SolutionSource
     : AsyncInitializedObject, IAsyncAutoStartService, IProjectMapChangedEventsListener, ISolutionSourceIncomingEventsListener
 {
     [Reference]    
-    private readonly ILogger _logger = Metalama.Backstage.Diagnostics.LoggerFactoryExtensions.GetLoggerFactory( Metalama.Backstage.Extensibility.BackstageServiceFactory.ServiceProvider ).GetLogger( nameof(SolutionSource) );
+    private readonly ILogger _logger = Metalama.Backstage.Diagnostics.TracingExtensions.GetLoggerFactory( Metalama.Backstage.Extensibility.BackstageServiceFactory.ServiceProvider ).GetLogger( nameof(SolutionSource) );
 
     private PsSolutionInfo? _solution;
 

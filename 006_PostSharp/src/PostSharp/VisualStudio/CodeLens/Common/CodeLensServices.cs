@@ -8,7 +8,7 @@ namespace PostSharp.VisualStudio.CodeLens.Common;
 /// <summary>
 /// The services of the CodeLens process: its RPC exception handler, and the backstage services.
 /// </summary>
-internal sealed class CodeLensServices : IServiceProvider
+public sealed class CodeLensServices : IServiceProvider
 {
     public static CodeLensServices Instance { get; } = new();
 
