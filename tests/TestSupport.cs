@@ -90,8 +90,14 @@ internal static class TestSupport
 
     public static void SetImport<T>( object service, string propertyName, T value ) where T : class
     {
-        var property = service.GetType().GetProperty( propertyName, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public )!;
-        property = property.DeclaringType!.GetProperty( propertyName, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public )!;
+        var type = service.GetType();
+
+        while ( type.GetProperty( propertyName, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.DeclaredOnly ) == null )
+        {
+            type = type.BaseType!;
+        }
+
+        var property = type.GetProperty( propertyName, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.DeclaredOnly )!;
         object assigned = property.PropertyType == typeof(AsyncRef<T>)
             ? new AsyncRef<T>( Task.FromResult( value ), service.GetType(), false )
             : value;

@@ -11,7 +11,7 @@ namespace PostSharp.VisualStudio.Debugging.Client;
 
 internal abstract class BaseDebuggerService : AsyncInitializedObject
 {
-    private volatile CancellationTokenSource? _objectLifetimeCancellationTokenSource;
+    private volatile CancellationTokenSource? _objectLifetimeCancellationTokenSource = new();
 
     [field: AllowNull]
     [Import]

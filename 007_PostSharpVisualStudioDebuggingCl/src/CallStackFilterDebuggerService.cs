@@ -244,7 +244,8 @@ internal class CallStackFilterDebuggerService : BaseDebuggerService, IDkmCallSta
         static StackContextFilterData()
         {
             _defaultFrameData = new StackFrameFilterData(StackFrameTransformation.Default);
-            ((IFreezable) _defaultFrameData).Freeze();
+            // [Freezable] introduces IFreezable when the aspect weaver runs.
+            (_defaultFrameData as IFreezable)?.Freeze();
         }
 
         public StackContextFilterData(IReflectionProvider reflectionProvider, DkmStackContext context)
@@ -339,10 +340,9 @@ internal class CallStackFilterDebuggerService : BaseDebuggerService, IDkmCallSta
                 {
                     if (frame.InstructionAddress is DkmClrInstructionAddress clrFrame)
                     {
-                        // Every CLR frame of the walk got an entry in the first pass unless its
-                        // method was not found, which made the loop skip the Add; such a frame
-                        // makes this indexer throw.
-                        var frameData = this._frameData[frame.FrameBase];
+                        // A frame whose method was not found in the first pass has no entry: it gets
+                        // the shared Default data, which ends the pass.
+                        var frameData = this.GetFrameData(frame.FrameBase);
                         var transformation = frameData.Transformation;
 
                         if (transformation == StackFrameTransformation.Hide || transformation == StackFrameTransformation.AspectCode)

@@ -46,7 +46,7 @@ internal sealed class DebuggingServerExceptionAdapter : IExceptionAdapter
         else
         {
             // This is not expected in this configuration.
-            _ = this._defaultAdapter.GetStackTrace( ex );
+            this._defaultAdapter.WriteException( writer, ex );
         }
     }
 }

@@ -30,7 +30,7 @@ namespace PostSharp.VisualStudio.Debugging.Client
         /// Keyed by DkmProcess.UniqueId. Add in OnProcessCreate throws on a duplicate id, so each
         /// process must be created once per service instance before it is removed on exit.
         /// </summary>
-        private readonly Dictionary<Guid, DkmProcess> _processes;
+        private readonly Dictionary<Guid, DkmProcess> _processes = new();
 
         protected override void OnDebuggerOptionsChanged()
         {

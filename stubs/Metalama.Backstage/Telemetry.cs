@@ -3,6 +3,8 @@
 // written to the log, and only when the user's reporting action is Report.
 using System;
 using System.Collections.Generic;
+using System.Text;
+using System.Xml;
 using Metalama.Backstage.Configuration;
 using Metalama.Backstage.Diagnostics;
 using Metalama.Backstage.Telemetry.Metrics;
@@ -58,9 +60,46 @@ namespace Metalama.Backstage.Telemetry
         IUsageSession? StartSession( string kind );
     }
 
+    public enum ExceptionReportingKind
+    {
+        Exception,
+        PerformanceProblem
+    }
+
+    /// <summary>Extracts what a report says of an exception.</summary>
+    public interface IExceptionAdapter
+    {
+        string? GetTypeFullName( Exception exception );
+
+        string? GetStackTrace( Exception exception );
+
+        void WriteException( XmlWriter writer, Exception exception );
+    }
+
+    /// <summary>Reads an exception as it is: its type, stack trace and message.</summary>
+    public sealed class DefaultExceptionAdapter : IExceptionAdapter
+    {
+        public static DefaultExceptionAdapter Instance { get; } = new();
+
+        private DefaultExceptionAdapter() { }
+
+        public string? GetTypeFullName( Exception exception ) => exception.GetType().FullName;
+
+        public string? GetStackTrace( Exception exception ) => exception.StackTrace;
+
+        public void WriteException( XmlWriter writer, Exception exception )
+        {
+            writer.WriteStartElement( "Exception" );
+            writer.WriteAttributeString( "Type", this.GetTypeFullName( exception ) );
+            writer.WriteElementString( "Message", exception.Message );
+            writer.WriteElementString( "StackTrace", this.GetStackTrace( exception ) );
+            writer.WriteEndElement();
+        }
+    }
+
     public interface IExceptionReporter
     {
-        void ReportException( Exception exception );
+        void ReportException( Exception exception, ExceptionReportingKind kind = ExceptionReportingKind.Exception, string? localReportPath = null, IExceptionAdapter? adapter = null );
     }
 
     internal sealed class UsageReporter : IUsageReporter
@@ -106,11 +145,18 @@ namespace Metalama.Backstage.Telemetry
             this._logger = loggerFactory.GetLogger( "ExceptionReporter" );
         }
 
-        public void ReportException( Exception exception )
+        public void ReportException( Exception exception, ExceptionReportingKind kind = ExceptionReportingKind.Exception, string? localReportPath = null, IExceptionAdapter? adapter = null )
         {
             if ( this._configurationManager.Get<TelemetryConfiguration>().ExceptionReportingAction == ReportingAction.Report )
             {
-                this._logger.Error?.Log( $"Exception kept for reporting: {exception}" );
+                var report = new StringBuilder();
+
+                using ( var writer = XmlWriter.Create( report, new XmlWriterSettings { OmitXmlDeclaration = true, ConformanceLevel = ConformanceLevel.Fragment } ) )
+                {
+                    ( adapter ?? DefaultExceptionAdapter.Instance ).WriteException( writer, exception );
+                }
+
+                this._logger.Error?.Log( $"{kind} kept for reporting: {report}" );
             }
         }
     }

@@ -78,9 +78,8 @@ public static partial class MetadataImportHelpers
                 if (valueLengthLength > 0)
                 {
                     var name = new byte[valueLength];
-                    // The bound check allows for the prolog plus only one length byte, whatever
-                    // the size of the length encoding.
-                    if (attributesLength >= 4 + valueLength)
+                    // The blob must hold the prolog, the length bytes and the string.
+                    if (attributesLength >= 2 + valueLengthLength + valueLength)
                     {
                         System.Runtime.InteropServices.Marshal.Copy((IntPtr)(valueLengthPtr + valueLengthLength), name, 0, (int)valueLength);
                         value = Encoding.UTF8.GetString(name);

@@ -271,10 +271,10 @@ internal class ReflectedMethod : IReflectedMethod
             // It is contained in the nested class, which is located in the parent type
             MetadataImportHelpers.GetNestedTypeTokenByName(metadataImport, parentTypeToken, MetadataImportHelpers.GetTypeNameFromTypeFullName(stateMachineTypeFullName), out var stateMachineTypeToken) &&
             // It has only one method with name MoveNext
-            MetadataImportHelpers.GetMethodTokensByName(metadataImport, stateMachineTypeToken, "MoveNext", out var methodTokens))
+            MetadataImportHelpers.GetMethodTokensByName(metadataImport, stateMachineTypeToken, "MoveNext", out var methodTokens) &&
+            methodTokens.Length > 0)
         {
-            // Only the first MoveNext is used. An empty result still reaches this point, because
-            // GetMethodTokensByName always returns true.
+            // Only the first MoveNext is used.
             _asyncMoveNextMethod = new LazySlim<ReflectedMethod, int?, IReflectedMethod>(methodTokens[0], (m, i) =>
             {
                 if (!i.HasValue)
@@ -299,7 +299,7 @@ internal class ReflectedMethod : IReflectedMethod
             // declaring type, so the text between the last '<' and '>' is the kick-off name.
             var startIndex = stateMachineTypeFullName.LastIndexOf('<');
             var endIndex = stateMachineTypeFullName.LastIndexOf('>');
-            if (startIndex >= 0 || endIndex > startIndex)
+            if (startIndex >= 0 && endIndex > startIndex)
             {
                 // Get async kick-off method name from async state machine name
                 var kickOffMethodName = stateMachineTypeFullName.Substring(startIndex + 1, endIndex - startIndex - 1);

@@ -57,10 +57,11 @@ namespace PostSharp.VisualStudio.Debugging.Common.Reflection
                 uint outType = 0;
                 foreach (var subTypeName in pathToType)
                 {
-                    // The return code of FindTypeDefByName is ignored, so a segment that is not
-                    // found leaves whatever token the call wrote and the lookup carries on from
-                    // there.
-                    metadataImport.FindTypeDefByName(subTypeName, outType, out outType);
+                    // A segment that is not found means there is no such type.
+                    if (metadataImport.FindTypeDefByName(subTypeName, outType, out outType) != 0)
+                    {
+                        return null;
+                    }
                 }        
                 return GetTypeDef((int)outType);
             }
