@@ -112,7 +112,8 @@ namespace Metalama.Backstage.Extensibility
 
             if ( this.AddUserInterface )
             {
-                builder.Add( new WelcomeService( configurationManager ) );
+                builder.Add( new WelcomeService( configurationManager ) )
+                    .Add<UserInterface.IToastNotificationStatusService>( new UserInterface.ToastNotificationStatusService() );
             }
 
             if ( this.AddLicensing )

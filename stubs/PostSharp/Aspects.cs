@@ -216,7 +216,7 @@ namespace PostSharp.Aspects
             this.Arguments = arguments;
         }
 
-        public MethodBase Method { get; }
+        public MethodBase Method { get; set; }
 
         public Arguments Arguments { get; }
 
@@ -345,7 +345,7 @@ namespace PostSharp.Aspects.Internals
     using PostSharp.Reflection;
 
     /// <summary>Woven access to a field or property, without the aspects.</summary>
-    public abstract class LocationBinding<T>
+    public abstract class LocationBinding<T> : ILocationBinding<T>
     {
         public abstract DeclarationIdentifier DeclarationIdentifier { get; }
 
@@ -354,6 +354,78 @@ namespace PostSharp.Aspects.Internals
         public abstract T GetValue( ref object instance, Arguments index, object aspectArgs );
 
         public abstract void SetValue( ref object instance, Arguments index, T value, object aspectArgs );
+
+        T ILocationBinding<T>.GetValue( ref object instance, Arguments index ) => this.GetValue( ref instance, index, null! );
+
+        void ILocationBinding<T>.SetValue( ref object instance, Arguments index, T value ) => this.SetValue( ref instance, index, value, null! );
+    }
+
+    /// <summary>Woven call of a method, without the aspects.</summary>
+    public abstract class MethodBinding
+    {
+        public abstract void Invoke( ref object? instance, Arguments arguments, object aspectArgs );
+    }
+
+    /// <summary>Woven call of an async method, without the aspects.</summary>
+    public abstract class AsyncMethodBinding
+    {
+        public abstract System.Threading.Tasks.Task InvokeAsync( ref object? instance, Arguments arguments, object? aspectArgs );
+    }
+
+    /// <summary>The arguments of a woven call, typed.</summary>
+    public sealed class Arguments<T0> : Arguments
+    {
+        public Arguments() => this.Add( default );
+
+        public T0 Arg0 { get => (T0) this[0]!; set => this[0] = value; }
+    }
+
+    public sealed class Arguments<T0, T1> : Arguments
+    {
+        public Arguments()
+        {
+            this.Add( default );
+            this.Add( default );
+        }
+
+        public T0 Arg0 { get => (T0) this[0]!; set => this[0] = value; }
+
+        public T1 Arg1 { get => (T1) this[1]!; set => this[1] = value; }
+    }
+
+    /// <summary>Arguments of an intercepted call in woven code: proceeding goes through the binding.</summary>
+    public sealed class MethodInterceptionArgsImpl : MethodInterceptionArgs
+    {
+        public MethodInterceptionArgsImpl( object? instance, Arguments arguments ) : base( instance, null!, arguments ) { }
+
+        public DeclarationIdentifier DeclarationIdentifier { get; set; }
+
+        public MethodBinding TypedBinding { get; set; } = null!;
+
+        public override void Proceed()
+        {
+            var instance = this.Instance;
+            this.TypedBinding.Invoke( ref instance, this.Arguments, this );
+        }
+    }
+
+    /// <summary>Arguments of an intercepted async call in woven code: proceeding goes through the binding.</summary>
+    public sealed class AsyncMethodInterceptionArgsImpl : MethodInterceptionArgs
+    {
+        public AsyncMethodInterceptionArgsImpl( object? instance, Arguments arguments ) : base( instance, null!, arguments ) { }
+
+        public DeclarationIdentifier DeclarationIdentifier { get; set; }
+
+        public AsyncMethodBinding TypedBinding { get; set; } = null!;
+
+        public override void Proceed() => this.ReturnValue = this.ProceedAsync();
+
+        public override System.Threading.Tasks.Task ProceedAsync()
+        {
+            var instance = this.Instance;
+
+            return this.TypedBinding.InvokeAsync( ref instance, this.Arguments, this );
+        }
     }
 
     /// <summary>Arguments of an intercepted location access in woven code: proceeding goes through the binding.</summary>

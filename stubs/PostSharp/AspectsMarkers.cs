@@ -15,7 +15,7 @@ namespace PostSharp.Aspects.Advices
     [Flags]
     public enum LocationInterceptionAdviceOptimizations { None = 0, IgnoreGetValue = 1, IgnoreSetValue = 2, AllOptimizations = 3 }
 
-    public enum AspectInitializationReason { ConstructorInvocation, DeserializationWithoutConstructor, CloneWithoutConstructor, Constructor = ConstructorInvocation, Clone = CloneWithoutConstructor }
+    public enum AspectInitializationReason { ConstructorInvocation, DeserializationWithoutConstructor, CloneWithoutConstructor, Constructor = ConstructorInvocation, Clone = CloneWithoutConstructor, Regular = ConstructorInvocation, CopyConstructor = CloneWithoutConstructor, DeserializationConstructor = DeserializationWithoutConstructor }
 
     public abstract class Advice : Attribute
     {

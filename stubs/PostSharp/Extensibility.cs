@@ -177,6 +177,32 @@ namespace PostSharp.Sdk.User
     /// <summary>The aspect framework's user settings, kept in the user's registry.</summary>
     public static class UserSettings
     {
+        /// <summary>The folder of the aspect framework's files of the user.</summary>
+        public static string LocalApplicationDataDirectory
+            => System.IO.Path.Combine( Environment.GetFolderPath( Environment.SpecialFolder.LocalApplicationData ), "PostSharp" );
+
+        /// <summary>Opens a key under the aspect framework's key of the user (or of the machine).</summary>
+        public static PostSharp.Platform.IRegistryKey OpenRegistryKey( bool machine, bool writable, string subKeyName )
+        {
+            var root = machine ? Microsoft.Win32.Registry.LocalMachine : Microsoft.Win32.Registry.CurrentUser;
+            var name = @"Software\PostSharp\" + subKeyName;
+
+            return new PostSharp.Platform.RegistryKeyAdapter( writable ? root.CreateSubKey( name ) : root.OpenSubKey( name ) ?? root.CreateSubKey( name ) );
+        }
+
+        /// <summary>Starts the aspect framework's settings program, installed beside its library, with the given arguments.</summary>
+        public static void StartUiProgram( string arguments, bool startWithElevation )
+        {
+            var program = System.IO.Path.Combine( System.IO.Path.GetDirectoryName( typeof(UserSettings).Assembly.Location )!, "PostSharp.Settings.exe" );
+
+            if ( !System.IO.File.Exists( program ) )
+            {
+                throw new System.IO.FileNotFoundException( "The settings program is not installed.", program );
+            }
+
+            System.Diagnostics.Process.Start( new System.Diagnostics.ProcessStartInfo( program, arguments ) { UseShellExecute = true, Verb = startWithElevation ? "runas" : "" } );
+        }
+
         private const string _keyName = @"Software\PostSharp\UserSettings";
         private const string _latestStartedVsxVersion = "LatestStartedVsxVersion";
 
@@ -199,5 +225,44 @@ namespace PostSharp.Sdk.User
                 key.SetValue( _latestStartedVsxVersion, version.ToString() );
             }
         }
+    }
+}
+
+namespace PostSharp.Sdk
+{
+    /// <summary>The aspect framework's product.</summary>
+    public static class ApplicationInfo
+    {
+        public static System.Version Version => typeof(ApplicationInfo).Assembly.GetName().Version!;
+    }
+}
+
+namespace PostSharp.Platform
+{
+    /// <summary>A registry key, as the aspect framework's platform services give it.</summary>
+    public interface IRegistryKey
+    {
+        object? GetValue( string name, object? defaultValue );
+
+        void SetDWordValue( string name, int value );
+
+        void DeleteValue( string name, bool throwOnMissingValue );
+
+        void Close();
+    }
+
+    internal sealed class RegistryKeyAdapter : IRegistryKey
+    {
+        private readonly Microsoft.Win32.RegistryKey _key;
+
+        public RegistryKeyAdapter( Microsoft.Win32.RegistryKey key ) => this._key = key;
+
+        public object? GetValue( string name, object? defaultValue ) => this._key.GetValue( name, defaultValue );
+
+        public void SetDWordValue( string name, int value ) => this._key.SetValue( name, value, Microsoft.Win32.RegistryValueKind.DWord );
+
+        public void DeleteValue( string name, bool throwOnMissingValue ) => this._key.DeleteValue( name, throwOnMissingValue );
+
+        public void Close() => this._key.Close();
     }
 }

@@ -215,6 +215,23 @@ namespace PostSharp.Patterns.Model
         public virtual void OnInstanceConstructed() { }
     }
 
+    /// <summary>Raises the change notification of a property by hand, for what the weaver does not see.</summary>
+    public static class NotifyPropertyChangedServices
+    {
+        public static void SignalPropertyChanged( object instance, string propertyName )
+        {
+            for ( var type = instance.GetType(); type != null; type = type.BaseType )
+            {
+                if ( type.GetField( "PropertyChanged", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic ) is { } field )
+                {
+                    ( field.GetValue( instance ) as System.ComponentModel.PropertyChangedEventHandler )?.Invoke( instance, new System.ComponentModel.PropertyChangedEventArgs( propertyName ) );
+
+                    return;
+                }
+            }
+        }
+    }
+
     public sealed class NotifyPropertyChangedAttribute : InstanceLevelAspect
     {
         public bool PreventFalsePositives { get; set; }
@@ -317,9 +334,6 @@ namespace PostSharp.Patterns.Threading
     [AttributeUsage( AttributeTargets.Method | AttributeTargets.Property | AttributeTargets.Event | AttributeTargets.Constructor )]
     public sealed class EntryPointAttribute : Attribute { }
 
-    [AttributeUsage( AttributeTargets.Class | AttributeTargets.Method | AttributeTargets.Property | AttributeTargets.Constructor | AttributeTargets.Assembly )]
-    public sealed class NoThreadMonitoringAttribute : Attribute { }
-
     [AttributeUsage( AttributeTargets.Method | AttributeTargets.Property )]
     public sealed class ReaderAttribute : Attribute { }
 
@@ -342,16 +356,79 @@ namespace PostSharp.Patterns.Threading
 
 namespace PostSharp.Patterns.Collections
 {
-    /// <summary>Dictionary whose changes the weaver can observe; here a plain dictionary.</summary>
-    public class AdvisableDictionary<TKey, TValue> : Dictionary<TKey, TValue>
+    /// <summary>
+    /// Dictionary whose changes the weaver can observe: here a plain dictionary whose replacing of a value goes
+    /// through <see cref="SetItem"/>, which a derived class can override.
+    /// </summary>
+    public class AdvisableDictionary<TKey, TValue> : IDictionary<TKey, TValue>, IReadOnlyDictionary<TKey, TValue>
     {
-        public AdvisableDictionary() { }
+        private readonly Dictionary<TKey, TValue> _items;
 
-        public AdvisableDictionary( int capacity ) : base( capacity ) { }
+        public AdvisableDictionary() => this._items = new Dictionary<TKey, TValue>();
 
-        public AdvisableDictionary( IEqualityComparer<TKey> comparer ) : base( comparer ) { }
+        public AdvisableDictionary( int capacity ) => this._items = new Dictionary<TKey, TValue>( capacity );
 
-        public AdvisableDictionary( IDictionary<TKey, TValue> dictionary ) : base( dictionary ) { }
+        public AdvisableDictionary( IEqualityComparer<TKey> comparer ) => this._items = new Dictionary<TKey, TValue>( comparer );
+
+        public AdvisableDictionary( IDictionary<TKey, TValue> dictionary ) => this._items = new Dictionary<TKey, TValue>( dictionary );
+
+        public TValue this[ TKey key ]
+        {
+            get => this._items[key];
+            set
+            {
+                if ( this._items.TryGetValue( key, out var oldValue ) )
+                {
+                    this.SetItem( key, value, oldValue );
+                }
+                else
+                {
+                    this._items.Add( key, value );
+                }
+            }
+        }
+
+        /// <summary>Replaces the value of an existing key.</summary>
+        protected virtual void SetItem( TKey key, TValue value, TValue oldValue ) => this._items[key] = value;
+
+        public ICollection<TKey> Keys => this._items.Keys;
+
+        public ICollection<TValue> Values => this._items.Values;
+
+        IEnumerable<TKey> IReadOnlyDictionary<TKey, TValue>.Keys => this._items.Keys;
+
+        IEnumerable<TValue> IReadOnlyDictionary<TKey, TValue>.Values => this._items.Values;
+
+        public int Count => this._items.Count;
+
+        public bool IsReadOnly => false;
+
+        public void Add( TKey key, TValue value ) => this._items.Add( key, value );
+
+        public void Add( KeyValuePair<TKey, TValue> item ) => this._items.Add( item.Key, item.Value );
+
+        public bool ContainsKey( TKey key ) => this._items.ContainsKey( key );
+
+        public bool Contains( KeyValuePair<TKey, TValue> item ) => ( (ICollection<KeyValuePair<TKey, TValue>>) this._items ).Contains( item );
+
+        public bool Remove( TKey key ) => this._items.Remove( key );
+
+        public bool Remove( KeyValuePair<TKey, TValue> item ) => ( (ICollection<KeyValuePair<TKey, TValue>>) this._items ).Remove( item );
+
+        public bool TryGetValue( TKey key, out TValue value ) => this._items.TryGetValue( key, out value! );
+
+        public void Clear() => this._items.Clear();
+
+        public void CopyTo( KeyValuePair<TKey, TValue>[] array, int arrayIndex ) => ( (ICollection<KeyValuePair<TKey, TValue>>) this._items ).CopyTo( array, arrayIndex );
+
+        public IEnumerator<KeyValuePair<TKey, TValue>> GetEnumerator() => this._items.GetEnumerator();
+
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => this._items.GetEnumerator();
+    }
+
+    public static class AdvisableCollectionExtensions
+    {
+        public static AdvisableCollection<T> ToAdvisableCollection<T>( this IEnumerable<T> items ) => new( items );
     }
 
     /// <summary>Collection whose changes the weaver can observe; here a plain list.</summary>

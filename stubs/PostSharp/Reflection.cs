@@ -7,6 +7,13 @@ using System.Reflection;
 
 namespace PostSharp.Reflection
 {
+    /// <summary>The visibility that a member must have.</summary>
+    public enum MemberVisibility
+    {
+        Public,
+        NonPublic
+    }
+
     /// <summary>A field or a property, seen as one kind of location.</summary>
     public sealed class LocationInfo
     {

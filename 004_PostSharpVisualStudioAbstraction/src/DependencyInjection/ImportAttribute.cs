@@ -37,6 +37,24 @@ namespace PostSharp.VisualStudio.Abstractions.DependencyInjection
             set => this.IsOptional = value;
         }
 
+        public bool Optional
+        {
+            get => this.IsOptional;
+            set => this.IsOptional = value;
+        }
+
+        public bool TreatMissingAsNull
+        {
+            get => this.IsOptional;
+            set => this.IsOptional = value;
+        }
+
+        /// <summary>The contract by name, for a contract whose type this assembly does not see.</summary>
+        public string? Name { get; set; }
+
+        /// <summary>The visibility the weaver requires of the importing member.</summary>
+        public PostSharp.Reflection.MemberVisibility RequiredImportedMemberVisibility { get; set; }
+
         protected override async Task<object?> GetServiceCoreAsync( CancellationToken cancellationToken )
         {
             if ( this.IsReplaceable )
@@ -77,6 +95,20 @@ namespace PostSharp.VisualStudio.Abstractions.DependencyInjection
 
             return serviceProvider.ComponentModel.DefaultExportProvider.GetExports( import ).Select( e => e.Value ).ToArray();
         }
+    }
+
+    /// <summary>
+    /// Imports the own service of the contract <typeparamref name="T"/>.
+    /// </summary>
+    [PSerializable]
+    public sealed class ImportBaseAttribute<T> : AsyncImportAttribute
+    {
+        public ImportBaseAttribute( bool isOptional ) : base( typeof(T) ) => this.IsOptional = isOptional;
+
+        protected override async Task<object?> GetServiceCoreAsync( CancellationToken cancellationToken )
+            => await OwnServiceProvider.Instance.GetServiceAsync( this.ContractType );
+
+        protected override Task GetServicesCoreAsync( IList list, CancellationToken cancellationToken ) => throw new NotSupportedException();
     }
 
     /// <summary>

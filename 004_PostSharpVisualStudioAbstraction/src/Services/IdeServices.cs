@@ -43,6 +43,14 @@ namespace PostSharp.VisualStudio.Abstractions.Services
     }
 
     /// <summary>
+    /// Shows the tool windows of the extension.
+    /// </summary>
+    public interface IToolWindowManager
+    {
+        Task ShowToolWindowAsync<T>() where T : Microsoft.VisualStudio.Shell.ToolWindowPane;
+    }
+
+    /// <summary>
     /// Asks the IDE to show its own user interface.
     /// </summary>
     public interface IIdeService

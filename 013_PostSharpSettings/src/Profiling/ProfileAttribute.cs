@@ -85,4 +85,12 @@ namespace PostSharp.Settings.Profiling
     public sealed class MainThreadPerformanceMonitorAspect : MainThreadPerformanceMonitorAttribute
     {
     }
+
+    /// <summary>
+    /// Marks code that the thread monitoring of the profiling aspects leaves alone.
+    /// </summary>
+    [AttributeUsage( AttributeTargets.Class | AttributeTargets.Method | AttributeTargets.Property | AttributeTargets.Constructor )]
+    public sealed class NoThreadMonitoringAttribute : Attribute
+    {
+    }
 }

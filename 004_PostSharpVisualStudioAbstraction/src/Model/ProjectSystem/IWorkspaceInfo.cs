@@ -9,6 +9,14 @@ using PostSharp.VisualStudio.Abstractions.Services.AspectFramework;
 namespace PostSharp.VisualStudio.Abstractions.Model.ProjectSystem
 {
     /// <summary>
+    /// Told when files of the solution are renamed.
+    /// </summary>
+    public interface IRenamedFilesEventsListener
+    {
+        void OnFilesRenamed( int count, string[] oldNames, string[] newNames );
+    }
+
+    /// <summary>
     /// A project of the open solution.
     /// </summary>
     public interface IProjectInfo

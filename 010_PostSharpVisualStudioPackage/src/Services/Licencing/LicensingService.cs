@@ -147,7 +147,7 @@ namespace PostSharp.VisualStudio.Package.Services.Licencing
                 // options page.
                 await this.InfoBarService.ShowInfoBarAsync(
                     "This feature requires an active Metalama or PostSharp subscription.", _infoBarCategory,
-                    InfoBarIcon.Error, cancellationToken, new InfoBarAction("License options",ShowLicenseOptions, isCloser:true, actionKind:InfoBarActionKind.Kind3ThemeAndReopen ));
+                    InfoBarIcon.Error, cancellationToken, new InfoBarAction("License options",ShowLicenseOptions, CloseOnClick:true ));
                 return false;
             }
             

@@ -1,6 +1,5 @@
 using PostSharp.Platform;
 using PostSharp.Sdk.User;
-using PostSharp.Threading;
 using PostSharp.VisualStudio.Abstractions.Options;
 using PostSharp.VisualStudio.Package.Services.Configuration;
 using System;
@@ -75,7 +74,7 @@ internal class LearningHubViewModel : IDisposable
                 {
                     var learningItem = new LearningItemViewModel( this, item, priority );
                     this._items.Add( learningItem );
-                    learningItem.PropertyChanged += this.OnItemPropertyChanged;
+                    ( (INotifyPropertyChanged) learningItem ).PropertyChanged += this.OnItemPropertyChanged;
                     priority--;
                 }
             }

@@ -173,7 +173,7 @@ internal class LearningItemViewModel
     [Child]
     private AdvisableHashSet<string> _qualifiers = new();
 
-    protected LearningItemViewModel(
+    internal LearningItemViewModel(
         LearningHubViewModel learningHub,
         System.Xml.XmlElement source,
         int originalScore)

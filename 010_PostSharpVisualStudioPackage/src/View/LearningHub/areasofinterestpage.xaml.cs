@@ -1,6 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 using PostSharp.Settings.Wizard;
+using PostSharp.VisualStudio.Package.Services.Configuration;
 
 namespace PostSharp.VisualStudio.Package.View.LearningHub
 {
@@ -9,11 +10,11 @@ namespace PostSharp.VisualStudio.Package.View.LearningHub
     /// </summary>
     public partial class AreasOfInterestPage : WizardPage
     {
-        public AreasOfInterestPage()
+        public AreasOfInterestPage( IWizardController controller, ILearningHubOptions options ) : base( controller )
         {
-            // Builds the page content from the XAML, which declares no child elements, so the page
-            // starts empty.
+            // The XAML declares no child elements: the page shows the areas-of-interest control.
             InitializeComponent();
+            this.Content = new AreasOfInterestControl { DataContext = new AreasOfInterestViewModel( options ) };
         }
     }
 }

@@ -13,6 +13,16 @@ namespace PostSharp.VisualStudio.Package.View.LearningHub
 
         public ILearningHubOptions Options => _options;
 
+        /// <summary>
+        /// The areas stored in the options, kept in step with them.
+        /// </summary>
+        public AreasOfInterestViewModel( ILearningHubOptions options ) : base( Array.Empty<string>() )
+        {
+            _options = options;
+            this.FromString( options.AreasOfInterest );
+            options.Changed += this.OnOptionsChanged;
+        }
+
         protected override void SetItem(string key, bool value, bool oldValue)
         {
             base.SetItem(key, value, oldValue);

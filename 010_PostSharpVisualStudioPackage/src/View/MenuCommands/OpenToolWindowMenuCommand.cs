@@ -1,12 +1,9 @@
 using JetBrains.Annotations;
 using Microsoft.VisualStudio;
 using Microsoft.VisualStudio.Shell;
-using PostSharp.VisualStudio.Abstractions.Commands;
 using PostSharp.VisualStudio.Abstractions.DependencyInjection;
 using PostSharp.VisualStudio.Abstractions.Services;
-using PostSharp.VisualStudio.Abstractions.Utilities;
 using PostSharp.VisualStudio.Abstractions.View;
-using PostSharp.VisualStudio.Package.Model;
 using PostSharp.VisualStudio.Package.Services;
 using System;
 using System.Diagnostics.CodeAnalysis;
@@ -26,9 +23,13 @@ public class OpenToolWindowMenuCommand<TToolWindow> : AsyncDynamicMenuCommandBas
     /// Both properties are populated by injection before invocation; the null-forgiving operators
     /// rely on that.
     /// </summary>
+    [Import]
     private AsyncRef<IToolWindowManager> ToolWindowManager { get; set; }
 
+    [Import]
     private AsyncRef<ILicensingService> LicensingService { get; set; }
+
+    public OpenToolWindowMenuCommand( int commandId ) : base( new System.ComponentModel.Design.CommandID( GuidList.GuidPostSharpPackageCmdSet, commandId ) ) { }
 
     protected override async Task OnInvokedAsync(
         object sender,

@@ -18,6 +18,11 @@ namespace PostSharp.VisualStudio.Package.View.MenuCommands
     {
         private readonly ImportedServices _services;
 
+        public ShowOptionPageCommand( int commandId ) : base( new System.ComponentModel.Design.CommandID( GuidList.GuidPostSharpPackageCmdSet, commandId ) )
+        {
+            this._services = new ImportedServices();
+        }
+
         /// <summary>
         /// Thread-affine, so the imported IDE service is used only from the thread owning it.
         /// </summary>

@@ -16,6 +16,12 @@ namespace PostSharp.VisualStudio.Package.View.MenuCommands
 
         private readonly bool _startWithElevation;
 
+        public StartUiProgramMenuCommand( System.ComponentModel.Design.CommandID commandId, string arguments, bool startWithElevation ) : base( commandId )
+        {
+            this._arguments = arguments;
+            this._startWithElevation = startWithElevation;
+        }
+
         protected override void OnInvoked()
         {
             // Starts the separate settings program rather than an in-IDE page, elevated when

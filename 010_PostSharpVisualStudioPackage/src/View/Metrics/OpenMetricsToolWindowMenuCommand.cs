@@ -18,6 +18,8 @@ internal class OpenMetricsToolWindowMenuCommand : OpenToolWindowMenuCommand<Metr
     [Import]
     private AsyncRef<IWorkspaceInfo> Workspace { get; set; }
 
+    public OpenMetricsToolWindowMenuCommand() : base( VsPackageUI.AspectPackageCmdSet.cmdMetrics ) { }
+
     /// <summary>
     /// Enabled only when a solution is loaded and some project target reports metrics support.
     /// </summary>

@@ -19,6 +19,12 @@ namespace PostSharp.VisualStudio.Package.View.SetupWizard
 
         private readonly SetupWizardProcess _process;
 
+        public LicenseActionFirstPage( IWizardController controller, SetupWizardProcess process ) : base( controller )
+        {
+            this._process = process;
+            this.InitializeComponent();
+        }
+
 
         /// <summary>
         /// The XAML routes both Checked and Unchecked to this handler, so toggling the checkbox

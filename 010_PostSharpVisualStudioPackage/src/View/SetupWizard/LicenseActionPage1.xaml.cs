@@ -9,6 +9,7 @@ using PostSharp.Settings.Controls;
 using PostSharp.Settings.Licensing;
 using PostSharp.Settings.Utilities;
 using PostSharp.Settings.Wizard;
+using WebBrowser = PostSharp.Settings.Utilities.WebBrowser;
 
 namespace PostSharp.VisualStudio.Package.View.SetupWizard
 {
@@ -20,6 +21,12 @@ namespace PostSharp.VisualStudio.Package.View.SetupWizard
         /// both pages drive the same wizard process.
         /// </summary>
         private readonly SetupWizardProcess _process;
+
+        public LicenseActionPage1( IWizardController controller, SetupWizardProcess process ) : base( controller )
+        {
+            this._process = process;
+            this.InitializeComponent();
+        }
 
         /// <summary>
         /// Async void because WPF click handlers must return void; an exception thrown by the

@@ -7,7 +7,6 @@ using System.Windows.Controls;
 using PostSharp.Extensibility;
 using PostSharp.Settings.Abstractions;
 using PostSharp.Settings.Licensing;
-using PostSharp.Settings.PlatformAbstractions;
 using PostSharp.Settings.Wizard;
 namespace PostSharp.VisualStudio.Package.View.SetupWizard
 {
@@ -22,6 +21,12 @@ namespace PostSharp.VisualStudio.Package.View.SetupWizard
         /// page itself keeps no licensing choice.
         /// </summary>
         readonly SetupWizardProcess _process;
+
+        public LicenseActionPage2( IWizardController controller, SetupWizardProcess process ) : base( controller )
+        {
+            this._process = process;
+            this.InitializeComponent();
+        }
 
         /// <summary>
         /// Handlers are async void as WPF Click requires; an exception from the awaited call is not

@@ -14,6 +14,12 @@ namespace PostSharp.VisualStudio.Package.View.SetupWizard
     {
         private readonly SetupWizardProcess _process;
 
+        public LicenseActionSecondPage( IWizardController controller, SetupWizardProcess process ) : base( controller )
+        {
+            this._process = process;
+            this.InitializeComponent();
+        }
+
         /// <summary>
         /// Handlers are async void because WPF click events need that signature; an exception from
         /// the awaited call surfaces on the dispatcher rather than to any caller.

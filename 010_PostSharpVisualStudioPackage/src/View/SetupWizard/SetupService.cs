@@ -5,7 +5,6 @@ using Microsoft.VisualStudio.Shell.Interop;
 using PostSharp.VisualStudio.Abstractions.DependencyInjection;
 using PostSharp.VisualStudio.Abstractions.Services;
 using PostSharp.VisualStudio.Abstractions.Services.AspectFramework;
-using PostSharp.VisualStudio.Abstractions.Services.VsxServices;
 using PostSharp.VisualStudio.Abstractions.View;
 using PostSharp.VisualStudio.Package.Services.Configuration;
 using PostSharp.VisualStudio.Package.View.LearningHub;
@@ -46,7 +45,7 @@ namespace PostSharp.VisualStudio.Package.View.SetupWizard
 				// setup ends resumes them sooner.
 				this._toastNotificationPauseCookie = this._toastNotificationStatusService.PauseAll( TimeSpan.FromMinutes( 10 ) );
 
-				var mutableOptions = this.Options.GetEditable();
+				var mutableOptions = (IVsxSetupOptions) this.Options.GetEditable();
 				// The flag is saved now, before any solution opens, so the next start is not a
 				// first run. The closure below keeps the value read at the top.
 				mutableOptions.HasExecuted = true;
@@ -92,7 +91,7 @@ namespace PostSharp.VisualStudio.Package.View.SetupWizard
 			{
 				Task.Run(process!.ShowWelcomePageAfterFirstActivationAsync);
 
-				_ = Task.Run(() => LearningHubService!.ShowLearningHubToolWindowAsync(LearningHubPage.Overview));
+				_ = Task.Run(() => LearningHubService!.ShowLearningHubToolWindowAsync());
 
 				// Each framework is notified once, and only on a first run.
 				foreach (var aspectFramework in this.AspectFrameworks!)

@@ -1,4 +1,3 @@
-using PostSharp.Backstage.Extensibility;
 using PostSharp.Constraints;
 using PostSharp.Extensibility;
 using PostSharp.Patterns.Collections;
@@ -10,7 +9,6 @@ using PostSharp.Settings.Abstractions;
 using PostSharp.Settings.Licensing;
 using PostSharp.Settings.Utilities;
 using PostSharp.Settings.Wizard;
-using PostSharp.Settings.Wizard.Progress;
 using PostSharp.VisualStudio.Package.Services.Configuration;
 using PostSharp.VisualStudio.Abstractions.DependencyInjection;
 using System;
@@ -32,8 +30,13 @@ namespace PostSharp.VisualStudio.Package.View.SetupWizard
         private readonly ImportedServices _services;
 
         /// <summary>
-        /// Protected: only this class and subclasses build instances; the branch methods create
-        /// fresh instances with both page flags off to show just the remaining parts.
+        /// The setup of the extension: the welcome page on its first execution, then the licence choice.
+        /// </summary>
+        public SetupWizardProcess( bool isFirstExecution ) : this( isFirstExecution, true, null ) { }
+
+        /// <summary>
+        /// The branch methods create fresh instances with both page flags off to show just the
+        /// remaining parts.
         /// </summary>
         protected SetupWizardProcess(
             bool displayWelcomePage,
@@ -134,23 +137,25 @@ namespace PostSharp.VisualStudio.Package.View.SetupWizard
             // instead of blocking indefinitely.
             await this._services.WhenInitializedAsync( ApplicationClosingCancellation.Token );
 
+            var isPostSharp = productCode is ProductCode.PostSharp or ProductCode.PostSharpPurchased or ProductCode.PostSharpUltimate or ProductCode.PostSharpLicenseServer;
+
             // Without a product code, the stored product choice is left as it is.
             if ( productCode != default )
             {
                 ILearningHubOptions options = (ILearningHubOptions) this._services.LearningHubOptions.GetEditable();
 
-                // Any product code other than PostSharp is recorded as Metalama.
+                // The product codes of PostSharp's editions are recorded as PostSharp, the others as Metalama.
                 options.Product =
-                    productCode == ProductCode.PostSharp
+                    isPostSharp
                         ? LearningHubProduct.PostSharp
                         : LearningHubProduct.Metalama;
 
                 options.Save();
             }
 
-            // Without a product code, the Metalama registration manager is used, although no
-            // product choice is saved.
-            var managerProductCode = ( productCode != default ? productCode : ProductCode.Metalama );
+            // The registration manager is the one of the product of the edition. Without a product code, the
+            // Metalama registration manager is used, although no product choice is saved.
+            var managerProductCode = isPostSharp ? ProductCode.PostSharp : ProductCode.Metalama;
 
             // Single throws unless exactly one registration manager matches the product code,
             // whether none or several match.
@@ -179,7 +184,7 @@ namespace PostSharp.VisualStudio.Package.View.SetupWizard
             // LearningHubProduct member requires a case here.
             var urlSuffix = product switch
             {
-                LearningHubProduct.None => "vsx-after-installation",
+                LearningHubProduct.None or LearningHubProduct.Both => "vsx-after-installation",
                 LearningHubProduct.PostSharp => "vsx-after-installation-postsharp",
                 LearningHubProduct.Metalama => "vsx-after-installation-metalama",
                 _ => throw new NotImplementedException( $"Unknown product: {product}" )

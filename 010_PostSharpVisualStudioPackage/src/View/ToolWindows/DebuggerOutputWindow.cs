@@ -22,7 +22,7 @@ namespace PostSharp.VisualStudio.Package.View.ToolWindows
 
         private IVsOutputWindow? _outputWindow;
         private IVsOutputWindowPane? _debuggerPane;
-        private volatile CancellationTokenSource? _objectLifetimeCancellationTokenSource;
+        private volatile CancellationTokenSource? _objectLifetimeCancellationTokenSource = new();
 
         protected override Task InitializeAsync(CancellationToken cancellationToken)
         {

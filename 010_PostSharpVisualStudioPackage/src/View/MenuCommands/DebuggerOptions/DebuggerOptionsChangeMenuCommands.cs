@@ -18,6 +18,11 @@ namespace PostSharp.VisualStudio.Package.View.MenuCommands.DebuggerOptions
     {
         private readonly ImportedServices _services;
 
+        protected DebuggerOptionsChangeMenuCommandBase( int commandId ) : base( new System.ComponentModel.Design.CommandID( GuidList.GuidPostSharpPackageCmdSet, commandId ) )
+        {
+            this._services = new ImportedServices();
+        }
+
         /// <summary>
         /// Holds the imported debugger options apart from the command so the import can complete
         /// asynchronously after the command exists.
@@ -58,6 +63,8 @@ namespace PostSharp.VisualStudio.Package.View.MenuCommands.DebuggerOptions
     [Immutable]
     public sealed class PrettifyCallstackDebuggerMenuCommand : DebuggerOptionsChangeMenuCommandBase
     {
+        public PrettifyCallstackDebuggerMenuCommand() : base( VsPackageUI.AspectPackageCmdSet.cmdDebug_PrettifyCallStack ) { }
+
         protected override void OnInvoked(IDebuggerOptions options)
         {
             {
@@ -73,6 +80,8 @@ namespace PostSharp.VisualStudio.Package.View.MenuCommands.DebuggerOptions
     [Immutable]
     public sealed class ResetDebuggingOptionsMenuCommand : DebuggerOptionsChangeMenuCommandBase
     {
+        public ResetDebuggingOptionsMenuCommand() : base( VsPackageUI.AspectPackageCmdSet.cmdDebug_ResetDebuggingOptions ) { }
+
         protected override void OnInvoked(IDebuggerOptions options)
         {
             {
@@ -91,6 +100,8 @@ namespace PostSharp.VisualStudio.Package.View.MenuCommands.DebuggerOptions
     [Immutable]
     public sealed class StepIntoAspectsDebuggerMenuCommand : DebuggerOptionsChangeMenuCommandBase
     {
+        public StepIntoAspectsDebuggerMenuCommand() : base( VsPackageUI.AspectPackageCmdSet.cmdDebug_StepIntoAspects ) { }
+
         protected override void OnInvoked(IDebuggerOptions options)
         {
             {

@@ -17,6 +17,12 @@ namespace PostSharp.VisualStudio.Package.View.MenuCommands.Web
         /// </summary>
         [Child] private OpenWebBrowserMenuCommandHandler _handler = new OpenWebBrowserMenuCommandHandler( WebSite.PostSharp, Campaign.Website, Mediums.MenuCommand );
 
+        public OpenWebBrowserMenuCommand( int commandId, string url, string campaign, string? queryStringParameters = null )
+            : base( new System.ComponentModel.Design.CommandID( GuidList.GuidPostSharpPackageCmdSet, commandId ) )
+        {
+            this._handler = new OpenWebBrowserMenuCommandHandler( url, campaign, queryStringParameters );
+        }
+
         [MainThreadPerformanceMonitorAspect]
         protected override void OnInvoked()
         {
