@@ -5,6 +5,8 @@ using System.ComponentModel.Composition.Hosting;
 using System.ComponentModel.Composition.Primitives;
 using System.Linq;
 using System.Threading;
+using Microsoft.Win32;
+using PostSharp.VisualStudio.Abstractions.Options;
 using System.Reflection;
 using System.Threading.Tasks;
 using Microsoft.CodeAnalysis;
@@ -87,6 +89,28 @@ internal static class TestSupport
 
         return provider;
     }
+
+    /// <summary>The options store of the IDE: a registry key of the user, deleted at the end.</summary>
+    public sealed class TestOptionsService : IOptionsService, IDisposable
+    {
+        private readonly string _keyName = @"Software\PostSharpTests\Options-" + Guid.NewGuid();
+
+        public TestOptionsService() => this.RegistryKey = Registry.CurrentUser.CreateSubKey( this._keyName );
+
+        public RegistryKey? RegistryKey { get; }
+
+        public void ResetAll() { }
+
+        public void Dispose()
+        {
+            this.RegistryKey!.Dispose();
+            Registry.CurrentUser.DeleteSubKeyTree( this._keyName, false );
+        }
+    }
+
+    /// <summary>Runs the initialization of a service, as the aspect weaver would start it.</summary>
+    public static Task InitializeAsync( object service )
+        => (Task) service.GetType().GetMethod( "InitializeAsync", BindingFlags.Instance | BindingFlags.NonPublic )!.Invoke( service, new object[] { CancellationToken.None } );
 
     public static void SetImport<T>( object service, string propertyName, T value ) where T : class
     {

@@ -441,6 +441,24 @@ namespace PostSharp.Patterns.Collections
         public AdvisableCollection( IEnumerable<T> items ) : base( items ) { }
     }
 
+    /// <summary>Keyed collection whose changes the weaver can observe; here a plain keyed collection.</summary>
+    public abstract class AdvisableKeyedCollection<TKey, TItem> : System.Collections.ObjectModel.KeyedCollection<TKey, TItem>
+    {
+        public bool TryGetValue( TKey key, out TItem item )
+        {
+            if ( this.Contains( key ) )
+            {
+                item = this[key];
+
+                return true;
+            }
+
+            item = default!;
+
+            return false;
+        }
+    }
+
     /// <summary>Hash set whose changes the weaver can observe; here a plain hash set.</summary>
     public class AdvisableHashSet<T> : HashSet<T>
     {

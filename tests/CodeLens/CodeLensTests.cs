@@ -53,6 +53,10 @@ public class CodeLensTests
     {
         public ISolutionInfo? Solution => null;
 
+        public bool IsRefreshing => false;
+
+        public string? RefreshingReason => null;
+
         public event EventHandler? SolutionUpdated;
 
         public Task<ISolutionInfo> GetSolutionAsync( CancellationToken cancellationToken ) => throw new NotSupportedException();

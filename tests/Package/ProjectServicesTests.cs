@@ -19,37 +19,17 @@ namespace PostSharp.VisualStudio.Tests.Package;
 
 public class ProjectServicesTests
 {
-    private static Task InitializeAsync( object service )
-        => (Task) service.GetType().GetMethod( "InitializeAsync", BindingFlags.Instance | BindingFlags.NonPublic )!.Invoke( service, new object[] { CancellationToken.None } );
-
-    private sealed class TestOptionsService : IOptionsService, IDisposable
-    {
-        private readonly string _keyName = @"Software\PostSharpTests\Options-" + Guid.NewGuid();
-
-        public TestOptionsService() => this.RegistryKey = Registry.CurrentUser.CreateSubKey( this._keyName );
-
-        public RegistryKey? RegistryKey { get; }
-
-        public void ResetAll() { }
-
-        public void Dispose()
-        {
-            this.RegistryKey!.Dispose();
-            Registry.CurrentUser.DeleteSubKeyTree( this._keyName, false );
-        }
-    }
-
     [Fact]
     public async Task OptionsAreSavedToTheRegistryAndReadBack()
     {
         TestSupport.StartBackstage();
-        using var optionsService = new TestOptionsService();
+        using var optionsService = new TestSupport.TestOptionsService();
 
         async Task<AdvancedOptions> LoadAsync()
         {
             var loaded = new AdvancedOptions();
             TestSupport.SetImport<IOptionsService>( loaded, "OptionsService", optionsService );
-            await InitializeAsync( loaded );
+            await TestSupport.InitializeAsync( loaded );
             return loaded;
         }
 
@@ -82,7 +62,7 @@ public class ProjectServicesTests
         var provider = new LegacyGlobalBuildPropertiesProvider();
         TestSupport.SetImport( provider, "BuildEventsObserver", observer );
         TestSupport.SetImport<IReadOnlyList<IBuildPropertiesSource>>( provider, "BuildPropertiesSources", new IBuildPropertiesSource[] { new PostSharpVsxPresenceNotifier(), null! } );
-        await InitializeAsync( provider );
+        await TestSupport.InitializeAsync( provider );
 
         var cancel = 0;
         ( (IVsUpdateSolutionEvents) observer ).UpdateSolution_Begin( ref cancel );

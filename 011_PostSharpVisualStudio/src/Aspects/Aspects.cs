@@ -24,4 +24,12 @@ namespace PostSharp.VisualStudio.Aspects
             TraceUtility.TraceError( "Exception in {0}: {1}", args.Method, args.Exception );
         }
     }
+
+    /// <summary>
+    /// Aspect that runs an asynchronous method of a view in the host's main thread context, so that it can touch
+    /// the view after its awaits.
+    /// </summary>
+    public sealed class HostAttribute : MethodInterceptionAspect
+    {
+    }
 }

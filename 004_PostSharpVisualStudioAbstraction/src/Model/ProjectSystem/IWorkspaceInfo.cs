@@ -91,6 +91,11 @@ namespace PostSharp.VisualStudio.Abstractions.Model.ProjectSystem
         /// <summary>The solution, or null until it is loaded.</summary>
         ISolutionInfo? Solution { get; }
 
+        /// <summary>Whether the solution is being loaded or refreshed, and why.</summary>
+        bool IsRefreshing { get; }
+
+        string? RefreshingReason { get; }
+
         event EventHandler SolutionUpdated;
 
         Task<ISolutionInfo> GetSolutionAsync( CancellationToken cancellationToken );

@@ -3,28 +3,19 @@ using Microsoft;
 using Microsoft.VisualStudio.PlatformUI;
 using Microsoft.VisualStudio.Threading;
 using Microsoft.VisualStudio.Utilities;
-using PostSharp.Compiler.Settings;
 using PostSharp.Extensibility;
-using PostSharp.Extensions;
 using PostSharp.Patterns.Caching;
 using PostSharp.Patterns.Collections;
-using PostSharp.Patterns.Diagnostics.Backstage;
 using PostSharp.Patterns.Model;
 using PostSharp.Patterns.Threading;
 using PostSharp.Settings;
 using PostSharp.Settings.Abstractions;
-using PostSharp.Settings.Common;
 using PostSharp.Settings.ErrorHandling;
-using PostSharp.Settings.Panel;
 using PostSharp.Settings.Utilities;
 using PostSharp.VisualStudio.Abstractions.Model.Code;
 using PostSharp.VisualStudio.Abstractions.Model.ProjectSystem;
-using PostSharp.VisualStudio.Abstractions.Model.Spans;
 using PostSharp.VisualStudio.Abstractions.Services;
 using PostSharp.VisualStudio.Abstractions.Services.AspectFramework;
-using PostSharp.VisualStudio.Package.GraphService;
-using PostSharp.VisualStudio.Package.View.SqlSettingsPanel;
-using PostSharp.VisualStudio.Package.Workspaces;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -233,7 +224,7 @@ public sealed partial class AspectExplorerControl : UserControl, IDisposable
         }
     }
 
-    private Task NavigateToAsync(DeclarationInfo declaration)
+    internal Task NavigateToAsync(DeclarationInfo declaration)
     {
         // Usage is reported before navigation starts, whether or not navigation succeeds.
         SettingsServices.Instance.MetricsUtilities.ReportFeatureUsage("PostSharpExplorer.GoToDeclaration");

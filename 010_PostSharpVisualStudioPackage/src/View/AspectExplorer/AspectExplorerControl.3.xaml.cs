@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics.CodeAnalysis;
 using System.Windows;
 using System.Windows.Controls;
-using PostSharp.Compiler.Contracts;
 using PostSharp.Patterns.Model;
 using PostSharp.Patterns.Threading;
 using PostSharp.VisualStudio.Abstractions.DependencyInjection;
@@ -12,8 +11,6 @@ using PostSharp.VisualStudio.Abstractions.Options;
 using PostSharp.VisualStudio.Abstractions.Services;
 using PostSharp.VisualStudio.Abstractions.Services.Language;
 using PostSharp.VisualStudio.Abstractions.Threading;
-using PostSharp.VisualStudio.Backstage.Utilities;
-using PostSharp.VisualStudio.View.Code;
 
 namespace PostSharp.VisualStudio.Package.View.AspectExplorer
 {
@@ -53,6 +50,9 @@ namespace PostSharp.VisualStudio.Package.View.AspectExplorer
 
             [Import]
             public ILicensingService LicensingService { get; private set; }
+
+            public Metalama.Backstage.Diagnostics.ILogger Logger { get; } =
+                Metalama.Backstage.Diagnostics.TracingExtensions.GetLoggerFactory( Metalama.Backstage.Extensibility.BackstageServiceFactory.ServiceProvider ).GetLogger( "AspectExplorer" );
         }
     }
 }

@@ -9,25 +9,17 @@ using System.Windows.Documents;
 using System.Windows.Media.Effects;
 using PostSharp.VisualStudio.Aspects;
 using PostSharp.VisualStudio.Package.Services;
-using PostSharp.VisualStudio.Package.ViewModel;
-using PostSharp.VisualStudio.Package.ViewModel.Commands;
-using PostSharp.VisualStudio.Services;
-using PostSharp.VisualStudio.Shell.Aspects;
-using PostSharp.VisualStudio.Tracing;
 using PostSharp.Patterns.Model;
 using PostSharp.VisualStudio.Abstractions.DependencyInjection;
 using PostSharp.VisualStudio.Abstractions.Model.Code;
 using PostSharp.VisualStudio.Abstractions.Model.ProjectSystem;
 using PostSharp.VisualStudio.Abstractions.Services;
 using PostSharp.VisualStudio.Abstractions.Services.AspectFramework;
-using PostSharp.VisualStudio.Package.Services.Licensing;
 using PostSharp.Settings.ErrorHandling;
 using PostSharp.Settings;
 using PostSharp.Patterns.Threading;
 using PostSharp.VisualStudio.Abstractions.Model;
-using PostSharp.VisualStudio.Package.View.CodeForest;
 using PostSharp.Patterns.DynamicAdvising;
-using PostSharp.VisualStudio.View.AspectExplorer;
 
 // ReSharper disable CoVariantArrayConversion
 namespace PostSharp.VisualStudio.Package.View.AspectExplorer
@@ -116,9 +108,9 @@ namespace PostSharp.VisualStudio.Package.View.AspectExplorer
             this._affectedDeclarationsTreeViewModel.Root = null;
             var selectedNode = this._aspectTreeViewModel.SelectedNode;
 
-            // Only class nodes carry the declarations that an aspect class affects. Any other
-            // selection leaves the tree empty.
-            if ( selectedNode is { Kind: DeclarationKind.Class } )
+            // Only type nodes, which the builder makes for the aspect classes, carry the declarations
+            // that an aspect class affects. Any other selection leaves the tree empty.
+            if ( selectedNode is { Kind: DeclarationKind.Type } )
             {
                 CodeTreeViewModelBuilder builder =
                 new CodeTreeViewModelBuilder( this.Solution, this._services.LanguageService,

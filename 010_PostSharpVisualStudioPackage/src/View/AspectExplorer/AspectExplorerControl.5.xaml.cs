@@ -7,18 +7,13 @@ using PostSharp.Aspects;
 using PostSharp.Extensibility;
 using PostSharp.Patterns.Collections;
 using PostSharp.Patterns.Model;
-using PostSharp.Patterns.Recording;
 using PostSharp.Patterns.Threading;
 using PostSharp.VisualStudio.Abstractions;
 using PostSharp.VisualStudio.Abstractions.Model.Code;
 using PostSharp.VisualStudio.Abstractions.Model.ProjectSystem;
-using PostSharp.VisualStudio.Package.Editor;
-using PostSharp.VisualStudio.Package.View.Dialog;
 
 namespace PostSharp.VisualStudio.Package.View.AspectExplorer;
 
-[NotifyPropertyChanged]
-[ThreadAffine]
 public sealed partial class AspectExplorerControl : UserControl, IDisposable
 {
     private CodeTreeViewModel aspectTree;
@@ -44,15 +39,6 @@ public sealed partial class AspectExplorerControl : UserControl, IDisposable
     public string NoAspectInstancesText => this.GetAffectedDeclarationsMessage();
 
     private ISolutionInfo Solution => this.GetSolutionInfo();
-
-    /// <summary>
-    /// Reads and writes pass through helper methods and are never stored in a backing field here.
-    /// </summary>
-    private CodeTreeNodeViewModel SelectedNode
-    {
-        get => this.GetSelectedTreeNode();
-        set => this.SetSelectedTreeNode( value );
-    }
 
     public ICollection<DeclarationInfo> SelectedDeclarations => this.GetSelectedDeclarations();
 

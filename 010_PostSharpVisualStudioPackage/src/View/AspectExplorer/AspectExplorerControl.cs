@@ -193,7 +193,7 @@ namespace PostSharp.VisualStudio.Package.View.AspectExplorer
             // Options are applied before the first refresh so that the initial tree uses the
             // current grouping and filters.
             this.ApplyOptions();
-            this.InternalRefreshAsync();
+            this.UpdateAspectNodesAsync();
             // These flags are set after the refresh has been started, so a status query made in
             // between still reports that the control is initializing.
             this._isInitialized = true;
@@ -217,23 +217,23 @@ namespace PostSharp.VisualStudio.Package.View.AspectExplorer
             // rebuilding the trees for options that make no difference.
             if (this.ApplyOptions())
             {
-                this.InternalRefreshAsync();
+                this.UpdateAspectNodesAsync();
             }
         }
 
         private void OnSolutionUpdated(object? sender, EventArgs e)
         {
-            this.InternalRefreshAsync();
+            this.UpdateAspectNodesAsync();
         }
 
         private void OnAssemblyLoaded(string assemblyName)
         {
-            this.InternalRefreshAsync();
+            this.UpdateAspectNodesAsync();
         }
 
         private void OnAssemblyUnloaded(string assemblyName)
         {
-            this.InternalRefreshAsync();
+            this.UpdateAspectNodesAsync();
         }
     }
 }

@@ -5,7 +5,6 @@ using Microsoft.CodeAnalysis.CSharp;
 using Microsoft.VisualStudio.PlatformUI;
 using PostSharp.Patterns.Caching;
 using PostSharp.Patterns.Collections;
-using PostSharp.Patterns.Common;
 using PostSharp.Patterns.Model;
 using PostSharp.Patterns.Threading;
 using PostSharp.VisualStudio.Abstractions.Model.Code;
@@ -13,9 +12,6 @@ using PostSharp.VisualStudio.Abstractions.Model.ProjectSystem;
 using PostSharp.VisualStudio.Abstractions.Options;
 using PostSharp.VisualStudio.Abstractions.Services;
 using PostSharp.VisualStudio.Abstractions.Services.AspectFramework;
-using PostSharp.VisualStudio.Abstractions.Services.Licensing;
-using PostSharp.VisualStudio.Package.View.ViewModels;
-using PostSharp.VisualStudio.WorkStatus;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -32,8 +28,6 @@ namespace PostSharp.VisualStudio.Package.View.AspectExplorer
     /// <summary>
     /// Interaction logic for AspectExplorerControl.xaml
     /// </summary>
-    [NotifyPropertyChanged]
-    [ThreadAffine]
     public sealed partial class AspectExplorerControl : UserControl, IDisposable
     {
         [Reference]
@@ -51,8 +45,6 @@ namespace PostSharp.VisualStudio.Package.View.AspectExplorer
             // view's rendered height, truncated to whole units.
             treeView.LayoutUpdated += ( _, _ ) => viewModel.Height = (int) treeView.ActualHeight;
         }
-
-        private ISolutionInfo? Solution => this._services.VisualStudio.ActiveSolution;
 
         protected override void OnRenderSizeChanged( SizeChangedInfo sizeInfo )
         {
@@ -123,9 +115,6 @@ namespace PostSharp.VisualStudio.Package.View.AspectExplorer
         /// </summary>
         private bool IsRefreshing => this._workspaceInfo?.IsRefreshing == true || !this._isInitialized;
 
-        public string RefreshingReason => this._workspaceInfo?.RefreshingReason ??
-                                          PostSharpPackageResources.WorkspaceMessageRefreshingAspectExplorer;
-
         public Visibility ProgressBarVisibility => this.IsRefreshing ? Visibility.Visible : Visibility.Collapsed;
 
         public Visibility GridVisibility => this._areAspectsAvailable && this._isLicensed
@@ -141,12 +130,6 @@ namespace PostSharp.VisualStudio.Package.View.AspectExplorer
 
         public Visibility NoAspectInstancesVisibility => this.NoAspectInstancesText is not null ? Visibility.Visible : Visibility.Collapsed;
 
-        [SafeForDependencyAnalysis]
-        public string? NoAspectText { get; private set; }
-
-        [SafeForDependencyAnalysis]
-        public string? NoAspectInstancesText { get; private set; }
-
         /// <summary>
         /// Projects whose targets use no aspect framework are skipped; with no solution open the
         /// result is an empty set.
@@ -157,6 +140,7 @@ namespace PostSharp.VisualStudio.Package.View.AspectExplorer
 
         private void OnInitialized()
         {
+            this.InitializeServices();
         }
 
         private void OnLicensingChanged( object? sender, PropertyChangedEventArgs e )
@@ -165,18 +149,13 @@ namespace PostSharp.VisualStudio.Package.View.AspectExplorer
             this._isLicensed = this._services.LicensingService.IsLicensed;
             // The licence change may arrive on another thread; this refresh is started directly
             // rather than through the dispatcher, unlike the other handlers.
-            _ = this.InternalRefreshAsync();
+            _ = this.UpdateAspectNodesAsync();
         }
 
         private void SubscribeToSolutionEvents( ISolutionInfo solution )
         {
             solution.AspectClassesChanged += this.OnAspectClassesChanged;
             solution.AspectInstancesChanged += this.OnAspectInstancesChanged;
-        }
-
-        private void OnWorkspaceInfoPropertyChanged( object? sender, PropertyChangedEventArgs e )
-        {
-            _ = this.Dispatcher.RunAsync( this.InternalRefreshAsync );
         }
 
         private bool ApplyOptions()
@@ -203,195 +182,19 @@ namespace PostSharp.VisualStudio.Package.View.AspectExplorer
             return optionsHaveChanged;
         }
 
-        private void OnOptionsChanged( object? sender, EventArgs e )
-        {
-            _ = this.Dispatcher.RunAsync( this.InternalRefreshAsync );
-        }
-
-        [SafeForDependencyAnalysis]
-        public ICollection<DeclarationInfo> SelectedDeclarations { get; private set; } = Array.Empty<DeclarationInfo>();
-
         [Reference]
         internal CodeTreeNodeViewModel? SelectedNode { get; private set; }
 
-        private void OnSolutionUpdated( object? sender, EventArgs e )
-        {
-            _ = this.Dispatcher.RunAsync( this.InternalRefreshAsync );
-        }
-
         private void OnAspectClassesChanged( string assemblyName )
         {
-            _ = this.Dispatcher.RunAsync( this.InternalRefreshAsync );
+            _ = this.Dispatcher.RunAsync( this.UpdateAspectNodesAsync );
         }
 
         private void OnAspectInstancesChanged( string assemblyName )
         {
-            _ = this.Dispatcher.RunAsync( this.InternalRefreshAsync );
+            _ = this.Dispatcher.RunAsync( this.UpdateAspectNodesAsync );
         }
 
-        private async Task InternalRefreshAsync()
-        {
-            // Set before the reentrancy check, so IsRefreshing stops reporting true for an
-            // uninitialized control as soon as the first refresh is requested, even if that
-            // refresh then returns early.
-            this._isInitialized = true;
-
-            // A non-null source that has not been cancelled means a refresh is already under way,
-            // so this call returns without starting a second one. The source is only reset to null
-            // after a full pass, so an early return below leaves it set and blocks later refreshes
-            // until it is cancelled.
-            if ( this._cancellationTokenSource != null && !this._cancellationTokenSource.Token.IsCancellationRequested )
-            {
-                // We are reentering. Do nothing.
-                return;
-            }
-
-            try
-            {
-                this._cancellationTokenSource = new CancellationTokenSource();
-
-                if ( !this._services.LicensingService.IsLicensed )
-                {
-                    NoAspectText = PostSharpPackageResources.AspectExplorerMessageNoLicense;
-                    NoAspectInstancesText = null;
-                }
-                else if ( this.Solution == null )
-                {
-                    NoAspectText = PostSharpPackageResources.AspectExplorerMessageNoSolution;
-                    NoAspectInstancesText = null;
-                }
-                else
-                {
-                    var projectTypes = this.Solution.GetProjectTypes();
-
-                    if ( projectTypes.Contains( ProjectType.Postsharp ) || projectTypes.Contains( ProjectType.Metalama ) )
-                    {
-                        var workspace = await this.Solution.GetWorkspaceAsync();
-
-                        // The workspace is awaited, so the source may have been cancelled
-                        // meanwhile; in that case no events are rewired and the view is left as it
-                        // was.
-                        if ( this._cancellationTokenSource.IsCancellationRequested )
-                        {
-                            return;
-                        }
-
-                        // Manage the events.
-                        if ( this._workspaceInfo != null )
-                        {
-                            // Unhook the previous workspace before replacing it, otherwise each
-                            // refresh would add another handler and the old workspace would keep
-                            // raising refreshes on this control.
-                            this._workspaceInfo.PropertyChanged -= this.OnWorkspaceInfoPropertyChanged;
-                        }
-
-                        this._workspaceInfo = workspace;
-                        workspace.PropertyChanged += this.OnWorkspaceInfoPropertyChanged;
-                        // Solution events are added on every pass that reaches here without a
-                        // matching removal, so repeated refreshes can attach the same handlers
-                        // more than once.
-                        this.SubscribeToSolutionEvents( workspace.Solution );
-
-                        // A specific refresh only reapplies sort and grouping options and leaves
-                        // the trees and messages untouched.
-                        if ( workspace.RefreshType == RefreshType.Specific )
-                        {
-                            // The loading was not intended to be visible to the user, for example for just updating
-                            // options in this window. Do not change the view.
-                            this.ApplyOptions();
-
-                            return;
-                        }
-                        else if ( workspace.IsRefreshing )
-                        {
-                            return;
-                        }
-
-                        // Fill information.
-                        if ( !workspace.Solution.AspectInstances.Any() )
-                        {
-                            this._aspectTreeViewModel.Root = null;
-                            this._affectedDeclarationsTreeViewModel.Root = null;
-
-                            // Aspect classes alone are not enough; at least one project must use
-                            // an aspect framework that the discovery service supports, otherwise
-                            // the window shows the no-aspect message instead of the no-instance
-                            // message.
-                            if ( !workspace.Solution.AspectClasses.Any()
-                                 || !this.GetUsedFrameworks().Intersect( this._services.AspectFrameworkDiscoveryService.SupportedFrameworks ).Any() )
-                            {
-                                this.NoAspectText = PostSharpPackageResources.AspectExplorerMessageNoAspect;
-                                this.NoAspectInstancesText = null;
-                                this._areAspectsAvailable = false;
-                            }
-                            else
-                            {
-                                this.NoAspectText = null;
-                                this.NoAspectInstancesText = PostSharpPackageResources.AspectExplorerMessageNoAspectInstanceInSolution;
-                                this._areAspectsAvailable = true;
-                            }
-                        }
-                        else
-                        {
-                            this.NoAspectText = null;
-                            this.NoAspectInstancesText = null;
-                            this._areAspectsAvailable = true;
-
-                            // Clear the selection on the old tree before replacing its root, so
-                            // the selected-node state does not carry over into the rebuilt tree.
-                            var selectedNode = this._aspectTreeViewModel.Root?.GetSelectedNode();
-
-                            if ( selectedNode != null )
-                            {
-                                selectedNode.IsSelected = false;
-                            }
-
-                            this._aspectTreeViewModel.Grouping = AspectGrouping.ByAspect;
-                            this._aspectTreeViewModel.SortOrder = AspectTreeSortOrder.BySortKey;
-                            this._aspectTreeViewModel.Root = new AspectRootNodeViewModel( this._aspectTreeViewModel );
-                            this._aspectTreeViewModel.Root.IsExpanded = true;
-                        }
-
-                        this._affectedDeclarationsTreeViewModel.Grouping = AspectGrouping.None;
-                        this._affectedDeclarationsTreeViewModel.SortOrder = AspectTreeSortOrder.BySortKey;
-
-                        // The lower tree is rebuilt only if it already had a root; when it is null
-                        // it stays empty until a node is selected in the upper tree.
-                        if ( this._affectedDeclarationsTreeViewModel.Root != null )
-                        {
-                            this._affectedDeclarationsTreeViewModel.Root = new CodeRootNodeViewModel( this._affectedDeclarationsTreeViewModel );
-                        }
-
-                        // Reached only after a complete pass; clearing the source here is what
-                        // allows the next refresh to proceed.
-                        this._cancellationTokenSource = null;
-                    }
-                    else
-                    {
-                        this.NoAspectText = PostSharpPackageResources.AspectExplorerMessageNoPostSharpProject;
-                        this.NoAspectInstancesText = null;
-                    }
-                }
-            }
-            catch ( Exception ex )
-            {
-                this._services.Logger.Error?.Log( $"An error occured while filling the Aspect Details: {ex}" );
-
-                try
-                {
-                    // Failures while reporting or resetting are caught separately, so an error in
-                    // the recovery path is logged rather than escaping this fire-and-forget task.
-                    _ = this._services.WorkStatus.ReportEvent( Source.AspectExplorer, WorkStatus.Status.Failed );
-                    this._aspectTreeViewModel.Root = null;
-                    this._affectedDeclarationsTreeViewModel.Root = null;
-                }
-                catch ( Exception ex2 )
-                {
-                    this._services.Logger.Error?.Log( $"An error occured while resetting the Aspect Details: {ex2}" );
-                }
-            }
-        }
-        
         private void OnUpperTreeViewSelectedItemChanged(object sender, RoutedPropertyChangedEventArgs<object> e)
         {
             try

@@ -20,6 +20,14 @@ public sealed class AspectExplorerOptionsMenuCommand : DynamicMenuCommandBase
 
         private readonly ImportedServices _services;
 
+        public AspectExplorerOptionsMenuCommand( int commandId, ExecuteCommandHandler execute, GetCommandStatusHandler getStatus )
+            : base( new CommandID( GuidList.GuidPostSharpPackageCmdSet, commandId ) )
+        {
+            this._execute = execute;
+            this._getStatus = getStatus;
+            this._services = new ImportedServices();
+        }
+
         protected override void OnInvoked( object sender, EventArgs e )
         {
             // Before the imported services finish initializing, a click does nothing and no

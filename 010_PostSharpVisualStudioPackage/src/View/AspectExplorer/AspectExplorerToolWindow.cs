@@ -137,7 +137,7 @@ namespace PostSharp.VisualStudio.Package.View.AspectExplorer
             // This command ID is built explicitly in the package command set rather than passed as
             // a bare number.
             menuCommandService.BindCommand(
-                new StartUiProgramMenuCommand( new CommandID( GuidList.GuidPostSharpPackagePkg, 549 ),
+                new StartUiProgramMenuCommand( new CommandID( GuidList.GuidPostSharpPackageCmdSet, 549 ),
                     "/license", false ) );
 
             menuCommandService.BindCommand( new OpenWebBrowserMenuCommand( 

@@ -78,6 +78,11 @@ namespace PostSharp.VisualStudio.Package.View.AspectExplorer
                     break;
 
                 case CodeGrouping.None:
+                case CodeGrouping.Flat:
+                case CodeGrouping.Source:
+                case CodeGrouping.Target:
+                case CodeGrouping.SourceThenTarget:
+                case CodeGrouping.TargetThenSource:
                     this._groupByNamespace = false;
                     this._groupByProject = false;
                     this._groupByType = false;
@@ -85,6 +90,7 @@ namespace PostSharp.VisualStudio.Package.View.AspectExplorer
                     break;
 
                 case CodeGrouping.Project:
+                case CodeGrouping.DeclarationKindProject:
                     this._groupByNamespace = false;
                     this._groupByProject = true;
                     this._groupByType = false;
@@ -233,7 +239,7 @@ namespace PostSharp.VisualStudio.Package.View.AspectExplorer
             void ExpandNodes( CodeTreeNodeViewModel parentNode, int level )
             {
                 parentNode.IsExpanded = true;
-                if ( level < expandLevel )
+                if ( level + 1 < expandLevel )
                 {
                     foreach ( var node in parentNode.Children )
                     {
