@@ -83,7 +83,6 @@ namespace PostSharp.VisualStudio.Package
             mcs.BindCommand( new StepIntoAspectsDebuggerMenuCommand() );
             mcs.BindCommand( new ResetDebuggingOptionsMenuCommand() );
             mcs.BindCommand( new ShowOptionPageCommand<LicensingOptionsPage>( VsPackageUI.AspectPackageCmdSet.cmdNavigateToOptions ) );
-            mcs.BindCommand( new StartUiProgramMenuCommand( new CommandID( GuidList.GuidPostSharpPackageCmdSet, VsPackageUI.AspectPackageCmdSet.cmdAET_RegisterLicense ), "/license", false ) );
             mcs.BindCommand( new OpenWebBrowserMenuCommand( VsPackageUI.AspectPackageCmdSet.cmdOpenDocumentationPage, Links.GeneralDocumentation, "MainMenu" ) );
             mcs.BindCommand( new OpenWebBrowserMenuCommand( VsPackageUI.AspectPackageCmdSet.cmdOpenBlog, Links.Blog, "MainMenu" ) );
             mcs.BindCommand( new OpenWebBrowserMenuCommand( VsPackageUI.AspectPackageCmdSet.cmdOpenCommercialSupport, Links.CommercialSupport, "MainMenu" ) );
