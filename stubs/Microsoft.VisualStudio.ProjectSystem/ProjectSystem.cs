@@ -84,6 +84,27 @@ namespace Microsoft.VisualStudio.ProjectSystem.Properties
     }
 }
 
+namespace Microsoft.VisualStudio.ProjectSystem.VS.Properties
+{
+    /// <summary>A page of the project designer.</summary>
+    public interface IPageMetadata
+    {
+        string Name { get; }
+
+        Guid PageGuid { get; }
+
+        int PageOrder { get; }
+
+        bool HasConfigurationCondition { get; }
+    }
+
+    /// <summary>Exported by the extensions that add pages to the project designer of the projects they apply to.</summary>
+    public interface IVsProjectDesignerPageProvider
+    {
+        Task<IReadOnlyCollection<IPageMetadata>> GetPagesAsync();
+    }
+}
+
 namespace Microsoft.VisualStudio.ProjectSystem.Build
 {
     /// <summary>Exports a provider of global properties for the builds of the projects it applies to.</summary>

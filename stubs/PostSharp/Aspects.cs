@@ -345,8 +345,12 @@ namespace PostSharp.Aspects.Internals
     using PostSharp.Reflection;
 
     /// <summary>Woven access to a field or property, without the aspects.</summary>
-    public abstract class LocationBinding<T> : ILocationBinding<T>
+    public abstract class LocationBinding<T> : ILocationBinding<T>, ILocationBinding
     {
+        object? ILocationBinding.GetValue( ref object? instance, Arguments index ) => this.GetValue( ref instance!, index, null! );
+
+        void ILocationBinding.SetValue( ref object? instance, Arguments index, object? value ) => this.SetValue( ref instance!, index, (T) value!, null! );
+
         public abstract DeclarationIdentifier DeclarationIdentifier { get; }
 
         public abstract LocationInfo LocationInfo { get; }

@@ -18,10 +18,24 @@ namespace PostSharp.Extensibility
 
     public enum MulticastInheritance { None, Strict, Multicast }
 
+    /// <summary>The characteristics of the declarations a multicast attribute targets, in groups; an empty group means any.</summary>
     [Flags]
-    public enum MulticastAttributes { Default = 0, Public = 1, Protected = 2, Internal = 4, Private = 8, Static = 16, Instance = 32, All = 63 }
+    public enum MulticastAttributes
+    {
+        Default = 0,
+        Private = 1 << 0, Protected = 1 << 1, Internal = 1 << 2, InternalOrProtected = 1 << 3, Public = 1 << 4,
+        AnyVisibility = Private | Protected | Internal | InternalOrProtected | Public,
+        Static = 1 << 5, Instance = 1 << 6, AnyScope = Static | Instance,
+        Abstract = 1 << 7, NonAbstract = 1 << 8, AnyAbstraction = Abstract | NonAbstract,
+        Virtual = 1 << 9, NonVirtual = 1 << 10, AnyVirtuality = Virtual | NonVirtual,
+        Managed = 1 << 11, External = 1 << 12, AnyImplementation = Managed | External,
+        Literal = 1 << 13, NonLiteral = 1 << 14, AnyLiterality = Literal | NonLiteral,
+        CompilerGenerated = 1 << 15, UserGenerated = 1 << 16, AnyGeneration = CompilerGenerated | UserGenerated,
+        InParameter = 1 << 17, OutParameter = 1 << 18, RefParameter = 1 << 19, AnyParameter = InParameter | OutParameter | RefParameter,
+        All = AnyVisibility | AnyScope | AnyAbstraction | AnyVirtuality | AnyImplementation | AnyLiterality | AnyGeneration | AnyParameter
+    }
 
-    public enum SeverityType { None, Verbose, ImportantInfo, CommandLine, Information, Warning, Error, Fatal }
+    public enum SeverityType { None, Verbose, Info, ImportantInfo, CommandLine, Warning, Error, Fatal }
 
     /// <summary>Base of every attribute that the weaver can multicast to several targets.</summary>
     public abstract class MulticastAttribute : Attribute
@@ -67,6 +81,8 @@ namespace PostSharp.Extensibility
     public sealed class HasInheritedAttributeAttribute : Attribute
     {
         public HasInheritedAttributeAttribute( long[] ids ) => this.Ids = ids;
+
+        public HasInheritedAttributeAttribute() => this.Ids = Array.Empty<long>();
 
         public long[] Ids { get; }
     }
@@ -206,6 +222,42 @@ namespace PostSharp.Sdk.User
         private const string _keyName = @"Software\PostSharp\UserSettings";
         private const string _latestStartedVsxVersion = "LatestStartedVsxVersion";
 
+        /// <summary>The present time, as the settings compare it with the times they keep.</summary>
+        public static DateTime GetCurrentDateTime() => DateTime.UtcNow;
+
+        /// <summary>When the user was last told that a symbol file could not be read.</summary>
+        public static DateTime LastSymbolFileErrorTime
+        {
+            get => DateTime.TryParse( GetValue( nameof(LastSymbolFileErrorTime) ), System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.RoundtripKind, out var time ) ? time : DateTime.MinValue;
+            set => SetValue( nameof(LastSymbolFileErrorTime), value.ToString( "o", System.Globalization.CultureInfo.InvariantCulture ) );
+        }
+
+        public static bool VsxWelcomePageDisplayed
+        {
+            get => GetValue( nameof(VsxWelcomePageDisplayed) ) == bool.TrueString;
+            set => SetValue( nameof(VsxWelcomePageDisplayed), value.ToString() );
+        }
+
+        /// <summary>Whether the build shows the copyright notices of the aspect framework.</summary>
+        public static bool DisplayCopyrightNotices
+        {
+            get => GetValue( nameof(DisplayCopyrightNotices) ) != bool.FalseString;
+            set => SetValue( nameof(DisplayCopyrightNotices), value.ToString() );
+        }
+
+        private static string? GetValue( string name )
+        {
+            using var key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey( _keyName );
+
+            return key?.GetValue( name ) as string;
+        }
+
+        private static void SetValue( string name, string value )
+        {
+            using var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey( _keyName );
+            key.SetValue( name, value );
+        }
+
         public static Version? LatestStartedVsxVersion
         {
             get
@@ -264,5 +316,85 @@ namespace PostSharp.Platform
         public void DeleteValue( string name, bool throwOnMissingValue ) => this._key.DeleteValue( name, throwOnMissingValue );
 
         public void Close() => this._key.Close();
+    }
+}
+
+namespace PostSharp.Sdk.Extensibility.Licensing
+{
+    using System.Collections.Generic;
+
+    // Stand-in for the aspect framework's licence managers. The licence keys and their checks belong to the
+    // framework and are not rebuilt: no licence is ever found, and a key handed in is never accepted.
+
+    public enum LicenseType { Community, Evaluation, Professional, Ultimate }
+
+    [Flags]
+    public enum LicenseSource { None = 0, Registry = 1, Configuration = 2 }
+
+    public sealed class License
+    {
+        private License( LicenseType licenseType ) => this.LicenseType = licenseType;
+
+        public LicenseType LicenseType { get; }
+    }
+
+    /// <summary>A licence as the user or a project registered it.</summary>
+    public sealed class LicenseConfiguration
+    {
+        public License? License { get; }
+    }
+
+    /// <summary>The licences of the user.</summary>
+    public class SharedUserLicenseManager : IDisposable
+    {
+        private readonly List<LicenseConfiguration> _userLicenses = new();
+
+        public IReadOnlyList<LicenseConfiguration> UserLicenses => this._userLicenses;
+
+        /// <summary>Raised when the user's licences change.</summary>
+        public event EventHandler? Changed;
+
+        /// <summary>Loads the licences that the user registered: none is found.</summary>
+        public void LoadUserLicenses() => this._userLicenses.Clear();
+
+        /// <summary>Loads licences from keys: no key is accepted.</summary>
+        public void LoadUserLicenses( string[] licenseKeys, LicenseSource source, string sourceDescription, string? sourceFile )
+            => this._userLicenses.Clear();
+
+        public void Dispose() { }
+    }
+
+    /// <summary>The licence manager of the process, and the shared manager of the user's licences.</summary>
+    public class LocalUserLicenseManager
+    {
+        public static LocalUserLicenseManager Instance { get; private set; } = null!;
+
+        public SharedUserLicenseManager CurrentSharedManager { get; } = new();
+
+        public static void InitializeDirect<T>() where T : LocalUserLicenseManager, new() => Instance ??= new T();
+    }
+}
+
+namespace PostSharp.Sdk.Collections
+{
+    using System.Collections.Generic;
+
+    /// <summary>A dictionary that maps each key to the values added under it.</summary>
+    public class MultiDictionary<TKey, TValue>
+    {
+        private readonly Dictionary<TKey, List<TValue>> _values = new();
+
+        public void Add( TKey key, TValue value )
+        {
+            if ( !this._values.TryGetValue( key, out var values ) )
+            {
+                this._values[key] = values = new List<TValue>();
+            }
+
+            values.Add( value );
+        }
+
+        /// <summary>The values added under the key, or null when none was.</summary>
+        public IEnumerable<TValue>? this[ TKey key ] => this._values.TryGetValue( key, out var values ) ? values : null;
     }
 }

@@ -205,6 +205,28 @@ namespace PostSharp.Patterns.Model
         public AggregatableAttribute __GetCanonicalAggregatableAttribute() => this;
 
         public virtual void OnInstanceConstructed() { }
+
+        // The methods of the woven class that the weaver hands to the aspect, and the bindings of its children.
+        public Func<ChildVisitor, ChildVisitorOptions, object?, bool>? VisitChildrenBaseMethod { get; set; }
+        public Func<ChildVisitor, ChildVisitorOptions, object?, bool>? VisitChildrenVirtualMethod { get; set; }
+        public Action? OnParentChangedBaseMethod { get; set; }
+        public Action? OnParentChangedMethod { get; set; }
+        public Action<AncestorChangedEventArgs>? OnAncestorChangedMethod { get; set; }
+        public Action<object?, ChildInfo>? OnChildAttachedMethod { get; set; }
+        public Action<object?, ChildInfo>? OnChildDetachedMethod { get; set; }
+        public Func<AggregatableAttribute>? __GetCanonicalAggregatableAttributeMethod { get; set; }
+        public List<ILocationBinding>? ChildrenBindings { get; set; }
+
+        public void RuntimeInitializeInstance( Aspects.Advices.AspectInitializationReason reason ) { }
+
+        public void OnAspectsInitialized( Aspects.Advices.AspectInitializationReason reason ) { }
+
+        /// <summary>Woven where a child field or property is set: the value is stored through the binding.</summary>
+        public void OnSetValue<T>( Aspects.Internals.LocationBinding<T> binding, T value, Reflection.DeclarationIdentifier declaration )
+        {
+            var instance = this.Instance!;
+            binding.SetValue( ref instance, Aspects.Arguments.Empty, value, null! );
+        }
     }
 
     /// <summary>Base of the aspects that need their class to be aggregatable.</summary>
@@ -213,6 +235,14 @@ namespace PostSharp.Patterns.Model
         public virtual void OnChildAttached( object child, ChildInfo childInfo ) { }
 
         public virtual void OnInstanceConstructed() { }
+
+        // The methods of the woven class that the weaver hands to the aspect.
+        public Action<object?, ChildInfo>? OnChildAttachedBaseMethod { get; set; }
+        public Func<ChildVisitor, ChildVisitorOptions, object?, bool>? VisitChildrenMethod { get; set; }
+
+        public void InitializeAspectInstance( Aspects.Advices.AspectInitializationReason reason ) { }
+
+        public void OnAspectsInitialized( Aspects.Advices.AspectInitializationReason reason ) { }
     }
 
     /// <summary>Raises the change notification of a property by hand, for what the weaver does not see.</summary>
@@ -243,6 +273,31 @@ namespace PostSharp.Patterns.Model
 
 namespace PostSharp.Patterns.Threading
 {
+    /// <summary>Marks a member that may be read from any thread without the threading model's checks.</summary>
+    [AttributeUsage( AttributeTargets.All )]
+    public sealed class SafeForIntrospectionAttribute : Attribute
+    {
+    }
+
+    /// <summary>Runs the calls that are made to an object.</summary>
+    public interface IDispatcher
+    {
+    }
+
+    /// <summary>
+    /// The dispatcher of an actor. The weaver, which queues the calls of an actor, is not rebuilt: calls run at
+    /// once, so the queue is always empty.
+    /// </summary>
+    public abstract class ActorDispatcher : IDispatcher
+    {
+        protected bool IsQueueEmpty => true;
+
+        /// <summary>Called when the last queued call has run.</summary>
+        protected virtual void OnQueueEmpty()
+        {
+        }
+    }
+
     public interface IConcurrencyController
     {
     }
@@ -291,9 +346,22 @@ namespace PostSharp.Patterns.Threading
         public object? QueryInterface( Type type ) => type.IsInstanceOfType( this.Instance ) ? this.Instance : type.IsInstanceOfType( this ) ? this : null;
 
         public T QueryInterface<T>() where T : class => (T) this.QueryInterface( typeof(T) )!;
+
+        // The methods of the woven class that the weaver hands to the aspect.
+        public Func<ThreadAwareAttribute>? __GetThreadAwareImplMethodBase { get; set; }
+        public Func<ThreadAwareAttribute>? __GetThreadAwareImplMethod { get; set; }
+        public Func<Type?, object?>? BaseQueryInterface { get; set; }
+        public Func<Type?, object?>? QueryInterfaceMethod { get; set; }
+        public Action? BaseFinalizeMethod { get; set; }
+        public Action? OnParentChangedMethod { get; set; }
     }
 
-    public sealed class ImmutableAttribute : ThreadAwareAttribute { }
+    /// <summary>Base of the threading models whose objects cannot be changed from another thread.</summary>
+    public abstract class ReadOnlyThreadAwareAttribute : ThreadAwareAttribute
+    {
+    }
+
+    public sealed class ImmutableAttribute : ReadOnlyThreadAwareAttribute { }
 
     public enum ObjectAccessLevel { None, Read, UpgradeableRead, Write }
 

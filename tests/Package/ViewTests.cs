@@ -31,6 +31,16 @@ public class ViewTests
         public ProjectId RoslynProjectId => null!;
 
         public IAspectFramework AspectFramework => null!;
+
+        public ISolutionInfo Solution => null!;
+
+        public string? OutputPath => null;
+
+        public PostSharp.VisualStudio.Abstractions.Services.Dependencies.LibraryCompatibilitySet CompatibleFrameworks => null!;
+
+        public bool TryGetResolvedProjectReference( string assemblyName, out ResolvedAssemblyReference reference ) => throw new NotSupportedException();
+
+        public ValueTask<bool> ExecuteReadAsync( Func<Microsoft.Build.Evaluation.Project, bool> read ) => throw new NotSupportedException();
     }
 
     [Fact]

@@ -109,6 +109,13 @@ namespace PostSharp.VisualStudio.SollaRen.DataSources
             return await GetAspectInstancesAsync(aspectClass, cancellationToken);
         }
 
+        /// <summary>
+        /// The instances of the aspect class that the symbol file of this project applies.
+        /// </summary>
+        private Task<IEnumerable<IAspectInstance>> GetAspectInstancesAsync( TypeDeclarationInfo aspectClass, CancellationToken cancellationToken )
+            => Task.FromResult<IEnumerable<IAspectInstance>>(
+                this._aspectsAppliedByProject.Select( t => t.AspectInstance ).Where( i => i.Aspect.AspectDeclaration.Equals( aspectClass ) ).Distinct().ToList() );
+
         private Task<IEnumerable<TypeDeclarationInfo>> GetAspectClassesAsync(CancellationToken cancellationToken)
         {
             // Lists aspects of the whole solution, not only those of this project; the query is

@@ -3,7 +3,6 @@ using PostSharp.Patterns.DynamicAdvising;
 using PostSharp.Patterns.Model;
 using PostSharp.Patterns.Threading;
 using PostSharp.Settings;
-using PostSharp.VisualStudio.Abstractions.Model.Aspects;
 using PostSharp.VisualStudio.Abstractions.Model.ProjectSystem;
 using System;
 using System.IO;

@@ -1,15 +1,11 @@
 using PostSharp.Extensibility;
 using PostSharp.Sdk;
-using PostSharp.Sdk.CodeModel;
-using PostSharp.Sdk.CodeModel.TypeSignatures;
-using PostSharp.Sdk.Collections;
 using PostSharp.Sdk.User;
 using PostSharp.Settings;
 using PostSharp.VisualStudio.Abstractions.Model.Code;
 using PostSharp.VisualStudio.Abstractions.Model.ProjectSystem;
 using PostSharp.VisualStudio.Abstractions.Utils;
 using PostSharp.VisualStudio.SollaRen.Model.Aspects;
-using PostSharp.Patterns.Aggregation;
 using PostSharp.Patterns.Collections;
 using PostSharp.Patterns.Contracts;
 using PostSharp.Patterns.Model;
@@ -86,6 +82,15 @@ namespace PostSharp.VisualStudio.SollaRen.DataSources
             private CancellationToken _cancellationToken;
 
             [Reference] private readonly DeclarationParserNameTable _xmlReaderNameTable;
+
+            /// <param name="nameTable">The table in which the names of the declarations are interned.</param>
+            public Impl( NameTable nameTable ) : base( nameTable )
+            {
+                this._xmlReaderNameTable = new DeclarationParserNameTable();
+
+                // The highest version of the symbol file schema that this parser reads.
+                this._maximalSupportedSchemaVersion = 1;
+            }
 
             [Reference]
             public ProjectAspectInfo ProjectInfo { get; private set; }
@@ -196,13 +201,13 @@ namespace PostSharp.VisualStudio.SollaRen.DataSources
                     if ( Version.TryParse( this._reader.GetAttribute( this._xmlReaderNameTable.PostSharpVersion ), out Version requiredVersion ) )
                     {
                         message = string.Format( "The current version PostSharp Tools for Visual Studio ({1}) is not compatible with the version of the PostSharp compiler used in this solution. " +
-                                                 "Please update" +
+                                                 "Please update " +
                                                  "PostSharp Tools for Visual Studio to version {0} or later.", requiredVersion.ToString( 3 ), ApplicationInfo.Version.ToString( 3 ) );
                     }
                     else
                     {
                         message = string.Format( "The current version PostSharp Tools for Visual Studio ({0}) is not compatible with the version of the PostSharp compiler used in this solution. " +
-                                                 "Please updatePostSharp Tools for Visual Studio to the latest version.",
+                                                 "Please update PostSharp Tools for Visual Studio to the latest version.",
                             ApplicationInfo.Version.ToString( 3 ) );
                     }
 

@@ -2,7 +2,6 @@ using Microsoft.VisualStudio.Shell;
 using PostSharp.VisualStudio.Abstractions.DependencyInjection;
 using PostSharp.VisualStudio.SollaRen.DataSources;
 using PostSharp.VisualStudio.SollaRen.Facade;
-using PostSharp.VisualStudio.SollaRen.Infrastructure;
 using System;
 using System.ComponentModel.Composition;
 

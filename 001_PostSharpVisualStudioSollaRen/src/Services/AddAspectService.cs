@@ -20,10 +20,10 @@ namespace PostSharp.VisualStudio.SollaRen.Services
     internal class AddAspectService : IAddAspectService
     {
         [Import]
-        private AsyncRef<QuickActionProvider> QuickActionProvider { get; set; } = null!;
+        private AsyncRef<QuickActionProvider> QuickActionProvider { get; set; }
 
         [Import]
-        private AsyncRef<RoslynContextFactory> ContextFactory { get; set; } = null!;
+        private AsyncRef<RoslynContextFactory> ContextFactory { get; set; }
 
         public bool CanAddAspectToCaretPosition(Microsoft.VisualStudio.Text.Editor.IWpfTextView view, RoslynDocumentInfo documentContext)
         {

@@ -1,5 +1,4 @@
 using PostSharp.Patterns.Contracts;
-using PostSharp.Patterns.Diagnostics;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

@@ -31,6 +31,40 @@ internal partial class RoslynContext : QuickAction.QuickActionContext, IEquatabl
 
     public LanguageAdapter LanguageAdapter => ((RoslynCodeElement) CodeElement).LanguageAdapter;
 
+    public Compilation Compilation => this._semanticModel.Compilation;
+
+    /// <summary>
+    /// The context of a declaration of a document, for the projects that the document belongs to.
+    /// </summary>
+    internal RoslynContext( ISymbol symbol, SyntaxNode syntaxNode, SemanticModel semanticModel, Document? document, ImmutableList<IProjectInfo> projects,
+        ISolutionInfo solution, string language, QuickAction.QuickActionEvaluationCache? cache, ILanguageService languageService )
+        : base( new RoslynCodeElement( symbol, syntaxNode, document!, languageService ), cache!, projects, solution, language )
+    {
+        this.Symbol = symbol;
+        this.SyntaxNode = syntaxNode;
+        this._semanticModel = semanticModel;
+        this.Document = document!;
+        this._languageService = languageService;
+        this._roslynSolution = document?.Project.Solution!;
+    }
+
+    /// <summary>
+    /// The context of a declaration of a document, for no project: the context of a declaring type.
+    /// </summary>
+    internal RoslynContext( ISymbol symbol, SyntaxNode syntaxNode, SemanticModel semanticModel, Document document, QuickAction.QuickActionEvaluationCache? cache, ILanguageService languageService )
+        : this( symbol, syntaxNode, semanticModel, document, ImmutableList<IProjectInfo>.Empty, null!, document.Project.Language, cache, languageService )
+    {
+    }
+
+    /// <summary>
+    /// The context of a declaration of a Roslyn solution that no editor shows.
+    /// </summary>
+    internal RoslynContext( ISymbol symbol, SyntaxNode syntaxNode, SemanticModel semanticModel, QuickAction.QuickActionEvaluationCache? cache, ILanguageService? languageService, Solution? roslynSolution )
+        : this( symbol, syntaxNode, semanticModel, roslynSolution?.GetDocument( syntaxNode.SyntaxTree ), ImmutableList<IProjectInfo>.Empty, null!, semanticModel.Language, cache, languageService! )
+    {
+        this._roslynSolution = roslynSolution!;
+    }
+
     public bool Equals(RoslynContext? other)
     {
         // Equality rests on the symbol alone, so two contexts over the same symbol are equal even

@@ -15,6 +15,8 @@ using System.Threading;
 using PostSharp.VisualStudio.Abstractions.DependencyInjection;
 using PostSharp.Patterns.Threading;
 using PostSharp.Settings;
+using System.Threading.Tasks;
+using Microsoft.VisualStudio.Text.Editor;
 
 namespace PostSharp.VisualStudio.SollaRen.Services;
 
@@ -91,6 +93,31 @@ internal class RoslynContextFactory : AsyncInitializedObject, IQuickActionContex
             TraceUtility.TraceInformation("Cannot get document context.");
             return null;
         }
+
+        return Create(documentContext, semanticModel, syntaxRoot, caretLocation, cache, cancellationToken);
+    }
+
+    /// <summary>
+    /// Whether the document of the view is one whose declarations get contexts.
+    /// </summary>
+    public bool CanCreateForCurrentCaretPosition(IWpfTextView view, RoslynDocumentInfo documentContext)
+        => documentContext != null && IsDocumentSupported(documentContext.RoslynDocument);
+
+    /// <summary>
+    /// The context of the declaration whose name is under the caret of the view, or null.
+    /// </summary>
+    public async Task<QuickActionContext?> CreateForCurrentCaretPositionAsync(IWpfTextView view, RoslynDocumentInfo documentContext, QuickActionEvaluationCache? cache, CancellationToken cancellationToken)
+    {
+        var caretPosition = view.Caret.Position.BufferPosition.Position;
+        var semanticModel = await documentContext.RoslynDocument.GetSemanticModelAsync(cancellationToken);
+        var syntaxRoot = await documentContext.RoslynDocument.GetSyntaxRootAsync(cancellationToken);
+
+        if (semanticModel == null || syntaxRoot == null)
+        {
+            return null;
+        }
+
+        var caretLocation = Location.Create(syntaxRoot.SyntaxTree, new Microsoft.CodeAnalysis.Text.TextSpan(caretPosition, 0));
 
         return Create(documentContext, semanticModel, syntaxRoot, caretLocation, cache, cancellationToken);
     }

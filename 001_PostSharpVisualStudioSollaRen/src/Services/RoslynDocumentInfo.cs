@@ -16,7 +16,7 @@ public sealed class RoslynDocumentInfo
     /// <summary>
     /// Every argument is required. The related project list is kept as given and is not copied.
     /// </summary>
-    protected RoslynDocumentInfo( [Required] Document roslynDocument, [Required] ImmutableList<IProjectInfo> relatedProjects, [Required] ISolutionInfo solution, [Required] string language )
+    internal RoslynDocumentInfo( [Required] Document roslynDocument, [Required] ImmutableList<IProjectInfo> relatedProjects, [Required] ISolutionInfo solution, [Required] string language )
     {
         this.RoslynDocument = roslynDocument;
         this.RelatedProjects = relatedProjects;

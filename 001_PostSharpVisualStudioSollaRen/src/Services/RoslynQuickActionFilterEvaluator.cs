@@ -12,6 +12,7 @@ using PostSharp.VisualStudio.SollaRen.Services.QuickAction.Filters;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Collections.Generic;
 
 namespace PostSharp.VisualStudio.SollaRen.Services;
 
@@ -233,13 +234,13 @@ internal class RoslynQuickActionFilterEvaluator : QuickActionFilterEvaluator<Ros
             // If this is a PostSharp library, get the list of attributes it contains.
             var projectId = this.FindProjectId( assembly, context, workspaceInfo );
 
-            if ( !projectId.IsValid )
+            if ( projectId.IsNull )
             {
                 // Is not analyzed by PostSharp. We fallback to a direct check.
                 goto next;
             }
 
-            var project = workspaceInfo.Workspace.GetProject( projectId );
+            var project = workspaceInfo.Solution?.GetProjectTarget( projectId );
 
             // A null project falls through to the attribute scan below, just as an invalid project
             // id does.
@@ -247,15 +248,15 @@ internal class RoslynQuickActionFilterEvaluator : QuickActionFilterEvaluator<Ros
             {
                 // We did not find the project, we fallback to a direct check.
             }
-            else if ( !project.PostSharpReferences.Any() )
+            else if ( roslynProject.Solution.GetProject( project.RoslynProjectId )?.IsPostSharpReferenced() != true )
             {
                 // This project does not reference any PostSharp library and so we don't need to look any further.
                 TraceUtility.TraceInformation( $"    Skipping assembly '{assembly.Identity.Name}': does not reference PostSharp." );
             }
             else
             {
-                var index = await project.GetProjectContributionAsync<CodeContribution, AspectClassesContribution>( projectId, cancellationToken );
-                var aspectReferences = index.Declarations;
+                // The aspect classes that the referenced project declares.
+                var aspectReferences = await project.AspectFramework.GetAspectDatabase( project ).GetAspectClassesAsync( cancellationToken );
 
                 // If the attribute contains at least one of the attribute full names.
                 if ( aspectReferences == null )
@@ -263,7 +264,7 @@ internal class RoslynQuickActionFilterEvaluator : QuickActionFilterEvaluator<Ros
                     goto next;
                 }
 
-                if ( aspectReferences.Any( reference => reference?.AdviceDeclaration != null && filter.CustomAttributes.Contains( reference.AdviceDeclaration.FullName ) ) )
+                if ( aspectReferences.Any( reference => reference != null && filter.CustomAttributes.Contains( reference.FullName ) ) )
                 {
                     return true;
                 }
@@ -304,6 +305,22 @@ internal class RoslynQuickActionFilterEvaluator : QuickActionFilterEvaluator<Ros
 
         // The default id is what the caller tests with IsValid to choose the attribute scan.
         return default;
+    }
+
+    /// <summary>
+    /// Whether the type, or with <paramref name="inherited"/> one of its base types or interfaces, has one of the
+    /// given full names.
+    /// </summary>
+    private bool IsAssignableTo( Microsoft.CodeAnalysis.ITypeSymbol type, ISet<string> typeNames, bool inherited )
+    {
+        if ( typeNames.Contains( type.GetFullTypeName() ) )
+        {
+            return true;
+        }
+
+        return inherited
+               && ( ( type.BaseType != null && this.IsAssignableTo( type.BaseType, typeNames, true ) )
+                    || type.AllInterfaces.Any( i => typeNames.Contains( i.GetFullTypeName() ) ) );
     }
 
     protected override ValueTask<bool> EvaluateAsync( RoslynContext context, BaseTypeFilter filter )
@@ -349,4 +366,25 @@ internal class RoslynQuickActionFilterEvaluator : QuickActionFilterEvaluator<Ros
 
     protected override ValueTask<bool> EvaluateAsync( RoslynContext context, IsAbstractFilter filter, CancellationToken cancellationToken )
         => context.Symbol.IsAbstract.ToValueTask();
+}
+
+internal static class QuickActionSymbolExtensions
+{
+    /// <summary>The namespace and metadata name of a type, as the filters name types.</summary>
+    public static string GetFullTypeName( this Microsoft.CodeAnalysis.ITypeSymbol type )
+        => type.ContainingNamespace is { IsGlobalNamespace: false } ns ? ns + "." + type.MetadataName : type.MetadataName;
+
+    /// <summary>Whether the attribute class, or one of its base classes, is one of the listed attributes.</summary>
+    public static bool IsCustomAttributeInList( this Microsoft.CodeAnalysis.INamedTypeSymbol? attributeClass, ISet<string> customAttributes )
+    {
+        for ( var type = attributeClass; type != null; type = type.BaseType )
+        {
+            if ( customAttributes.Contains( type.GetFullTypeName() ) )
+            {
+                return true;
+            }
+        }
+
+        return false;
+    }
 }

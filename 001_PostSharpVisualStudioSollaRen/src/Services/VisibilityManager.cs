@@ -19,6 +19,11 @@ namespace PostSharp.VisualStudio.SollaRen.Services {
         [Reference]
         private IOptionsService OptionsService { get; set; }
 
+        /// <param name="registryKeyName">The subkey of the options key that holds the choices.</param>
+        private VisibilityManager(string registryKeyName) {
+            _registryKeyName = registryKeyName;
+        }
+
         public static async ValueTask<VisibilityManager> CreateAsync(string registryKeyName, CancellationToken cancellationToken) {
             VisibilityManager visibilityManager = new(registryKeyName);
 

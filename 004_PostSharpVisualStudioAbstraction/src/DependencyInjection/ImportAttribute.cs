@@ -24,6 +24,9 @@ namespace PostSharp.VisualStudio.Abstractions.DependencyInjection
 
         public bool IsExclusive { get; set; } = true;
 
+        /// <summary>Whether the property receives every service of the contract, as a collection.</summary>
+        public bool ImportCollection { get; set; }
+
         public bool Required
         {
             get => !this.IsOptional;
@@ -101,12 +104,32 @@ namespace PostSharp.VisualStudio.Abstractions.DependencyInjection
     /// Imports the own service of the contract <typeparamref name="T"/>.
     /// </summary>
     [PSerializable]
-    public sealed class ImportBaseAttribute<T> : AsyncImportAttribute
+    public class ImportBaseAttribute<T> : AsyncImportAttribute
     {
         public ImportBaseAttribute( bool isOptional ) : base( typeof(T) ) => this.IsOptional = isOptional;
 
         protected override async Task<object?> GetServiceCoreAsync( CancellationToken cancellationToken )
             => await OwnServiceProvider.Instance.GetServiceAsync( this.ContractType );
+
+        protected override Task GetServicesCoreAsync( IList list, CancellationToken cancellationToken ) => throw new NotSupportedException();
+    }
+
+    /// <summary>
+    /// Imports a service into an <see cref="AsyncRef{T}"/>, which holds a reference to the service once it is
+    /// available: the extension's own service or, failing that, the MEF export.
+    /// </summary>
+    [PSerializable]
+    public sealed class ImportByReferenceAttribute : AsyncImportAttribute
+    {
+        public bool Required
+        {
+            get => !this.IsOptional;
+            set => this.IsOptional = !value;
+        }
+
+        protected override async Task<object?> GetServiceCoreAsync( CancellationToken cancellationToken )
+            => await OwnServiceProvider.Instance.GetServiceAsync( this.ContractType )
+               ?? ( await ImportAttribute.GetMefExportsAsync( this.ContractType, ImportCardinality.ZeroOrOne, cancellationToken ) ).FirstOrDefault();
 
         protected override Task GetServicesCoreAsync( IList list, CancellationToken cancellationToken ) => throw new NotSupportedException();
     }

@@ -101,6 +101,14 @@ namespace PostSharp.VisualStudio.Abstractions.Services
     }
 
     /// <summary>
+    /// Opens a source file at a line and column.
+    /// </summary>
+    public interface IGoToLocationService
+    {
+        void GoToLocation( FileLocation location );
+    }
+
+    /// <summary>
     /// The part of the IDE's Roslyn workspace that differs between IDE versions.
     /// </summary>
     public interface IVisualStudioWorkspaceService

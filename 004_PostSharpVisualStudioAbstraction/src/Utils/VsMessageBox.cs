@@ -50,5 +50,13 @@ namespace PostSharp.VisualStudio.Abstractions.Utils
         {
             Show(message, title, OLEMSGICON.OLEMSGICON_CRITICAL);
         }
+
+        /// <summary>
+        /// Informs the user; the callers give the title first.
+        /// </summary>
+        public static void ShowInfo(string title, string message)
+        {
+            Show(message, title, OLEMSGICON.OLEMSGICON_INFO);
+        }
     }
 }

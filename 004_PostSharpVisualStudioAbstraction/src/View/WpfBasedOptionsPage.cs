@@ -12,7 +12,7 @@ namespace PostSharp.VisualStudio.Abstractions.View
     [ComVisible(true)]
     [Guid("B36C9E78-B5EA-4E4E-9680-3A9D731C8524")]
     [ThreadAffine]
-    public class WpfBasedOptionsPage : UIElementDialogPage
+    public partial class WpfBasedOptionsPage : UIElementDialogPage
     {
         private readonly DockPanel _mainPanel = new DockPanel();
         private readonly object _syncObject = new object();

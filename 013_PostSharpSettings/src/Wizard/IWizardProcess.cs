@@ -33,6 +33,10 @@ namespace PostSharp.Settings.Wizard
         /// <summary>Gives the parts of the process as one part.</summary>
         public static async Task<IWizardPart> ToWizardPartAsync( this IWizardProcess process, IWizardController controller )
             => new WizardPartSequence( await process.GetPartsAsync( controller ) );
+
+        /// <summary>Replaces the pages after the current one by the given parts.</summary>
+        public static Task BranchAsync( this IWizardController controller, IWizardPart[] parts )
+            => controller.BranchAsync( new WizardPartSequence( parts ) );
     }
 
     /// <summary>

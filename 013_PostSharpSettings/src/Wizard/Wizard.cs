@@ -116,6 +116,9 @@ namespace PostSharp.Settings.Wizard
     /// </summary>
     public abstract class WizardPage : UserControl, IWizardPart
     {
+        /// <summary>A page that the designer creates; it has no wizard.</summary>
+        protected WizardPage() => this.Controller = null!;
+
         protected WizardPage( IWizardController controller ) => this.Controller = controller;
 
         protected WizardPage( IWizardController controller, IWizardProcess? process, string? caption ) : this( controller )

@@ -8,7 +8,6 @@ using JetBrains.Annotations;
 
 using PostSharp.Patterns.Contracts;
 using PostSharp.Settings;
-using PostSharp.VisualStudio.Abstractions.Model.Aspects;
 using PostSharp.VisualStudio.Abstractions.Model.Code;
 using PostSharp.VisualStudio.Abstractions.Model.Collections;
 using PostSharp.VisualStudio.Abstractions.Model.ProjectSystem;
@@ -362,7 +361,7 @@ namespace PostSharp.VisualStudio.SollaRen.Model.Aspects
         public ITransformationCommand Command => null;
 
         public JoinPointInfo(
-			[NotNull] AspectTargetInfo aspectTarget,
+			[JetBrains.Annotations.NotNull] AspectTargetInfo aspectTarget,
             [Required] DeclarationInfo advisedDeclaration,
 			AdviceInfo advice,
 			int ordinal,

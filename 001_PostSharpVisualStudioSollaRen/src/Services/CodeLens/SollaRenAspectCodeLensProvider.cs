@@ -420,7 +420,7 @@ namespace PostSharp.VisualStudio.SollaRen.Services.CodeLens
                 {
 
                     // Attribute-style names lose their suffix, so "LogAttribute" shows as "Log".
-                    displayName += RemoveSuffix( languageAdapter.GetClassViewName( declId ), _attributeSuffix );
+                    displayName += RemoveSuffix( languageAdapter.GetClassViewName( declId, ClassViewNameOptions.None ), _attributeSuffix );
 
                 }
             }

@@ -3,6 +3,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using PostSharp.Patterns.Contracts;
 using PostSharp.VisualStudio.Abstractions.Services.Language;
+using PostSharp.VisualStudio.Abstractions.Services.Language.TransformationSpecs;
 
 namespace PostSharp.VisualStudio.SollaRen.Services.Language
 {

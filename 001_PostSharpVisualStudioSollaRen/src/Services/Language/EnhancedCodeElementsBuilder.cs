@@ -1,5 +1,6 @@
 using PostSharp.Aspects;
 using PostSharp.Aspects.Advices;
+using PostSharp.Patterns;
 using PostSharp.Patterns.Collections;
 using PostSharp.Patterns.Model;
 using PostSharp.Patterns.Threading;

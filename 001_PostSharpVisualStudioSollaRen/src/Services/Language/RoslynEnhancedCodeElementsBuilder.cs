@@ -1,5 +1,4 @@
 using Microsoft.CodeAnalysis;
-using PostSharp.Patterns.Aggregation;
 using PostSharp.Patterns.Model;
 using PostSharp.Patterns.Threading;
 using PostSharp.VisualStudio.Abstractions.Model.Code;
@@ -16,6 +15,12 @@ namespace PostSharp.VisualStudio.SollaRen.Services.Language
 
         [Reference]
         private readonly IFindAspectReferences _aspectReferencesFinder;
+
+        public RoslynEnhancedCodeElementsBuilder( IFindAspectReferences aspectReferencesFinder, PsProjectTargetId projectTargetId )
+        {
+            this._aspectReferencesFinder = aspectReferencesFinder;
+            this._projectTargetId = projectTargetId;
+        }
 
         /// <summary>
         /// Records a visible element with no display name or semantic, so the base builder receives

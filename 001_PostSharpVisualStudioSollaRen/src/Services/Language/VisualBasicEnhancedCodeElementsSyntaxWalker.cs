@@ -23,7 +23,7 @@ namespace PostSharp.VisualStudio.SollaRen.Services.Language
         /// Visits nodes only, not tokens or trivia, because every declaration is reached through
         /// its node.
         /// </summary>
-        protected VisualBasicEnhancedCodeElementsSyntaxWalker(SemanticModel semanticModel, RoslynEnhancedCodeElementsBuilder builder, CancellationToken cancellationToken)
+        public VisualBasicEnhancedCodeElementsSyntaxWalker(SemanticModel semanticModel, RoslynEnhancedCodeElementsBuilder builder, CancellationToken cancellationToken)
             : base(SyntaxWalkerDepth.Node)
         {
             _builder = builder;

@@ -11,12 +11,19 @@ using System.Diagnostics.CodeAnalysis;
 using System.Threading;
 using System.Threading.Tasks;
 using PostSharp.VisualStudio.Abstractions.Services.Language.TransformationSpecs;
+using PostSharp.VisualStudio.Abstractions.Model.Code;
 
 namespace PostSharp.VisualStudio.SollaRen.Services.QuickAction
 {
     [Immutable]
     public class CustomAttributeQuickActionInstance : QuickActionInstance, IPreviewableQuickActionInstance
     {
+        public CustomAttributeQuickActionInstance( CustomAttributeQuickAction parent, QuickActionContext context )
+            : base( parent, context )
+        {
+            this.Parent = parent;
+        }
+
         protected override QuickActionInstanceState CreateState() => new CustomAttributeQuickActionInstanceState();
 
         protected new CustomAttributeQuickActionInstanceState State => (CustomAttributeQuickActionInstanceState) base.State;
@@ -49,10 +56,10 @@ namespace PostSharp.VisualStudio.SollaRen.Services.QuickAction
             }
 
             var requestedAttribute = new AttributeDescription(
-                AttrName: AttributeShortName,
-                Properties: [],
-                Arguments: arguments.ToImmutableList(),
-                Imports: GetImports().ToImmutableList() );
+                name: AttributeShortName,
+                properties: [],
+                arguments: arguments.ToImmutableList(),
+                imports: GetImports().ToImmutableList() );
 
             // Only a non-namespace declaration can receive the attribute; project and namespace
             // targets throw here.

@@ -1,6 +1,7 @@
 using PostSharp.Extensibility;
 using PostSharp.Settings.Utilities;
 using PostSharp.VisualStudio.Abstractions.DependencyInjection;
+using PostSharp.VisualStudio.Abstractions.Services.Dependencies;
 using PostSharp.VisualStudio.Abstractions.Services.Language;
 using PostSharp.VisualStudio.SollaRen.Services.QuickAction.Filters;
 
@@ -12,6 +13,10 @@ namespace PostSharp.VisualStudio.SollaRen.Services.QuickAction
     /// </summary>
     public abstract class CustomAttributeQuickActionRule : QuickActionRule
     {
+        protected CustomAttributeQuickActionRule( MulticastTargets acceptableTargets, MulticastAttributes acceptableAttributes = MulticastAttributes.All, params PackageSpec[] requiredPackages )
+            : base( acceptableTargets, acceptableAttributes, requiredPackages )
+        {
+        }
 
         [NotEventHandler]
         protected override void OnActionAdded(IQuickAction action)

@@ -11,6 +11,11 @@ namespace PostSharp.VisualStudio.SollaRen.Services.QuickAction
         /// Extra target bit, 1 &lt;&lt; 14 = 16384, used alongside the MulticastTargets values.
         /// </summary>
         public const MulticastTargets Namespace = (MulticastTargets) ( 1 << 14 );
+
+        /// <summary>The pseudo-targets of the contexts made from an expression and from a symbol of a file.</summary>
+        public const MulticastTargets Expression = (MulticastTargets) ( 1 << 15 );
+
+        public const MulticastTargets FileSymbol = (MulticastTargets) ( 1 << 16 );
         
         public static void EnumerateTargets( this MulticastTargets targets, Action<MulticastTargets> action )
         {

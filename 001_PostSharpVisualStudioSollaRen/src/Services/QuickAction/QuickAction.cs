@@ -11,11 +11,12 @@ namespace PostSharp.VisualStudio.SollaRen.Services.QuickAction
     /// through init accessors only.
     /// </summary>
     [Immutable]
-    public abstract class QuickAction
+    public abstract partial class QuickAction
         : IQuickAction
     {
         [Reference]
-        protected QuickActionRule Rule { get; }
+        /// <summary>The rule that offers the action; a rule sets it when the action is added to it.</summary>
+        protected internal QuickActionRule Rule { get; internal set; }
 
         protected QuickAction( QuickActionRule rule, string caption )
         {

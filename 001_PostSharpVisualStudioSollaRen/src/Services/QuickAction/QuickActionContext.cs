@@ -76,6 +76,14 @@ public abstract class QuickActionContext : IEquatable<QuickActionContext>
         this.ContextKind = QuickActionContextKind.Declaration;
     }
 
+    protected QuickActionContext( [Required] ICodeElement codeElement, QuickActionEvaluationCache cache, ImmutableList<IProjectInfo> projects, ISolutionInfo solution, string? language )
+        : this( codeElement, cache )
+    {
+        this._projects = projects;
+        this._solution = solution;
+        this.Language = language;
+    }
+
     protected QuickActionContext()
     {
         // Created lazily so the abstract GetDeclaringTypeContext runs on first access, after the

@@ -12,6 +12,7 @@ using System.Collections.Immutable;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using PostSharp.VisualStudio.Abstractions.Model.Code;
 
 namespace PostSharp.VisualStudio.SollaRen.Services.QuickAction
 {
@@ -61,7 +62,7 @@ namespace PostSharp.VisualStudio.SollaRen.Services.QuickAction
                 {
                     // For example, a rule whose AcceptableTargets contains only Namespace is
                     // rejected here, since neither Expression nor FileSymbol is set.
-                    if ( (rule.AcceptableTargets & ( QuickActionContextKind.Expression | QuickActionContextKind.FileSymbol )) == 0 )
+                    if ( (rule.AcceptableTargets & ( MulticastTargetsEx.Expression | MulticastTargetsEx.FileSymbol )) == 0 )
                     {
                         TraceUtility.TraceInformation( "   Invalid target kind." );
                         return false;
@@ -74,7 +75,7 @@ namespace PostSharp.VisualStudio.SollaRen.Services.QuickAction
                     {
                         // Namespaces are checked only against the Namespace flag and never reach
                         // IsEligibleImpl.
-                        if ( (rule.AcceptableTargets & QuickActionContextKind.Namespace) == 0 )
+                        if ( (rule.AcceptableTargets & MulticastTargetsEx.Namespace) == 0 )
                         {
                             TraceUtility.TraceInformation( "   Invalid on a namespace." );
                             return false;

@@ -10,8 +10,6 @@ using PostSharp.Serialization;
 using PostSharp.Settings.Abstractions;
 using PostSharp.Settings.SollaRen.Resources;
 using PostSharp.Settings.Profiling;
-using PostSharp.Settings.Services;
-using PostSharp.Settings.Services.Task;
 using PostSharp.Settings.Wizard;
 using PostSharp.Settings.Wizard.Progress;
 using PostSharp.VisualStudio.Abstractions.View;

@@ -1,7 +1,6 @@
 using PostSharp.Patterns.Model;
 using PostSharp.Patterns.Threading;
 using PostSharp.VisualStudio.Abstractions.DependencyInjection;
-using PostSharp.VisualStudio.Abstractions.Hosting;
 using System;
 using System.Collections.Concurrent;
 using System.Threading;

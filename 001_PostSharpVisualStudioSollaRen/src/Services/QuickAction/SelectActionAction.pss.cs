@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using PostSharp.Patterns.Collections;
 using PostSharp.Patterns.Model;
 using PostSharp.Patterns.Threading;
-using PostSharp.VisualStudio.SollaRen.Services.CodeAnalysis;
 using PostSharp.VisualStudio.SollaRen.View.Options.CodeActions;
 
 namespace PostSharp.VisualStudio.SollaRen.Services.QuickAction
@@ -19,6 +18,14 @@ namespace PostSharp.VisualStudio.SollaRen.Services.QuickAction
     {
         [Reference]
         private readonly SelectActionOptions _options;
+
+        /// <param name="rule">The rule that offers the action, or null when the rule sets it as the action is added.</param>
+        /// <param name="options">How the page that lets the user choose presents the choice.</param>
+        protected SelectActionAction( QuickActionRule? rule, string caption, SelectActionOptions options )
+            : base( rule!, caption )
+        {
+            this._options = options;
+        }
 
         protected abstract ValueTask<IEnumerable<IQuickActionInstance>> GetActionsAsync( QuickActionContext context, CancellationToken cancellationToken );
 

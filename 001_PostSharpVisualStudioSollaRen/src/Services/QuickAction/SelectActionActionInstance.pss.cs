@@ -7,7 +7,6 @@ using PostSharp.Patterns.Model;
 using PostSharp.Patterns.Threading;
 using PostSharp.Settings.Wizard;
 using PostSharp.Settings.Wizard.Progress;
-using PostSharp.VisualStudio.SollaRen.View.Common;
 using PostSharp.VisualStudio.SollaRen.View.Options.CodeActions;
 
 namespace PostSharp.VisualStudio.SollaRen.Services.QuickAction
@@ -23,6 +22,13 @@ namespace PostSharp.VisualStudio.SollaRen.Services.QuickAction
 
         [Reference]
         private readonly SelectActionOptions _options;
+
+        public SelectActionActionInstance( QuickAction parent, QuickActionContext context, ImmutableList<QuickActionInstance> quickActionInstances, SelectActionOptions options )
+            : base( parent, context )
+        {
+            this._quickActionInstances = quickActionInstances;
+            this._options = options;
+        }
 
         protected override QuickActionInstanceState CreateState() => new SelectActionActionInstanceState();
 

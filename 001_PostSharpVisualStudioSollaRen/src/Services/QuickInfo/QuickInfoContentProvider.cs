@@ -16,14 +16,13 @@ using PostSharp.Patterns.Threading;
 using PostSharp.VisualStudio.Abstractions.DependencyInjection;
 using PostSharp.VisualStudio.Abstractions.Model.Code;
 using PostSharp.VisualStudio.Abstractions.Options;
-using PostSharp.VisualStudio.Abstractions.Resources;
 using PostSharp.VisualStudio.Abstractions.Services;
 using PostSharp.VisualStudio.Abstractions.Services.Language;
-using PostSharp.VisualStudio.Abstractions.Utilities.System;
 using PostSharp.VisualStudio.SollaRen.Model.Aspects;
 using PostSharp.VisualStudio.SollaRen.View.QuickInfo;
 using PostSharp.Settings;
 using PostSharp.Settings.Abstractions;
+using PostSharp.VisualStudio.Abstractions.Resources;
 
 namespace PostSharp.VisualStudio.SollaRen.Services.QuickInfo
 {
@@ -138,7 +137,7 @@ namespace PostSharp.VisualStudio.SollaRen.Services.QuickInfo
                         TextWrapping = TextWrapping.WrapWithOverflow,
                         FontFamily = _fontFamily,
                         FontSize = _fontSize,
-                        Foreground = this.GetThemedBrush(__VSSYSCOLOREX.VSCOLOR_GRAYTEXT),
+                        Foreground = this.GetThemedBrush((__VSSYSCOLOREX) __VSSYSCOLOREX3.VSCOLOR_GRAYTEXT),
                     });
                 }
 
@@ -160,7 +159,7 @@ namespace PostSharp.VisualStudio.SollaRen.Services.QuickInfo
                 TextWrapping = TextWrapping.WrapWithOverflow,
                 FontFamily = _fontFamily,
                 FontSize = 14,
-                Foreground = this.GetThemedBrush(__VSSYSCOLOREX.VSCOLOR_GRAYTEXT),
+                Foreground = this.GetThemedBrush((__VSSYSCOLOREX) __VSSYSCOLOREX3.VSCOLOR_GRAYTEXT),
             });
 
             // An empty Border whose bottom margin of 20 leaves space below the last group.
@@ -363,7 +362,7 @@ namespace PostSharp.VisualStudio.SollaRen.Services.QuickInfo
             {
                 TextWrapping = TextWrapping.WrapWithOverflow,
                 FontFamily = _fontFamily,
-                Foreground = this.GetThemedBrush(__VSSYSCOLOREX.VSCOLOR_GRAYTEXT),
+                Foreground = this.GetThemedBrush((__VSSYSCOLOREX) __VSSYSCOLOREX3.VSCOLOR_GRAYTEXT),
                 Margin = new Thickness(22, 0, 0, 0)
             };
 
@@ -413,7 +412,7 @@ namespace PostSharp.VisualStudio.SollaRen.Services.QuickInfo
                 {
                     TextWrapping = TextWrapping.WrapWithOverflow,
                     FontFamily = _fontFamily,
-                    Foreground = this.GetThemedBrush(__VSSYSCOLOREX.VSCOLOR_GRAYTEXT),
+                    Foreground = this.GetThemedBrush((__VSSYSCOLOREX) __VSSYSCOLOREX3.VSCOLOR_GRAYTEXT),
                     Margin = new Thickness(22, 0, 0, 0)
                 };
                 stackPanel.Children.Add(text);
@@ -473,7 +472,7 @@ namespace PostSharp.VisualStudio.SollaRen.Services.QuickInfo
                 {
                     FontSize = _fontSize,
                     FontFamily = _fontFamily,
-                    Foreground = this.GetThemedBrush(__VSSYSCOLOREX.VSCOLOR_GRAYTEXT),
+                    Foreground = this.GetThemedBrush((__VSSYSCOLOREX) __VSSYSCOLOREX3.VSCOLOR_GRAYTEXT),
                     Margin = new Thickness(27, 0, 0, 0)
                 };
                 text.Inlines.Add(joinPoint.Description.TrimEnd(_trimDot));
@@ -575,7 +574,7 @@ namespace PostSharp.VisualStudio.SollaRen.Services.QuickInfo
             {
                 Hyperlink quickInfoRunHyperLink = new(run)
                 {
-                    Foreground = this.GetThemedBrush(__VSSYSCOLOREX.VSCOLOR_HOTLIGHT),
+                    Foreground = this.GetThemedBrush(__VSSYSCOLOREX.VSCOLOR_PANEL_HYPERLINK),
                     
                 };
                 quickInfoRunHyperLink.Click += (object _, RoutedEventArgs _) => navigateCallback(targetLocation);
@@ -603,7 +602,7 @@ namespace PostSharp.VisualStudio.SollaRen.Services.QuickInfo
             {
                 TextWrapping = TextWrapping.WrapWithOverflow,
                 FontFamily = _fontFamily,
-                Foreground = this.GetThemedBrush(__VSSYSCOLOREX.VSCOLOR_GRAYTEXT),
+                Foreground = this.GetThemedBrush((__VSSYSCOLOREX) __VSSYSCOLOREX3.VSCOLOR_GRAYTEXT),
                 Margin = new Thickness(22, 0, 0, 0)
             };
             stackPanel.Children.Add(text);
@@ -645,8 +644,8 @@ namespace PostSharp.VisualStudio.SollaRen.Services.QuickInfo
                 {
                     var textBlock = new TextBlock()
                     {
-                        Background = this.GetThemedBrush(__VSSYSCOLOREX.VSCOLOR_INFOTEXT, 0.5),
-                        Foreground = this.GetThemedBrush(__VSSYSCOLOREX.VSCOLOR_INFOBK),
+                        Background = this.GetThemedBrush((__VSSYSCOLOREX) __VSSYSCOLOREX3.VSCOLOR_INFOTEXT, 0.5),
+                        Foreground = this.GetThemedBrush((__VSSYSCOLOREX) __VSSYSCOLOREX3.VSCOLOR_INFOBACKGROUND),
                         Margin = new Thickness(10, 0, 0, 0),
                         Padding = new Thickness(3, 0, 4, 3),
                         Text = tag

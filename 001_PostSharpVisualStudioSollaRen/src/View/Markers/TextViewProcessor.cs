@@ -10,7 +10,7 @@ namespace PostSharp.VisualStudio.SollaRen.View.Markers
     /// As an actor, calls are processed one at a time, so listener notifications keep their order.
     /// </summary>
     [Actor]
-    internal sealed class TextViewProcessor : IAttachable
+    internal sealed class TextViewProcessor
     {
         [Import]
         private AsyncRef<ITextViewEventsListener> TextViewEvents { get; set; }

@@ -1,6 +1,5 @@
 using System.Threading.Tasks;
 using PostSharp.Constraints;
-using PostSharp.Patterns.Aggregation;
 using PostSharp.Patterns.Model;
 using PostSharp.Patterns.Threading;
 using PostSharp.Settings.Wizard;

@@ -56,7 +56,7 @@ namespace PostSharp.VisualStudio.SollaRen.View.Model
             return string.Format("{0}: {1}", this.MemberName, this.RelationshipKind);
         }
 
-        protected AggregatableFieldViewModel(ICodeElement codeElement)
+        internal AggregatableFieldViewModel(ICodeElement codeElement)
         {
             this.codeElement = codeElement;
             this.isEnabled = true;

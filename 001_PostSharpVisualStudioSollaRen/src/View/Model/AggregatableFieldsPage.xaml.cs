@@ -2,7 +2,6 @@ using PostSharp.Constraints;
 using PostSharp.Patterns.Model;
 using PostSharp.Patterns.Threading;
 using PostSharp.Settings.Wizard;
-using PostSharp.VisualStudio.Abstractions.UI;
 using PostSharp.VisualStudio.SollaRen.Services.QuickAction.Actions.Domain;
 
 namespace PostSharp.VisualStudio.SollaRen.View.Model

@@ -21,6 +21,17 @@ namespace PostSharp.VisualStudio.SollaRen.View.Multicast
             InitializeComponent();
         }
 
+        public MulticastMethodPage( IWizardController controller, MulticastOptions options ) : base( controller )
+        {
+            this.InitializeComponent();
+            this.DataContext = options;
+            // The weaver makes the options notify their changes.
+            if ( (object) options is INotifyPropertyChanged notifying )
+            {
+                notifying.PropertyChanged += this.OnPropertyChanged;
+            }
+        }
+
         private void OnPropertyChanged(object sender, PropertyChangedEventArgs e)
         {
             // The page's DataContext must be a MulticastOptions; the cast throws otherwise.

@@ -6,6 +6,7 @@ using PostSharp.Settings.Wizard;
 using PostSharp.VisualStudio.SollaRen.Services.QuickAction;
 using PostSharp.Patterns.Model;
 using PostSharp.Patterns.Threading;
+using System.Linq;
 
 namespace PostSharp.VisualStudio.SollaRen.View.Multicast
 {
@@ -22,6 +23,17 @@ namespace PostSharp.VisualStudio.SollaRen.View.Multicast
         public MulticastNamespacePage()
         {
             this.InitializeComponent();
+        }
+
+        /// <summary>
+        /// Offers the namespace of the context and each namespace that contains it: "A.B" gives "A" and "A.B".
+        /// </summary>
+        public MulticastNamespacePage( IWizardController controller, MulticastOptions options ) : base( controller )
+        {
+            this.InitializeComponent();
+            this._options = options;
+            var parts = ( options.ContextNamespace ?? "" ).Split( '.' );
+            this.items.ItemsSource = Enumerable.Range( 1, parts.Length ).Select( n => string.Join( ".", parts.Take( n ) ) ).ToList();
         }
 
         private void OnToggleButtonChecked(object sender, RoutedEventArgs e)

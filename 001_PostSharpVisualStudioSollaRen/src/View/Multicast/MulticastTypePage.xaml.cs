@@ -21,6 +21,17 @@ namespace PostSharp.VisualStudio.SollaRen.View.Multicast
             InitializeComponent();
         }
 
+        public MulticastTypePage( IWizardController controller, MulticastOptions options ) : base( controller )
+        {
+            this.InitializeComponent();
+            this.DataContext = options;
+            // The weaver makes the options notify their changes.
+            if ( (object) options is INotifyPropertyChanged notifying )
+            {
+                notifying.PropertyChanged += this.OnPropertyChanged;
+            }
+        }
+
         private void OnPropertyChanged(object sender, PropertyChangedEventArgs e)
         {
             

@@ -5,6 +5,7 @@ using PostSharp.VisualStudio.Abstractions.Services.Language;
 using PostSharp.VisualStudio.SollaRen.Services.QuickAction;
 using System.Collections.Generic;
 using System.Threading.Tasks;
+using PostSharp.VisualStudio.Abstractions.Model.Code;
 
 namespace PostSharp.VisualStudio.SollaRen.View.Multicast
 {

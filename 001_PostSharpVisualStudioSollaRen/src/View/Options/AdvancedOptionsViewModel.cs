@@ -1,4 +1,3 @@
-using PostSharp.Patterns.Aggregation;
 using PostSharp.Patterns.Model;
 using PostSharp.Patterns.Threading;
 using PostSharp.VisualStudio.Abstractions.Options;
@@ -44,7 +43,7 @@ namespace PostSharp.VisualStudio.SollaRen.View.Options
         {
             // Edits go to an editable copy, so nothing reaches the stored options until Apply
             // calls Save.
-            this._advancedOptions = advancedOptions.GetEditable();
+            this._advancedOptions = (IAdvancedOptions) advancedOptions.GetEditable();
             // Any change to the copy reloads both properties, overwriting unsaved edits in the
             // view model.
             this._advancedOptions.Changed += (_,_) => this.LoadProperties();

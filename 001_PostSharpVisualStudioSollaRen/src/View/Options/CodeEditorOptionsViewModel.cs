@@ -1,6 +1,5 @@
 using PostSharp.Patterns.Model;
 using PostSharp.Patterns.Threading;
-using PostSharp.VisualStudio.Abstractions.Dispatching;
 using PostSharp.VisualStudio.Abstractions.Options;
 
 namespace PostSharp.VisualStudio.SollaRen.View.Options;
@@ -20,7 +19,7 @@ public class CodeEditorOptionsViewModel
     public bool ShowAssistant { get; set; }
     public bool ShowLinesOfCodeSaved { get; set; }
 
-    protected CodeEditorOptionsViewModel(IEditorOptions editorOptions)
+    internal CodeEditorOptionsViewModel(IEditorOptions editorOptions)
     {   
         // Prefers the editable copy from GetEditable so Apply writes to it; falls back to the
         // given options when GetEditable returns null.

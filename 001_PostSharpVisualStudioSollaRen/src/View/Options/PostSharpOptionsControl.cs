@@ -6,7 +6,6 @@ using System.Windows.Controls;
 using PostSharp.Extensibility;
 using PostSharp.Patterns.Model;
 using PostSharp.Patterns.Threading;
-using PostSharp.Sdk.CodeModel;
 using PostSharp.VisualStudio.Abstractions;
 using PostSharp.VisualStudio.Abstractions.DependencyInjection;
 using PostSharp.VisualStudio.Abstractions.Options;

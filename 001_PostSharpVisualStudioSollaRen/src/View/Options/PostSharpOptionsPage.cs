@@ -39,7 +39,7 @@ namespace PostSharp.VisualStudio.SollaRen.View.Options
                 // The getter never reads the backing field directly: the import aspect receives
                 // the binding and fills the value through it, so a default AsyncRef is only a
                 // starting value that the aspect may replace.
-                PostSharpOptionsPageAspects.DebuggerOptionsImport.OnGetAsyncValue<IDebuggerOptions>( this, DebuggerOptionsBinding.singleton, ref value );
+                PostSharpOptionsPageAspects.DebuggerOptionsImport.OnGetAsyncValue<IDebuggerOptions>( this, DebuggerOptionsBinding.singleton, out value );
                 return value;
             }
             set => this.SetDebuggerOptionsValue( value );

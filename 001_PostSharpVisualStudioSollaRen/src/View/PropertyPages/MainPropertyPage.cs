@@ -19,5 +19,9 @@ namespace PostSharp.VisualStudio.SollaRen.View.PropertyPages
     public class MainPropertyPage : ProjectPropertyPage
     {
         public const string Guid = "DD6B15C8-CFBA-4B35-B3EE-6D135DF7E94D";
+
+        public MainPropertyPage() : base( new MainPropertyPane() )
+        {
+        }
     }
 }

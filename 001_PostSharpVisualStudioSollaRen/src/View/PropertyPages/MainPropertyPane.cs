@@ -58,6 +58,7 @@ namespace PostSharp.VisualStudio.SollaRen.View.PropertyPages
         private Label _label10;
         private ProjectPropertyTextBox _disabledMessagesTextBox;
         private Label _label9;
+        [Import]
         private AsyncRef<IThemeService> ThemeService { get; set; }
         private Panel _notInstalledPanel;
         private Label _label4;
@@ -71,6 +72,16 @@ namespace PostSharp.VisualStudio.SollaRen.View.PropertyPages
         /// Applies the theme, then marks the pane ready and builds the view. A disposed object
         /// during theming is only traced, so the view is still prepared even if theming failed.
         /// </summary>
+        /// <summary>
+        /// Builds the controls, then prepares the view once the theme service is there.
+        /// </summary>
+        public MainPropertyPane()
+        {
+            this.InitializeComponent();
+            _ = this.ThemeService.WhenAvailableAsync( ApplicationClosingCancellation.Token )
+                .ContinueWith( this.OnThemeServiceInitializedAsync, TaskScheduler.Current );
+        }
+
         private async Task OnThemeServiceInitializedAsync( Task obj )
         {
             try

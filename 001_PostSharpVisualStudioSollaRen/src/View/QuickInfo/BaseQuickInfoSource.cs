@@ -6,7 +6,6 @@ using PostSharp.Patterns.Threading;
 using PostSharp.VisualStudio.Abstractions.DependencyInjection;
 using PostSharp.VisualStudio.Abstractions.Options;
 using PostSharp.VisualStudio.Abstractions.Threading;
-using PostSharp.VisualStudio.Backstage.Options;
 using PostSharp.VisualStudio.SollaRen.Services.QuickInfo;
 using PostSharp.VisualStudio.SollaRen.View.Markers;
 using System;

@@ -45,6 +45,16 @@ namespace PostSharp.VisualStudio.Abstractions.Model.Code
         Set = PropertySet
     }
 
+    public static class DeclarationKindExtensions
+    {
+        /// <summary>
+        /// Whether an aspect applies to a declaration of this kind through one of its semantics (the get and set
+        /// accessors of a property, the add, remove and raise accessors of an event).
+        /// </summary>
+        public static bool HasSemantics( this DeclarationKind kind )
+            => kind is DeclarationKind.Property or DeclarationKind.Event or DeclarationKind.Accessor;
+    }
+
     /// <summary>
     /// Kind of a code element under the caret, as the language adapters classify syntax.
     /// </summary>

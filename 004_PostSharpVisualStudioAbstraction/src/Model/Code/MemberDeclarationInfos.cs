@@ -49,14 +49,14 @@ namespace PostSharp.VisualStudio.Abstractions.Model.Code
 
     public sealed class FieldDeclarationInfo : MemberDeclarationInfo
     {
-        public FieldDeclarationInfo( string fullName, string memberName, TypeDeclarationInfo declaringType, PropertyDeclarationInfo associatedProperty )
+        public FieldDeclarationInfo( string fullName, string memberName, TypeDeclarationInfo declaringType, PropertyDeclarationInfo declaringProperty )
             : base( DeclarationKind.Field, fullName, memberName, null, declaringType )
         {
-            this.AssociatedProperty = associatedProperty;
+            this.DeclaringProperty = declaringProperty;
         }
 
         /// <summary>The property whose backing field this is, if any.</summary>
-        public PropertyDeclarationInfo AssociatedProperty { get; }
+        public PropertyDeclarationInfo DeclaringProperty { get; }
     }
 
     /// <summary>

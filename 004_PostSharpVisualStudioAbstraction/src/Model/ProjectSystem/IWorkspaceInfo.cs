@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using Microsoft.CodeAnalysis;
 using Microsoft.VisualStudio.Shell.Interop;
 using PostSharp.VisualStudio.Abstractions.Services.AspectFramework;
+using PostSharp.VisualStudio.Abstractions.Services.Dependencies;
 
 namespace PostSharp.VisualStudio.Abstractions.Model.ProjectSystem
 {
@@ -59,6 +60,36 @@ namespace PostSharp.VisualStudio.Abstractions.Model.ProjectSystem
         ProjectId RoslynProjectId { get; }
 
         IAspectFramework AspectFramework { get; }
+
+        ISolutionInfo Solution { get; }
+
+        /// <summary>The assembly that the build of the target writes, or null when it is not known.</summary>
+        string? OutputPath { get; }
+
+        /// <summary>The frameworks that the target is built for.</summary>
+        LibraryCompatibilitySet CompatibleFrameworks { get; }
+
+        /// <summary>Finds, among the projects that the target references, the one that builds the named assembly.</summary>
+        bool TryGetResolvedProjectReference( string assemblyName, out ResolvedAssemblyReference reference );
+
+        /// <summary>Reads the MSBuild project of the target.</summary>
+        ValueTask<bool> ExecuteReadAsync( Func<Microsoft.Build.Evaluation.Project, bool> read );
+    }
+
+    /// <summary>
+    /// An assembly that a project target references: its file and the target of the solution that builds it.
+    /// </summary>
+    public sealed class ResolvedAssemblyReference
+    {
+        public ResolvedAssemblyReference( string filePath, PsProjectTargetId projectId )
+        {
+            this.FilePath = filePath;
+            this.ProjectId = projectId;
+        }
+
+        public string FilePath { get; }
+
+        public PsProjectTargetId ProjectId { get; }
     }
 
     /// <summary>

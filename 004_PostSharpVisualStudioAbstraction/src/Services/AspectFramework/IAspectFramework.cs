@@ -53,6 +53,20 @@ namespace PostSharp.VisualStudio.Abstractions.Services.AspectFramework
     }
 
     /// <summary>
+    /// An aspect class of a project.
+    /// </summary>
+    public interface IAspectClass
+    {
+    }
+
+    /// <summary>
+    /// An annotation that an aspect puts on a declaration.
+    /// </summary>
+    public interface IAspectAnnotation
+    {
+    }
+
+    /// <summary>
     /// An aspect applied to a declaration.
     /// </summary>
     public interface IAspectInstance

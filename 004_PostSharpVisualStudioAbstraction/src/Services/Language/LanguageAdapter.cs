@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using Microsoft.CodeAnalysis;
 using PostSharp.VisualStudio.Abstractions.Model.Code;
 using PostSharp.VisualStudio.Abstractions.Services.Language.TransformationSpecs;
@@ -37,4 +38,9 @@ public abstract class LanguageAdapter
 	/// The rewriter is produced asynchronously and honours the cancellation token.
 	/// </summary>
 	public abstract ValueTask<ICodeEnhancer> GetRewriterAsync(ICodeEnhancementSpec spec, CancellationToken cancellationToken);
+
+    /// <summary>
+    /// The assembly-level attributes of a referenced assembly, as the compilation sees them.
+    /// </summary>
+    public virtual IEnumerable<AttributeData> GetAttributesFromReference(Compilation compilation, IAssemblySymbol assembly) => assembly.GetAttributes();
 }

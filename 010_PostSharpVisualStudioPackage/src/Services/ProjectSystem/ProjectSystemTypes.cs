@@ -13,6 +13,8 @@ using PostSharp.VisualStudio.Abstractions.Model.Collections;
 using PostSharp.VisualStudio.Abstractions.Model.ProjectSystem;
 using PostSharp.VisualStudio.Abstractions.Services.AspectFramework;
 using PostSharp.VisualStudio.Abstractions.Utils;
+using PostSharp.VisualStudio.Abstractions.Services.Dependencies;
+using PostSharp.VisualStudio.Abstractions.Services.TargetFrameworks;
 
 namespace PostSharp.VisualStudio.Package.Services.ProjectSystem
 {
@@ -122,30 +124,17 @@ namespace PostSharp.VisualStudio.Package.Services.ProjectSystem
     }
 
     /// <summary>
-    /// An assembly referenced by a project target: its file and the target that builds it.
-    /// </summary>
-    [Immutable]
-    public sealed class ResolvedAssemblyReference
-    {
-        public ResolvedAssemblyReference( string path, PsProjectTargetId projectTargetId )
-        {
-            this.Path = path;
-            this.ProjectTargetId = projectTargetId;
-        }
-
-        public string Path { get; }
-
-        public PsProjectTargetId ProjectTargetId { get; }
-    }
-
-    /// <summary>
     /// One target framework of a project: the Roslyn project that compiles it, the aspect framework that
     /// serves it and the watcher of its build output.
     /// </summary>
     public sealed class PsProjectTargetInfo : IProjectTargetInfo
     {
-        private PsProjectTargetInfo( PsProjectInfo project, ProjectId roslynProjectId, IAspectFramework aspectFramework, string? targetFramework )
+        private readonly Lazy<ImmutableDictionary<string, ResolvedAssemblyReference>> _references;
+
+        private PsProjectTargetInfo( PsProjectInfo project, ProjectId roslynProjectId, Solution roslynSolution, IAspectFramework aspectFramework, string? targetFramework )
         {
+            this.OutputPath = roslynSolution.GetProject( roslynProjectId )?.OutputFilePath;
+            this._references = new( () => new ProjectReferencesResolver( roslynSolution, this ).ResolveReferences() );
             this.Project = project;
             this.RoslynProjectId = roslynProjectId;
             this.AspectFramework = aspectFramework;
@@ -167,7 +156,7 @@ namespace PostSharp.VisualStudio.Package.Services.ProjectSystem
             string? targetFramework )
             => new( project.Solution == null || roslynSolution.GetProject( roslynProjectId ) == null
                         ? null
-                        : new PsProjectTargetInfo( project, roslynProjectId, aspectFramework, targetFramework ) );
+                        : new PsProjectTargetInfo( project, roslynProjectId, roslynSolution, aspectFramework, targetFramework ) );
 
         public PsProjectTargetId Id { get; }
 
@@ -178,6 +167,19 @@ namespace PostSharp.VisualStudio.Package.Services.ProjectSystem
         IProjectInfo IProjectTargetInfo.Project => this.Project;
 
         public PsSolutionInfo Solution => this.Project.Solution!;
+
+        ISolutionInfo IProjectTargetInfo.Solution => this.Solution;
+
+        /// <summary>The assembly that the build of the target writes.</summary>
+        public string? OutputPath { get; }
+
+        public LibraryCompatibilitySet CompatibleFrameworks => FrameworkVersionUtils.ParseMoniker( this.TargetFramework.DotNetFrameworkName );
+
+        /// <summary>Finds, among the projects that the target references, the one that builds the named assembly.</summary>
+        public bool TryGetResolvedProjectReference( string assemblyName, out ResolvedAssemblyReference reference )
+            => this._references.Value.TryGetValue( assemblyName, out reference! );
+
+        public ValueTask<bool> ExecuteReadAsync( Func<Project, bool> read ) => this.Project.ReadAsync( read );
 
         public ProjectId RoslynProjectId { get; }
 

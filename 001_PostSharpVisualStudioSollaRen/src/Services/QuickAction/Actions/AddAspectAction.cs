@@ -4,6 +4,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using PostSharp.Patterns.Model;
 using PostSharp.Patterns.Threading;
+using PostSharp.Extensibility;
 
 namespace PostSharp.VisualStudio.SollaRen.Services.QuickAction.Actions;
 
@@ -15,6 +16,13 @@ internal sealed class AddAspectAction : SelectActionAction
     /// </summary>
     [Child( ItemsRelationship = RelationshipKind.Composition )]
     private ImmutableArray<IQuickActionInstance> _actions;
+
+    /// <param name="actions">The instances the user chooses from.</param>
+    public AddAspectAction( IEnumerable<IQuickActionInstance> actions, string caption )
+        : base( new DiagnosticActionRule(), caption, new SelectActionOptions( "Select the aspect to add:" ) )
+    {
+        this._actions = actions.ToImmutableArray();
+    }
 
     protected override ValueTask<IEnumerable<IQuickActionInstance>> GetActionsAsync(
         QuickActionContext context,
@@ -28,5 +36,8 @@ internal sealed class AddAspectAction : SelectActionAction
     [Immutable]
     private class DiagnosticActionRule : QuickActionRule
     {
+        public DiagnosticActionRule() : base( MulticastTargets.All )
+        {
+        }
     }
 }

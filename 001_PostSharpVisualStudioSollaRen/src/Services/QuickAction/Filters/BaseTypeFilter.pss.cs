@@ -8,6 +8,13 @@ namespace PostSharp.VisualStudio.SollaRen.Services.QuickAction.Filters
     [Immutable]
     public class BaseTypeFilter : CachableQuickActionFilter
     {
+        /// <param name="inherited">Whether a type that derives from one of the base types matches too.</param>
+        public BaseTypeFilter( bool inherited, params string[] baseTypes )
+        {
+            this.Inherited = inherited;
+            this._baseTypes = new AdvisableHashSet<string>( baseTypes );
+        }
+
         public override QuickActionFilterKind Kind => QuickActionFilterKind.BaseType;
 
         public ISet<string> BaseTypes => this._baseTypes;

@@ -12,6 +12,11 @@ namespace PostSharp.VisualStudio.SollaRen.Services.QuickAction.Filters
         [Child]
         private AdvisableHashSet<string> _customAttributes;
 
+        public CustomAttributeFilter( params string[] customAttributes )
+        {
+            this._customAttributes = new AdvisableHashSet<string>( customAttributes );
+        }
+
         public ISet<string> CustomAttributes => this._customAttributes;
 
         public bool Inherited { get; }

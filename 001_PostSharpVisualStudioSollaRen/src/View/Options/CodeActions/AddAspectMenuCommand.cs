@@ -6,11 +6,11 @@ using PostSharp.VisualStudio.Abstractions.Model.ProjectSystem;
 using PostSharp.VisualStudio.Abstractions.View;
 using PostSharp.VisualStudio.SollaRen.Services;
 using PostSharp.VisualStudio.SollaRen.Services.Language;
-using PostSharp.VisualStudio.SollaRen.Utils;
 using PostSharp.Patterns.Threading;
 using PostSharp.VisualStudio.Abstractions.DependencyInjection;
 using Microsoft.VisualStudio.Text.Editor;
 using Microsoft.VisualStudio.Editor;
+using System.ComponentModel.Design;
 
 namespace PostSharp.VisualStudio.SollaRen.View.Options.CodeActions
 {
@@ -21,6 +21,14 @@ namespace PostSharp.VisualStudio.SollaRen.View.Options.CodeActions
     public sealed class AddAspectMenuCommand : DynamicMenuCommandBase
     {
         private readonly ImportedServices _services = new ImportedServices();
+
+        /// <summary>
+        /// The command cmdAET_AddAspect of the package's command set (see the command table of the package).
+        /// </summary>
+        public AddAspectMenuCommand()
+            : base( new CommandID( new Guid( "8d8166cc-6397-40a7-9e2f-916f74c975a7" ), 0x600 ) )
+        {
+        }
         
         /// <summary>
         /// Declared async void because it is an event handler, so an exception thrown by the
@@ -66,7 +74,7 @@ namespace PostSharp.VisualStudio.SollaRen.View.Options.CodeActions
                 return;
             }
             
-            if (!roslynDocumentContext.ActiveProject.IsPostSharpReferenced())
+            if (!roslynDocumentContext.RoslynDocument.Project.IsPostSharpReferenced())
             {
                 Visible = false;
                 return;           

@@ -12,8 +12,6 @@ using PostSharp.Patterns.Threading;
 using PostSharp.Settings;
 using PostSharp.Settings.Abstractions;
 using PostSharp.VisualStudio.Abstractions.DependencyInjection;
-using PostSharp.VisualStudio.Abstractions.DependencyInjection.Extensions;
-using PostSharp.VisualStudio.Backstage.Options;
 using PostSharp.VisualStudio.SollaRen.Services.QuickAction;
 
 namespace PostSharp.VisualStudio.SollaRen.View.Options.CodeActions

@@ -18,6 +18,16 @@ namespace PostSharp.VisualStudio.SollaRen.View.Options.CodeActions
         [Reference]
         private readonly SelectActionProcess _process;
 
+        public SelectActionPage( IWizardController controller, SelectActionProcess process, SelectActionOptions options )
+            : base( controller, process, null )
+        {
+            this._process = process;
+            this.InitializeComponent();
+            this.promptLabel.Content = options.Prompt;
+            this.actionList.ItemsSource = process.QuickActions;
+            this.NextButtonEnabled = false;
+        }
+
         public override async Task OnNextAsync()
         {
             // The cast assumes an item is selected; Next is enabled only while SelectedItem is

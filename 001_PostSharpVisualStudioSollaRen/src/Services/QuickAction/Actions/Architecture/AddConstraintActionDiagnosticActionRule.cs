@@ -3,12 +3,20 @@ using PostSharp.VisualStudio.Abstractions.DependencyInjection;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
+using PostSharp.Extensibility;
 
 namespace PostSharp.VisualStudio.SollaRen.Services.QuickAction.Actions.Architecture
 {
     [Immutable]
+    [System.Composition.Export( typeof(IQuickActionRule) )]
+    [System.Composition.Shared]
     internal sealed class AddConstraintActionDiagnosticActionRule : QuickActionRule
     {
+        public AddConstraintActionDiagnosticActionRule()
+            : base( MulticastTargets.AnyType | MulticastTargets.AnyMember, MulticastAttributes.All, PostSharpPackages.PostSharp30Package )
+        {
+            this.AddAction( new AddConstraintAction() );
+        }
         [ImportQuickActionProvider]
         private AsyncRef<QuickActionProvider> QuickActionProviderRef { get; set; }
 
@@ -18,6 +26,11 @@ namespace PostSharp.VisualStudio.SollaRen.Services.QuickAction.Actions.Architect
         [Immutable]
         private class AddConstraintAction : SelectActionAction
         {
+            public AddConstraintAction()
+                : base( null, "Add an architecture constraint", new SelectActionOptions( "Select the constraint to add:" ) )
+            {
+                this.Category = QuickActionCategory.Architecture;
+            }
             protected override async ValueTask<IEnumerable<IQuickActionInstance>> GetActionsAsync(QuickActionContext context, CancellationToken cancellationToken)
             {
                 // The nested action reaches the imported services through the rule that owns it,

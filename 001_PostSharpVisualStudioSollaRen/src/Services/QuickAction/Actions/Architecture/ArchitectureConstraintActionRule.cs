@@ -1,4 +1,5 @@
 using PostSharp.Patterns.Threading;
+using PostSharp.Extensibility;
 
 namespace PostSharp.VisualStudio.SollaRen.Services.QuickAction.Actions.Architecture
 {
@@ -8,5 +9,9 @@ namespace PostSharp.VisualStudio.SollaRen.Services.QuickAction.Actions.Architect
     [Immutable]
     public abstract class ArchitectureConstraintActionRule : CustomAttributeQuickActionRule
     {
+        protected ArchitectureConstraintActionRule( MulticastTargets acceptableTargets )
+            : base( acceptableTargets, MulticastAttributes.All, PostSharpPackages.PostSharp30Package )
+        {
+        }
     }
 }

@@ -1,11 +1,9 @@
 using PostSharp.Patterns.Threading;
 using PostSharp.VisualStudio.Abstractions.DependencyInjection;
-using PostSharp.VisualStudio.Backstage.LanguageService;
-using PostSharp.VisualStudio.SollaRen.Services.QuickAction.Actions.Architecture.Model;
-using PostSharp.VisualStudio.SollaRen.Services.QuickAction.Actions.Diagnostics;
 using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.CSharp;
 using PostSharp.VisualStudio.CodeLens.Common;
+using PostSharp.Extensibility;
 
 namespace PostSharp.VisualStudio.SollaRen.Services.QuickAction.Actions.Architecture
 {
@@ -15,14 +13,26 @@ namespace PostSharp.VisualStudio.SollaRen.Services.QuickAction.Actions.Architect
     /// locking.
     /// </summary>
     [Immutable]
+    [System.Composition.Export( typeof(IQuickActionRule) )]
+    [System.Composition.Shared]
     internal sealed class ComponentInternalConstraintActionDiagnosticActionRule : ArchitectureConstraintActionRule
     {
+        public ComponentInternalConstraintActionDiagnosticActionRule() : base( MulticastTargets.AnyMember )
+        {
+            this.AddAction( new ComponentInternalConstraintAction() );
+        }
+
         /// <summary>
         /// Member-level action; immutable like its rule, so its state is fixed once constructed.
         /// </summary>
         [Immutable]
         private class ComponentInternalConstraintAction : CustomAttributeQuickAction
         {
+            public ComponentInternalConstraintAction()
+                : base( "Restrict the use to the current component", "PostSharp.Constraints.ComponentInternalAttribute" )
+            {
+                this.Category = QuickActionCategory.Architecture;
+            }
         }
     }
 }

@@ -1,5 +1,5 @@
 using PostSharp.Patterns.Threading;
-using PostSharp.VisualStudio.SollaRen.Model.Code;
+using PostSharp.Extensibility;
 
 namespace PostSharp.VisualStudio.SollaRen.Services.QuickAction.Actions.Architecture;
 
@@ -7,10 +7,22 @@ namespace PostSharp.VisualStudio.SollaRen.Services.QuickAction.Actions.Architect
 /// Both the rule and its nested action are marked immutable.
 /// </summary>
 [Immutable]
+[System.Composition.Export( typeof(IQuickActionRule) )]
+[System.Composition.Shared]
 internal sealed class ProtectedConstraintActionDiagnosticActionRule : ArchitectureConstraintActionRule
 {
+    public ProtectedConstraintActionDiagnosticActionRule() : base( MulticastTargets.AnyMember )
+    {
+        this.AddAction( new ProtectedConstraintAction() );
+    }
+
     [Immutable]
     private class ProtectedConstraintAction : CustomAttributeQuickAction
     {
+        public ProtectedConstraintAction()
+            : base( "Restrict the use to derived types", "PostSharp.Constraints.ProtectedAttribute" )
+        {
+            this.Category = QuickActionCategory.Architecture;
+        }
     }
 }

@@ -20,8 +20,16 @@ namespace PostSharp.VisualStudio.SollaRen.Services.QuickAction.Actions.Domain;
 /// AggregatableAttributeProviders holds references to other rules that this rule does not own.
 /// </summary>
 [Immutable]
+[System.Composition.Export( typeof(IQuickActionRule) )]
+[System.Composition.Shared]
 internal sealed class ActionRuleAggregatableActionDiagnosticActionRule : CustomAttributeQuickActionRule
 {
+    public ActionRuleAggregatableActionDiagnosticActionRule()
+        : base( PostSharp.Extensibility.MulticastTargets.Class, PostSharp.Extensibility.MulticastAttributes.All, PostSharpPackages.Model50Package )
+    {
+        this.AddAction( new AggregatableAction() );
+    }
+
     /// <summary>
     /// Referenced rules that supply attribute short names. They are not children, so the
     /// parent/child tracking does not visit or reparent them.
@@ -42,6 +50,8 @@ internal sealed class ActionRuleAggregatableActionDiagnosticActionRule : CustomA
     [Immutable]
     private sealed class AggregatableAction : CustomAttributeQuickAction
     {
+        public AggregatableAction() : base( "Make aggregatable (parent and children)", "PostSharp.Patterns.Model.AggregatableAttribute" ) { }
+
         [NonSerialized]
         private ImmutableAttribute immutableAspect;
         [NonSerialized]

@@ -10,6 +10,7 @@ using PostSharp.Patterns.Threading;
 using PostSharp.Reflection;
 using PostSharp.Settings.Utilities.ValueTaskConversion;
 using PostSharp.VisualStudio.Abstractions.DependencyInjection;
+using PostSharp.VisualStudio.Abstractions.Services.Dependencies;
 
 namespace PostSharp.VisualStudio.SollaRen.Services.QuickAction.Actions.Domain;
 
@@ -24,6 +25,14 @@ internal abstract partial class AggregatableAttributeQuickActionDiagnosticAction
     private ImmutableAttribute immutableAspect;
     [NonSerialized]
     private AggregatableAttribute aggregatableAspect;
+
+    /// <summary>
+    /// The attribute of each action makes a class aggregatable, so the rule applies to classes.
+    /// </summary>
+    protected AggregatableAttributeQuickActionDiagnosticActionRule( params PackageSpec[] requiredPackages )
+        : base( MulticastTargets.Class, MulticastAttributes.All, requiredPackages )
+    {
+    }
 
     // Appends the short name of every custom-attribute action of this rule to the caller's list.
     // It never clears the list and never removes duplicates, so one list can gather names from

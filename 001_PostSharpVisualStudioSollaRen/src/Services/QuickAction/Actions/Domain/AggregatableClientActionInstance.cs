@@ -19,6 +19,11 @@ namespace PostSharp.VisualStudio.SollaRen.Services.QuickAction.Actions.Domain
     [SuppressMessage( "csharpsquid", "S2326:Unused type parameters should be removed", Justification = "Required" )]
     public class AggregatableClientActionInstance : CustomAttributeQuickActionInstance
     {
+        public AggregatableClientActionInstance( CustomAttributeQuickAction parent, QuickActionContext context )
+            : base( parent, context )
+        {
+        }
+
         protected override QuickActionInstanceState CreateState()
         {
             return new AggregatableClientActionInstanceState();
@@ -74,8 +79,8 @@ namespace PostSharp.VisualStudio.SollaRen.Services.QuickAction.Actions.Domain
                     field.MemberName,
                     new AttributeDescription(
                          attributeName,
-                         attributeProperties: aspectAttributeProperties,
-                        attributeNamespaces: ImmutableList.Create<string>( "PostSharp.Patterns.Model" )),
+                         properties: aspectAttributeProperties,
+                        imports: ImmutableList.Create<string>( "PostSharp.Patterns.Model" )),
                     field.CodeElement ).CreateRewriterAsync( cancellationToken );
 
                 tasks.Add( new CodeTransformationProgressTask( rewriter ) );

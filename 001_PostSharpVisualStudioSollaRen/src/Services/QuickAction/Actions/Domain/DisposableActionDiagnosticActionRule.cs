@@ -1,8 +1,6 @@
 using Microsoft.CodeAnalysis.CodeActions;
 using PostSharp.Patterns.Threading;
 using PostSharp.Settings.Utilities.ValueTaskConversion;
-using PostSharp.VisualStudio.Backstage.Services.QuickAction;
-using PostSharp.VisualStudio.SollaRen.Services.Language.Features.AssemblyAnnotation;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -13,11 +11,20 @@ namespace PostSharp.VisualStudio.SollaRen.Services.QuickAction.Actions.Domain
     /// requests; any field added here must keep that rule.
     /// </summary>
     [Immutable]
+    [System.Composition.Export( typeof(IQuickActionRule) )]
+    [System.Composition.Shared]
     internal sealed class DisposableActionDiagnosticActionRule : AggregatableAttributeQuickActionDiagnosticActionRule
     {
+        public DisposableActionDiagnosticActionRule() : base( PostSharpPackages.Model50Package )
+        {
+            this.AddAction( new DisposableAction() );
+        }
+
         [Immutable]
         private sealed class DisposableAction : CustomAttributeQuickAction
         {
+            public DisposableAction() : base( "Dispose the children with the object", "PostSharp.Patterns.Model.DisposableAttribute" ) { }
+
             /// <summary>
             /// Each call builds a fresh instance bound to the given context, completing
             /// synchronously without allocating a task; the cancellation token is not consulted.

@@ -6,9 +6,6 @@ using PostSharp.Extensibility;
 using PostSharp.Patterns.Model;
 using PostSharp.Patterns.Threading;
 using PostSharp.Settings.Utilities.ValueTaskConversion;
-using PostSharp.VisualStudio.SollaRen.Services.CodeRefactoring;
-using PostSharp.VisualStudio.SollaRen.Services.QuickAction.Aspects;
-using PostSharp.VisualStudio.SollaRen.Utilities;
 
 namespace PostSharp.VisualStudio.SollaRen.Services.QuickAction.Actions.Domain;
 
@@ -17,14 +14,23 @@ namespace PostSharp.VisualStudio.SollaRen.Services.QuickAction.Actions.Domain;
 /// change after construction.
 /// </summary>
 [Immutable]
+[System.Composition.Export( typeof(IQuickActionRule) )]
+[System.Composition.Shared]
 internal sealed class EditableObjectActionDiagnosticActionRule : AggregatableAttributeQuickActionDiagnosticActionRule
 {
+    public EditableObjectActionDiagnosticActionRule() : base( PostSharpPackages.Model50Package )
+    {
+        this.AddAction( new EditableObjectAction() );
+    }
+
     /// <summary>
     /// Nested and private, so only this rule creates this action.
     /// </summary>
     [Immutable]
     private sealed class EditableObjectAction : CustomAttributeQuickAction
     {
+        public EditableObjectAction() : base( "Make editable (begin, end and cancel edits)", "PostSharp.Patterns.Recording.EditableObjectAttribute" ) { }
+
         /// <summary>
         /// Completes synchronously: the instance is built at once and wrapped in a ValueTask, so
         /// the token is never checked.

@@ -3,9 +3,6 @@ using PostSharp.Aspects;
 using PostSharp.Extensibility;
 using PostSharp.Patterns.Model;
 using PostSharp.Patterns.Threading;
-using PostSharp.VisualStudio.SollaRen.Services.CodeRefactoring;
-using PostSharp.VisualStudio.SollaRen.Services.QuickAction.Aspects;
-using PostSharp.VisualStudio.SollaRen.Utilities;
 
 namespace PostSharp.VisualStudio.SollaRen.Services.QuickAction.Actions.Domain;
 
@@ -14,6 +11,8 @@ namespace PostSharp.VisualStudio.SollaRen.Services.QuickAction.Actions.Domain;
 /// rather than a warning.
 /// </summary>
 [Immutable]
+[System.Composition.Export( typeof(IQuickActionRule) )]
+[System.Composition.Shared]
 internal sealed class MemberRelationshipActionDiagnosticActionRule : MemberRelationshipActionDiagnosticBaseActionRule
 {
     /// <inheritdoc/>

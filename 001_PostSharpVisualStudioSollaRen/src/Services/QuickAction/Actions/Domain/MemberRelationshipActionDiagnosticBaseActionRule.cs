@@ -1,9 +1,7 @@
 using PostSharp.Extensibility;
 using PostSharp.Patterns.Model;
 using PostSharp.Patterns.Threading;
-using PostSharp.VisualStudio.Core.Common.CustomAttribute;
-using PostSharp.VisualStudio.SollaRen.Services.Navigation.SymbolFinding.Conventions;
-using PostSharp.VisualStudio.SollaRen.Services.NuGet;
+using PostSharp.VisualStudio.SollaRen.Services.QuickAction.Filters;
 
 namespace PostSharp.VisualStudio.SollaRen.Services.QuickAction.Actions.Domain;
 
@@ -34,6 +32,22 @@ internal abstract class MemberRelationshipActionDiagnosticBaseActionRule : Custo
         "PostSharp.Patterns.Model.ChildAttribute",
         "PostSharp.Patterns.Model.ReferenceAttribute",
     };
+
+    /// <summary>
+    /// A field or automatic property of a reference type, declared in an aggregatable class, that has no
+    /// relationship attribute yet.
+    /// </summary>
+    protected MemberRelationshipActionDiagnosticBaseActionRule()
+        : base( MulticastTargets.Field | MulticastTargets.Property, MulticastAttributes.Instance, PostSharpPackages.Model50Package )
+    {
+        this.AddFilter( new DeclaringTypeFilter( true, new CustomAttributeFilter( AggregatableAttributes ) ) );
+        this.AddFilter( new FieldOrAutomaticPropertyFilter() );
+        this.AddFilter( new ReferenceTypeLocationFilter() );
+        this.AddFilter( new CustomAttributeFilter( MemberRelationshipAttributes ).Negate() );
+        this.AddAction( new ChildAction() );
+        this.AddAction( new ReferenceAction() );
+        this.AddAction( new ParentAction() );
+    }
 
     public abstract SeverityType Severity { get; }
 

@@ -1,8 +1,6 @@
 using Microsoft.CodeAnalysis.CSharp.Syntax;
-using PostSharp.VisualStudio.Core.Common.CustomAttribute;
-using PostSharp.VisualStudio.Core.Utilities;
-using PostSharp.VisualStudio.SollaRen.Services.Navigation.SymbolFinding.Conventions;
 using PostSharp.Patterns.Threading;
+using PostSharp.Extensibility;
 
 namespace PostSharp.VisualStudio.SollaRen.Services.QuickAction.Actions.Domain;
 
@@ -10,10 +8,19 @@ namespace PostSharp.VisualStudio.SollaRen.Services.QuickAction.Actions.Domain;
 /// Rule offering the action that enables change notification.
 /// </summary>
 [Immutable]
+[System.Composition.Export( typeof(IQuickActionRule) )]
+[System.Composition.Shared]
 internal sealed class NotifyPropertyChangedActionDiagnosticActionRule : CustomAttributeQuickActionRule
 {
+    public NotifyPropertyChangedActionDiagnosticActionRule()
+        : base( PostSharp.Extensibility.MulticastTargets.Class, PostSharp.Extensibility.MulticastAttributes.All, PostSharpPackages.Model30Package )
+    {
+        this.AddAction( new NotifyPropertyChangedAction() );
+    }
+
     [Immutable]
     private sealed class NotifyPropertyChangedAction : CustomAttributeQuickAction
     {
+        public NotifyPropertyChangedAction() : base( "Implement INotifyPropertyChanged", "PostSharp.Patterns.Model.NotifyPropertyChangedAttribute" ) { }
     }
 }

@@ -1,5 +1,3 @@
-using PostSharp.VisualStudio.SollaRen.Services.Navigation.SymbolFinding.Conventions;
-using PostSharp.VisualStudio.Core.Utilities;
 using PostSharp.Patterns.Model;
 
 namespace PostSharp.VisualStudio.SollaRen.Services.QuickAction.Actions.Domain;
@@ -9,4 +7,5 @@ namespace PostSharp.VisualStudio.SollaRen.Services.QuickAction.Actions.Domain;
 /// </summary>
 internal class ParentAction : MemberRelationshipAction
 {
+    public ParentAction() : base( "Parent", "Mark as the parent of the object" ) { }
 }

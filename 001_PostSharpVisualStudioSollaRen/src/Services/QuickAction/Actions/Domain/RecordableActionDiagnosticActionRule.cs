@@ -1,7 +1,6 @@
 using System.Threading;
 using System.Threading.Tasks;
 using PostSharp.Patterns.Threading;
-using PostSharp.VisualStudio.Abstractions.QuickAction;
 using PostSharp.Settings.Utilities.ValueTaskConversion;
 
 #pragma warning disable CS0436 // Type conflicts with imported type
@@ -13,13 +12,22 @@ namespace PostSharp.VisualStudio.SollaRen.Services.QuickAction.Actions.Domain
     /// sessions.
     /// </summary>
     [Immutable]
+    [System.Composition.Export( typeof(IQuickActionRule) )]
+    [System.Composition.Shared]
     internal sealed class RecordableActionDiagnosticActionRule
         : AggregatableAttributeQuickActionDiagnosticActionRule
     {
+        public RecordableActionDiagnosticActionRule() : base( PostSharpPackages.Model50Package )
+        {
+            this.AddAction( new RecordableAction() );
+        }
+
         [Immutable]
         private sealed class RecordableAction
             : CustomAttributeQuickAction
         {
+            public RecordableAction() : base( "Record changes (undo and redo)", "PostSharp.Patterns.Recording.RecordableAttribute" ) { }
+
             /// <summary>
             /// Each call builds a fresh aggregatable instance bound to this action and the given
             /// context; the token is not used.

@@ -9,5 +9,5 @@ namespace PostSharp.VisualStudio.SollaRen.Services.QuickAction.Actions.Domain;
 /// </summary>
 [HasOnInstanceConstructed]
 [Immutable]
-internal class ReferenceAction
-    : MemberRelationshipAction;
+internal class ReferenceAction()
+    : MemberRelationshipAction( "Reference", "Mark as a reference to an independent object" );

@@ -2,12 +2,17 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 using PostSharp.Patterns.Threading;
+using PostSharp.Extensibility;
 
 namespace PostSharp.VisualStudio.SollaRen.Services.QuickAction.Actions.Threading
 {
     [Immutable]
     class ApplyThreadingModelAction : SelectActionAction
     {
+        public ApplyThreadingModelAction()
+            : base( null, "Apply a threading model", new SelectActionOptions( "Select the threading model:" ) )
+        {
+        }
         protected override async ValueTask<IEnumerable<IQuickActionInstance>> GetActionsAsync(
             QuickActionContext context, CancellationToken cancellationToken )
         {

@@ -7,6 +7,7 @@ using System.Collections.Concurrent;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using PostSharp.VisualStudio.SollaRen.Services.QuickAction.Filters;
 
 namespace PostSharp.VisualStudio.SollaRen.Services.QuickAction.Actions.Threading
 {
@@ -15,8 +16,22 @@ namespace PostSharp.VisualStudio.SollaRen.Services.QuickAction.Actions.Threading
     /// class that carries no [Reader] or [Writer] attribute.
     /// </summary>
     [Immutable]
+    [System.Composition.Export( typeof(IQuickActionRule) )]
+    [System.Composition.Shared]
     sealed class LockActionDiagnosticActionRule : CustomAttributeQuickActionRule, IQuickActionDiagnostic
-    {      
+    {
+        /// <summary>
+        /// A method of a [ReaderWriterSynchronized] class that can be invoked from outside the object.
+        /// </summary>
+        public LockActionDiagnosticActionRule()
+            : base( MulticastTargets.Method, MulticastAttributes.Instance, PostSharpPackages.Threading40Package )
+        {
+            this.AddFilter( new DeclaringTypeFilter( true, new CustomAttributeFilter( "PostSharp.Patterns.Threading.ReaderWriterSynchronizedAttribute" ) ) );
+            this.AddFilter( new BoundaryMemberFilter() );
+            this.AddAction( new LockAction( "Reader", "Take a read lock" ) );
+            this.AddAction( new LockAction( "Writer", "Take a write lock" ) );
+        }
+      
         public SeverityType Severity => SeverityType.Info;
 
         public string Id => "THR016";
@@ -42,17 +57,32 @@ namespace PostSharp.VisualStudio.SollaRen.Services.QuickAction.Actions.Threading
         [Immutable]
         private class LockAction : CustomAttributeQuickAction
         {
+            public LockAction( string lockKind, string caption ) : base( caption, $"PostSharp.Patterns.Threading.{lockKind}Attribute" ) { }
             
         }
     }
     
 
     [Immutable]
+    [System.Composition.Export( typeof(IQuickActionRule) )]
+    [System.Composition.Shared]
     sealed class ThreadingModelActionDiagnosticActionRule : AggregatableAttributeQuickActionDiagnosticActionRule
     {
+        public ThreadingModelActionDiagnosticActionRule() : base( PostSharpPackages.Threading40Package )
+        {
+            this.AddAction( new ThreadingModelAction( "ThreadAffine", "Thread affine: use the object from one thread" ) );
+            this.AddAction( new ThreadingModelAction( "Synchronized", "Synchronized: one thread at a time" ) );
+            this.AddAction( new ThreadingModelAction( "ReaderWriterSynchronized", "Reader-writer synchronized: concurrent reads, exclusive writes" ) );
+            this.AddAction( new ThreadingModelAction( "Actor", "Actor: queue the calls" ) );
+            this.AddAction( new ThreadingModelAction( "Immutable", "Immutable: no change after construction" ) );
+            this.AddAction( new ThreadingModelAction( "Freezable", "Freezable: no change once frozen" ) );
+            this.AddAction( new ApplyThreadingModelAction() );
+        }
+
         [Immutable]
         private sealed class ThreadingModelAction : CustomAttributeQuickAction
         {
+            public ThreadingModelAction( string model, string caption ) : base( caption, $"PostSharp.Patterns.Threading.{model}Attribute" ) { }
             /// <summary>
             /// Always returns an AggregatableClientActionInstance for this action and context,
             /// already completed and wrapped as a ValueTask.

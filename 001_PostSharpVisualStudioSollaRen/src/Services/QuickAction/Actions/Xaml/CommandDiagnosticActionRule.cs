@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Composition;
+using ImportAttribute = PostSharp.VisualStudio.Abstractions.DependencyInjection.ImportAttribute;
+using SharedAttribute = System.Composition.SharedAttribute;
 using System.Threading;
 using System.Threading.Tasks;
 using PostSharp.Patterns.Model;
@@ -9,11 +11,11 @@ using PostSharp.Settings.Utilities.ValueTaskConversion;
 using PostSharp.Settings.Wizard.Progress;
 using PostSharp.VisualStudio.Abstractions.DependencyInjection;
 using PostSharp.VisualStudio.Abstractions.Services;
-using PostSharp.VisualStudio.Abstractions.Services.Code;
 using PostSharp.VisualStudio.Abstractions.Services.Language;
 using PostSharp.VisualStudio.Abstractions.Services.Language.TransformationSpecs;
 using PostSharp.VisualStudio.SollaRen.Services.Language;
 using PostSharp.VisualStudio.SollaRen.Services.QuickAction.Filters;
+using PostSharp.Extensibility;
 
 namespace PostSharp.VisualStudio.SollaRen.Services.QuickAction.Actions.Xaml
 {
@@ -25,11 +27,28 @@ namespace PostSharp.VisualStudio.SollaRen.Services.QuickAction.Actions.Xaml
   public partial class CommandDiagnosticActionRule : QuickActionRule
   {
     /// <summary>
+    /// A method that returns nothing becomes a command of the view model, with or without a can-execute property.
+    /// </summary>
+    public CommandDiagnosticActionRule()
+      : base( MulticastTargets.Method, MulticastAttributes.Instance, PostSharpPackages.Xaml50Package )
+    {
+      this.AddFilter( new VoidReturnTypeFilter() );
+      this.AddAction( new CommandAction( false ) );
+      this.AddAction( new CommandAction( true ) );
+    }
+
+    /// <summary>
     /// One action per variant; AddCanExecuteProperty decides whether a can-execute property is
     /// generated alongside the command.
     /// </summary>
     private class CommandAction : QuickAction
     {
+      public CommandAction( bool addCanExecuteProperty )
+        : base( null!, addCanExecuteProperty ? "Make a command with a CanExecute property" : "Make a command" )
+      {
+        this.AddCanExecuteProperty = addCanExecuteProperty;
+      }
+
       public bool AddCanExecuteProperty { get; }
 
       public override ValueTask<IQuickActionInstance> CreateInstanceAsync(
@@ -41,6 +60,8 @@ namespace PostSharp.VisualStudio.SollaRen.Services.QuickAction.Actions.Xaml
 
     private partial class CommandActionInstance : QuickActionInstance, IPreviewableQuickActionInstance
     {
+      public CommandActionInstance( CommandAction parent, QuickActionContext context ) : base( parent, context ) { }
+
       /// <summary>
       /// The filter evaluator is resolved asynchronously on first use rather than at construction.
       /// </summary>
@@ -75,7 +96,7 @@ namespace PostSharp.VisualStudio.SollaRen.Services.QuickAction.Actions.Xaml
         // no property is added.
         var spec = new AddCommandSpec(
           addCanExecuteProperty: action.AddCanExecuteProperty,
-          mustNotify: action.AddCanExecuteProperty &&
+          addNotifyPropertyChangedAspect: action.AddCanExecuteProperty &&
                       !await filterEvaluator.EvaluateFilterAsync(
                         this.Context.DeclaringTypeContext,
                         new CustomAttributeFilter( "PostSharp.Patterns.Model.NotifyPropertyChangedAttribute" ),

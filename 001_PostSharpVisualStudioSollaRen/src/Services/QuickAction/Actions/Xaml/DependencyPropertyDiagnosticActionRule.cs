@@ -1,11 +1,13 @@
 using System.Composition;
+using SharedAttribute = System.Composition.SharedAttribute;
 using PostSharp.Patterns.Model;
 using PostSharp.Patterns.Threading;
 using PostSharp.VisualStudio.Abstractions.DependencyInjection;
 using PostSharp.VisualStudio.Abstractions.Services;
-using PostSharp.VisualStudio.Abstractions.Services.Code;
 using PostSharp.VisualStudio.Abstractions.Services.Language;
 using PostSharp.VisualStudio.Abstractions.Services.Language.TransformationSpecs;
+using PostSharp.Extensibility;
+using PostSharp.VisualStudio.SollaRen.Services.QuickAction.Filters;
 
 namespace PostSharp.VisualStudio.SollaRen.Services.QuickAction.Actions.Xaml
 {
@@ -21,9 +23,20 @@ namespace PostSharp.VisualStudio.SollaRen.Services.QuickAction.Actions.Xaml
   public class DependencyPropertyDiagnosticActionRule : CustomAttributeQuickActionRule
   {
     /// <summary>
+    /// An automatic property of a class that derives from DependencyObject becomes a dependency property.
+    /// </summary>
+    public DependencyPropertyDiagnosticActionRule()
+      : base( MulticastTargets.Property, MulticastAttributes.Instance, PostSharpPackages.Xaml50Package )
+    {
+      this.AddFilter( new FieldOrAutomaticPropertyFilter() );
+      this.AddFilter( new DeclaringTypeFilter( true, new BaseTypeFilter( true, "System.Windows.DependencyObject" ) ) );
+      this.AddAction( new Action() );
+    }
+
+    /// <summary>
     /// All behavior comes from CustomAttributeQuickAction; this type adds nothing.
     /// </summary>
-    private class Action : CustomAttributeQuickAction
+    private class Action() : CustomAttributeQuickAction( "Make a dependency property", "PostSharp.Patterns.Xaml.DependencyPropertyAttribute" )
     {}
   }
 }

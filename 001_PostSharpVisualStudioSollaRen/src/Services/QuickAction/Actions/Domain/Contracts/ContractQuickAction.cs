@@ -10,4 +10,20 @@ namespace PostSharp.VisualStudio.SollaRen.Services.QuickAction.Actions.Domain.Co
 [HasOnInstanceConstructed]
 [Immutable]
 internal abstract class ContractQuickAction
-    : CustomAttributeQuickAction;
+    : CustomAttributeQuickAction
+{
+    /// <summary>
+    /// The action adds the contract attribute named after its class: <c>RequiredQuickAction</c> adds <c>[Required]</c>.
+    /// </summary>
+    /// <param name="condition">The condition that the contract checks, as the caption shows it; E stands for the value.</param>
+    protected ContractQuickAction( string? condition = null )
+        : base( condition == null ? "Add a contract" : $"Require {condition}" )
+    {
+        const string contractsNamespace = "PostSharp.Patterns.Contracts";
+        var shortName = this.GetType().Name.Replace( "QuickAction", "" );
+
+        this.AttributeNamespace = contractsNamespace;
+        this.AttributeShortName = shortName;
+        this.AttributeFullName = $"{contractsNamespace}.{shortName}Attribute";
+    }
+}

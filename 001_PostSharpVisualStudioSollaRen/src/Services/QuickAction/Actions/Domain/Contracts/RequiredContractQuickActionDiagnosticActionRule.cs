@@ -1,9 +1,7 @@
 using PostSharp.Patterns.Contracts;
-using PostSharp.VisualStudio.SollaRen.Diagnostics;
-using PostSharp.VisualStudio.SollaRen.Diagnostics.Analyzers;
-using PostSharp.VisualStudio.SollaRen.Services.QuickAction.Actions.Infrastructure;
 using Microsoft.CodeAnalysis.CSharp.Syntax;
 using System.Collections.Immutable;
+using PostSharp.VisualStudio.SollaRen.Services.QuickAction.Filters;
 
 #pragma warning disable SA1402, SA1649
 
@@ -13,10 +11,17 @@ namespace PostSharp.VisualStudio.SollaRen.Services.QuickAction.Actions.Domain.Co
 /// Rule tying the Required contract quick action to diagnostics; the base receives the identifiers
 /// it reacts to, passed as given.
 /// </summary>
+[System.Composition.Export( typeof(IQuickActionRule) )]
+[System.Composition.Shared]
 public class RequiredContractQuickActionDiagnosticActionRule : ContractQuickActionDiagnosticActionRule
 {
+    /// <summary>
+    /// A null check only makes sense on a reference type.
+    /// </summary>
     public RequiredContractQuickActionDiagnosticActionRule()
         : base(["T!", "S!", "M!"])
     {
+        this.AddFilter( new ReferenceTypeLocationFilter() );
+        this.AddAction( new RequiredQuickAction() );
     }
 }
