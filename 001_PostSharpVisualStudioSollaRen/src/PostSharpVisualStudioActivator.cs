@@ -1,9 +1,15 @@
 using Microsoft.VisualStudio.Shell;
+using PostSharp.Settings;
+using PostSharp.VisualStudio.Abstractions.DependencyInjection;
+using PostSharp.VisualStudio.Abstractions.Utils;
 using PostSharp.VisualStudio.Backstage;
 using PostSharp.VisualStudio.SollaRen.View.Options;
+using PostSharp.VisualStudio.SollaRen.View.Options.CodeActions;
 using PostSharp.VisualStudio.SollaRen.View.PropertyPages;
 using System;
+using System.ComponentModel.Design;
 using System.Runtime.InteropServices;
+using System.Threading;
 using System.Threading.Tasks;
 using Task = System.Threading.Tasks.Task;
 
@@ -30,6 +36,23 @@ public class SollaRenPackage : AsyncPackage
         Guid = Guid.Parse( _packageGuidString );
         // This is the most reliable way to call SollaRenModule.EnsureInitialized().
         SollaRenModule.EnsureInitialized();
+    }
+
+    /// <summary>
+    /// Binds the command of the code editor's context menu that adds an aspect.
+    /// </summary>
+    protected override async Task InitializeAsync( CancellationToken cancellationToken, IProgress<ServiceProgressData> progress )
+    {
+        await base.InitializeAsync( cancellationToken, progress );
+
+        if ( await this.GetServiceSafelyAsync<IMenuCommandService, OleMenuCommandService>() is { } mcs )
+        {
+            mcs.BindCommand( new AddAspectMenuCommand() );
+        }
+        else
+        {
+            TraceUtility.TraceError( "Cannot get IMenuCommandService for SollaRenPackage." );
+        }
     }
 }
 

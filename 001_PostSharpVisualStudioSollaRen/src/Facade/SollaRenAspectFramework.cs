@@ -8,6 +8,7 @@ using PostSharp.VisualStudio.Abstractions.Services;
 using PostSharp.VisualStudio.Abstractions.Services.AspectFramework;
 using PostSharp.VisualStudio.Abstractions.Services.Metrics;
 using PostSharp.VisualStudio.SollaRen.DataSources;
+using PostSharp.VisualStudio.SollaRen.Services.CodeLens;
 
 
 namespace PostSharp.VisualStudio.SollaRen.Facade
@@ -18,6 +19,7 @@ namespace PostSharp.VisualStudio.SollaRen.Facade
     /// </summary>
     public class SollaRenAspectFramework : AsyncInitializedObject, IAspectFramework
     {
+        [Import]
         private SollaRenLicensing SollaRenLicensing { get; set; }
 
         public AspectFrameworkKind Kind => AspectFrameworkKind.SollaRen;
@@ -51,13 +53,13 @@ namespace PostSharp.VisualStudio.SollaRen.Facade
             UserSettings.VsxWelcomePageDisplayed = true;
         }
 
-        public IBuildOutputLoader BuildOutputLoader { get; }
+        public IBuildOutputLoader BuildOutputLoader { get; } = new BuildOutputLoader();
 
         public IAspectFrameworkLicensing Licensing => this.SollaRenLicensing;
 
-        public IProjectMetricsFactory Metrics { get; }
+        public IProjectMetricsFactory Metrics { get; } = new SollaRenMetrics();
 
-        public IAspectCodeLensProvider CodeLensProvider { get; }
+        public IAspectCodeLensProvider CodeLensProvider { get; } = new SollaRenAspectCodeLensProvider();
 
         public bool AreMetricsSupported => true;
 

@@ -30,7 +30,8 @@ namespace PostSharp.VisualStudio.SollaRen.Services.Language
         /// </summary>
         public ICollection<EnhancedCodeElement> Build()
         {
-            ((IFreezable)this).Freeze();
+            // The weaver makes the builder freezable.
+            (this as IFreezable)?.Freeze();
 
             return this._enhancedCodeElements.Values;
         }

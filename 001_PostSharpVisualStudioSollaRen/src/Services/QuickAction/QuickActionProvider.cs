@@ -19,7 +19,7 @@ namespace PostSharp.VisualStudio.SollaRen.Services.QuickAction
     public class QuickActionProvider : AsyncInitializedObject
     {
         [Reference]
-        private readonly MultiDictionary<MulticastTargets, IQuickActionRule> _quickActionsPerTarget;
+        private readonly MultiDictionary<MulticastTargets, IQuickActionRule> _quickActionsPerTarget = new();
 
         [Import(typeof(IQuickActionContextFilterEvaluator))]
         [Reference]
@@ -31,6 +31,19 @@ namespace PostSharp.VisualStudio.SollaRen.Services.QuickAction
         [Import(typeof(IQuickActionRule), ImportCollection = true)]
         [Reference]
         private IReadOnlyList<IQuickActionRule> QuickActionRules { get; set; }
+
+        /// <summary>
+        /// Files each rule under every target that it accepts.
+        /// </summary>
+        protected override async Task InitializeAsync( CancellationToken cancellationToken )
+        {
+            await base.InitializeAsync( cancellationToken );
+
+            foreach ( var rule in this.QuickActionRules )
+            {
+                rule.AcceptableTargets.EnumerateTargets( target => this._quickActionsPerTarget.Add( target, rule ) );
+            }
+        }
 
         public IEnumerable<IQuickActionRule> GetRules( MulticastTargets target )
         {

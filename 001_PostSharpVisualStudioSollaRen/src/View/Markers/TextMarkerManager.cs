@@ -25,7 +25,7 @@ namespace PostSharp.VisualStudio.SollaRen.View.Markers;
 internal sealed class TextMarkerManager : AsyncInitializedObject, IAsyncAutoStartService, ITextViewEventsListener, IRenamedFilesEventsListener
 {
     [Child( ItemsRelationship = RelationshipKind.Reference )]
-    private readonly AdvisableDictionary<string, TextMarkerLayer> _layers;
+    private readonly AdvisableDictionary<string, TextMarkerLayer> _layers = new();
 
     private bool _markersVisible;
 

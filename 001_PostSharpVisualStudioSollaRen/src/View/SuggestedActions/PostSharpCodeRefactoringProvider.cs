@@ -86,6 +86,7 @@ namespace PostSharp.VisualStudio.SollaRen.View.SuggestedActions
                 this._document = document;
             }
 
+            [Import]
             private AsyncRef<ILanguageService> LanguageService { get; set; }
 
             public override string Title
@@ -187,8 +188,10 @@ namespace PostSharp.VisualStudio.SollaRen.View.SuggestedActions
         // first.
         private class ImportedServices : AsyncInitializedObject
         {
+            [Import]
             public IActionInstancesViewModelProvider ActionInstancesViewModelProvider { get; private set; }
 
+            [Import]
             public PostSharp.VisualStudio.Abstractions.Options.IEditorOptions EditorOptions { get; private set; }
         }
         #endregion Imports

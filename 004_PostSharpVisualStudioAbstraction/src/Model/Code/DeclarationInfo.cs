@@ -79,7 +79,8 @@ namespace PostSharp.VisualStudio.Abstractions.Model.Code
             // Zero marks "not computed yet". A computed zero becomes -1 so the value stays cached.
             if ( this._hashCode == 0 )
             {
-                this._hashCode = this.FullName.GetHashCode() + this.Assembly.GetHashCode();
+                // An assembly is its own Assembly, as in Equals, so it hashes by its name alone.
+                this._hashCode = this.FullName.GetHashCode() + ( ReferenceEquals( this, this.Assembly ) ? 0 : this.Assembly.GetHashCode() );
                 if ( this._hashCode == 0 )
                     this._hashCode = -1;
             }
