@@ -20,7 +20,7 @@ namespace PostSharp.VisualStudio.SollaRen.Services {
         private IOptionsService OptionsService { get; set; }
 
         /// <param name="registryKeyName">The subkey of the options key that holds the choices.</param>
-        private VisibilityManager(string registryKeyName) {
+        internal VisibilityManager(string registryKeyName) {
             _registryKeyName = registryKeyName;
         }
 

@@ -45,6 +45,8 @@ namespace PostSharp.VisualStudio.SollaRen.Services.QuickAction
                     return MulticastTargets.Method;
                 case DeclarationKind.Field:
                     return MulticastTargets.Field;
+                case DeclarationKind.Property:
+                    return MulticastTargets.Property;
                 case DeclarationKind.Event:
                     return MulticastTargets.Event;
                 case DeclarationKind.Type:

@@ -39,7 +39,8 @@ namespace PostSharp.VisualStudio.SollaRen.Services.QuickAction
             this._quickActions = new AdvisableCollection<IQuickAction>();
             this._filters = new AdvisableCollection<IQuickActionFilter>();
             this.AcceptableTargets = acceptableTargets;
-            this.AcceptableAttributes = acceptableAttributes;
+            // A group of characteristics that the rule leaves empty accepts any of them.
+            this.AcceptableAttributes = MulticastAttributesComparer.OverrideMulticastAttributes( acceptableAttributes );
             this.RequiredPackages = requiredPackages.ToImmutableArray();
         }
 
