@@ -18,6 +18,7 @@ using PostSharp.VisualStudio.Abstractions.DependencyInjection;
 using PostSharp.VisualStudio.Abstractions.Services.Language;
 using PostSharp.VisualStudio.Abstractions.Services.ProjectSystem;
 using PostSharp.VisualStudio.Backstage;
+using PostSharp.VisualStudio.Abstractions.Model.ProjectSystem;
 
 namespace PostSharp.VisualStudio.Tests;
 
@@ -106,6 +107,24 @@ internal static class TestSupport
             this.RegistryKey!.Dispose();
             Registry.CurrentUser.DeleteSubKeyTree( this._keyName, false );
         }
+    }
+
+    /// <summary>The IDE's workspace, with the solution it has loaded (or none).</summary>
+    public sealed class TestWorkspaceInfo : IWorkspaceInfo
+    {
+        public TestWorkspaceInfo( ISolutionInfo? solution = null ) => this.Solution = solution;
+
+        public ISolutionInfo? Solution { get; }
+
+        public bool IsRefreshing => false;
+
+        public string? RefreshingReason => null;
+
+        public event EventHandler? SolutionUpdated;
+
+        public Task<ISolutionInfo> GetSolutionAsync( CancellationToken cancellationToken ) => Task.FromResult( this.Solution! );
+
+        public void RegisterSolutionOpeningAction( Action action ) { }
     }
 
     /// <summary>Runs the initialization of a service, as the aspect weaver would start it.</summary>

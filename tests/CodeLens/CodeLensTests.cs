@@ -49,28 +49,13 @@ public class CodeLensTests
         }
     }
 
-    private sealed class Workspace : IWorkspaceInfo
-    {
-        public ISolutionInfo? Solution => null;
-
-        public bool IsRefreshing => false;
-
-        public string? RefreshingReason => null;
-
-        public event EventHandler? SolutionUpdated;
-
-        public Task<ISolutionInfo> GetSolutionAsync( CancellationToken cancellationToken ) => throw new NotSupportedException();
-
-        public void RegisterSolutionOpeningAction( Action action ) { }
-    }
-
     [Fact]
     public async Task ACompilationOfTheFileInvalidatesItsCodeLensThroughTheProjectHub()
     {
         TestSupport.StartBackstage();
 
         var hub = new VsxProjectsNotificationHub();
-        TestSupport.SetImport<IWorkspaceInfo>( hub, "WorkspaceInfo", new Workspace() );
+        TestSupport.SetImport<IWorkspaceInfo>( hub, "WorkspaceInfo", new TestSupport.TestWorkspaceInfo() );
         hub.Start();
 
         var callback = new CodeLensCallback();

@@ -46,21 +46,6 @@ namespace App
         public bool IsReadOnly => true;
     }
 
-    private sealed class Workspace : IWorkspaceInfo
-    {
-        public ISolutionInfo? Solution => null;
-
-        public bool IsRefreshing => false;
-
-        public string? RefreshingReason => null;
-
-        public event EventHandler? SolutionUpdated;
-
-        public Task<ISolutionInfo> GetSolutionAsync( CancellationToken cancellationToken ) => throw new NotSupportedException();
-
-        public void RegisterSolutionOpeningAction( Action action ) { }
-    }
-
     private sealed class Fixture
     {
         public Fixture()
@@ -72,7 +57,7 @@ namespace App
             TestSupport.SetImport<Microsoft.VisualStudio.LanguageServices.VisualStudioWorkspace>( this.LanguageService, "RoslynWorkspace", this.Workspace );
 
             var evaluator = new RoslynQuickActionFilterEvaluator();
-            TestSupport.SetImport<IWorkspaceInfo>( evaluator, "WorkspaceInfo", new Workspace() );
+            TestSupport.SetImport<IWorkspaceInfo>( evaluator, "WorkspaceInfo", new TestSupport.TestWorkspaceInfo() );
             TestSupport.SetImport<IQuickActionContextFilterEvaluator>( this.Provider, "QuickActionContextEvaluator", evaluator );
             TestSupport.SetImport<IQuickActionVisibilityManager>( this.Provider, "QuickActionVisibilityManager", new DefaultVisibility() );
             TestSupport.SetImport<IReadOnlyList<IQuickActionRule>>(

@@ -97,23 +97,6 @@ public class SymbolFileTests
         public ValueTask<IProjectInfo> WaitForProjectAsync( PsProjectId projectId, CancellationToken cancellationToken ) => throw new NotSupportedException();
     }
 
-    private sealed class Workspace : IWorkspaceInfo
-    {
-        public Workspace( ISolutionInfo solution ) => this.Solution = solution;
-
-        public ISolutionInfo? Solution { get; }
-
-        public bool IsRefreshing => false;
-
-        public string? RefreshingReason => null;
-
-        public event EventHandler? SolutionUpdated;
-
-        public Task<ISolutionInfo> GetSolutionAsync( CancellationToken cancellationToken ) => Task.FromResult( this.Solution! );
-
-        public void RegisterSolutionOpeningAction( Action action ) { }
-    }
-
     /// <summary>Writes the symbol file beside the output of a project and loads it as the build output loader does.</summary>
     private static async Task<(SollaRenAspectFramework Framework, Target Target)> LoadAsync( string symbols, ProjectId? roslynProjectId = null )
     {
@@ -187,7 +170,7 @@ public class SymbolFileTests
         var languageService = new RoslynLanguageService();
         TestSupport.SetImport<Microsoft.VisualStudio.LanguageServices.VisualStudioWorkspace>( languageService, "RoslynWorkspace", workspace );
         var parsing = new RoslynCodeParsingService();
-        TestSupport.SetImport<IWorkspaceInfo>( parsing, "WorkspaceInfo", new Workspace( target.Solution ) );
+        TestSupport.SetImport<IWorkspaceInfo>( parsing, "WorkspaceInfo", new TestSupport.TestWorkspaceInfo( target.Solution ) );
         TestSupport.SetImport( parsing, "WorkspaceProvider", TestSupport.StartWorkspaceProvider( workspace ) );
         TestSupport.SetImport<ILanguageService>( parsing, "LanguageService", languageService );
         parsing.BeginInitialize( CancellationToken.None );
