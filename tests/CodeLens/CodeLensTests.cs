@@ -85,4 +85,31 @@ public class CodeLensTests
 
         hub.Dispose();
     }
+
+    [Fact]
+    public async Task WithoutALicenceTheDataPointShowsADashAndNoDetails()
+    {
+        TestSupport.StartBackstage();
+        var licensing = new PostSharp.VisualStudio.Package.Services.Licencing.LicensingService();
+        TestSupport.SetImport<IReadOnlyList<PostSharp.VisualStudio.Abstractions.Services.AspectFramework.IAspectFramework>>(
+            licensing, "AspectFrameworks", Array.Empty<PostSharp.VisualStudio.Abstractions.Services.AspectFramework.IAspectFramework>() );
+        TestSupport.SetImport<IWorkspaceInfo>( licensing, "WorkspaceInfo", new TestSupport.TestWorkspaceInfo() );
+        licensing.BeginInitialize( CancellationToken.None );
+
+        var hub = new VsxProjectsNotificationHub();
+        TestSupport.SetImport<IWorkspaceInfo>( hub, "WorkspaceInfo", new TestSupport.TestWorkspaceInfo() );
+        hub.Start();
+        var callback = new CodeLensCallback();
+        TestSupport.SetImport( callback, "Hub", hub );
+        TestSupport.SetImport<ILicensingService>( callback, "LicensingService", licensing );
+        var provider = new CodeLensProvider( new Lazy<ICodeLensCallbackService>( () => new CallbackService( callback ) ) );
+        var context = new CodeLensDescriptorContext( new Microsoft.VisualStudio.Text.Span( 0, 1 ), new Dictionary<object, object> { ["RoslynProjectIdGuid"] = Guid.NewGuid().ToString() } );
+        var dataPoint = await provider.CreateDataPointAsync( new CodeLensDescriptor { FilePath = @"C:\src\Cache.cs" }, context, CancellationToken.None );
+
+        var summary = await dataPoint.GetDataAsync( context, CancellationToken.None );
+        Assert.Equal( ("-", null), (summary.Description, summary.TooltipText) );
+        Assert.Empty( ( await dataPoint.GetDetailsAsync( context, CancellationToken.None ) ).Entries );
+
+        hub.Dispose();
+    }
 }
