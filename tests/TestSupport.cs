@@ -109,6 +109,42 @@ internal static class TestSupport
         }
     }
 
+    /// <summary>A target of project App, whose build writes the output path; App is the only assembly the solution builds.</summary>
+    public sealed class TestProjectTarget : IProjectTargetInfo
+    {
+        public TestProjectTarget( ISolutionInfo? solution = null, string? outputPath = null, ProjectId? roslynProjectId = null )
+        {
+            this.Solution = solution!;
+            this.OutputPath = outputPath;
+            this.RoslynProjectId = roslynProjectId!;
+        }
+
+        public PsProjectTargetId Id { get; } = new PsProjectTargetId( new PsProjectId( "App.csproj", "Debug", null ) );
+
+        public string Name => "App";
+
+        public IProjectInfo Project => null!;
+
+        public ProjectId RoslynProjectId { get; }
+
+        public PostSharp.VisualStudio.Abstractions.Services.AspectFramework.IAspectFramework AspectFramework => null!;
+
+        public ISolutionInfo Solution { get; }
+
+        public string? OutputPath { get; }
+
+        public PostSharp.VisualStudio.Abstractions.Services.Dependencies.LibraryCompatibilitySet CompatibleFrameworks => PostSharp.VisualStudio.Abstractions.Services.Dependencies.LibraryCompatibilitySet.None;
+
+        public bool TryGetResolvedProjectReference( string assemblyName, out ResolvedAssemblyReference reference )
+        {
+            reference = new ResolvedAssemblyReference( this.OutputPath!, this.Id );
+
+            return assemblyName == "App";
+        }
+
+        public ValueTask<bool> ExecuteReadAsync( Func<Microsoft.Build.Evaluation.Project, bool> read ) => throw new NotSupportedException();
+    }
+
     /// <summary>The IDE's workspace, with the solution it has loaded (or none).</summary>
     public sealed class TestWorkspaceInfo : IWorkspaceInfo
     {

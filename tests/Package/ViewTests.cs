@@ -5,7 +5,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.CodeAnalysis;
 using PostSharp.VisualStudio.Abstractions.Model.Code;
-using PostSharp.VisualStudio.Abstractions.Model.ProjectSystem;
 using PostSharp.VisualStudio.Abstractions.Options;
 using PostSharp.VisualStudio.Abstractions.Services.AspectFramework;
 using PostSharp.VisualStudio.Metalama.Facade;
@@ -20,29 +19,6 @@ namespace PostSharp.VisualStudio.Tests.Package;
 
 public class ViewTests
 {
-    private sealed class Target : IProjectTargetInfo
-    {
-        public PsProjectTargetId Id => default;
-
-        public string Name => "App";
-
-        public IProjectInfo Project => null!;
-
-        public ProjectId RoslynProjectId => null!;
-
-        public IAspectFramework AspectFramework => null!;
-
-        public ISolutionInfo Solution => null!;
-
-        public string? OutputPath => null;
-
-        public PostSharp.VisualStudio.Abstractions.Services.Dependencies.LibraryCompatibilitySet CompatibleFrameworks => null!;
-
-        public bool TryGetResolvedProjectReference( string assemblyName, out ResolvedAssemblyReference reference ) => throw new NotSupportedException();
-
-        public ValueTask<bool> ExecuteReadAsync( Func<Microsoft.Build.Evaluation.Project, bool> read ) => throw new NotSupportedException();
-    }
-
     [Fact]
     public void TheMetricsRowsShowCountsAndRatiosAndNotAvailableWhereTheFrameworkHasNoMetrics()
     {
@@ -52,7 +28,7 @@ public class ViewTests
         try
         {
             var total = new ProjectMetricsViewModel( new SolutionMetrics( 1000, 250 ) );
-            var metalama = new ProjectMetricsViewModel( ( (IAspectFramework) new MetalamaAspectFramework() ).Metrics.GetMetrics( new Target() ) );
+            var metalama = new ProjectMetricsViewModel( ( (IAspectFramework) new MetalamaAspectFramework() ).Metrics.GetMetrics( new TestSupport.TestProjectTarget() ) );
 
             Assert.Equal( ("Total", "1,000", "250", 0.25.ToString( "P0" ), 0.2.ToString( "P0" )), (total.ProjectName, total.TotalLinesOfCode, total.LinesOfCodeAvoided, total.LinesOfCodeAvoidedRatio, total.LinesOfCodeSavedRatio) );
             Assert.Equal( ("App", "N/A", "N/A"), (metalama.ProjectName, metalama.TotalLinesOfCode, metalama.LinesOfCodeAvoidedRatio) );

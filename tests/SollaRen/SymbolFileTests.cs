@@ -13,7 +13,6 @@ using Microsoft.VisualStudio.Shell.Interop;
 using PostSharp.VisualStudio.Abstractions.Model.Code;
 using PostSharp.VisualStudio.Abstractions.Model.ProjectSystem;
 using PostSharp.VisualStudio.Abstractions.Services.AspectFramework;
-using PostSharp.VisualStudio.Abstractions.Services.Dependencies;
 using PostSharp.VisualStudio.Abstractions.Services.Language;
 using PostSharp.VisualStudio.Package.Services.Language;
 using PostSharp.VisualStudio.SollaRen.DataSources;
@@ -40,42 +39,6 @@ public class SymbolFileTests
 
     private const string _csharp = "namespace App { class Calculator { void Reset() { } void Add() { } } }";
 
-    private sealed class Target : IProjectTargetInfo
-    {
-        public Target( ISolutionInfo solution, string outputPath, ProjectId roslynProjectId )
-        {
-            this.Solution = solution;
-            this.OutputPath = outputPath;
-            this.RoslynProjectId = roslynProjectId;
-        }
-
-        public PsProjectTargetId Id { get; } = new( new PsProjectId( "App.csproj", "Debug", null ) );
-
-        public string Name => "App";
-
-        public IProjectInfo Project => null!;
-
-        public ProjectId RoslynProjectId { get; }
-
-        public IAspectFramework AspectFramework => null!;
-
-        public ISolutionInfo Solution { get; }
-
-        public string? OutputPath { get; }
-
-        public LibraryCompatibilitySet CompatibleFrameworks => LibraryCompatibilitySet.None;
-
-        /// <summary>The project's own assembly is the only one that the solution builds.</summary>
-        public bool TryGetResolvedProjectReference( string assemblyName, out ResolvedAssemblyReference reference )
-        {
-            reference = new ResolvedAssemblyReference( this.OutputPath!, this.Id );
-
-            return assemblyName == "App";
-        }
-
-        public ValueTask<bool> ExecuteReadAsync( Func<Microsoft.Build.Evaluation.Project, bool> read ) => throw new NotSupportedException();
-    }
-
     private sealed class Solution : ISolutionInfo
     {
         public IProjectTargetInfo? Target { get; set; }
@@ -98,14 +61,14 @@ public class SymbolFileTests
     }
 
     /// <summary>Writes the symbol file beside the output of a project and loads it as the build output loader does.</summary>
-    private static async Task<(SollaRenAspectFramework Framework, Target Target)> LoadAsync( string symbols, ProjectId? roslynProjectId = null )
+    private static async Task<(SollaRenAspectFramework Framework, TestSupport.TestProjectTarget Target)> LoadAsync( string symbols, ProjectId? roslynProjectId = null )
     {
         TestSupport.StartBackstage();
         var directory = Directory.CreateDirectory( Path.Combine( Path.GetTempPath(), Guid.NewGuid().ToString() ) ).FullName;
         File.WriteAllText( Path.Combine( directory, "App.pssym" ), symbols );
 
         var solution = new Solution();
-        var target = new Target( solution, Path.Combine( directory, "App.dll" ), roslynProjectId ?? ProjectId.CreateNewId() );
+        var target = new TestSupport.TestProjectTarget( solution, Path.Combine( directory, "App.dll" ), roslynProjectId ?? ProjectId.CreateNewId() );
         solution.Target = target;
 
         var framework = new SollaRenAspectFramework();

@@ -7,6 +7,7 @@ using PostSharp.Settings.Utilities.ValueTaskConversion;
 using PostSharp.VisualStudio.Abstractions.DependencyInjection;
 using PostSharp.VisualStudio.Abstractions.Model.Code;
 using PostSharp.VisualStudio.Abstractions.Model.ProjectSystem;
+using PostSharp.VisualStudio.Abstractions.Services.Language;
 using PostSharp.VisualStudio.SollaRen.Services.QuickAction;
 using PostSharp.VisualStudio.SollaRen.Services.QuickAction.Filters;
 using System.Linq;
@@ -313,14 +314,14 @@ internal class RoslynQuickActionFilterEvaluator : QuickActionFilterEvaluator<Ros
     /// </summary>
     private bool IsAssignableTo( Microsoft.CodeAnalysis.ITypeSymbol type, ISet<string> typeNames, bool inherited )
     {
-        if ( typeNames.Contains( type.GetFullTypeName() ) )
+        if ( typeNames.Contains( type.GetFullName() ) )
         {
             return true;
         }
 
         return inherited
                && ( ( type.BaseType != null && this.IsAssignableTo( type.BaseType, typeNames, true ) )
-                    || type.AllInterfaces.Any( i => typeNames.Contains( i.GetFullTypeName() ) ) );
+                    || type.AllInterfaces.Any( i => typeNames.Contains( i.GetFullName() ) ) );
     }
 
     protected override ValueTask<bool> EvaluateAsync( RoslynContext context, BaseTypeFilter filter )
@@ -370,16 +371,12 @@ internal class RoslynQuickActionFilterEvaluator : QuickActionFilterEvaluator<Ros
 
 internal static class QuickActionSymbolExtensions
 {
-    /// <summary>The namespace and metadata name of a type, as the filters name types.</summary>
-    public static string GetFullTypeName( this Microsoft.CodeAnalysis.ITypeSymbol type )
-        => type.ContainingNamespace is { IsGlobalNamespace: false } ns ? ns + "." + type.MetadataName : type.MetadataName;
-
     /// <summary>Whether the attribute class, or one of its base classes, is one of the listed attributes.</summary>
     public static bool IsCustomAttributeInList( this Microsoft.CodeAnalysis.INamedTypeSymbol? attributeClass, ISet<string> customAttributes )
     {
         for ( var type = attributeClass; type != null; type = type.BaseType )
         {
-            if ( customAttributes.Contains( type.GetFullTypeName() ) )
+            if ( customAttributes.Contains( type.GetFullName() ) )
             {
                 return true;
             }
