@@ -30,6 +30,80 @@ internal static class TestSupport
 {
     public static void StartBackstage() => VsxBackstageInitializer.Initialize( "Tests" );
 
+    /// <summary>The types of the extension's assemblies that load here (those built on WPF do not).</summary>
+    public static readonly Type[] ProductTypes = new[]
+        {
+            "PostSharp.VisualStudio.SollaRen", "Metalama.Framework.Engine", "PostSharp.Settings.Metalama", "PostSharp.VisualStudio.Abstractions",
+            "PostSharp.VisualStudio.Backstage", "PostSharp.VisualStudio.CodeLens", "PostSharp.VisualStudio.Debugging.Client",
+            "PostSharp.VisualStudio.Debugging.Common", "PostSharp.VisualStudio.Metalama", "PostSharp.VisualStudio.Package", "PostSharp.VisualStudio",
+            "PostSharp.VisualStudio.VS17_0", "PostSharp.Settings"
+        }.SelectMany( name => Loadable( () => Assembly.Load( name ).GetTypes() ) ).ToArray();
+
+    /// <summary>What reflection reads of a type or member, less what cannot load here.</summary>
+    public static T[] Loadable<T>( Func<T[]> read )
+    {
+        try
+        {
+            return read();
+        }
+        catch ( ReflectionTypeLoadException e )
+        {
+            return e.Types.OfType<T>().ToArray();
+        }
+        catch ( Exception e ) when ( e is TypeLoadException or System.IO.FileNotFoundException )
+        {
+            return Array.Empty<T>();
+        }
+    }
+
+    private static readonly Lazy<OwnServiceCatalogue> _ownServices = new( () =>
+    {
+        var contracts = typeof(OwnExportAttribute).GetField( "_contractTypes", BindingFlags.Instance | BindingFlags.NonPublic )!;
+        var catalogues = ProductTypes.GroupBy( t => t.Assembly )
+            .Select( types =>
+            {
+                var catalogue = new OwnServiceCatalogue();
+
+                foreach ( var type in types )
+                {
+                    foreach ( var export in Loadable( () => type.GetCustomAttributes<OwnExportAttribute>( false ).ToArray() ) )
+                    {
+                        foreach ( var contract in (Type[]?) contracts.GetValue( export ) ?? new[] { type } )
+                        {
+                            catalogue.RegisterService( contract, type );
+                        }
+                    }
+                }
+
+                return catalogue;
+            } )
+            .ToList();
+        var all = new OwnServiceCatalogue();
+        OwnServiceProvider.Instance.SetTotalCataloguesCount( catalogues.Count );
+
+        foreach ( var catalogue in catalogues )
+        {
+            all.AddAll( catalogue );
+            OwnServiceProvider.Instance.AddCatalogue( catalogue );
+        }
+
+        return all;
+    } );
+
+    /// <summary>
+    /// The aspect weaver's build step and the repositories' start, done once in the process: each class is registered
+    /// under the contracts of its export marker, one catalogue per assembly, and the catalogues are handed to the provider.
+    /// </summary>
+    public static OwnServiceCatalogue OwnServices
+    {
+        get
+        {
+            StartBackstage();
+
+            return _ownServices.Value;
+        }
+    }
+
     public sealed class TestWorkspace : VisualStudioWorkspace
     {
         public TestWorkspace() : base( MefHostServices.DefaultHost ) { }

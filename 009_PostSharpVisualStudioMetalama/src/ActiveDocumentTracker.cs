@@ -22,6 +22,7 @@ namespace PostSharp.VisualStudio.Metalama
     /// Tracks the active document frame and the visible frames, each with a listener advised on it;
     /// state is read and changed on the UI thread.
     /// </summary>
+    [OwnExport]
     internal class ActiveDocumentTracker : AsyncInitializedObject, IVsSelectionEvents
     {
         [ThreadAffine]

@@ -19,6 +19,7 @@ using System.Reflection;
 
 namespace PostSharp.VisualStudio.Metalama;
 
+[OwnExport]
 internal class MetalamaServiceProvider : AsyncInitializedObject
 {
     private const string _ourAssemblyName = "Metalama.Framework";

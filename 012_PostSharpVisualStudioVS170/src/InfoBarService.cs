@@ -17,6 +17,7 @@ using PostSharp.VisualStudio.Abstractions.Services;
 namespace PostSharp.VisualStudio.VS17_0;
 
 [ThreadAffine]
+[OwnExport( typeof(IInfoBarService) )]
 internal class InfoBarService : IInfoBarService, IThreadAffineService
 {
     [Child( ItemsRelationship = RelationshipKind.Reference )]

@@ -17,6 +17,7 @@ namespace PostSharp.VisualStudio.VS17_0
     /// Version-specific implementation of the shared workspace service, so shared add-in code can
     /// reach this editor's workspace API through the interface.
     /// </summary>
+    [OwnExport( typeof(IVisualStudioWorkspaceService) )]
     class VisualStudioWorkspaceService : IVisualStudioWorkspaceService
     {
         public Task<bool> TryGoToDefinitionAsync( VisualStudioWorkspace workspace, ISymbol symbol, Project project,

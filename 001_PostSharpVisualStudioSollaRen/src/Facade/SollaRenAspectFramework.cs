@@ -17,6 +17,7 @@ namespace PostSharp.VisualStudio.SollaRen.Facade
     /// The PostSharp IL entry point for the IDE: it decides which projects are supported and
     /// supplies the aspect database, watchers, licensing and metrics.
     /// </summary>
+    [OwnExport( typeof(IAspectFramework) )]
     public class SollaRenAspectFramework : AsyncInitializedObject, IAspectFramework
     {
         [Import]

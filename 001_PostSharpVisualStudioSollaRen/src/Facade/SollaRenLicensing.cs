@@ -21,6 +21,7 @@ namespace PostSharp.VisualStudio.SollaRen.Facade
     /// </summary>
     [NotifyPropertyChanged]
     [ReaderWriterSynchronized]
+    [OwnExport]
     internal sealed class SollaRenLicensing : AsyncInitializedObject,
         IAspectFrameworkLicensing
     {

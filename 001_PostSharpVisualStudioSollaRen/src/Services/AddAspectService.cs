@@ -17,6 +17,7 @@ namespace PostSharp.VisualStudio.SollaRen.Services
     /// method here is called.
     /// </summary>
     [Aggregatable, Immutable]
+    [OwnExport( typeof(IAddAspectService) )]
     internal class AddAspectService : IAddAspectService
     {
         [Import]

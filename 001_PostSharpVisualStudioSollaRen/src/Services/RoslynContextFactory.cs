@@ -21,6 +21,7 @@ using Microsoft.VisualStudio.Text.Editor;
 namespace PostSharp.VisualStudio.SollaRen.Services;
 
 [Immutable]
+[OwnExport]
 internal class RoslynContextFactory : AsyncInitializedObject, IQuickActionContextFactory
 {
     [Import]

@@ -19,6 +19,7 @@ namespace PostSharp.VisualStudio.SollaRen.Services;
 
 
 [Immutable]
+[OwnExport( typeof(IQuickActionContextFilterEvaluator) )]
 internal class RoslynQuickActionFilterEvaluator : QuickActionFilterEvaluator<RoslynContext>, IQuickActionContextFilterEvaluator
 {
     [ImportByReference( Required = true )]

@@ -159,7 +159,7 @@ namespace PostSharp.VisualStudio.Abstractions.DependencyInjection
     }
 
     /// <summary>
-    /// Imports a service of the IDE, by its service type.
+    /// Imports a service by its service type: the extension's own service or, failing that, the IDE's.
     /// </summary>
     [PSerializable]
     public sealed class ImportServiceAttribute : AsyncImportAttribute
@@ -169,7 +169,8 @@ namespace PostSharp.VisualStudio.Abstractions.DependencyInjection
         public ImportServiceAttribute() { }
 
         protected override async Task<object?> GetServiceCoreAsync( CancellationToken cancellationToken )
-            => await ( await VsServiceProviderFactory.GetInitializedProviderAsync( cancellationToken ) ).AsyncServiceProvider!.GetServiceAsync( this.ContractType );
+            => await OwnServiceProvider.Instance.GetServiceAsync( this.ContractType )
+               ?? await ( await VsServiceProviderFactory.GetInitializedProviderAsync( cancellationToken ) ).AsyncServiceProvider!.GetServiceAsync( this.ContractType );
 
         protected override Task GetServicesCoreAsync( IList list, CancellationToken cancellationToken ) => throw new NotSupportedException();
     }

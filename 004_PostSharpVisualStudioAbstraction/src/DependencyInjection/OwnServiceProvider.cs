@@ -7,6 +7,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.ComponentModel.Composition.Hosting;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace PostSharp.VisualStudio.Abstractions.DependencyInjection
@@ -162,6 +163,39 @@ namespace PostSharp.VisualStudio.Abstractions.DependencyInjection
                    list.Add( await this.GetImplementationAsync( implementationType ) );
                 }
             }
+        }
+
+        /// <summary>
+        /// Starts the services exported as <see cref="IAutoStartService"/> and <see cref="IAsyncAutoStartService"/>, once every
+        /// catalogue is in. Each service is created and started on its own, so one that fails does not hold back the others.
+        /// </summary>
+        public async Task StartServicesAsync( CancellationToken cancellationToken )
+        {
+            await this._allCataloguesAddedEvent.Task;
+
+            var starts = new List<Task>();
+
+            foreach ( var contractType in new[] { typeof(IAutoStartService), typeof(IAsyncAutoStartService) } )
+            {
+                if ( this._catalogue.TryGetValue( contractType, out var implementationTypes ) )
+                {
+                    starts.AddRange( implementationTypes.Select( async implementationType =>
+                    {
+                        switch ( await this.GetImplementationAsync( implementationType ) )
+                        {
+                            case IAutoStartService service:
+                                service.StartService();
+                                break;
+
+                            case IAsyncAutoStartService service:
+                                await service.StartServiceAsync( cancellationToken );
+                                break;
+                        }
+                    } ) );
+                }
+            }
+
+            await Task.WhenAll( starts );
         }
 
         internal static async Task<object> CreateInstanceAsync( Type implType )

@@ -29,6 +29,7 @@ using System.Runtime.CompilerServices;
 
 namespace PostSharp.VisualStudio.Metalama.AspectExplorer;
 
+[OwnExport]
 internal class MetalamaAspectDatabase : AsyncInitializedObject, IAspectDatabase
 {
     private readonly ILogger _logger = global::Metalama.Backstage.Extensibility.BackstageServiceFactory.ServiceProvider.GetLoggerFactory().GetLogger( nameof(MetalamaAspectDatabase) );

@@ -18,6 +18,7 @@ using Metalama.Backstage.Diagnostics;
 
 namespace PostSharp.VisualStudio.Metalama.CodeLens
 {
+    [OwnExport( typeof(IAspectCodeLensProvider) )]
     internal class MetalamaCodeLensProvider : AsyncInitializedObject, IAspectCodeLensProvider
     {
         private readonly ILogger _logger = global::Metalama.Backstage.Extensibility.BackstageServiceFactory.ServiceProvider.GetLoggerFactory().GetLogger( nameof(MetalamaCodeLensProvider) );

@@ -16,6 +16,7 @@ using System.Threading.Tasks;
 
 namespace PostSharp.VisualStudio.Metalama.Facade
 {
+    [OwnExport( typeof(IAspectFramework) )]
     public class MetalamaAspectFramework : AsyncInitializedObject, IAspectFramework
     {
         protected override Task InitializeAsync( CancellationToken cancellationToken )

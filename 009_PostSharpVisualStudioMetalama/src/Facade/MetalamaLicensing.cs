@@ -16,6 +16,7 @@ using PostSharp.VisualStudio.Abstractions.Services.AspectFramework;
 
 namespace PostSharp.VisualStudio.Metalama.Facade;
 
+[OwnExport]
 internal sealed class MetalamaLicensing : AsyncInitializedObject, IAspectFrameworkLicensing
 
 {

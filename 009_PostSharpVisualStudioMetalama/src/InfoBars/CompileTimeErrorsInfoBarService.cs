@@ -12,6 +12,7 @@ using PostSharp.VisualStudio.Abstractions.DependencyInjection;
 
 namespace PostSharp.VisualStudio.Metalama.InfoBars
 {
+    [AutoExportService( typeof(IAsyncAutoStartService) ), Shared]
     internal class CompileTimeErrorsInfoBarService : CompilerSourcedInfoBarService<ICompileTimeErrorStatusService>
     {
         [Import]

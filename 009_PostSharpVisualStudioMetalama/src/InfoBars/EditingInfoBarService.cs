@@ -5,6 +5,7 @@ using Microsoft.VisualStudio.Shell.Interop;
 using System;
 using System.Threading;
 using System.Threading.Tasks;
+using PostSharp.VisualStudio.Abstractions.DependencyInjection;
 
 namespace PostSharp.VisualStudio.Metalama.InfoBars
 {
@@ -12,6 +13,7 @@ namespace PostSharp.VisualStudio.Metalama.InfoBars
     /// Keeps the notice bar open only while a build-time service reports that editing is in
     /// progress.
     /// </summary>
+    [AutoExportService( typeof(IAsyncAutoStartService), typeof(EditingInfoBarService) ), Shared]
     internal class EditingInfoBarService : CompilerSourcedInfoBarService<ICompileTimeEditingStatusService>
     {
         protected override void OnUnderlyingServiceConnected( ICompileTimeEditingStatusService service )

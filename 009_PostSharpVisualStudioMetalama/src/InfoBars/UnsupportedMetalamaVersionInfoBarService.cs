@@ -15,6 +15,7 @@ using System.Threading.Tasks;
 
 namespace PostSharp.VisualStudio.Metalama.InfoBars;
 
+[AutoExportService( typeof(IAsyncAutoStartService) ), Shared]
 internal partial class UnsupportedMetalamaVersionInfoBarService : AsyncInitializedObject, IAsyncAutoStartService
 {
     private static readonly Guid _infoBarCategory = new Guid( "c83ff813-3865-4d2e-8bdb-9dd64157cc40" );

@@ -3,9 +3,11 @@ using System.Collections.Generic;
 using PostSharp.Settings.Abstractions;
 using PostSharp.Settings.Licensing;
 using PostSharp.Settings.Wizard;
+using PostSharp.VisualStudio.Abstractions.DependencyInjection;
 
 namespace PostSharp.VisualStudio.Metalama.Licensing
 {
+    [OwnExport( typeof(ILicenseRegistrationProcessCustomization) )]
     internal class MetalamaLicenseRegistrationProcessCustomization : ILicenseRegistrationProcessCustomization
     {
         #region Implementation of ILicenseRegistrationProcessCustomization

@@ -13,6 +13,7 @@ namespace PostSharp.VisualStudio.Metalama.ObsoleteVsx;
 /// Background service that, on every solution opening, shows a warning bar if the obsolete
 /// companion extension package is still installed.
 /// </summary>
+[AutoExportService( typeof(IAsyncAutoStartService) ), Shared]
 public class
     ObsoleteVsxService : AsyncInitializedObject, IAsyncAutoStartService
 {

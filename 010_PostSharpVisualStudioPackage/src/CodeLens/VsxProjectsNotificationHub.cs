@@ -13,6 +13,7 @@ using PostSharp.VisualStudio.Abstractions.Model.ProjectSystem;
 
 namespace PostSharp.VisualStudio.Package.CodeLens
 {
+    [AutoExportService( typeof(IAsyncAutoStartService), typeof(VsxProjectsNotificationHub) ), Shared]
     public class VsxProjectsNotificationHub : ServerEndpoint, IAsyncAutoStartService, IAsyncInitializedService
     {
         /// <summary>

@@ -21,7 +21,7 @@ namespace PostSharp.VisualStudio.Package
 {
     /// <summary>
     /// The main package of the extension: it hands the IDE's service providers to the extension's
-    /// services and starts the repositories of the own services.
+    /// services, starts the repositories of the own services, then the services that start with it.
     /// </summary>
     [Guid( GuidList.GuidPostSharpPackagePkgString )]
     [PackageRegistration( UseManagedResourcesOnly = true, AllowsBackgroundLoading = true )]
@@ -61,6 +61,8 @@ namespace PostSharp.VisualStudio.Package
             Services.Build.PostSharpVsxPresenceNotifier.UpdateLatestStartedVsxVersion();
 
             await this.BindCommandsAsync();
+
+            await OwnServiceProvider.Instance.StartServicesAsync( this.DisposalToken );
         }
 
         /// <summary>

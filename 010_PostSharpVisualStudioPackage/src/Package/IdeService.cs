@@ -18,6 +18,7 @@ namespace PostSharp.VisualStudio.Package.Package
     /// ThreadAffine binds every call on this service to the thread it belongs to.
     /// </summary>
     [ThreadAffine]
+    [OwnExport( typeof(IIdeService) )]
     internal class IdeService : IIdeService, IThreadAffineService
     {
         [Import]

@@ -29,6 +29,7 @@ namespace PostSharp.VisualStudio.SollaRen.Services.Language
     using static SymbolExtensions;
 
     [Immutable]
+    [OwnExport( typeof(ICodeParsingService) )]
     internal class RoslynCodeParsingService : AsyncInitializedObject,
                                               ICodeParsingService
     {

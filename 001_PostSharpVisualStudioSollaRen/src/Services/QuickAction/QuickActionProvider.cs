@@ -16,6 +16,7 @@ using Microsoft.CodeAnalysis;
 namespace PostSharp.VisualStudio.SollaRen.Services.QuickAction
 {
     [Immutable]
+    [OwnExport]
     public class QuickActionProvider : AsyncInitializedObject
     {
         [Reference]

@@ -13,6 +13,7 @@ namespace PostSharp.VisualStudio.SollaRen.Services.QuickAction
     /// cached are served without going back to the persisted store.
     /// </summary>
     [ReaderWriterSynchronized]
+    [OwnExport( typeof(IQuickActionVisibilityManager) )]
     internal class QuickActionVisibilityManager : AsyncInitializedObject, IQuickActionVisibilityManager
     {
         [Child]

@@ -27,6 +27,7 @@ using PostSharp.VisualStudio.Abstractions.Resources;
 namespace PostSharp.VisualStudio.SollaRen.Services.QuickInfo
 {
     [ThreadAffine]
+    [AutoExportService( typeof(IAsyncAutoStartService), typeof(IQuickInfoContentProvider) ), Shared]
     internal class QuickInfoContentProvider : AsyncInitializedObject, IQuickInfoContentProvider, IAsyncAutoStartService
     {
         private const double _fontSize = 11;

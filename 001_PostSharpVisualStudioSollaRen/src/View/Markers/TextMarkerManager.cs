@@ -22,6 +22,7 @@ namespace PostSharp.VisualStudio.SollaRen.View.Markers;
 /// run concurrently with each other.
 /// </summary>
 [ReaderWriterSynchronized]
+[AutoExportService( typeof(IAsyncAutoStartService), typeof(ITextViewEventsListener), typeof(IRenamedFilesEventsListener) ), Shared]
 internal sealed class TextMarkerManager : AsyncInitializedObject, IAsyncAutoStartService, ITextViewEventsListener, IRenamedFilesEventsListener
 {
     [Child( ItemsRelationship = RelationshipKind.Reference )]

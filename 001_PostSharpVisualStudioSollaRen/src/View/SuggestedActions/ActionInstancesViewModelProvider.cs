@@ -1,4 +1,5 @@
 using PostSharp.Patterns.Threading;
+using PostSharp.VisualStudio.Abstractions.DependencyInjection;
 
 namespace PostSharp.VisualStudio.SollaRen.View.SuggestedActions
 {
@@ -6,6 +7,7 @@ namespace PostSharp.VisualStudio.SollaRen.View.SuggestedActions
     /// Adds nothing to the base class; it gives the shared behaviour a concrete type.
     /// </summary>
     [Immutable]
+    [OwnExport( typeof(IActionInstancesViewModelProvider) )]
     internal sealed class ActionInstancesViewModelProvider : ActionInstancesViewModelProviderBase
     {
     }

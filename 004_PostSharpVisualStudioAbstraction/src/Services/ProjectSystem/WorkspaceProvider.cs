@@ -14,6 +14,7 @@ namespace PostSharp.VisualStudio.Abstractions.Services.ProjectSystem;
 /// Hands out the environment's workspace only once it is "final", meaning neither null nor the
 /// miscellaneous-files workspace used for loose files.
 /// </summary>
+[OwnExport]
 public class WorkspaceProvider : AsyncInitializedObject
 {
     private readonly TaskCompletionSource<Workspace> _tcs = new();

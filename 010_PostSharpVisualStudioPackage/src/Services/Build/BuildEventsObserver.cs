@@ -12,6 +12,7 @@ namespace PostSharp.VisualStudio.Package.Services.Build;
 /// Members must be called on the thread that owns this object.
 /// </summary>
 [ThreadAffine]
+[AutoExportService( typeof(IAsyncAutoStartService), typeof(BuildEventsObserver) ), Shared]
 internal sealed class BuildEventsObserver : AsyncInitializedObject, IAsyncAutoStartService, IVsUpdateSolutionEvents
 {
     private uint _buildSolutionEventsCookie;

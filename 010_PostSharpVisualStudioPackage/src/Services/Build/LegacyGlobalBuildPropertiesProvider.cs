@@ -11,6 +11,7 @@ using System.Threading.Tasks;
 namespace PostSharp.VisualStudio.Package.Services.Build
 {
     [Immutable]
+    [AutoExportService( typeof(IAsyncAutoStartService) ), Shared]
     internal sealed class LegacyGlobalBuildPropertiesProvider : AsyncInitializedObject, IAsyncAutoStartService
     {
         [Import]

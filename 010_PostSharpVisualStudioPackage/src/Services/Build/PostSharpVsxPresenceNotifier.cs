@@ -5,10 +5,12 @@ using PostSharp.Settings.Profiling;
 using System;
 using System.Collections.Generic;
 using System.Collections.Immutable;
+using PostSharp.VisualStudio.Abstractions.DependencyInjection;
 
 namespace PostSharp.VisualStudio.Package.Services.Build
 {
     [Immutable]
+    [OwnExport( typeof(IBuildPropertiesSource) )]
     internal class PostSharpVsxPresenceNotifier : IBuildPropertiesSource
     {
         /// <summary>

@@ -1,5 +1,6 @@
 using PostSharp.Patterns.Threading;
 using PostSharp.VisualStudio.Abstractions.Options;
+using PostSharp.VisualStudio.Abstractions.DependencyInjection;
 
 namespace PostSharp.VisualStudio.Package.Services.Configuration;
 
@@ -8,6 +9,7 @@ namespace PostSharp.VisualStudio.Package.Services.Configuration;
 /// never interleaves with a writer.
 /// </summary>
 [Synchronized]
+[OwnExport( typeof(IAspectExplorerOptions) )]
 internal class AspectExplorerOptions : Options, IAspectExplorerOptions
 {
     /// <summary>

@@ -2,6 +2,7 @@ using PostSharp.Patterns.Threading;
 using PostSharp.VisualStudio.Abstractions.Options;
 using System.Threading;
 using System.Threading.Tasks;
+using PostSharp.VisualStudio.Abstractions.DependencyInjection;
 
 namespace PostSharp.VisualStudio.Package.Services.Configuration;
 
@@ -9,6 +10,7 @@ namespace PostSharp.VisualStudio.Package.Services.Configuration;
 /// Synchronized serializes access to the fields across threads.
 /// </summary>
 [Synchronized]
+[OwnExport( typeof(IEditorOptions) )]
 internal class CodeEditorOptions : Options, IEditorOptions
 {
     private bool _ShowTextMarkers;

@@ -1,6 +1,7 @@
 using PostSharp.Patterns.Threading;
 using PostSharp.Settings;
 using PostSharp.VisualStudio.Abstractions.Options;
+using PostSharp.VisualStudio.Abstractions.DependencyInjection;
 
 namespace PostSharp.VisualStudio.Package.Services.Configuration
 {
@@ -9,6 +10,7 @@ namespace PostSharp.VisualStudio.Package.Services.Configuration
     /// read never overlaps a write from another thread; members added here get the same lock.
     /// </summary>
     [Synchronized]
+    [OwnExport( typeof(IDebuggerOptions) )]
     internal class DebuggerOptions : Options, IDebuggerOptions
     {
         /// <summary>

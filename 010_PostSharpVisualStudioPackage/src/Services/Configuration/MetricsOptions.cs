@@ -9,6 +9,7 @@ namespace PostSharp.VisualStudio.Package.Services.Configuration
     /// the two flags from different threads never overlap.
     /// </summary>
     [Synchronized]
+    [OwnExport( typeof(IMetricsOptions) )]
     internal class MetricsOptions : Options, IMetricsOptions
     {
         /// <summary>

@@ -3,6 +3,7 @@
 using System;
 using PostSharp.Patterns.Model;
 using PostSharp.Patterns.Threading;
+using PostSharp.VisualStudio.Abstractions.DependencyInjection;
 
 namespace PostSharp.VisualStudio.Package.Services.Configuration
 {
@@ -34,6 +35,7 @@ namespace PostSharp.VisualStudio.Package.Services.Configuration
         private void AcquireAccess( ObjectAccessLevel level, ref ConcurrentAccessToken token ) => token = ConcurrentAccessToken.Null;
     }
 
+    [OwnExport( typeof(PostSharp.VisualStudio.Abstractions.Options.IAdvancedOptions) )]
     partial class AdvancedOptions
     {
         private void dbv( PostSharp.Aspects.Advices.AspectInitializationReason reason )
@@ -45,6 +47,7 @@ namespace PostSharp.VisualStudio.Package.Services.Configuration
         }
     }
 
+    [OwnExport( typeof(ILearningHubOptions) )]
     partial class LearningHubOptions
     {
         private void dgg( PostSharp.Aspects.Advices.AspectInitializationReason reason )

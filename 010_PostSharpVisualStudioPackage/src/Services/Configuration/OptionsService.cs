@@ -13,6 +13,7 @@ using PostSharp.VisualStudio.Abstractions.Options;
 namespace PostSharp.VisualStudio.Package.Services.Configuration
 {
     [Freezable]
+    [OwnExport( typeof(IOptionsService) )]
     class OptionsService : AsyncInitializedObject, IOptionsService
     {
         [Import]

@@ -10,6 +10,7 @@ namespace PostSharp.VisualStudio.Package.Services.Configuration
     [AsyncInitialized]
     [ProjectSettings]
     [Synchronized]
+    [OwnExport( typeof(IVsxSetupOptions) )]
     internal class VsxSetupOptions : Options, IVsxSetupOptions
     {
         /// <summary>

@@ -15,6 +15,7 @@ using PostSharp.VisualStudio.Abstractions.Services.Language;
 namespace PostSharp.VisualStudio.Package.Services.GoToDeclaration;
 
 [Immutable]
+[OwnExport( typeof(IGoToDeclarationService) )]
 internal class GoToDeclarationService : IGoToDeclarationService
 {
     [Import] private AsyncRef<VisualStudioWorkspace> Workspace { get; set; }

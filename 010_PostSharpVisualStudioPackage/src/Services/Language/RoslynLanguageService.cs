@@ -24,6 +24,7 @@ namespace PostSharp.VisualStudio.Package.Services.Language
     /// runs chains of Roslyn rewrites over the current solution.
     /// </summary>
     [RequireAnyThread]
+    [OwnExport( typeof(ILanguageService) )]
     internal class RoslynLanguageService : BaseLanguageService
     {
         public override LanguageAdapter? GetLanguageAdapter( string languageName )

@@ -24,6 +24,7 @@ namespace PostSharp.VisualStudio.Package.Services.Licencing
     /// the projects of the current solution, and raises PropertyChanged when IsLicensed or
     /// IsEvaluationOpen changes.
     /// </summary>
+    [OwnExport( typeof(ILicensingService) )]
     internal sealed class LicensingService : AsyncInitializedObject, ILicensingService
     {
         private static readonly Guid _infoBarCategory = Guid.Parse("6e0b1b92-60ba-41c4-b880-8f632aed5367");

@@ -4,6 +4,7 @@ using Microsoft.VisualStudio.TextManager.Interop;
 using PostSharp.Patterns.Threading;
 using PostSharp.VisualStudio.Abstractions.Model.Code;
 using PostSharp.VisualStudio.Abstractions.Services;
+using PostSharp.VisualStudio.Abstractions.DependencyInjection;
 
 namespace PostSharp.VisualStudio.Package.Services.Navigation;
 
@@ -12,6 +13,7 @@ namespace PostSharp.VisualStudio.Package.Services.Navigation;
 /// <see cref="FileLocation"/> count from 1.
 /// </summary>
 [ThreadAffine]
+[OwnExport( typeof(IGoToLocationService) )]
 internal class GoToLocationService : IGoToLocationService
 {
     public void GoToLocation( FileLocation location )

@@ -4,12 +4,14 @@ using System.Windows.Forms;
 using Microsoft.VisualStudio.PlatformUI;
 using Microsoft.VisualStudio.Shell;
 using PostSharp.VisualStudio.Abstractions.View;
+using PostSharp.VisualStudio.Abstractions.DependencyInjection;
 
 namespace PostSharp.VisualStudio.Package.Services.Navigation;
 
 /// <summary>
 /// Gives a WinForms control and its children the background and text colors of the IDE's current theme.
 /// </summary>
+[OwnExport( typeof(IThemeService) )]
 internal class ThemeService : IThemeService
 {
     public async Task ApplyThemeAsync( Control control, CancellationToken cancellationToken = default )

@@ -5,6 +5,7 @@ using PostSharp.Patterns.Model;
 using PostSharp.Patterns.Threading;
 using PostSharp.VisualStudio.Abstractions.Services.Build;
 using PostSharp.VisualStudio.Abstractions.Utils;
+using PostSharp.VisualStudio.Abstractions.DependencyInjection;
 
 namespace PostSharp.VisualStudio.Package.Services.ProjectSystem;
 
@@ -15,6 +16,7 @@ namespace PostSharp.VisualStudio.Package.Services.ProjectSystem;
 /// </summary>
 [Aggregatable]
 [ReaderWriterSynchronized]
+[OwnExport( typeof(IDteProjectEventsListener), typeof(IProjectMapSource) )]
 internal sealed class ProjectMapAggregator : IDteProjectEventsListener, IRoslynProjectEventsListener, IProjectMapSource
 {
     private readonly ProjectMapChangeProcessor _projectMapChangeProcessor = new();

@@ -36,6 +36,7 @@ namespace PostSharp.VisualStudio.Package.Services.ProjectSystem;
 /// </summary>
 [NotifyPropertyChanged]
 [Synchronized]
+[AutoExportService( typeof(IAsyncAutoStartService), typeof(IProjectMapChangedEventsListener), typeof(ISolutionSourceIncomingEventsListener) ), Shared]
 internal sealed class SolutionSource
     : AsyncInitializedObject, IAsyncAutoStartService, IProjectMapChangedEventsListener, ISolutionSourceIncomingEventsListener
 {

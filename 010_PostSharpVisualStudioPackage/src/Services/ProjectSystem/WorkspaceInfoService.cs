@@ -10,11 +10,13 @@ using System;
 using System.ComponentModel;
 using System.Threading;
 using System.Threading.Tasks;
+using PostSharp.VisualStudio.Abstractions.DependencyInjection;
 
 namespace PostSharp.VisualStudio.Package.Services.ProjectSystem
 {
     [NotifyPropertyChanged]
     [ReaderWriterSynchronized]
+    [OwnExport( typeof(IWorkspaceInfo), typeof(IWorkspaceEventListener), typeof(IWorkspaceStatusService) )]
     internal class WorkspaceInfoService
         : IWorkspaceInfo,
           IWorkspaceStatusService,

@@ -5,6 +5,7 @@ using System.Threading;
 
 namespace PostSharp.VisualStudio.Package.Services.Telemetry;
 
+[AutoExportService( typeof(IAutoStartService) ), Shared]
 internal class MetricsPersistenceService : IAutoStartService, IDisposable
 {
     private Timer _persistTimer = null!;

@@ -8,6 +8,7 @@ using System.Threading.Tasks;
 
 namespace PostSharp.VisualStudio.Package.View.LearningHub;
 
+[AutoExportService( typeof(IAsyncAutoStartService), typeof(LearningHubService) ), Shared]
 public sealed class LearningHubService : AsyncInitializedObject, IAsyncAutoStartService
 {
     private bool _learningToolWindowOpenedOnce;

@@ -19,6 +19,7 @@ using System.Threading.Tasks;
 
 namespace PostSharp.VisualStudio.Package.View.SetupWizard
 {
+	[AutoExportService( typeof(IAsyncAutoStartService) ), Shared]
 	public class SetupService : AsyncInitializedObject, IAsyncAutoStartService
 	{
 		[Import] private IVsxSetupOptions? Options { get; set; }

@@ -12,6 +12,7 @@ namespace PostSharp.VisualStudio.Package.View.ToolWindows
     /// <summary>
     /// Manages debugger diagnostics output in a dedicated Output window pane.
     /// </summary>
+    [OwnExport( typeof(IDebuggerOutputWindow) )]
     internal class DebuggerOutputWindow : AsyncInitializedObject, IDebuggerOutputWindow, IAsyncInitializedService
     {
         private static readonly Guid _debuggerPaneGuid = Guid.Parse("{A14ABBE5-E4C7-4BA8-9776-DFB438E9BBC3}");

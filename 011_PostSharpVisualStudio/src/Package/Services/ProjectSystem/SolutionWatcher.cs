@@ -24,6 +24,7 @@ namespace PostSharp.VisualStudio.Package.Services.ProjectSystem
     /// belongs to.
     /// </summary>
     [ThreadAffine]
+    [AutoExportService( typeof(IAsyncAutoStartService) ), Shared]
     internal sealed class SolutionWatcher : AsyncInitializedObject, IThreadAffineService, IAsyncAutoStartService,
         IVsSolutionEvents2, IVsSolutionEvents, IVsSolutionLoadEvents, IVsUpdateSolutionEvents4
     {

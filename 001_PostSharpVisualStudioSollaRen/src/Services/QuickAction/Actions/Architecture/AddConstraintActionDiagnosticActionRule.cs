@@ -10,6 +10,7 @@ namespace PostSharp.VisualStudio.SollaRen.Services.QuickAction.Actions.Architect
     [Immutable]
     [System.Composition.Export( typeof(IQuickActionRule) )]
     [System.Composition.Shared]
+    [OwnExport( typeof(IQuickActionRule) )]
     internal sealed class AddConstraintActionDiagnosticActionRule : QuickActionRule
     {
         public AddConstraintActionDiagnosticActionRule()

@@ -15,6 +15,7 @@ namespace PostSharp.VisualStudio.SollaRen.Services.QuickAction.Actions.Architect
     [Immutable]
     [System.Composition.Export( typeof(IQuickActionRule) )]
     [System.Composition.Shared]
+    [OwnExport( typeof(IQuickActionRule) )]
     internal sealed class ComponentInternalConstraintActionDiagnosticActionRule : ArchitectureConstraintActionRule
     {
         public ComponentInternalConstraintActionDiagnosticActionRule() : base( MulticastTargets.AnyMember )

@@ -14,6 +14,7 @@ namespace PostSharp.VisualStudio.SollaRen.Services.QuickAction.Actions.Architect
     [Immutable]
     [System.Composition.Export( typeof(IQuickActionRule) )]
     [System.Composition.Shared]
+    [OwnExport( typeof(IQuickActionRule) )]
     internal sealed class ComponentInternalConstraintTypeActionDiagnosticActionRule : ArchitectureConstraintActionRule
     {
         public ComponentInternalConstraintTypeActionDiagnosticActionRule() : base( MulticastTargets.AnyType )

@@ -1,5 +1,6 @@
 using PostSharp.Patterns.Threading;
 using PostSharp.Extensibility;
+using PostSharp.VisualStudio.Abstractions.DependencyInjection;
 
 namespace PostSharp.VisualStudio.SollaRen.Services.QuickAction.Actions.Architecture;
 
@@ -9,6 +10,7 @@ namespace PostSharp.VisualStudio.SollaRen.Services.QuickAction.Actions.Architect
 [Immutable]
 [System.Composition.Export( typeof(IQuickActionRule) )]
 [System.Composition.Shared]
+[OwnExport( typeof(IQuickActionRule) )]
 internal sealed class ProtectedConstraintActionDiagnosticActionRule : ArchitectureConstraintActionRule
 {
     public ProtectedConstraintActionDiagnosticActionRule() : base( MulticastTargets.AnyMember )

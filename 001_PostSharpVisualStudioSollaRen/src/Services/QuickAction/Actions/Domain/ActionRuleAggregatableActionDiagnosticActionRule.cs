@@ -22,6 +22,7 @@ namespace PostSharp.VisualStudio.SollaRen.Services.QuickAction.Actions.Domain;
 [Immutable]
 [System.Composition.Export( typeof(IQuickActionRule) )]
 [System.Composition.Shared]
+[OwnExport( typeof(IQuickActionRule) )]
 internal sealed class ActionRuleAggregatableActionDiagnosticActionRule : CustomAttributeQuickActionRule
 {
     public ActionRuleAggregatableActionDiagnosticActionRule()

@@ -3,6 +3,7 @@ using PostSharp.Patterns.Threading;
 using PostSharp.Settings.Utilities.ValueTaskConversion;
 using System.Threading;
 using System.Threading.Tasks;
+using PostSharp.VisualStudio.Abstractions.DependencyInjection;
 
 namespace PostSharp.VisualStudio.SollaRen.Services.QuickAction.Actions.Domain
 {
@@ -13,6 +14,7 @@ namespace PostSharp.VisualStudio.SollaRen.Services.QuickAction.Actions.Domain
     [Immutable]
     [System.Composition.Export( typeof(IQuickActionRule) )]
     [System.Composition.Shared]
+    [OwnExport( typeof(IQuickActionRule) )]
     internal sealed class DisposableActionDiagnosticActionRule : AggregatableAttributeQuickActionDiagnosticActionRule
     {
         public DisposableActionDiagnosticActionRule() : base( PostSharpPackages.Model50Package )

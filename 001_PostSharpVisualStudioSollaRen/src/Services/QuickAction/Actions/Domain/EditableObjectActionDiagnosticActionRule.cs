@@ -6,6 +6,7 @@ using PostSharp.Extensibility;
 using PostSharp.Patterns.Model;
 using PostSharp.Patterns.Threading;
 using PostSharp.Settings.Utilities.ValueTaskConversion;
+using PostSharp.VisualStudio.Abstractions.DependencyInjection;
 
 namespace PostSharp.VisualStudio.SollaRen.Services.QuickAction.Actions.Domain;
 
@@ -16,6 +17,7 @@ namespace PostSharp.VisualStudio.SollaRen.Services.QuickAction.Actions.Domain;
 [Immutable]
 [System.Composition.Export( typeof(IQuickActionRule) )]
 [System.Composition.Shared]
+[OwnExport( typeof(IQuickActionRule) )]
 internal sealed class EditableObjectActionDiagnosticActionRule : AggregatableAttributeQuickActionDiagnosticActionRule
 {
     public EditableObjectActionDiagnosticActionRule() : base( PostSharpPackages.Model50Package )

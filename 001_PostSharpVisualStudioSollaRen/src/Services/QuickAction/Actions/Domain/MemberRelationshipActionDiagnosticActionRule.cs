@@ -3,6 +3,7 @@ using PostSharp.Aspects;
 using PostSharp.Extensibility;
 using PostSharp.Patterns.Model;
 using PostSharp.Patterns.Threading;
+using PostSharp.VisualStudio.Abstractions.DependencyInjection;
 
 namespace PostSharp.VisualStudio.SollaRen.Services.QuickAction.Actions.Domain;
 
@@ -13,6 +14,7 @@ namespace PostSharp.VisualStudio.SollaRen.Services.QuickAction.Actions.Domain;
 [Immutable]
 [System.Composition.Export( typeof(IQuickActionRule) )]
 [System.Composition.Shared]
+[OwnExport( typeof(IQuickActionRule) )]
 internal sealed class MemberRelationshipActionDiagnosticActionRule : MemberRelationshipActionDiagnosticBaseActionRule
 {
     /// <inheritdoc/>

@@ -2,6 +2,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using PostSharp.Patterns.Threading;
 using PostSharp.Settings.Utilities.ValueTaskConversion;
+using PostSharp.VisualStudio.Abstractions.DependencyInjection;
 
 #pragma warning disable CS0436 // Type conflicts with imported type
 
@@ -14,6 +15,7 @@ namespace PostSharp.VisualStudio.SollaRen.Services.QuickAction.Actions.Domain
     [Immutable]
     [System.Composition.Export( typeof(IQuickActionRule) )]
     [System.Composition.Shared]
+    [OwnExport( typeof(IQuickActionRule) )]
     internal sealed class RecordableActionDiagnosticActionRule
         : AggregatableAttributeQuickActionDiagnosticActionRule
     {

@@ -2,12 +2,14 @@ using System.Diagnostics.CodeAnalysis;
 using PostSharp.Patterns.Threading;
 using PostSharp.Extensibility;
 using PostSharp.VisualStudio.SollaRen.Services.QuickAction.Filters;
+using PostSharp.VisualStudio.Abstractions.DependencyInjection;
 
 namespace PostSharp.VisualStudio.SollaRen.Services.QuickAction.Actions.Threading
 {
     [Immutable]
     [System.Composition.Export( typeof(IQuickActionRule) )]
     [System.Composition.Shared]
+    [OwnExport( typeof(IQuickActionRule) )]
     sealed class BackgroundMethodActionDiagnosticActionRule : CustomAttributeQuickActionRule
     {
         /// <summary>

@@ -1,12 +1,14 @@
 using PostSharp.Patterns.Threading;
 using PostSharp.Extensibility;
 using PostSharp.VisualStudio.SollaRen.Services.QuickAction.Filters;
+using PostSharp.VisualStudio.Abstractions.DependencyInjection;
 
 namespace PostSharp.VisualStudio.SollaRen.Services.QuickAction.Actions.Threading
 {
     [Immutable]
     [System.Composition.Export( typeof(IQuickActionRule) )]
     [System.Composition.Shared]
+    [OwnExport( typeof(IQuickActionRule) )]
     class DispatchedActionDiagnosticActionRule : CustomAttributeQuickActionRule
     {
         /// <summary>

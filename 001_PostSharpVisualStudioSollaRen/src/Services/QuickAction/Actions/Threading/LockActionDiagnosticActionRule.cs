@@ -8,6 +8,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using PostSharp.VisualStudio.SollaRen.Services.QuickAction.Filters;
+using PostSharp.VisualStudio.Abstractions.DependencyInjection;
 
 namespace PostSharp.VisualStudio.SollaRen.Services.QuickAction.Actions.Threading
 {
@@ -18,6 +19,7 @@ namespace PostSharp.VisualStudio.SollaRen.Services.QuickAction.Actions.Threading
     [Immutable]
     [System.Composition.Export( typeof(IQuickActionRule) )]
     [System.Composition.Shared]
+    [OwnExport( typeof(IQuickActionRule) )]
     sealed class LockActionDiagnosticActionRule : CustomAttributeQuickActionRule, IQuickActionDiagnostic
     {
         /// <summary>
@@ -66,6 +68,7 @@ namespace PostSharp.VisualStudio.SollaRen.Services.QuickAction.Actions.Threading
     [Immutable]
     [System.Composition.Export( typeof(IQuickActionRule) )]
     [System.Composition.Shared]
+    [OwnExport( typeof(IQuickActionRule) )]
     sealed class ThreadingModelActionDiagnosticActionRule : AggregatableAttributeQuickActionDiagnosticActionRule
     {
         public ThreadingModelActionDiagnosticActionRule() : base( PostSharpPackages.Threading40Package )

@@ -24,6 +24,7 @@ namespace PostSharp.VisualStudio.SollaRen.Services.QuickAction.Actions.Xaml
   [ExportQuickActionRule( QuickActionRules.CommandQuickActionFactoryKey )]
   [QuickActionMetadata( false, CodeTextSpanElement.Attribute )]
   [ProcessingScope( CodeFilterScope.Type )]
+  [OwnExport( typeof(IQuickActionRule) )]
   public partial class CommandDiagnosticActionRule : QuickActionRule
   {
     /// <summary>

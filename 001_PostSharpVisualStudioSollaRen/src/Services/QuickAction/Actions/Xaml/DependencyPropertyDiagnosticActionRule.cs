@@ -20,6 +20,7 @@ namespace PostSharp.VisualStudio.SollaRen.Services.QuickAction.Actions.Xaml
   [ExportQuickActionRule( QuickActionRules.DependencyPropertyQuickActionFactoryKey )]
   [QuickActionMetadata( false, CodeTextSpanElement.Attribute )]
   [ProcessingScope( CodeFilterScope.Type )]
+  [OwnExport( typeof(IQuickActionRule) )]
   public class DependencyPropertyDiagnosticActionRule : CustomAttributeQuickActionRule
   {
     /// <summary>

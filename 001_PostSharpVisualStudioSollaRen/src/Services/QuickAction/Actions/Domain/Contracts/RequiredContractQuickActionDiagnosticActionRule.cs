@@ -2,6 +2,7 @@ using PostSharp.Patterns.Contracts;
 using Microsoft.CodeAnalysis.CSharp.Syntax;
 using System.Collections.Immutable;
 using PostSharp.VisualStudio.SollaRen.Services.QuickAction.Filters;
+using PostSharp.VisualStudio.Abstractions.DependencyInjection;
 
 #pragma warning disable SA1402, SA1649
 
@@ -13,6 +14,7 @@ namespace PostSharp.VisualStudio.SollaRen.Services.QuickAction.Actions.Domain.Co
 /// </summary>
 [System.Composition.Export( typeof(IQuickActionRule) )]
 [System.Composition.Shared]
+[OwnExport( typeof(IQuickActionRule) )]
 public class RequiredContractQuickActionDiagnosticActionRule : ContractQuickActionDiagnosticActionRule
 {
     /// <summary>
