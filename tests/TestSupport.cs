@@ -56,8 +56,9 @@ internal static class TestSupport
         }
     }
 
-    private static readonly Lazy<OwnServiceCatalogue> _ownServices = new( () =>
+    private static readonly Microsoft.VisualStudio.Threading.AsyncLazy<OwnServiceCatalogue> _ownServices = new( async () =>
     {
+        StartBackstage();
         var contracts = typeof(OwnExportAttribute).GetField( "_contractTypes", BindingFlags.Instance | BindingFlags.NonPublic )!;
         var catalogues = ProductTypes.GroupBy( t => t.Assembly )
             .Select( types =>
@@ -87,22 +88,54 @@ internal static class TestSupport
             OwnServiceProvider.Instance.AddCatalogue( catalogue );
         }
 
+        // The options service keeps the options under the IDE's registry root, here an emptied key of the user.
+        Registry.CurrentUser.DeleteSubKeyTree( LocalRegistry.Root, false );
+        Registry.CurrentUser.CreateSubKey( LocalRegistry.Root )!.Dispose();
+        var optionsService = (AsyncInitializedObject) ( await OwnServiceProvider.Instance.GetServiceAsync( typeof(IOptionsService) ) )!;
+        SetImport<IServiceProvider>( optionsService, "VsServiceProvider", new LocalRegistry() );
+        optionsService.BeginInitialize( CancellationToken.None );
+        await optionsService.WhenInitializedAsync( CancellationToken.None );
+
         return all;
     } );
+
+    /// <summary>The IDE's local registry, as far as the options service reads it.</summary>
+    private sealed class LocalRegistry : IServiceProvider, ILocalRegistry4
+    {
+        public const string Root = @"Software\PostSharpTests\Ide";
+
+        public object? GetService( Type serviceType ) => serviceType == typeof(SLocalRegistry) ? this : null;
+
+        public int GetLocalRegistryRootEx( uint dwRegType, out uint pdwRegRootHandle, out string pbstrRoot )
+        {
+            pdwRegRootHandle = unchecked( (uint) __VsLocalRegistryRootHandle.RegHandle_CurrentUser );
+            pbstrRoot = Root;
+
+            return 0;
+        }
+
+        public int RegisterClassObject( ref Guid rclsid, out uint pdwCookie ) => throw new NotSupportedException();
+
+        public int RevokeClassObject( uint dwCookie ) => throw new NotSupportedException();
+
+        public int RegisterInterface( ref Guid riid ) => throw new NotSupportedException();
+    }
+
+    /// <summary>The shared instance of an own service, initialized, as its importers receive it.</summary>
+    public static async Task<T> ServiceAsync<T>()
+    {
+        await OwnServicesAsync();
+        var service = ( await OwnServiceProvider.Instance.GetServiceAsync( typeof(T) ) )!;
+        await ( (IAsyncInitializedService) service ).WhenInitializedAsync( CancellationToken.None );
+
+        return (T) service;
+    }
 
     /// <summary>
     /// The aspect weaver's build step and the repositories' start, done once in the process: each class is registered
     /// under the contracts of its export marker, one catalogue per assembly, and the catalogues are handed to the provider.
     /// </summary>
-    public static OwnServiceCatalogue OwnServices
-    {
-        get
-        {
-            StartBackstage();
-
-            return _ownServices.Value;
-        }
-    }
+    public static Task<OwnServiceCatalogue> OwnServicesAsync() => _ownServices.GetValueAsync();
 
     public sealed class TestWorkspace : VisualStudioWorkspace
     {

@@ -18,7 +18,7 @@ public class DependencyInjectionTests
     [Fact]
     public async Task EveryOwnImportFindsItsServiceAndThePackageStartStartsTheServicesThatStartWithIt()
     {
-        var services = TestSupport.OwnServices;
+        var services = await TestSupport.OwnServicesAsync();
 
         static bool IsCollection( Type type ) => type.IsGenericType && ( type.GetGenericTypeDefinition() == typeof(IReadOnlyList<>) || IsCollection( type.GetGenericArguments()[0] ) );
         static Type Service( Type type ) => type.IsGenericType && type.GetGenericTypeDefinition() is var d && ( d == typeof(AsyncRef<>) || d == typeof(IReadOnlyList<>) ) ? Service( type.GetGenericArguments()[0] ) : type;

@@ -22,35 +22,34 @@ public class ProjectServicesTests
     [Fact]
     public async Task OptionsAreSavedToTheRegistryAndReadBack()
     {
-        TestSupport.StartBackstage();
-        using var optionsService = new TestSupport.TestOptionsService();
+        var store = ( await TestSupport.ServiceAsync<IOptionsService>() ).RegistryKey!;
+        var editorOptions = await TestSupport.ServiceAsync<IEditorOptions>();
+        var advancedOptions = await TestSupport.ServiceAsync<IAdvancedOptions>();
 
-        async Task<AdvancedOptions> LoadAsync()
-        {
-            var loaded = new AdvancedOptions();
-            TestSupport.SetImport<IOptionsService>( loaded, "OptionsService", optionsService );
-            await TestSupport.InitializeAsync( loaded );
-            return loaded;
-        }
+        // The text markers are turned off once, at the first start, and that is stored.
+        Assert.Equal( "True", store.OpenSubKey( nameof(CodeEditorOptions) )!.GetValue( "ShowTextMarkersDisabledAfterUpdate" ) );
+        Assert.False( editorOptions.ShowTooltips );
+        Assert.Throws<InvalidOperationException>( () => editorOptions.ShowTooltips = true );
+        Assert.Throws<InvalidOperationException>( () => advancedOptions.DelayAfterSymbolFileChanged = 3 );
 
-        var options = await LoadAsync();
-        Assert.False( options.DebuggerLogEnabled );
-        Assert.Throws<InvalidOperationException>( () => options.DelayAfterSymbolFileChanged = 3 );
-
-        var editable = (IAdvancedOptions) options.GetEditable();
-        var changed = 0;
-        options.Changed += ( _, _ ) => changed++;
-        editable.DebuggerLogEnabled = true;
-        editable.DelayAfterSymbolFileChanged = 7;
+        var editable = (IEditorOptions) editorOptions.GetEditable();
+        editable.ShowTooltips = true;
         editable.Save();
+        var advanced = (IAdvancedOptions) advancedOptions.GetEditable();
+        advanced.DelayAfterSymbolFileChanged = 7;
+        advanced.Save();
 
-        Assert.Equal( 1, changed );
-        Assert.Equal( 7, options.DelayAfterSymbolFileChanged );
-        Assert.Equal( "7", optionsService.RegistryKey!.OpenSubKey( nameof(AdvancedOptions) )!.GetValue( "DelayAfterSymbolFileChanged" ) );
+        Assert.True( editorOptions.ShowTooltips );
+        Assert.Equal( 7, advancedOptions.DelayAfterSymbolFileChanged );
+        Assert.Equal( "True", store.OpenSubKey( nameof(CodeEditorOptions) )!.GetValue( "ShowTooltips" ) );
+        Assert.Equal( "7", store.OpenSubKey( nameof(AdvancedOptions) )!.GetValue( "DelayAfterSymbolFileChanged" ) );
 
-        var reloaded = await LoadAsync();
-        Assert.True( reloaded.DebuggerLogEnabled );
-        Assert.Equal( 7, reloaded.DelayAfterSymbolFileChanged );
+        var reloaded = new CodeEditorOptions();
+        var reloadedAdvanced = new AdvancedOptions();
+        await reloaded.WhenInitializedAsync( CancellationToken.None );
+        await reloadedAdvanced.WhenInitializedAsync( CancellationToken.None );
+        Assert.True( reloaded.ShowTooltips );
+        Assert.Equal( 7, reloadedAdvanced.DelayAfterSymbolFileChanged );
     }
 
     [Fact]

@@ -1,6 +1,13 @@
 using System;
 using System.Globalization;
 using System.Linq;
+using System.ComponentModel.Design;
+using System.Reflection;
+using Microsoft.VisualStudio.Shell;
+using PostSharp.VisualStudio.Abstractions.DependencyInjection;
+using PostSharp.VisualStudio.Abstractions.Utils;
+using PostSharp.VisualStudio.Package.View.MenuCommands.DebuggerOptions;
+using PostSharp.VisualStudio.Package;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.CodeAnalysis;
@@ -42,11 +49,7 @@ public class ViewTests
     [Fact]
     public async Task TheAreasOfInterestAreReadFromTheOptionsAndAChangeIsSavedBack()
     {
-        TestSupport.StartBackstage();
-        using var store = new TestSupport.TestOptionsService();
-        var options = new LearningHubOptions();
-        TestSupport.SetImport<IOptionsService>( options, "OptionsService", store );
-        await TestSupport.InitializeAsync( options );
+        var options = await TestSupport.ServiceAsync<ILearningHubOptions>();
 
         var editable = (ILearningHubOptions) options.GetEditable();
         editable.AreasOfInterest = "Caching, Logging";
@@ -57,6 +60,25 @@ public class ViewTests
 
         areas["Logging"] = false;
         Assert.Equal( "Caching,Using", options.AreasOfInterest );
+    }
+
+    [Fact]
+    public async Task TheCallStackMenuCommandTogglesTheStoredDebuggerOption()
+    {
+        var options = await TestSupport.ServiceAsync<IDebuggerOptions>();
+        var store = ( await TestSupport.ServiceAsync<IOptionsService>() ).RegistryKey!;
+        var command = new PrettifyCallstackDebuggerMenuCommand();
+        var services = (AsyncInitializedObject) typeof(DebuggerOptionsChangeMenuCommandBase).GetField( "_services", BindingFlags.Instance | BindingFlags.NonPublic )!.GetValue( command )!;
+        TestSupport.SetImport( services, "DebuggerOptions", options );
+        services.BeginInitialize( CancellationToken.None );
+        await services.WhenInitializedAsync( CancellationToken.None );
+        var menu = new OleMenuCommandService( new System.ComponentModel.Design.ServiceContainer() );
+        menu.BindCommand( command );
+
+        menu.FindCommand( new CommandID( GuidList.GuidPostSharpPackageCmdSet, VsPackageUI.AspectPackageCmdSet.cmdDebug_PrettifyCallStack ) )!.Invoke();
+
+        Assert.True( options.FilterCallStack );
+        Assert.Equal( "True", store.OpenSubKey( nameof(DebuggerOptions) )!.GetValue( "FilterCallStack" ) );
     }
 
     [Fact]

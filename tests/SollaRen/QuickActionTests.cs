@@ -5,6 +5,10 @@ using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.CSharp.Syntax;
+using Microsoft.CodeAnalysis.CodeRefactorings;
+using System.Reflection;
+using PostSharp.VisualStudio.Abstractions.DependencyInjection;
+using PostSharp.VisualStudio.SollaRen.View.SuggestedActions;
 using PostSharp.VisualStudio.Abstractions.Model.ProjectSystem;
 using PostSharp.VisualStudio.Abstractions.Options;
 using PostSharp.VisualStudio.Abstractions.Services.Language;
@@ -96,6 +100,52 @@ namespace App
 
             return ( await this.Provider.GetEligibleActionsAsync( await this.ContextAsync( isDeclaration ), CancellationToken.None ) ).Select( a => a.Caption ).OrderBy( c => c ).ToList();
         }
+    }
+
+    /// <summary>The quick actions of the declaration at the light bulb's span, as the provider offers them.</summary>
+    private sealed class ActionsAtSpan : IActionInstancesViewModelProvider
+    {
+        private readonly Fixture _fixture;
+
+        public ActionsAtSpan( Fixture fixture ) => this._fixture = fixture;
+
+        public async ValueTask<IEnumerable<IQuickActionInstance>?> GetQuickActionInstancesAsync(
+            CodeRefactoringContext refactoringContext, SemanticModel semanticModel, SyntaxNode syntaxRoot, Location refactoringLocation, CancellationToken cancellationToken )
+            => await this._fixture.Provider.GetActionInstancesViewModelAsync(
+                await this._fixture.ContextAsync( n => n is MethodDeclarationSyntax m && m.Identifier.Span == refactoringLocation.SourceSpan ),
+                cancellationToken );
+    }
+
+    [Fact]
+    public async Task TheLightBulbOffersTheActionsOfADeclarationOnceSmartTagsAreTurnedOn()
+    {
+        var fixture = new Fixture();
+        await fixture.Provider.WhenInitializedAsync( CancellationToken.None );
+        var options = await TestSupport.ServiceAsync<IEditorOptions>();
+        var lightBulb = new PostSharpCodeRefactoringProvider();
+        var services = (AsyncInitializedObject) typeof(PostSharpCodeRefactoringProvider).GetField( "_services", BindingFlags.Instance | BindingFlags.NonPublic )!.GetValue( lightBulb )!;
+        TestSupport.SetImport<IActionInstancesViewModelProvider>( services, "ActionInstancesViewModelProvider", new ActionsAtSpan( fixture ) );
+        TestSupport.SetImport( services, "EditorOptions", options );
+        services.BeginInitialize( CancellationToken.None );
+        await services.WhenInitializedAsync( CancellationToken.None );
+
+        async Task<List<string>> OfferedAsync()
+        {
+            var root = ( await fixture.Document.GetSyntaxRootAsync() )!;
+            var span = root.DescendantNodes().OfType<MethodDeclarationSyntax>().First( m => m.Identifier.Text == "Rename" ).Identifier.Span;
+            var offered = new List<string>();
+            await lightBulb.ComputeRefactoringsAsync( new CodeRefactoringContext( fixture.Document, span, action => offered.Add( action.Title ), CancellationToken.None ) );
+
+            return offered;
+        }
+
+        Assert.Empty( await OfferedAsync() );
+
+        var editable = (IEditorOptions) options.GetEditable();
+        editable.ShowSmartTags = true;
+        editable.Save();
+
+        Assert.Equal( new[] { "Add aspect..." }, await OfferedAsync() );
     }
 
     [Fact]

@@ -84,6 +84,17 @@ namespace PostSharp.VisualStudio.Abstractions.DependencyInjection
             }
         }
 
+        /// <summary>
+        /// What the weaver registers at run time for an import of an <see cref="AsyncInitializedObject"/>: the initialization
+        /// assigns the service of the location's type before <c>InitializeAsync</c>.
+        /// </summary>
+        public static void RegisterAutoInitializedLocation( PostSharp.Reflection.LocationInfo location )
+        {
+            var import = new ImportAttribute( location.LocationType );
+            import.AddAsyncAutoInitializedLocation();
+            import.RuntimeInitialize( location );
+        }
+
         internal static async Task<object[]> GetMefExportsAsync( Type contractType, ImportCardinality cardinality, CancellationToken cancellationToken )
         {
             var serviceProvider = await VsServiceProviderFactory.GetInitializedProviderAsync( cancellationToken );

@@ -19,9 +19,9 @@ internal class AspectExplorerOptions : Options, IAspectExplorerOptions
     private CodeGrouping upperPanelGrouping;
     private CodeSortOrder lowerPanelSortOrder;
 
-    public CodeSortOrder UpperPanelSortOrder { get => upperPanelSortOrder; set => upperPanelSortOrder = value; }
+    public CodeSortOrder UpperPanelSortOrder { get => this.GetOption<CodeSortOrder>(); set => this.SetOption( value ); }
 
-    public CodeGrouping UpperPanelGrouping { get => upperPanelGrouping; set => upperPanelGrouping = value; }
+    public CodeGrouping UpperPanelGrouping { get => this.GetOption<CodeGrouping>(); set => this.SetOption( value ); }
 
-    public CodeSortOrder LowerPanelSortOrder { get => lowerPanelSortOrder; set => lowerPanelSortOrder = value; }
+    public CodeSortOrder LowerPanelSortOrder { get => this.GetOption<CodeSortOrder>(); set => this.SetOption( value ); }
 }

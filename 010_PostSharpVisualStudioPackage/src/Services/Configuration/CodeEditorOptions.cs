@@ -16,16 +16,16 @@ internal class CodeEditorOptions : Options, IEditorOptions
     private bool _ShowTextMarkers;
     public bool ShowTextMarkers
     {
-        get { return this._ShowTextMarkers; }
-        set { this._ShowTextMarkers = value; }
+        get { return this.GetOption<bool>(); }
+        set { this.SetOption( value ); }
     }
 
     private bool _ShowTextMarkersDisabledAfterUpdate;
 
     private bool ShowTextMarkersDisabledAfterUpdate
     {
-        get { return this._ShowTextMarkersDisabledAfterUpdate; }
-        set { this._ShowTextMarkersDisabledAfterUpdate = value; }
+        get { return this.GetOption<bool>(); }
+        set { this.SetOption( value ); }
     }
 
     protected override async Task InitializeAsync(CancellationToken cancellationToken)
@@ -51,28 +51,28 @@ internal class CodeEditorOptions : Options, IEditorOptions
     private bool _ShowSmartTags;
     public bool ShowSmartTags
     {
-        get { return this._ShowSmartTags; }
-        set { this._ShowSmartTags = value; }
+        get { return this.GetOption<bool>(); }
+        set { this.SetOption( value ); }
     }
 
     private bool _ShowTooltips;
     public bool ShowTooltips
     {
-        get { return this._ShowTooltips; }
-        set { this._ShowTooltips = value; }
+        get { return this.GetOption<bool>(); }
+        set { this.SetOption( value ); }
     }
 
     private bool _ShowAssistant;
     public bool ShowAssistant
     {
-        get { return this._ShowAssistant; }
-        set { this._ShowAssistant = value; }
+        get { return this.GetOption<bool>(); }
+        set { this.SetOption( value ); }
     }
 
     private bool _ShowLinesOfCodeSaved;
     public bool ShowLinesOfCodeSaved
     {
-        get { return this._ShowLinesOfCodeSaved; }
-        set { this._ShowLinesOfCodeSaved = value; }
+        get { return this.GetOption<bool>(); }
+        set { this.SetOption( value ); }
     }
 }

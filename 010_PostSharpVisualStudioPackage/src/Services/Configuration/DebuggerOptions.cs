@@ -24,26 +24,26 @@ namespace PostSharp.VisualStudio.Package.Services.Configuration
 
         public bool FilterCallStack
         {
-            get => this.filterCallStack;
-            set => this.filterCallStack = value;
+            get => this.GetOption<bool>();
+            set => this.SetOption( value );
         }
 
         public bool DebuggerExtensionsDisabled
         {
-            get => this.debuggerExtensionsDisabled;
-            set => this.debuggerExtensionsDisabled = value;
+            get => this.GetOption<bool>();
+            set => this.SetOption( value );
         }
 
         public bool StepOverAspects
         {
-            get => this.stepOverAspects;
-            set => this.stepOverAspects = value;
+            get => this.GetOption<bool>();
+            set => this.SetOption( value );
         }
 
         public bool AllowDebuggedProcessInterop
         {
-            get => this.allowDebuggedProcessInterop;
-            set => this.allowDebuggedProcessInterop = value;
+            get => this.GetOption<bool>();
+            set => this.SetOption( value );
         }
     }
 }

@@ -21,14 +21,14 @@ namespace PostSharp.VisualStudio.Package.Services.Configuration
 
         public bool ShowAvoidedRatio
         {
-            get { return this.showAvoidedRatio; }
-            set { this.showAvoidedRatio = value; }
+            get { return this.GetOption<bool>(); }
+            set { this.SetOption( value ); }
         }
 
         public bool ShowSavedRatio
         {
-            get { return this.showSavedRatio; }
-            set { this.showSavedRatio = value; }
+            get { return this.GetOption<bool>(); }
+            set { this.SetOption( value ); }
         }
     }
 }

@@ -1,19 +1,63 @@
-// The members that the aspect weaver adds to Options for its threading and aggregation aspects; the
-// woven halves of AdvancedOptions and LearningHubOptions override them.
+// The members that the aspect weaver adds to Options for its threading, aggregation, import, async-initialization and
+// option aspects; the woven halves of AdvancedOptions and LearningHubOptions override them.
 using System;
+using System.Collections.Concurrent;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using PostSharp.Aspects;
 using PostSharp.Patterns.Model;
 using PostSharp.Patterns.Threading;
+using PostSharp.Reflection;
+using PostSharp.Settings;
 using PostSharp.VisualStudio.Abstractions.DependencyInjection;
 
 namespace PostSharp.VisualStudio.Package.Services.Configuration
 {
     internal abstract partial class Options
     {
+        private static readonly ConcurrentDictionary<PropertyInfo, OptionsPropertyAttribute> _optionAspects = new();
+
+        static Options()
+        {
+            // The import of the options service is assigned by the initialization, before InitializeAsync reads it.
+            ImportAttribute.RegisterAutoInitializedLocation( new LocationInfo( typeof(Options).GetProperty( nameof(OptionsService), BindingFlags.Instance | BindingFlags.NonPublic )! ) );
+        }
+
         protected Options()
         {
             this.InitializeAspects();
             this.OnInstanceConstructed();
+
+            // The async-initialization aspect of every options class begins the initialization once the instance is
+            // constructed; the woven classes have begun it already.
+            this.BeginInitialize( ApplicationClosingCancellation.Token );
         }
+
+        /// <summary>
+        /// The interception of an option property by <see cref="OptionsPropertyAttribute"/>, which the weaver multicasts to the
+        /// properties of the options classes: the value is read from, or written to, <see cref="Values"/> by the aspect.
+        /// </summary>
+        private LocationInterceptionArgs InterceptOption( string name, object? value, bool set )
+        {
+            var location = new LocationInfo( this.GetType().GetProperty( name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic )! );
+            var aspect = _optionAspects.GetOrAdd( location.PropertyInfo!, _ => PostSharp.ImplementationDetails.AspectInitializers.AdvancedOptionsAspects.OptionAspect( location ) );
+            var args = new LocationInterceptionArgs( this, location ) { Value = value };
+
+            if ( set )
+            {
+                aspect.OnSetValue( args );
+            }
+            else
+            {
+                aspect.OnGetValue( args );
+            }
+
+            return args;
+        }
+
+        protected T GetOption<T>( [CallerMemberName] string name = null! ) => (T) this.InterceptOption( name, null, false ).Value!;
+
+        protected void SetOption<T>( T value, [CallerMemberName] string name = null! ) => this.InterceptOption( name, value, true );
 
         protected override void InitializeAspects() { }
 

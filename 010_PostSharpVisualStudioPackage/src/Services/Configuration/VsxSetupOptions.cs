@@ -16,8 +16,8 @@ namespace PostSharp.VisualStudio.Package.Services.Configuration
         /// <summary>
         /// True once the first-run setup has run.
         /// </summary>
-        public bool HasExecuted { get; set; }
+        public bool HasExecuted { get => this.GetOption<bool>(); set => this.SetOption( value ); }
         
-        public bool PrefersLicenseInSourceCode { get; set; }
+        public bool PrefersLicenseInSourceCode { get => this.GetOption<bool>(); set => this.SetOption( value ); }
     }
 }

@@ -53,8 +53,8 @@ namespace PostSharp.VisualStudio.Package.View.MenuCommands.DebuggerOptions
                 // Check if the services are initialized
                 if (_services.IsInitialized)
                 {
-                    // Pass the imported options to derived class
-                    OnInvoked(_services.DebuggerOptions);
+                    // Pass the editable copy of the imported options to derived class
+                    OnInvoked((IDebuggerOptions) _services.DebuggerOptions.GetEditable());
                 }
             }
         }
