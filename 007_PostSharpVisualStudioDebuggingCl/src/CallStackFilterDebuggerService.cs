@@ -33,10 +33,10 @@ internal class CallStackFilterDebuggerService : BaseDebuggerService, IDkmCallSta
     /// </summary>
     private static readonly Regex _defaultRegex = new(" Line 1670756[012345]", RegexOptions.Compiled);
     /// <summary>
-    /// Also removes the ConstructorDepth __depth parameter, with or without the namespace, when it
-    /// follows "(" or ", ".
+    /// Also removes the ConstructorDepth __depth parameter, with or without the namespace, with the
+    /// ", " that joins it to another parameter; the parentheses stay.
     /// </summary>
-    private static readonly Regex _filterHideRegex = new(@" Line 1670756[012345]|(, |\()(PostSharp\.Aspects\.)?ConstructorDepth __depth", RegexOptions.Compiled);
+    private static readonly Regex _filterHideRegex = new(@" Line 1670756[012345]|, (PostSharp\.Aspects\.)?ConstructorDepth __depth|(?<=\()(PostSharp\.Aspects\.)?ConstructorDepth __depth(, )?", RegexOptions.Compiled);
 
     /// <summary>
     /// Returns null for non-CLR frames. With filtering on, the woven method name is replaced by the

@@ -66,6 +66,14 @@ internal static class Program
                     {
                         Console.WriteLine( $"  export {export.ContractName} → {part.Type.FullName}" );
                     }
+
+                    foreach ( var member in part.ExportingMembers )
+                    {
+                        foreach ( var export in member.Value )
+                        {
+                            Console.WriteLine( $"  export {export.ContractName} → {part.Type.FullName}.{member.Key.Name}" );
+                        }
+                    }
                 }
 
                 foreach ( var error in parts.DiscoveryErrors )

@@ -308,6 +308,8 @@ public class DebuggingTests
         var get = metadata.AddMethod( 0x06000002, "Get", cache, (_aspectGeneratedCode, Metadata.IntArgument( 0 )) );
         var onEntry = metadata.AddMethod( 0x06000003, "OnEntry", aspect, (_aspectMethod, Metadata.IntArgument( 0 )) );
         var compute = metadata.AddMethod( 0x06000004, "Compute", cache );
+        var ship = metadata.AddMethod( 0x06000005, "<Ship>z__Woven", cache, ("PostSharp.Aspects.Internals.DebuggerSourceMethodAttribute", Metadata.IntArgument( 0x06000006 )) );
+        metadata.AddMethod( 0x06000006, "Ship", cache );
         var (process, module) = CreateDebuggee( metadata );
         new DkmClrModuleInstance( "/app/PostSharp.dll", module.RuntimeInstance, null, Guid.NewGuid(), () => metadata );
 
@@ -315,14 +317,14 @@ public class DebuggingTests
         watcher.OnModuleInstanceLoad( module.RuntimeInstance.GetModuleInstances()[1], new DkmWorkList(), new DkmEventDescriptorS() );
 
         var thread = new DkmThread( process );
-        var frames = new[] { compute, onEntry, get, main }
+        var frames = new[] { compute, onEntry, get, main, ship }
             .Select( ( method, i ) => DkmStackWalkFrame.Create(
                 thread,
                 DkmClrInstructionAddress.Create( module.RuntimeInstance, module, new DkmClrMethodId( (int) method, 1 ), 0, 0, null ),
                 (ulong) ( 0x1000 + ( i * 0x100 ) ),
                 0x100,
                 DkmStackWalkFrameFlags.None,
-                $"App.dll!{method:x}",
+                method == ship ? "App.Cache.<Ship>z__Woven(ConstructorDepth __depth)" : $"App.dll!{method:x}",
                 null,
                 null ) )
             .ToList();
@@ -347,6 +349,9 @@ public class DebuggingTests
         Assert.Equal( new[] { "[Aspect Code - Hidden]" }, filtered[1].Select( f => f.Description ) );
         Assert.Equal( new[] { "[Aspect Code]", "[Aspect Code - Hidden]" }, filtered[2].Select( f => f.Description ) );
         Assert.Same( frames[3], filtered[3].Single() );
+
+        // A woven method shows under its source name; the hidden parameter goes, its parentheses stay.
+        Assert.Equal( "App.Cache.Ship()", filtered[4].Single().Description );
     }
 
     [Fact]

@@ -161,7 +161,7 @@ public class MetalamaTests
         TestSupport.StartBackstage();
         var errors = new ErrorStatus
         {
-            CompileTimeErrors = new[] { new Diagnostic( "/src/LogAttribute.cs", 7 ), new Diagnostic( "/src/LogAttribute.cs", 3 ), new Diagnostic( null, 0 ) }
+            CompileTimeErrors = new[] { new Diagnostic( "/src/LogAttribute.cs", 7 ), new Diagnostic( "/src/LogAttribute.cs", 3 ), new Diagnostic( "/src/Fabric.cs", 1 ), new Diagnostic( null, 0 ) }
         };
 
         var service = new CompileTimeErrorsInfoBarService();
@@ -175,8 +175,9 @@ public class MetalamaTests
             .Invoke( service, null )!;
 
         var spans = Enumerable.Range( 0, model.TextSpans.Count ).Select( i => model.TextSpans.GetSpan( i ) ).ToList();
-        Assert.Equal( new[] { "Metalama paused the analysis because there are errors in compile-time code", " in ", "LogAttribute.cs", "." }, spans.Select( s => s.Text ) );
-        Assert.Equal( 3, ( (IDiagnosticData) ( (InfoBarHyperlink) spans[2] ).ActionContext ).StartLine );
+        // The error without a file is not listed, nor counted among the listed files.
+        Assert.Equal( new[] { "Metalama paused the analysis because there are errors in compile-time code", " in ", "Fabric.cs", " and ", "LogAttribute.cs", "." }, spans.Select( s => s.Text ) );
+        Assert.Equal( 3, ( (IDiagnosticData) ( (InfoBarHyperlink) spans[4] ).ActionContext ).StartLine );
     }
 
     [Fact]

@@ -108,7 +108,7 @@ public class SymbolFileTests
     [Fact]
     public async Task TheEnhancedDeclarationsOfCSharpAndVisualBasicSourceAreTheOnesThatTheSymbolFileNames()
     {
-        var (_, target) = await LoadAsync( _symbols );
+        var (_, target) = await LoadAsync( _symbols.Replace( "</Instance>", @"<Target Target=""M:[App]App.Calculator::get_Total()"" /></Instance>" ) );
         var service = new RoslynCodeParsingService();
 
         IEnumerable<string> EnhancedNames( SyntaxTree tree, Compilation compilation )
@@ -119,8 +119,9 @@ public class SymbolFileTests
         var csharp = CSharpSyntaxTree.ParseText( _csharp );
         Assert.Equal( new[] { "App.Calculator.Reset" }, EnhancedNames( csharp, CSharpCompilation.Create( "App", new[] { csharp } ) ) );
 
-        var basic = VisualBasicSyntaxTree.ParseText( "Namespace App\nClass Calculator\nSub Reset()\nEnd Sub\nSub Add()\nEnd Sub\nEnd Class\nEnd Namespace" );
-        Assert.Equal( new[] { "App.Calculator.Reset" }, EnhancedNames( basic, VisualBasicCompilation.Create( "App", new[] { basic } ) ) );
+        // The getter of an auto-property has no accessor in the source; it is found under the property.
+        var basic = VisualBasicSyntaxTree.ParseText( "Namespace App\nClass Calculator\nSub Reset()\nEnd Sub\nSub Add()\nEnd Sub\nProperty Total As Integer\nEnd Class\nEnd Namespace" );
+        Assert.Equal( new[] { "App.Calculator.Reset", "App.Calculator.get_Total" }, EnhancedNames( basic, VisualBasicCompilation.Create( "App", new[] { basic } ) ) );
     }
 
     [Fact]

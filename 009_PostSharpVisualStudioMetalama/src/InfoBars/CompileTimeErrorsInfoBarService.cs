@@ -56,8 +56,7 @@ namespace PostSharp.VisualStudio.Metalama.InfoBars
                 new InfoBarTextSpan( "Metalama paused the analysis because there are errors in compile-time code" )
             };
 
-            // Errors without a file path cannot be linked, so they are dropped here but still
-            // counted in groups.Count.
+            // Errors without a file path cannot be linked, so they are dropped here.
             var supportPackageGroups = groups.Where( x => !string.IsNullOrEmpty( x.Key ) ).ToList();
 
             if ( supportPackageGroups.Count > 0 )
@@ -68,18 +67,18 @@ namespace PostSharp.VisualStudio.Metalama.InfoBars
                 {
                     if ( i > 0 )
                     {
-                        texts.Add( new InfoBarTextSpan( i == groups.Count - 1 ? " and " : ", " ) );
+                        texts.Add( new InfoBarTextSpan( i == supportPackageGroups.Count - 1 ? " and " : ", " ) );
                     }
 
                     // Navigate to the error line because the user probably wants to read the actual error.
                     texts.Add( new InfoBarHyperlink( Path.GetFileName( group.Key ), group.OrderBy( d => d.StartLine ).First() ) );
                 }
 
-                // The remainder is taken from all groups, so with 8 groups the text reads " and 3
+                // The remainder is taken from the listed groups, so with 8 files the text reads " and 3
                 // more files".
-                if ( groups.Count > 5 )
+                if ( supportPackageGroups.Count > 5 )
                 {
-                    texts.Add( new InfoBarTextSpan( $" and {groups.Count - 5} more files" ) );
+                    texts.Add( new InfoBarTextSpan( $" and {supportPackageGroups.Count - 5} more files" ) );
                 }
 
                 texts.Add( new InfoBarTextSpan( "." ) );

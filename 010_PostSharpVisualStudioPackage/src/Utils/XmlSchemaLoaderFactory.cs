@@ -24,6 +24,19 @@ public class XmlSchemaLoaderFactory : IVsTextViewCreationListener
     [Reference] private readonly IVsEditorAdaptersFactoryService _adaptersFactory;
 
     /// <summary>
+    /// The "postsharp.config" content type, an XML content type that the editor gives to the files of that name.
+    /// </summary>
+    [Export]
+    [Name( "postsharp.config" )]
+    [BaseDefinition( "XML" )]
+    internal static ContentTypeDefinition PostSharpConfigContentType = null!;
+
+    [Export]
+    [FileName( "postsharp.config" )]
+    [ContentType( "postsharp.config" )]
+    internal static FileExtensionToContentTypeDefinition PostSharpConfigFileName = null!;
+
+    /// <summary>
     /// Runs before the first instance is built, so package-wide setup happens before any view is
     /// handled.
     /// </summary>

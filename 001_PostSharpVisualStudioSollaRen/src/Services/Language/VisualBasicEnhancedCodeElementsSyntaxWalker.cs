@@ -80,8 +80,8 @@ namespace PostSharp.VisualStudio.SollaRen.Services.Language
             var propertyName = GetDeclarationInfoName(symbol);
             AddElement(node.Identifier, propertyName);
             // A missing getter or setter is still recorded as a hidden child so aspect references
-            // to the implied accessor can be shown. The getter name ends in "()"; the setter name
-            // carries the property type in the parentheses.
+            // to the implied accessor can be shown. The getter name has no parentheses, as a method
+            // without parameters; the setter name carries the property type in the parentheses.
             if (!node.HasGetter())
             {
                 AddHiddenElement(node.Identifier, GetAccessorDeclarationInfoName(symbol, "get"), propertyName, null, null);
@@ -246,7 +246,7 @@ namespace PostSharp.VisualStudio.SollaRen.Services.Language
         string GetAccessorDeclarationInfoName(ISymbol parentSymbol, string prefix)
         {
             var parentName = GetDeclarationInfoName(parentSymbol.ContainingType);
-            return string.Format("{0}.{1}_{2}()", parentName, prefix, parentSymbol.Name);
+            return string.Format("{0}.{1}_{2}", parentName, prefix, parentSymbol.Name);
         }      
     }
 }

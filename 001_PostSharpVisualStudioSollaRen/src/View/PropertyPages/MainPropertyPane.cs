@@ -171,7 +171,7 @@ namespace PostSharp.VisualStudio.SollaRen.View.PropertyPages
             "Enabled|True"} );
             this._runtimeVerificationEnabledComboBox.Location = new System.Drawing.Point( 133, 50 );
             this._runtimeVerificationEnabledComboBox.Name = "_runtimeVerificationEnabledComboBox";
-            this._runtimeVerificationEnabledComboBox.ProjectProperty = null;
+            this._runtimeVerificationEnabledComboBox.ProjectProperty = _runtimeVerificationProperty;
             this._runtimeVerificationEnabledComboBox.Size = new System.Drawing.Size( 116, 21 );
             this._runtimeVerificationEnabledComboBox.TabIndex = 5;
             // 
@@ -194,7 +194,7 @@ namespace PostSharp.VisualStudio.SollaRen.View.PropertyPages
             "Enabled|True"} );
             this._architectureValidationEnabledComboBox.Location = new System.Drawing.Point( 133, 19 );
             this._architectureValidationEnabledComboBox.Name = "_architectureValidationEnabledComboBox";
-            this._architectureValidationEnabledComboBox.ProjectProperty = null;
+            this._architectureValidationEnabledComboBox.ProjectProperty = _architectureValidationProperty;
             this._architectureValidationEnabledComboBox.Size = new System.Drawing.Size( 116, 21 );
             this._architectureValidationEnabledComboBox.TabIndex = 3;
             // 
@@ -217,7 +217,7 @@ namespace PostSharp.VisualStudio.SollaRen.View.PropertyPages
             "No|True"} );
             this._enableComboBox.Location = new System.Drawing.Point( 217, 6 );
             this._enableComboBox.Name = "_enableComboBox";
-            this._enableComboBox.ProjectProperty = null;
+            this._enableComboBox.ProjectProperty = _skipPostSharpProperty;
             this._enableComboBox.Size = new System.Drawing.Size( 86, 21 );
             this._enableComboBox.TabIndex = 1;
             // 
@@ -246,7 +246,7 @@ namespace PostSharp.VisualStudio.SollaRen.View.PropertyPages
             "Size|OptimizeForSize"} );
             this._optimizationComboBox.Location = new System.Drawing.Point( 406, 47 );
             this._optimizationComboBox.Name = "_optimizationComboBox";
-            this._optimizationComboBox.ProjectProperty = null;
+            this._optimizationComboBox.ProjectProperty = _optimizationModeProperty;
             this._optimizationComboBox.Size = new System.Drawing.Size( 116, 21 );
             this._optimizationComboBox.TabIndex = 7;
             // 
@@ -270,7 +270,7 @@ namespace PostSharp.VisualStudio.SollaRen.View.PropertyPages
             "Managed"} );
             this._hostComboBox.Location = new System.Drawing.Point( 406, 16 );
             this._hostComboBox.Name = "_hostComboBox";
-            this._hostComboBox.ProjectProperty = null;
+            this._hostComboBox.ProjectProperty = _hostProperty;
             this._hostComboBox.Size = new System.Drawing.Size( 116, 21 );
             this._hostComboBox.TabIndex = 5;
             // 
@@ -284,7 +284,7 @@ namespace PostSharp.VisualStudio.SollaRen.View.PropertyPages
             "x64"} );
             this._processorArchitectureComboBox.Location = new System.Drawing.Point( 133, 47 );
             this._processorArchitectureComboBox.Name = "_processorArchitectureComboBox";
-            this._processorArchitectureComboBox.ProjectProperty = null;
+            this._processorArchitectureComboBox.ProjectProperty = _targetProcessorProperty;
             this._processorArchitectureComboBox.Size = new System.Drawing.Size( 116, 21 );
             this._processorArchitectureComboBox.TabIndex = 4;
             // 
@@ -339,7 +339,7 @@ namespace PostSharp.VisualStudio.SollaRen.View.PropertyPages
             // 
             this._escalatedMessagesTextBox.Location = new System.Drawing.Point( 17, 266 );
             this._escalatedMessagesTextBox.Name = "_escalatedMessagesTextBox";
-            this._escalatedMessagesTextBox.ProjectProperty = null;
+            this._escalatedMessagesTextBox.ProjectProperty = _escalatedMessagesProperty;
             this._escalatedMessagesTextBox.Size = new System.Drawing.Size( 523, 20 );
             this._escalatedMessagesTextBox.TabIndex = 12;
             // 
@@ -357,7 +357,7 @@ namespace PostSharp.VisualStudio.SollaRen.View.PropertyPages
             // 
             this._disabledMessagesTextBox.Location = new System.Drawing.Point( 17, 217 );
             this._disabledMessagesTextBox.Name = "_disabledMessagesTextBox";
-            this._disabledMessagesTextBox.ProjectProperty = null;
+            this._disabledMessagesTextBox.ProjectProperty = _disabledMessagesProperty;
             this._disabledMessagesTextBox.Size = new System.Drawing.Size( 523, 20 );
             this._disabledMessagesTextBox.TabIndex = 10;
             // 
@@ -375,7 +375,7 @@ namespace PostSharp.VisualStudio.SollaRen.View.PropertyPages
             this._propertiesTextBox.Location = new System.Drawing.Point( 17, 136 );
             this._propertiesTextBox.Multiline = true;
             this._propertiesTextBox.Name = "_propertiesTextBox";
-            this._propertiesTextBox.ProjectProperty = null;
+            this._propertiesTextBox.ProjectProperty = _propertiesProperty;
             this._propertiesTextBox.Size = new System.Drawing.Size( 523, 51 );
             this._propertiesTextBox.TabIndex = 8;
             // 
@@ -384,7 +384,7 @@ namespace PostSharp.VisualStudio.SollaRen.View.PropertyPages
             this._searchPathTextBox.Location = new System.Drawing.Point( 17, 53 );
             this._searchPathTextBox.Multiline = true;
             this._searchPathTextBox.Name = "_searchPathTextBox";
-            this._searchPathTextBox.ProjectProperty = null;
+            this._searchPathTextBox.ProjectProperty = _searchPathProperty;
             this._searchPathTextBox.Size = new System.Drawing.Size( 523, 51 );
             this._searchPathTextBox.TabIndex = 7;
             // 
