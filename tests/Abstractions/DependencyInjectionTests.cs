@@ -13,6 +13,7 @@ using Xunit;
 
 namespace PostSharp.VisualStudio.Tests.Abstractions;
 
+[Collection( "Own services" )]
 public class DependencyInjectionTests
 {
     [Fact]

@@ -17,6 +17,8 @@ using Xunit;
 
 namespace PostSharp.VisualStudio.Tests.Package;
 
+/// <summary>The tests of the shared own services run one at a time, as the IDE calls them on its main thread.</summary>
+[Collection( "Own services" )]
 public class ProjectServicesTests
 {
     [Fact]

@@ -24,6 +24,7 @@ using Xunit;
 
 namespace PostSharp.VisualStudio.Tests.Package;
 
+[Collection( "Own services" )]
 public class ViewTests
 {
     [Fact]

@@ -22,6 +22,7 @@ using Xunit;
 
 namespace PostSharp.VisualStudio.Tests.SollaRen;
 
+[Collection( "Own services" )]
 public class QuickActionTests
 {
     private const string _source = @"
