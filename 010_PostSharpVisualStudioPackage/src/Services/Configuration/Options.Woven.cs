@@ -15,7 +15,7 @@ namespace PostSharp.VisualStudio.Package.Services.Configuration
 {
     internal abstract partial class Options
     {
-        private static readonly ConcurrentDictionary<PropertyInfo, OptionsPropertyAttribute> _optionAspects = new();
+        private static readonly ConcurrentDictionary<(Type Type, string Name), (LocationInfo Location, OptionsPropertyAttribute Aspect)> _optionAspects = new();
 
         static Options()
         {
@@ -39,8 +39,14 @@ namespace PostSharp.VisualStudio.Package.Services.Configuration
         /// </summary>
         private LocationInterceptionArgs InterceptOption( string name, object? value, bool set )
         {
-            var location = new LocationInfo( this.GetType().GetProperty( name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic )! );
-            var aspect = _optionAspects.GetOrAdd( location.PropertyInfo!, _ => PostSharp.ImplementationDetails.AspectInitializers.AdvancedOptionsAspects.OptionAspect( location ) );
+            var (location, aspect) = _optionAspects.GetOrAdd(
+                (this.GetType(), name),
+                key =>
+                {
+                    var location = new LocationInfo( key.Type.GetProperty( key.Name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic )! );
+
+                    return (location, PostSharp.ImplementationDetails.AspectInitializers.AdvancedOptionsAspects.OptionAspect( location ));
+                } );
             var args = new LocationInterceptionArgs( this, location ) { Value = value };
 
             if ( set )
