@@ -12,13 +12,6 @@ namespace PostSharp.VisualStudio.Package.Services.Configuration;
 [OwnExport( typeof(IAspectExplorerOptions) )]
 internal class AspectExplorerOptions : Options, IAspectExplorerOptions
 {
-    /// <summary>
-    /// Default enum values apply until the settings are loaded or set.
-    /// </summary>
-    private CodeSortOrder upperPanelSortOrder;
-    private CodeGrouping upperPanelGrouping;
-    private CodeSortOrder lowerPanelSortOrder;
-
     public CodeSortOrder UpperPanelSortOrder { get => this.GetOption<CodeSortOrder>(); set => this.SetOption( value ); }
 
     public CodeGrouping UpperPanelGrouping { get => this.GetOption<CodeGrouping>(); set => this.SetOption( value ); }

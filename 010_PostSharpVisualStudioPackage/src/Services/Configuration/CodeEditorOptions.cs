@@ -13,14 +13,11 @@ namespace PostSharp.VisualStudio.Package.Services.Configuration;
 [OwnExport( typeof(IEditorOptions) )]
 internal class CodeEditorOptions : Options, IEditorOptions
 {
-    private bool _ShowTextMarkers;
     public bool ShowTextMarkers
     {
         get { return this.GetOption<bool>(); }
         set { this.SetOption( value ); }
     }
-
-    private bool _ShowTextMarkersDisabledAfterUpdate;
 
     private bool ShowTextMarkersDisabledAfterUpdate
     {
@@ -48,28 +45,24 @@ internal class CodeEditorOptions : Options, IEditorOptions
         }
     }
 
-    private bool _ShowSmartTags;
     public bool ShowSmartTags
     {
         get { return this.GetOption<bool>(); }
         set { this.SetOption( value ); }
     }
 
-    private bool _ShowTooltips;
     public bool ShowTooltips
     {
         get { return this.GetOption<bool>(); }
         set { this.SetOption( value ); }
     }
 
-    private bool _ShowAssistant;
     public bool ShowAssistant
     {
         get { return this.GetOption<bool>(); }
         set { this.SetOption( value ); }
     }
 
-    private bool _ShowLinesOfCodeSaved;
     public bool ShowLinesOfCodeSaved
     {
         get { return this.GetOption<bool>(); }

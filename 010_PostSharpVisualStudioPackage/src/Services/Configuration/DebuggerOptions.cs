@@ -13,15 +13,6 @@ namespace PostSharp.VisualStudio.Package.Services.Configuration
     [OwnExport( typeof(IDebuggerOptions) )]
     internal class DebuggerOptions : Options, IDebuggerOptions
     {
-        /// <summary>
-        /// Fields stay private and are touched only through the properties, which is where the lock
-        /// applies.
-        /// </summary>
-        private bool filterCallStack;
-        private bool debuggerExtensionsDisabled;
-        private bool allowDebuggedProcessInterop;
-        private bool stepOverAspects;
-
         public bool FilterCallStack
         {
             get => this.GetOption<bool>();

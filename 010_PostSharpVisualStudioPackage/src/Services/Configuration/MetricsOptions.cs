@@ -12,13 +12,6 @@ namespace PostSharp.VisualStudio.Package.Services.Configuration
     [OwnExport( typeof(IMetricsOptions) )]
     internal class MetricsOptions : Options, IMetricsOptions
     {
-        /// <summary>
-        /// Both flags default to false, so neither ratio shows until set.
-        /// </summary>
-        private bool showAvoidedRatio;
-        private bool showSavedRatio;
-
-
         public bool ShowAvoidedRatio
         {
             get { return this.GetOption<bool>(); }
