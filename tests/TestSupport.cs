@@ -20,6 +20,10 @@ using PostSharp.VisualStudio.Abstractions.Services.ProjectSystem;
 using PostSharp.VisualStudio.Backstage;
 using PostSharp.VisualStudio.Abstractions.Model.ProjectSystem;
 
+// Mono's type loader races when test classes load Roslyn's assemblies in parallel (seen: an invalid vtable slot in
+// MefHostServices.DefaultHost, and a crashed test host), so the tests run one at a time.
+[assembly: Xunit.CollectionBehavior( DisableTestParallelization = true )]
+
 namespace PostSharp.VisualStudio.Tests;
 
 /// <summary>
