@@ -95,20 +95,48 @@ internal static class TestSupport
         // The options service keeps the options under the IDE's registry root, here an emptied key of the user.
         Registry.CurrentUser.DeleteSubKeyTree( LocalRegistry.Root, false );
         Registry.CurrentUser.CreateSubKey( LocalRegistry.Root )!.Dispose();
+        await VsServiceProviderFactory.SetServiceProviderAsync( Ide, Ide );
         var optionsService = (AsyncInitializedObject) ( await OwnServiceProvider.Instance.GetServiceAsync( typeof(IOptionsService) ) )!;
-        SetImport<IServiceProvider>( optionsService, "VsServiceProvider", new LocalRegistry() );
+        PostSharp.VisualStudio.Abstractions.DependencyInjection.ImportAttribute.RegisterAutoInitializedLocation( new PostSharp.Reflection.LocationInfo( optionsService.GetType().GetProperty( "VsServiceProvider", BindingFlags.Instance | BindingFlags.NonPublic )! ) );
         optionsService.BeginInitialize( CancellationToken.None );
         await optionsService.WhenInitializedAsync( CancellationToken.None );
 
         return all;
     } );
 
+    /// <summary>
+    /// The IDE's service providers, which the package hands to the extension: they answer by service type (its GUID),
+    /// with the services that the tests' imports ask for.
+    /// </summary>
+    public sealed class IdeServices : IServiceProvider, Microsoft.VisualStudio.Shell.IAsyncServiceProvider
+    {
+        public Dictionary<Guid, object> Services { get; } = new()
+        {
+            [typeof(SLocalRegistry).GUID] = new LocalRegistry(),
+            [typeof(SComponentModel).GUID] = new ComponentModel( null! ),
+            [typeof(SVsShell).GUID] = new Interface( typeof(IVsShell) ).GetTransparentProxy(),
+            [typeof(SVsInfoBarUIFactory).GUID] = new Interface( typeof(IVsInfoBarUIFactory) ).GetTransparentProxy()
+        };
+
+        public object? GetService( Type serviceType ) => this.Services.TryGetValue( serviceType.GUID, out var service ) ? service : null;
+
+        public Task<object?> GetServiceAsync( Type serviceType ) => Task.FromResult( this.GetService( serviceType ) );
+
+        /// <summary>An object of an IDE interface, whose members are not called.</summary>
+        private sealed class Interface : System.Runtime.Remoting.Proxies.RealProxy
+        {
+            public Interface( Type type ) : base( type ) { }
+
+            public override System.Runtime.Remoting.Messaging.IMessage Invoke( System.Runtime.Remoting.Messaging.IMessage message ) => throw new NotSupportedException();
+        }
+    }
+
+    public static readonly IdeServices Ide = new();
+
     /// <summary>The IDE's local registry, as far as the options service reads it.</summary>
-    private sealed class LocalRegistry : IServiceProvider, ILocalRegistry4
+    private sealed class LocalRegistry : ILocalRegistry4
     {
         public const string Root = @"Software\PostSharpTests\Ide";
-
-        public object? GetService( Type serviceType ) => serviceType == typeof(SLocalRegistry) ? this : null;
 
         public int GetLocalRegistryRootEx( uint dwRegType, out uint pdwRegRootHandle, out string pbstrRoot )
         {
@@ -185,7 +213,7 @@ internal static class TestSupport
 
         public ComposablePartCatalog DefaultCatalog => throw new NotSupportedException();
 
-        public ExportProvider DefaultExportProvider => throw new NotSupportedException();
+        public ExportProvider DefaultExportProvider { get; } = new CompositionContainer();
 
         public ICompositionService DefaultCompositionService => throw new NotSupportedException();
 

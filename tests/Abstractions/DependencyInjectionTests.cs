@@ -4,8 +4,11 @@ using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
+using Microsoft.VisualStudio.Shell.Interop;
 using PostSharp.Reflection;
+using PostSharp.VisualStudio.Abstractions.Options;
 using PostSharp.VisualStudio.Abstractions.DependencyInjection;
+using PostSharp.VisualStudio.Metalama.InfoBars;
 using PostSharp.VisualStudio.Metalama.Preview;
 using PostSharp.VisualStudio.Package.CodeLens;
 using PostSharp.VisualStudio.Package.Services.Licencing;
@@ -50,5 +53,25 @@ public class DependencyInjectionTests
         Assert.False( hub.IsStarted );
         _ = OwnServiceProvider.Instance.StartServicesAsync( CancellationToken.None );
         Assert.True( hub.IsStarted );
+    }
+
+    [Fact]
+    public async Task AnImportOfAnIdeServiceFindsItInTheServiceProviderThatThePackageHandsOn()
+    {
+        // The options service has started: its import of the IDE's service provider found the package's provider.
+        Assert.NotNull( ( await TestSupport.ServiceAsync<IOptionsService>() ).RegistryKey );
+
+        // The IDE serves IVsInfoBarUIFactory under SVsInfoBarUIFactory and IVsShell under SVsShell.
+        var service = new CompileTimeErrorsInfoBarService();
+
+        foreach ( var (name, serviceType) in new[] { ("InfoBarFactory", typeof(SVsInfoBarUIFactory)), ("Shell", typeof(SVsShell)) } )
+        {
+            var property = service.GetType().BaseType!.GetProperty( name, BindingFlags.Instance | BindingFlags.NonPublic )!;
+            var import = property.GetCustomAttribute<ImportAttribute>()!;
+            import.CompileTimeValidate( new LocationInfo( property ) );
+            import.RuntimeInitialize( new LocationInfo( property ) );
+            await import.AssignServiceAsync( service, new CancellationTokenSource( TimeSpan.FromSeconds( 10 ) ).Token );
+            Assert.Same( TestSupport.Ide.Services[serviceType.GUID], property.GetValue( service ) );
+        }
     }
 }

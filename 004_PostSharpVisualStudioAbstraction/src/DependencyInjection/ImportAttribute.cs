@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.ComponentModel.Composition.Primitives;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.VisualStudio.Shell;
@@ -10,9 +11,9 @@ using PostSharp.Serialization;
 namespace PostSharp.VisualStudio.Abstractions.DependencyInjection
 {
     /// <summary>
-    /// Imports a service from the extension's own services or, failing that, from the IDE's MEF exports. A
-    /// replaceable import asks MEF first, so an export can replace the own service; a non-exclusive
-    /// collection import gathers the services of both.
+    /// Imports a service from the extension's own services, once it is initialized, or, failing that, from the IDE's MEF
+    /// exports, or else from the IDE's service provider. A replaceable import asks MEF first, so an export can replace the
+    /// own service; a non-exclusive collection import gathers the services of both.
     /// </summary>
     [PSerializable]
     public sealed class ImportAttribute : AsyncImportAttribute
@@ -64,11 +65,44 @@ namespace PostSharp.VisualStudio.Abstractions.DependencyInjection
             {
                 return await GetMefExportsAsync( this.ContractType, ImportCardinality.ZeroOrOne, cancellationToken ) is { Length: > 0 } exports
                     ? exports[0]
-                    : await OwnServiceProvider.Instance.GetServiceAsync( this.ContractType );
+                    : await this.GetOwnServiceAsync( cancellationToken ) ?? await this.GetVsServiceAsync( cancellationToken );
             }
 
-            return await OwnServiceProvider.Instance.GetServiceAsync( this.ContractType )
-                   ?? ( await GetMefExportsAsync( this.ContractType, ImportCardinality.ZeroOrOne, cancellationToken ) ).FirstOrDefault();
+            return await this.GetOwnServiceAsync( cancellationToken )
+                   ?? ( await GetMefExportsAsync( this.ContractType, ImportCardinality.ZeroOrOne, cancellationToken ) ).FirstOrDefault()
+                   ?? await this.GetVsServiceAsync( cancellationToken );
+        }
+
+        private async Task<object?> GetOwnServiceAsync( CancellationToken cancellationToken )
+        {
+            var service = await OwnServiceProvider.Instance.GetServiceAsync( this.ContractType );
+
+            if ( service is IAsyncInitializedService asyncInitializedService )
+            {
+                await asyncInitializedService.WhenInitializedAsync( cancellationToken );
+            }
+
+            return service;
+        }
+
+        /// <summary>
+        /// The service of the IDE's service provider. The IDE serves an interface under the service type named after it
+        /// (<c>SVsShell</c> for <c>IVsShell</c> and its later versions, <c>SDTE</c> for <c>DTE2</c>), else under the
+        /// interface itself; <see cref="IServiceProvider"/> is the provider itself.
+        /// </summary>
+        private async Task<object?> GetVsServiceAsync( CancellationToken cancellationToken )
+        {
+            var serviceProvider = await VsServiceProviderFactory.GetInitializedProviderAsync( cancellationToken );
+
+            if ( this.ContractType == typeof(IServiceProvider) )
+            {
+                return serviceProvider.SyncServiceProvider;
+            }
+
+            var serviceTypeName = "S" + Regex.Replace( this.ContractType.Name, @"^I(?=[A-Z])|\d+$", "" );
+            var serviceType = this.ContractType.IsImport ? this.ContractType.Assembly.GetTypes().FirstOrDefault( t => t.Name == serviceTypeName ) : null;
+
+            return await serviceProvider.AsyncServiceProvider!.GetServiceAsync( serviceType ?? this.ContractType );
         }
 
         protected override async Task GetServicesCoreAsync( IList list, CancellationToken cancellationToken )
@@ -104,10 +138,18 @@ namespace PostSharp.VisualStudio.Abstractions.DependencyInjection
                 return Array.Empty<object>();
             }
 
-            await ThreadHelper.JoinableTaskFactory.SwitchToMainThreadAsync( cancellationToken );
+            // The exports are found off the main thread; their parts are created on it, where there are any.
             var import = new ImportDefinition( _ => true, contractType.FullName!, cardinality, false, false );
+            var exports = serviceProvider.ComponentModel.DefaultExportProvider.GetExports( import ).ToList();
 
-            return serviceProvider.ComponentModel.DefaultExportProvider.GetExports( import ).Select( e => e.Value ).ToArray();
+            if ( exports.Count == 0 )
+            {
+                return Array.Empty<object>();
+            }
+
+            await ThreadHelper.JoinableTaskFactory.SwitchToMainThreadAsync( cancellationToken );
+
+            return exports.Select( e => e.Value ).ToArray();
         }
     }
 
