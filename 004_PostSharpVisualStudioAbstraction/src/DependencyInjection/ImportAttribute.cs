@@ -65,24 +65,12 @@ namespace PostSharp.VisualStudio.Abstractions.DependencyInjection
             {
                 return await GetMefExportsAsync( this.ContractType, ImportCardinality.ZeroOrOne, cancellationToken ) is { Length: > 0 } exports
                     ? exports[0]
-                    : await this.GetOwnServiceAsync( cancellationToken ) ?? await this.GetVsServiceAsync( cancellationToken );
+                    : await OwnImportAttribute.GetInitializedServiceAsync( this.ContractType, cancellationToken ) ?? await this.GetVsServiceAsync( cancellationToken );
             }
 
-            return await this.GetOwnServiceAsync( cancellationToken )
+            return await OwnImportAttribute.GetInitializedServiceAsync( this.ContractType, cancellationToken )
                    ?? ( await GetMefExportsAsync( this.ContractType, ImportCardinality.ZeroOrOne, cancellationToken ) ).FirstOrDefault()
                    ?? await this.GetVsServiceAsync( cancellationToken );
-        }
-
-        private async Task<object?> GetOwnServiceAsync( CancellationToken cancellationToken )
-        {
-            var service = await OwnServiceProvider.Instance.GetServiceAsync( this.ContractType );
-
-            if ( service is IAsyncInitializedService asyncInitializedService )
-            {
-                await asyncInitializedService.WhenInitializedAsync( cancellationToken );
-            }
-
-            return service;
         }
 
         /// <summary>

@@ -69,13 +69,18 @@ namespace PostSharp.VisualStudio.Abstractions.DependencyInjection
             return true;
         }
 
-        protected override async Task<object?> GetServiceCoreAsync(
+        protected override Task<object?> GetServiceCoreAsync(
+            CancellationToken cancellationToken )
+            => GetInitializedServiceAsync( this.ContractType!, cancellationToken );
+
+        /// <summary>The own service of the contract, once it is initialized.</summary>
+        internal static async Task<object?> GetInitializedServiceAsync( Type contractType,
             CancellationToken cancellationToken )
         {
             // Unlike AsyncRef, this wait is not recorded with the deadlock detector, so it never
             // appears in cycle reports.
             var service = 
-                await OwnServiceProvider.Instance.GetServiceAsync( this.ContractType! );
+                await OwnServiceProvider.Instance.GetServiceAsync( contractType );
 
             if ( service is IAsyncInitializedService asyncInitializedService )
             {
