@@ -50,15 +50,15 @@ namespace PostSharp.VisualStudio.SollaRen.Services.QuickAction.Filters
             // The arithmetic is meant to wrap on overflow instead of throwing.
             unchecked
             {
-                // Starting from 17 and multiplying by 23 mixes the inherited hash, the Inherited
-                // flag and each base type name into one value.
+                // Starting from 17 and multiplying by 23 mixes the inherited hash and the Inherited
+                // flag into one value; base type names are summed so their order does not matter.
                 int hash = 17;
                 hash = hash * 23 + base.CalculateHashCode();
                 hash = hash * 23 + this.Inherited.GetHashCode();
 
                 foreach ( string baseType in this.BaseTypes )
                 {
-                    hash = hash * 23 + baseType.GetHashCode();
+                    hash = hash + baseType.GetHashCode();
                 }
 
                 return hash;
