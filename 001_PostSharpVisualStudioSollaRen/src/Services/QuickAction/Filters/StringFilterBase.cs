@@ -38,7 +38,7 @@ namespace PostSharp.VisualStudio.SollaRen.Services.QuickAction.Filters
             hashCode = hashCode * 23 + base.CalculateHashCode();
             foreach (var string_ in Strings)
             {
-                hashCode = hashCode * 23 + string_.GetHashCode();
+                hashCode += string_.GetHashCode();
             }
 
             return hashCode;
