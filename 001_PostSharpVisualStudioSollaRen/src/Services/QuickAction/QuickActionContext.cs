@@ -33,8 +33,7 @@ public abstract class QuickActionContext : IEquatable<QuickActionContext>
     public QuickActionContextKind ContextKind { get; }
 
     /// <summary>
-    /// Throws when CodeElement is null, which Equals and GetHashCode reach before their own null
-    /// checks.
+    /// Throws when CodeElement is null.
     /// </summary>
     private DeclarationKind DeclarationKind => this.CodeElement.DeclarationKind;
 
@@ -98,7 +97,7 @@ public abstract class QuickActionContext : IEquatable<QuickActionContext>
             return false;
         }
 
-        if (this.DeclarationKind != other.DeclarationKind || this.ContextKind != other.ContextKind)
+        if (this.CodeElement?.DeclarationKind != other.CodeElement?.DeclarationKind || this.ContextKind != other.ContextKind)
         {
             return false;
         }
@@ -132,7 +131,7 @@ public abstract class QuickActionContext : IEquatable<QuickActionContext>
     {
         // Standard 17/23 combine; overflow just wraps since the project does not check arithmetic.
         var hash = 17;
-        hash = (hash * 23) + this.DeclarationKind.GetHashCode();
+        hash = (hash * 23) + (this.CodeElement?.DeclarationKind.GetHashCode() ?? 0);
         hash = (hash * 23) + this.ContextKind.GetHashCode();
         
         if (this.CodeElement != null)
