@@ -102,9 +102,8 @@ namespace PostSharp.VisualStudio.SollaRen.View.Model
             }
 
             // Runs after the attribute loop, so an attribute-set kind is kept. Only fields left at
-            // None get a default, and only non-collections: a collection with no attribute stays
-            // None, matching no entry in PossibleRelationships.
-            if (this.RelationshipKind == FieldRelationshipKind.None && !this.IsCollection)
+            // None get a default, which is Reference, the first entry in PossibleRelationships.
+            if (this.RelationshipKind == FieldRelationshipKind.None)
             {
                 this.RelationshipKind = FieldRelationshipKind.Reference;
             }
