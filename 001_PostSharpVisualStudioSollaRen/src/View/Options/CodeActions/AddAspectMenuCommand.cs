@@ -7,6 +7,7 @@ using PostSharp.VisualStudio.Abstractions.View;
 using PostSharp.VisualStudio.SollaRen.Services;
 using PostSharp.VisualStudio.SollaRen.Services.Language;
 using PostSharp.Patterns.Threading;
+using PostSharp.Settings.ErrorHandling;
 using PostSharp.VisualStudio.Abstractions.DependencyInjection;
 using Microsoft.VisualStudio.Text.Editor;
 using Microsoft.VisualStudio.Editor;
@@ -32,7 +33,7 @@ namespace PostSharp.VisualStudio.SollaRen.View.Options.CodeActions
         
         /// <summary>
         /// Declared async void because it is an event handler, so an exception thrown by the
-        /// awaited call is not returned to the caller.
+        /// awaited call is handed to the exception handler here, as nothing returns it to a caller.
         /// </summary>
         protected override async void OnInvoked( object sender, EventArgs e )
         {
@@ -51,7 +52,14 @@ namespace PostSharp.VisualStudio.SollaRen.View.Options.CodeActions
             }
             
             // The insertion is cancelled through the token cancelled when the application closes.
-            await this._services.AddAspectService.AddAspectToCaretPositionAsync(activeTextView, roslynDocumentContext, Settings.ApplicationClosingCancellation.Token);
+            try
+            {
+                await this._services.AddAspectService.AddAspectToCaretPositionAsync(activeTextView, roslynDocumentContext, Settings.ApplicationClosingCancellation.Token);
+            }
+            catch ( Exception exception )
+            {
+                ExceptionHandler.OnException( exception );
+            }
         }
    
         
