@@ -30,6 +30,8 @@ namespace PostSharp.VisualStudio.SollaRen.View.Options.CodeActions
         [Child( ItemsRelationship = RelationshipKind.Composition )]
         private ImmutableList<QuickActionCategoryViewModel> _categories;
 
+        private bool _initialized;
+
         public CodeActionsControl()
         {
             InitializeComponent();
@@ -39,15 +41,16 @@ namespace PostSharp.VisualStudio.SollaRen.View.Options.CodeActions
                 this.IsEnabled = false;
 
                 // The control stays disabled until the visibility manager is available; the
-                // continuation then loads the list and re-enables it, on the captured scheduler so
-                // it runs on the control's thread.
-                QuickActionVisibilityManager.WhenAvailableAsync( ApplicationClosingCancellation.Token ).ContinueWith( OnInitialized, TaskScheduler.Current );
+                // continuation then loads the list and re-enables it, on the captured
+                // synchronization context so it runs on the control's thread.
+                QuickActionVisibilityManager.WhenAvailableAsync( ApplicationClosingCancellation.Token ).ContinueWith( OnInitialized, TaskScheduler.FromCurrentSynchronizationContext() );
             }
         }
 
         private void OnInitialized( Task obj )
         {
             // Refresh the list and state.
+            _initialized = true;
             LoadActions();
 
             this.IsEnabled = true;
@@ -104,9 +107,12 @@ namespace PostSharp.VisualStudio.SollaRen.View.Options.CodeActions
 
             SettingsServices.Instance.MetricsUtilities.ReportFeatureUsage( "QuickActionManagerWindow" );
 
-            // Loading runs again here and in the initialization continuation, and each run
-            // replaces the category list, so repeated calls are harmless.
-            LoadActions();
+            // Loading runs here once initialization has completed, and in the initialization
+            // continuation; each run replaces the category list, so repeated calls are harmless.
+            if ( _initialized )
+            {
+                LoadActions();
+            }
         }
 
         public void ApplyCheckboxChanges()
