@@ -125,11 +125,11 @@ namespace PostSharp.VisualStudio.SollaRen.View.Options
                 return;
             }
 
-            // The continuation runs on the scheduler current at construction, so the view models
-            // and DataContext are set from that context, matching the thread affinity of this
-            // control.
+            // The continuation runs on the synchronization context current at construction, so the
+            // view models and DataContext are set from that context, matching the thread affinity
+            // of this control.
             this._services.WhenInitializedAsync(Settings.ApplicationClosingCancellation.Token)
-                .ContinueWith(this.OnInitialized, TaskScheduler.Current);
+                .ContinueWith(this.OnInitialized, TaskScheduler.FromCurrentSynchronizationContext());
 
             // Disabled until the imported services finish initializing; OnApply and OnLoaded check
             // IsEnabled, so nothing touches the still-null view models before then.
