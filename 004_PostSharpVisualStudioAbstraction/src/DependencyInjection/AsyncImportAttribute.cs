@@ -69,6 +69,10 @@ namespace PostSharp.VisualStudio.Abstractions.DependencyInjection
                 throw new InvalidOperationException(
                     "Cannot access the service before it has been initialized." );
             }
+
+            // The task is complete here, so Wait does not block. A faulted task rethrows its
+            // error wrapped in an AggregateException.
+            task.Wait();
         }
 
         protected sealed override object GetServiceCore()
