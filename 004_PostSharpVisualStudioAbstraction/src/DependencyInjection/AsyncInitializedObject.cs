@@ -146,6 +146,11 @@ public abstract class AsyncInitializedObject : IAsyncInitializedService, IDispos
         if (!this.IsInitialized)
         {
             this._initializationCancellationTokenSource?.Cancel();
+            // If initialization never started, claim it so it cannot start later, and end the task.
+            if (Interlocked.CompareExchange(ref _status, 1, 0) == 0)
+            {
+                this._initializeTask.TrySetCanceled();
+            }
             // Cancels the running initialization, then runs Dispose(true) once it has finished or
             // failed, so disposal never overlaps InitializeAsync.
             _ = this._initializeTask.Task.ContinueWith(_ => this.Dispose(true), TaskScheduler.Default);
