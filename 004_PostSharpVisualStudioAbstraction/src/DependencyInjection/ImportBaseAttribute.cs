@@ -28,8 +28,9 @@ namespace PostSharp.VisualStudio.Abstractions.DependencyInjection
         private bool _autoInitialize;
         /// <summary>
         /// Keyed by the property type (T, IReadOnlyList&lt;T&gt;, AsyncRef&lt;T&gt;), not by
-        /// ContractType, so two imports of the same type with different contracts share one cached
-        /// value, and a failed lookup is not cached because GetOrAdd rethrows.
+        /// ContractType. A single-service import whose contract differs from its type, or whose
+        /// lookup finds nothing, is not cached here, and a failed lookup is not cached because
+        /// GetOrAdd rethrows.
         /// </summary>
         private static readonly ConcurrentDictionary<Type, object> _services = new ConcurrentDictionary<Type, object>();
 
@@ -261,16 +262,23 @@ namespace PostSharp.VisualStudio.Abstractions.DependencyInjection
 
             if (value == null)
             {
-                // TryGetValue first avoids allocating the factory closure on the common hit path.
-                // GetOrAdd may still run the factory more than once under a race, but only one
+                // Only a found service whose contract is the property type is shared through the
+                // cache. The lookup may still run more than once under a race, but only one
                 // result is kept.
-                if (_services.TryGetValue(typeof(T), out var existingValue))
+                var isShared = this.ContractType == typeof(T);
+
+                if (isShared && _services.TryGetValue(typeof(T), out var existingValue) && existingValue != null)
                 {
                     value = (T)existingValue;
                 }
                 else
                 {
-                    value = (T)_services.GetOrAdd(typeof(T), _ => this.GetService<T>());
+                    value = this.GetService<T>();
+
+                    if (isShared && value != null)
+                    {
+                        value = (T)_services.GetOrAdd(typeof(T), value);
+                    }
                 }
 
                 locationBinding.SetValue(ref instance, Arguments.Empty, value);
