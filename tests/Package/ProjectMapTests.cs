@@ -1,5 +1,7 @@
 using System;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using EnvDTE;
 using Microsoft.CodeAnalysis;
 using PostSharp.VisualStudio.Abstractions.Services.Build;
@@ -100,5 +102,34 @@ public class ProjectMapTests
         Assert.Single( source.GetAll() );
         dte.OnDteProjectRemoved( new FakeDteProject( path, _csharpKind ) );
         Assert.Empty( source.GetAll() );
+    }
+
+    [Fact]
+    public async Task EachWaitForAProjectEndsWhenItsProjectIsAddedOrTheSolutionCloses()
+    {
+        var solution = new PsSolutionInfo();
+        PsProjectInfo Project( string name )
+        {
+            var path = System.IO.Path.GetFullPath( name + ".csproj" );
+
+            return new PsProjectInfo( new FakeDteProject( path, _csharpKind ), new( path, "Debug", "Any CPU" ), name, path, solution, false, LanguageNames.CSharp, null!, false, true );
+        }
+
+        var app = Project( "App" );
+        var lib = Project( "Lib" );
+        var waitForApp = solution.WaitForProjectAsync( app.Id, CancellationToken.None ).AsTask();
+        var waitForLib = solution.WaitForProjectAsync( lib.Id, CancellationToken.None ).AsTask();
+        var waitForLibAgain = solution.WaitForProjectAsync( lib.Id, CancellationToken.None ).AsTask();
+
+        // The project of the later waits is added: those waits end, the other one goes on waiting.
+        solution.Projects.Add( lib );
+        Assert.Same( waitForLib, await Task.WhenAny( waitForLib, Task.Delay( 5000 ) ) );
+        Assert.Same( lib, await waitForLibAgain );
+        Assert.False( waitForApp.IsCompleted );
+
+        // Closing the solution ends the wait for a project that will not come.
+        solution.Dispose();
+        Assert.Same( waitForApp, await Task.WhenAny( waitForApp, Task.Delay( 5000 ) ) );
+        Assert.True( waitForApp.IsFaulted );
     }
 }

@@ -44,10 +44,25 @@ namespace PostSharp.VisualStudio.Abstractions.Model.Collections
         public bool IsReadOnly => false;
 
         /// <summary>
-        /// Starts at zero. Each Release after an add lets one waiter through to check the
-        /// dictionary again.
+        /// Completed and replaced after each add, so every waiter checks the dictionary again.
         /// </summary>
-        private SemaphoreSlim _itemAddedSemaphore = new(0);
+        private TaskCompletionSource<bool> _itemAddedSignal = new( TaskCreationOptions.RunContinuationsAsynchronously );
+
+        private void SignalItemAdded()
+        {
+            var signal = Interlocked.Exchange( ref this._itemAddedSignal, new TaskCompletionSource<bool>( TaskCreationOptions.RunContinuationsAsynchronously ) );
+            signal.TrySetResult( true );
+        }
+
+        private static async Task WaitSignalAsync( Task signal, CancellationToken cancellationToken )
+        {
+            var canceled = new TaskCompletionSource<bool>( TaskCreationOptions.RunContinuationsAsynchronously );
+
+            using ( cancellationToken.Register( () => canceled.TrySetCanceled( cancellationToken ) ) )
+            {
+                await await Task.WhenAny( signal, canceled.Task );
+            }
+        }
 
         private void ThrowWhenAddingCompleted(bool reading)
         {
@@ -72,6 +87,8 @@ namespace PostSharp.VisualStudio.Abstractions.Model.Collections
         {
             while ( true )
             {
+                var signal = Volatile.Read( ref this._itemAddedSignal ).Task;
+
                 // The indexer yields null for an absent key instead of throwing.
                 var item = this._dictionary[key];
 
@@ -82,7 +99,7 @@ namespace PostSharp.VisualStudio.Abstractions.Model.Collections
 
                 // Once adding is completed an absent key cannot appear, so waiting ends here.
                 this.ThrowWhenAddingCompleted( false );
-                await this._itemAddedSemaphore.WaitAsync( cancellationToken );
+                await WaitSignalAsync( signal, cancellationToken );
             }
         }
 
@@ -90,7 +107,7 @@ namespace PostSharp.VisualStudio.Abstractions.Model.Collections
         {
             this.ThrowWhenAddingCompleted( false );
             this._dictionary.Add( item );
-            this._itemAddedSemaphore.Release();
+            this.SignalItemAdded();
         }
 
         /// <summary>
@@ -100,7 +117,7 @@ namespace PostSharp.VisualStudio.Abstractions.Model.Collections
         public TItem GetOrAdd( TKey key, Func<TKey, TItem> valueFactory )
         {
             var added = false;
-            // The flag is set only inside the factory, so the semaphore is released only when the
+            // The flag is set only inside the factory, so the waiters are signalled only when the
             // factory ran.
             var item = this._dictionary.GetOrAdd( key, k =>
             {
@@ -113,22 +130,20 @@ namespace PostSharp.VisualStudio.Abstractions.Model.Collections
 
             if ( added )
             {
-                this._itemAddedSemaphore.Release();    
+                this.SignalItemAdded();
             }
             
             return item;
         }
 
         /// <summary>
-        /// The flag is set before the release, so a waiter woken by it sees completion on its next
+        /// The flag is set before the signal, so a waiter woken by it sees completion on its next
         /// check. No add is accepted afterwards.
         /// </summary>
         public void CompleteAdding()
         {
             this._isAddingCompleted = true;
-            this._itemAddedSemaphore.Release();
-            this._itemAddedSemaphore.Dispose();
-            this._itemAddedSemaphore = null!;
+            this.SignalItemAdded();
         }
         
         public TItem GetOrAdd( TItem item )
