@@ -14,6 +14,11 @@ namespace PostSharp.VisualStudio.Abstractions.Utils
         }
         public int Compare(VersionStamp x, VersionStamp y)
         {
+            if (x == y)
+            {
+                return 0;
+            }
+
             // When GetNewerVersion returns x, x counts as newer and the result is 1.
             var result = x.GetNewerVersion( y );
             if (result == x)
