@@ -196,13 +196,13 @@ internal sealed class PropertyStorage : IPropertyStorage
         {
             // The matches are copied with ToArray before the loop because removing a child while
             // enumerating the live property collection would invalidate the enumeration.
-            foreach ( var element in msbuildProject.Xml.Properties.Where( p => MatchPropertyElement( p, property ) ).ToArray() )
+            foreach ( var element in this.GetMsBuildPropertyCollection( msbuildProject, configurationName ).Where( p => MatchPropertyElement( p, property ) ).ToArray() )
             {
                 // A null value removes every unconditioned definition rather than writing an empty
                 // element, so the property falls back to its evaluated default.
                 if ( value == null )
                 {
-                    msbuildProject.Xml.RemoveChild( element );
+                    element.Parent.RemoveChild( element );
                 }
                 else
                 {
@@ -280,7 +280,7 @@ internal sealed class PropertyStorage : IPropertyStorage
 
         if ( string.IsNullOrEmpty( configurationName ) )
         {
-            collection = msbuildProject.Xml.Properties;
+            collection = msbuildProject.Xml.Properties.Where( p => string.IsNullOrEmpty( p.Parent.Condition ) ).ToList();
         }
         else
         {
@@ -348,7 +348,7 @@ internal sealed class PropertyStorage : IPropertyStorage
             // configuration, so once they all agree on newValue the remaining configurations are
             // not rewritten; while they still differ, each one is written.
             var oldValue = this.GetProperty( msbuildProject, property, configurationNames );
-            if ( oldValue.Value != newValue )
+            if ( oldValue.Value != newValue || ( newValue == null && this.GetMsBuildPropertyValue( msbuildProject, property, configurationName ) != null ) )
             {
                 this.SetMsBuildProperty( msbuildProject, property, configurationName, newValue );
             }
