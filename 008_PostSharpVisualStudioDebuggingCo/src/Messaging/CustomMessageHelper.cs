@@ -20,8 +20,8 @@ namespace PostSharp.VisualStudio.Debugging.Common.Messaging
             {}
 
             /// <summary>
-            /// Only types from this assembly are resolved; any other assembly name gives null,
-            /// which leaves the choice of type to the formatter.
+            /// Only types from this assembly and from the core library are resolved; any other
+            /// assembly name or an unknown type name of this assembly is rejected with an exception.
             /// </summary>
             public override Type BindToType( string assemblyName, string typeName )
             {
@@ -29,11 +29,16 @@ namespace PostSharp.VisualStudio.Debugging.Common.Messaging
                 // the start of the incoming assembly name.
                 if( assemblyName.StartsWith( _thisAssemblyName ) )
                 {
-                    return typeof( CustomMessageHelper ).Assembly.GetType( typeName );
+                    return typeof( CustomMessageHelper ).Assembly.GetType( typeName, true );
+                }
+                else if( assemblyName == typeof( object ).Assembly.FullName )
+                {
+                    // Core types such as Guid are left to the formatter.
+                    return null;
                 }
                 else
                 {
-                    return null;
+                    throw new SerializationException( "Type not allowed: " + typeName + ", " + assemblyName );
                 }
             }
         }
