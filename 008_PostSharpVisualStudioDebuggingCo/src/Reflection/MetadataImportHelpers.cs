@@ -174,6 +174,8 @@ public static partial class MetadataImportHelpers
             }
         }
 
+        metadataImport.CloseEnum(cookie);
+
         methodTokens = tokenList.ToArray();
         return true;
     }
