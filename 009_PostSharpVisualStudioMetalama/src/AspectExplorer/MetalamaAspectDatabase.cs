@@ -233,7 +233,7 @@ internal class MetalamaAspectDatabase : AsyncInitializedObject, IAspectDatabase
 
                 var transformations = aspectInstance.Transformations
                     .Select( t => new AspectTransformation(
-                        GetDeclarationInfo( compilation, t.TargetDeclaration, aspectInstance.TargetDeclarationKind, workspace ),
+                        GetDeclarationInfo( compilation, t.TargetDeclaration, t.TargetDeclarationKind, workspace ),
                         aspectClass,
                         t.Description,
                         t.TransformedDeclaration == null
@@ -353,7 +353,7 @@ internal class MetalamaAspectDatabase : AsyncInitializedObject, IAspectDatabase
             MethodKind.Constructor or MethodKind.SharedConstructor => DeclarationKind.Constructor,
             MethodKind.PropertyGet or MethodKind.PropertySet or MethodKind.EventAdd or MethodKind.EventRemove => DeclarationKind.Accessor,
             MethodKind.Ordinary or MethodKind.ExplicitInterfaceImplementation or MethodKind.Destructor => DeclarationKind.Method,
-            MethodKind.UserDefinedOperator => DeclarationKind.Operator,
+            MethodKind.UserDefinedOperator or MethodKind.Conversion => DeclarationKind.Operator,
             _ => throw new NotImplementedException( $"Unexpected method kind {method.MethodKind}." )
         };
 
