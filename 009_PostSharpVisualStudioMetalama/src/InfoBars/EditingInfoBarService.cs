@@ -72,7 +72,7 @@ namespace PostSharp.VisualStudio.Metalama.InfoBars
 
         private void OnCompilerServiceProviderRegistered( ICompilerServiceProvider serviceprovider )
         {
-            ((ICompileTimeEditingStatusService) serviceprovider.GetService( typeof( ICompileTimeEditingStatusService ) )).OnUserInterfaceAttachedAsync( new CancellationToken() );
+            ((ICompileTimeEditingStatusService?) serviceprovider.GetService( typeof( ICompileTimeEditingStatusService ) ))?.OnUserInterfaceAttachedAsync( new CancellationToken() );
         }
     }
 }
