@@ -166,8 +166,13 @@ internal sealed partial class PreviewCommand : AsyncDynamicMenuCommandBase
             return (false, errorMessages);
         }
 
+        if (document == null && project == null)
+        {
+            return (false, new[] { "Visual Studio is not yet fully initialized." });
+        }
+
         // When document is null, project cannot be null here. Both null only happens in the
-        // active-document branch, and that branch returns early on error.
+        // active-document branch, on error or while the workspace loads, and returns above.
         var (serviceProvider, compilerServiceProviderErrorMessages, _) =
             await this.TryGetServiceProviderAsync(document?.Project ?? project!, cancellationToken);
 
@@ -337,7 +342,12 @@ internal sealed partial class PreviewCommand : AsyncDynamicMenuCommandBase
             return (null, document, syntaxTree, true);
         }
 
-        var project = document!.Project;
+        if (document == null)
+        {
+            return default;
+        }
+
+        var project = document.Project;
 
         var (serviceProvider, _, success) =
             await this.TryGetServiceProviderAsync(project, cancellationToken);
