@@ -178,7 +178,7 @@ namespace PostSharp.VisualStudio.Package.Services.Configuration
                         if (locationType.IsEnum)
                             args.Value = Enum.Parse(locationType, value, true);
                         else
-                            args.Value = Convert.ChangeType(value, locationType);
+                            args.Value = Convert.ChangeType(value, locationType, CultureInfo.InvariantCulture);
                     }
                     catch
                     {
