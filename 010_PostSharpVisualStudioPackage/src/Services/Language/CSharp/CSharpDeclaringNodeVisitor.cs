@@ -22,7 +22,7 @@ internal class CSharpDeclaringNodeVisitor : CSharpSyntaxVisitor<SyntaxNode>
         {
             // A field declaration resolves to its individual variable declarator rather than the
             // whole field, because one field declaration can declare several variables.
-            case SyntaxKind.VariableDeclarator:
+            case SyntaxKind.VariableDeclarator when node.Parent?.Parent is BaseFieldDeclarationSyntax:
             case SyntaxKind.NamespaceDeclaration:
             case SyntaxKind.ClassDeclaration:
             case SyntaxKind.StructDeclaration:
