@@ -213,7 +213,7 @@ namespace PostSharp.VisualStudio.Package.Services.Language
                 }
 
                 // Trim trailing spaces.
-                if (!(separator == ' ' && ((options & ClassViewNameOptions.LeaveSpacesAfterCommas) != 0)))
+                if (!(separator == ' ' && tokenIndex == typeNamePartFirstIndex && ((options & ClassViewNameOptions.LeaveSpacesAfterCommas) == 0)))
                 {
                     string namePart = typeName.Substring(typeNamePartFirstIndex, tokenIndex - typeNamePartFirstIndex);
                     bool isDone = false;
@@ -250,7 +250,7 @@ namespace PostSharp.VisualStudio.Package.Services.Language
                     {
                         stringBuilder.Append(", ");
                     }
-                    else if (separator != '\0')
+                    else if (separator != '\0' && (separator != ' ' || (options & ClassViewNameOptions.LeaveSpacesAfterCommas) != 0))
                     {
                         stringBuilder.Append(separator);
                     }
