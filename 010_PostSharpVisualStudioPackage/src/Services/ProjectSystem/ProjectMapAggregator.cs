@@ -53,6 +53,7 @@ internal sealed class ProjectMapAggregator : IDteProjectEventsListener, IRoslynP
     // IDteProjectEventsListener
     // ------------------------------------------------------------------
 
+    [Writer]
     void IDteProjectEventsListener.OnDteProjectChanged(EnvDTE.Project dteProject)
     {
         if (!PsDteProjectInfo.TryCreate( dteProject, out var psInfo ))
@@ -72,6 +73,7 @@ internal sealed class ProjectMapAggregator : IDteProjectEventsListener, IRoslynP
     }
 
 
+    [Writer]
     void IDteProjectEventsListener.OnDteProjectRemoved(EnvDTE.Project dteProject)
     {
         var path = dteProject.GetFullNameSafe();
@@ -102,6 +104,7 @@ internal sealed class ProjectMapAggregator : IDteProjectEventsListener, IRoslynP
     // IRoslynProjectEventsListener
     // ------------------------------------------------------------------
 
+    [Writer]
     void IRoslynProjectEventsListener.OnRoslynProjectChanged(Microsoft.CodeAnalysis.Project roslynProject)
     {
         var path = roslynProject.FilePath;
@@ -124,6 +127,7 @@ internal sealed class ProjectMapAggregator : IDteProjectEventsListener, IRoslynP
         }
     }
 
+    [Writer]
     void IRoslynProjectEventsListener.OnRoslynProjectRemoved(Microsoft.CodeAnalysis.Project roslynProject)
     {
         var path = roslynProject.FilePath;
