@@ -97,7 +97,10 @@ namespace PostSharp.VisualStudio.Package.View.AspectExplorer
             }
             finally
             {
-                this._cancellationTokenSource = null;
+                if ( this._cancellationTokenSource == cancellationTokenSource )
+                {
+                    this._cancellationTokenSource = null;
+                }
             }
         }
 
