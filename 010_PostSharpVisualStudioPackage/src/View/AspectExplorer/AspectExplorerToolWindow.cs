@@ -50,9 +50,9 @@ namespace PostSharp.VisualStudio.Package.View.AspectExplorer
             this.Content = this._control;
 
             // Command binding waits until the imported services are initialized. The continuation
-            // runs on the current scheduler, and it is cancelled when the application closes.
+            // runs on the UI thread's synchronization context, and it is cancelled when the application closes.
             this._services.WhenInitializedAsync( ApplicationClosingCancellation.Token )
-                .ContinueWith( _ => this.OnPackageInitializedAsync(), TaskScheduler.Current );
+                .ContinueWith( _ => this.OnPackageInitializedAsync(), TaskScheduler.FromCurrentSynchronizationContext() );
         }
 
         /// <summary>
