@@ -669,7 +669,7 @@ namespace PostSharp.VisualStudio.Package.View.LearningHub
     {
         try
         {
-            var content = task.IsCompleted ? task.Result : null;
+            var content = task.Status == global::System.Threading.Tasks.TaskStatus.RanToCompletion ? task.Result : null;
 
             this._options = await this.OptionsRef.GetValueAsync(PostSharp.Settings.ApplicationClosingCancellation.Token);
 
