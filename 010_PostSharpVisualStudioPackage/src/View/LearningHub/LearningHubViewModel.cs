@@ -145,7 +145,7 @@ internal class LearningHubViewModel : IDisposable
             }
 
             // Sort by score
-            items.Sort( (a, b) => a.Score.CompareTo( b.Score ) );
+            items.Sort( (a, b) => b.Score.CompareTo( a.Score ) );
 
             foreach (var item in items)
             {
