@@ -79,7 +79,7 @@ namespace PostSharp.VisualStudio.SollaRen.View.PropertyPages
         {
             this.InitializeComponent();
             _ = this.ThemeService.WhenAvailableAsync( ApplicationClosingCancellation.Token )
-                .ContinueWith( this.OnThemeServiceInitializedAsync, TaskScheduler.Current );
+                .ContinueWith( this.OnThemeServiceInitializedAsync, TaskScheduler.FromCurrentSynchronizationContext() );
         }
 
         private async Task OnThemeServiceInitializedAsync( Task obj )

@@ -168,7 +168,7 @@ namespace PostSharp.VisualStudio.Package.View.AspectExplorer
             // Service subscriptions are deferred until the services report they are initialized.
             // The continuation is skipped only through cancellation when the application closes.
             this._services.WhenInitializedAsync(Settings.ApplicationClosingCancellation.Token)
-                .ContinueWith(_ => this.OnInitialized(), TaskScheduler.Current);
+                .ContinueWith(_ => this.OnInitialized(), TaskScheduler.FromCurrentSynchronizationContext());
         }
 
         private void InitializeServices()
