@@ -16,9 +16,17 @@ namespace PostSharp.VisualStudio.Abstractions.View
         /// <inheritdoc />
         protected sealed override async void OnInvoked()
         {
-            // Async void means exceptions from the task are not observed by the caller; the token
-            // passed is the one signalled when the application closes.
-            await this.OnInvokedAsync(PostSharp.Settings.ApplicationClosingCancellation.Token);
+            // Async void means exceptions from the task are not observed by the caller, so they go
+            // to the exception handler; the token passed is the one signalled when the application
+            // closes.
+            try
+            {
+                await this.OnInvokedAsync(PostSharp.Settings.ApplicationClosingCancellation.Token);
+            }
+            catch (Exception exception)
+            {
+                PostSharp.Settings.ErrorHandling.ExceptionHandler.OnException(exception);
+            }
         }
 
         /// <summary>

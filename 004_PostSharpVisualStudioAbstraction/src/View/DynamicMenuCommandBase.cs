@@ -43,7 +43,14 @@ namespace PostSharp.VisualStudio.Abstractions.View
 		/// <inheritdoc />
 		protected sealed override async void OnInvoked(object sender, EventArgs e)
 		{
-			await this.OnInvokedAsync(sender, e, PostSharp.Settings.ApplicationClosingCancellation.Token);
+			try
+			{
+				await this.OnInvokedAsync(sender, e, PostSharp.Settings.ApplicationClosingCancellation.Token);
+			}
+			catch (Exception exception)
+			{
+				PostSharp.Settings.ErrorHandling.ExceptionHandler.OnException(exception);
+			}
 		}
 
 		/// <summary>
