@@ -1,5 +1,5 @@
 // The members of AspectExplorerControl.xaml.cs from another version of the control, for which the built files
-// have a fuller member of the same name (in AspectExplorerControl.cs and AspectExplorerControl.5.xaml.cs) or a
+// have a fuller member of the same name (in AspectExplorerControl.cs and AspectExplorerControl.State.cs) or a
 // refresh that replaces it (UpdateAspectNodesAsync). This file stays out of the build; see the README.
 namespace PostSharp.VisualStudio.Package.View.AspectExplorer
 {
