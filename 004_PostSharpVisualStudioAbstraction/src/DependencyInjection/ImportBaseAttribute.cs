@@ -478,7 +478,7 @@ namespace PostSharp.VisualStudio.Abstractions.DependencyInjection
 
                 if (this.TargetLocation.DeclaringType.IsGenericTypeDefinition)
                 {
-                    // workaround for issue 24534: TargetLocation.SetValue didn't work for GTD
+                    // workaround: TargetLocation.SetValue didn't work for GTD
                     // We copied the workaround from LocationInfoAspect.
 
                     var type = instance.GetType();
