@@ -146,9 +146,9 @@ internal sealed class SolutionSource
         this.AdvancedOptions.Changed += this.OnOptionsChanged;
 
         // Subscribe to IActor events.
-        foreach ( IBuildOutputLoader foo in this.BuildOutputLoaders )
+        foreach ( IBuildOutputLoader buildOutputLoader in this.BuildOutputLoaders )
         {
-            foo.QueueEmpty += this.OnActorQueueEmpty;
+            buildOutputLoader.QueueEmpty += this.OnActorQueueEmpty;
         }
 
         // Set only after the timer and subscriptions exist, because Refresh and IsRefreshing

@@ -36,9 +36,9 @@ namespace PostSharp.VisualStudio.SollaRen.Services.QuickAction.Filters
             var hashCode = 17;
             // Folds in the base hash, so the kind contributes even when the set is empty.
             hashCode = hashCode * 23 + base.CalculateHashCode();
-            foreach (var string_ in Strings)
+            foreach (var value in Strings)
             {
-                hashCode += string_.GetHashCode();
+                hashCode += value.GetHashCode();
             }
 
             return hashCode;
