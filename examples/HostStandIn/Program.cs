@@ -21,7 +21,7 @@ internal static class Program
 
     private static int Main( string[] args )
     {
-        var manifestPath = args.Length > 0 ? args[0] : "010_PostSharpVisualStudioPackage/source.extension.vsixmanifest";
+        var manifestPath = args.Length > 0 ? args[0] : "PostSharp.VisualStudio.Package/source.extension.vsixmanifest";
         var assets = XDocument.Load( manifestPath ).Descendants( _vsx + "Asset" )
             .Select( a => (Type: (string) a.Attribute( "Type" )!, Assembly: (string) a.Attribute( _design + "ProjectName" )!) )
             .ToList();
