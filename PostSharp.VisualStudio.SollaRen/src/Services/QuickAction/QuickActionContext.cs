@@ -32,11 +32,6 @@ public abstract class QuickActionContext : IEquatable<QuickActionContext>
 
     public QuickActionContextKind ContextKind { get; }
 
-    /// <summary>
-    /// Throws when CodeElement is null.
-    /// </summary>
-    private DeclarationKind DeclarationKind => this.CodeElement.DeclarationKind;
-
     public IEnumerable<IProjectInfo> TargetProjects
     {
         get
