@@ -1,4 +1,5 @@
 #nullable disable
+using Microsoft.VisualStudio.Threading;
 using PostSharp.Patterns.Contracts;
 using System;
 using System.Collections.Generic;
@@ -54,16 +55,6 @@ namespace PostSharp.VisualStudio.Abstractions.Model.Collections
             signal.TrySetResult( true );
         }
 
-        private static async Task WaitSignalAsync( Task signal, CancellationToken cancellationToken )
-        {
-            var canceled = new TaskCompletionSource<bool>( TaskCreationOptions.RunContinuationsAsynchronously );
-
-            using ( cancellationToken.Register( () => canceled.TrySetCanceled( cancellationToken ) ) )
-            {
-                await await Task.WhenAny( signal, canceled.Task );
-            }
-        }
-
         private void ThrowWhenAddingCompleted(bool reading)
         {
             if ( this._isAddingCompleted )
@@ -99,7 +90,7 @@ namespace PostSharp.VisualStudio.Abstractions.Model.Collections
 
                 // Once adding is completed an absent key cannot appear, so waiting ends here.
                 this.ThrowWhenAddingCompleted( false );
-                await WaitSignalAsync( signal, cancellationToken );
+                await signal.WithCancellation( cancellationToken );
             }
         }
 
