@@ -7,7 +7,8 @@ using PostSharp.VisualStudio.Abstractions.View;
 using PostSharp.VisualStudio.SollaRen.Services;
 using PostSharp.VisualStudio.SollaRen.Services.Language;
 using PostSharp.Patterns.Threading;
-using PostSharp.Settings.ErrorHandling;
+using System.Threading;
+using System.Threading.Tasks;
 using PostSharp.VisualStudio.Abstractions.DependencyInjection;
 using Microsoft.VisualStudio.Text.Editor;
 using Microsoft.VisualStudio.Editor;
@@ -19,7 +20,7 @@ namespace PostSharp.VisualStudio.SollaRen.View.Options.CodeActions
     /// Add Aspect operation to context menu
     /// </summary>
     [Immutable]
-    public sealed class AddAspectMenuCommand : DynamicMenuCommandBase
+    public sealed class AddAspectMenuCommand : AsyncDynamicMenuCommandBase
     {
         private readonly ImportedServices _services = new ImportedServices();
 
@@ -32,10 +33,10 @@ namespace PostSharp.VisualStudio.SollaRen.View.Options.CodeActions
         }
         
         /// <summary>
-        /// Declared async void because it is an event handler, so an exception thrown by the
-        /// awaited call is handed to the exception handler here, as nothing returns it to a caller.
+        /// The base class hands an exception thrown here to the exception handler, as nothing
+        /// returns it to a caller.
         /// </summary>
-        protected override async void OnInvoked( object sender, EventArgs e )
+        protected override async Task OnInvokedAsync( object sender, EventArgs e, CancellationToken cancellationToken )
         {
             // Imports are filled in asynchronously, so the command can be invoked before they
             // exist; it does nothing in that case.
@@ -52,14 +53,7 @@ namespace PostSharp.VisualStudio.SollaRen.View.Options.CodeActions
             }
             
             // The insertion is cancelled through the token cancelled when the application closes.
-            try
-            {
-                await this._services.AddAspectService.AddAspectToCaretPositionAsync(activeTextView, roslynDocumentContext, Settings.ApplicationClosingCancellation.Token);
-            }
-            catch ( Exception exception )
-            {
-                ExceptionHandler.OnException( exception );
-            }
+            await this._services.AddAspectService.AddAspectToCaretPositionAsync(activeTextView, roslynDocumentContext, cancellationToken);
         }
    
         
