@@ -68,6 +68,8 @@ public class BackstageTests
 
         userSettings.UsageReportingAction = AbstractReportingAction.Hide;
         Assert.Equal( AbstractReportingAction.Hide, userSettings.UsageReportingAction );
+        userSettings.UsageReportingAction = AbstractReportingAction.Prompt;
+        Assert.Equal( AbstractReportingAction.Prompt, userSettings.UsageReportingAction );
 
         userSettings.WarnAboutLicenseExpiration = false;
         Assert.False( userSettings.WarnAboutLicenseExpiration );

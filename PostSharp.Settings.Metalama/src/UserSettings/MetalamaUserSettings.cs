@@ -20,15 +20,14 @@ namespace PostSharp.Settings.Metalama.UserSettings
     static class MetalamaEnumMappings
     {
         /// <summary>
-        /// Disable and Prompt both map to Hide, so the reverse mapping is not an exact inverse. For
-        /// example, a stored Prompt is read as Hide and written back as Disable.
+        /// Disable maps to Hide and Prompt to Prompt, so a stored value is written back as it was read.
         /// </summary>
         public static AbstractReportingAction ToAbstract( this ReportingAction reportingAction )
             => reportingAction switch
             {
                 ReportingAction.Report => AbstractReportingAction.Report,
                 ReportingAction.Disable => AbstractReportingAction.Hide,
-                ReportingAction.Prompt => AbstractReportingAction.Hide,
+                ReportingAction.Prompt => AbstractReportingAction.Prompt,
                 _ => throw new ArgumentOutOfRangeException( nameof(reportingAction), reportingAction, null ),
             };
 
