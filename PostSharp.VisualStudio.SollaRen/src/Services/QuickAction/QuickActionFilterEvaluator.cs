@@ -56,13 +56,20 @@ namespace PostSharp.VisualStudio.SollaRen.Services.QuickAction
                     return false;
                 }
 
-                // Expression and file-symbol contexts are accepted if the rule allows either of
-                // those kinds. Derived-class eligibility is not consulted for them.
+                // An expression or file-symbol context is accepted if the rule allows its own kind;
+                // other kinds, if the rule allows either. Derived-class eligibility is not consulted for them.
                 if ( context.ContextKind != QuickActionContextKind.Declaration )
                 {
-                    // For example, a rule whose AcceptableTargets contains only Namespace is
-                    // rejected here, since neither Expression nor FileSymbol is set.
-                    if ( (rule.AcceptableTargets & ( MulticastTargetsEx.Expression | MulticastTargetsEx.FileSymbol )) == 0 )
+                    // For example, a rule whose AcceptableTargets contains only FileSymbol is
+                    // rejected here for an expression context.
+                    var contextTargets = context.ContextKind switch
+                    {
+                        QuickActionContextKind.Expression => MulticastTargetsEx.Expression,
+                        QuickActionContextKind.FileSymbol => MulticastTargetsEx.FileSymbol,
+                        _ => MulticastTargetsEx.Expression | MulticastTargetsEx.FileSymbol
+                    };
+
+                    if ( (rule.AcceptableTargets & contextTargets) == 0 )
                     {
                         TraceUtility.TraceInformation( "   Invalid target kind." );
                         return false;
