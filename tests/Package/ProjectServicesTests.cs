@@ -8,7 +8,10 @@ using Microsoft.CodeAnalysis;
 using Microsoft.VisualStudio.Shell.Interop;
 using Microsoft.Win32;
 using PostSharp.VisualStudio.Abstractions.Model.Code;
+using PostSharp.VisualStudio.Abstractions.DependencyInjection;
 using PostSharp.VisualStudio.Abstractions.Options;
+using PostSharp.VisualStudio.Abstractions.Services;
+using PostSharp.VisualStudio.Abstractions.Services.AspectFramework;
 using PostSharp.VisualStudio.Package.Services.Build;
 using PostSharp.VisualStudio.Package.Services.Configuration;
 using PostSharp.VisualStudio.Package.Services.GoToDeclaration;
@@ -52,6 +55,56 @@ public class ProjectServicesTests
         await reloadedAdvanced.WhenInitializedAsync( CancellationToken.None );
         Assert.True( reloaded.ShowTooltips );
         Assert.Equal( 7, reloadedAdvanced.DelayAfterSymbolFileChanged );
+    }
+
+    /// <summary>The project maps of a solution without projects: the first read waits until the test lets it go.</summary>
+    private sealed class BlockingMaps : IProjectMapSource
+    {
+        public ManualResetEventSlim FirstReadStarted { get; } = new();
+
+        public ManualResetEventSlim Release { get; } = new();
+
+        public int Reads;
+
+        public IEnumerable<ProjectMap> GetAll()
+        {
+            if ( Interlocked.Increment( ref this.Reads ) == 1 )
+            {
+                this.FirstReadStarted.Set();
+                this.Release.Wait();
+            }
+
+            return Array.Empty<ProjectMap>();
+        }
+
+        public void Reset() { }
+    }
+
+    [Fact]
+    public async Task AProjectChangeDuringARefreshIsRefreshedOnceMoreAfterIt()
+    {
+        var advancedOptions = (IAdvancedOptions) ( await TestSupport.ServiceAsync<IAdvancedOptions>() ).GetEditable();
+        advancedOptions.DelayAfterSymbolFileChanged = 1;
+        var maps = new BlockingMaps();
+        var source = new SolutionSource();
+        TestSupport.SetImport<IProjectMapSource>( source, "Maps", maps );
+        TestSupport.SetImport<IWorkspaceEventListener>( source, "PublishingService", new WorkspaceInfoService() );
+        TestSupport.SetImport( source, "AdvancedOptions", advancedOptions );
+        TestSupport.SetImport<IReadOnlyList<IAspectFramework>>( source, "AspectFrameworks", Array.Empty<IAspectFramework>() );
+        source.BeginInitialize( CancellationToken.None );
+        await ( (IAsyncAutoStartService) source ).StartServiceAsync( CancellationToken.None );
+
+        Assert.True( maps.FirstReadStarted.Wait( 10000 ) );
+        ( (IProjectMapChangedEventsListener) source ).OnProjectMapChanged();
+        maps.Release.Set();
+
+        for ( var i = 0; i < 100 && maps.Reads < 2; i++ )
+        {
+            await Task.Delay( 100 );
+        }
+
+        Assert.Equal( 2, maps.Reads );
+        source.Dispose();
     }
 
     [Fact]

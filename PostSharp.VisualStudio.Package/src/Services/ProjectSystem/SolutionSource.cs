@@ -252,6 +252,10 @@ internal sealed class SolutionSource
 
             TraceUtility.TraceInformation( "RefreshImplAsync: Start." );
 
+            // Cleared before loading, so a Refresh call that comes in during loading sets it again
+            // and the tick that follows the pause refreshes once more.
+            this._isRefreshNeeded = false;
+
             // The timer is paused for the whole refresh so that Dirty events raised by watchers
             // during loading restart the delay instead of starting a nested refresh; IsRefreshing
             // also reports true meanwhile.
@@ -280,9 +284,6 @@ internal sealed class SolutionSource
             }
 
             TraceUtility.TraceInformation( "RefreshImplAsync: done." );
-            // Cleared only after every load has finished; a Refresh call that comes in during
-            // loading sets it again, but this line overwrites that request.
-            this._isRefreshNeeded = false;
 
             // Loaders may still hold queued work after the loads return; OnActorQueueEmpty sets
             // this flag again once every loader reports empty.
@@ -290,6 +291,7 @@ internal sealed class SolutionSource
         }
         catch ( ObjectDisposedException e )
         {
+            this._isRefreshNeeded = true;
             TraceUtility.TraceInformation( "RefreshImplAsync: {0}.", e );
         }
     }
