@@ -123,7 +123,7 @@ internal static class TestSupport
         public Task<object?> GetServiceAsync( Type serviceType ) => Task.FromResult( this.GetService( serviceType ) );
 
         /// <summary>An object of an IDE interface, whose members are not called.</summary>
-        private sealed class Interface : System.Runtime.Remoting.Proxies.RealProxy
+        internal sealed class Interface : System.Runtime.Remoting.Proxies.RealProxy
         {
             public Interface( Type type ) : base( type ) { }
 
@@ -183,6 +183,8 @@ internal static class TestSupport
 
             return this.CurrentSolution.GetDocument( document.Id )!;
         }
+
+        public void RenameProject( ProjectId projectId, string name ) => this.OnProjectNameChanged( projectId, name, null );
 
         public override IVsHierarchy? GetHierarchy( ProjectId projectId ) => null;
 

@@ -7,6 +7,7 @@ using Metalama.Framework.DesignTime.Contracts.AspectExplorer;
 using Metalama.Framework.DesignTime.Contracts.CodeLens;
 using Metalama.Framework.DesignTime.Contracts.Diagnostics;
 using Metalama.Framework.DesignTime.Contracts.EntryPoint;
+using Metalama.Framework.DesignTime.Rpc.Notifications;
 using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.CSharp;
 using Microsoft.CodeAnalysis.CSharp.Syntax;
@@ -153,6 +154,31 @@ public class MetalamaTests
         Assert.Equal( "Aspect", details.Headers.Single().DisplayName );
         Assert.Equal( "LogAttribute", details.Entries.Single().Fields.Single().Text );
         Assert.Equal( 0x0102, details.PaneNavigationCommands.Single().CommandId.CommandId );
+    }
+
+    [Fact]
+    public async Task TheCodeLensOfAProjectWithoutAServiceHubIsToldOfItsChangesThroughTheUnregisteredProjectsHub()
+    {
+        var (workspace, document, services) = await CreateProjectAsync( new Version( 2026, 1, 24 ) );
+        new Compiler( new Version( 2026, 1, 24 ) ).Register<ICodeLensService>( new CodeLens() );
+        var hub = new UnregisteredProjectsNotificationHubService();
+        TestSupport.SetImport( hub, "MetalamaServiceProvider", services );
+        await hub.StartServiceAsync( CancellationToken.None );
+
+        var provider = new MetalamaCodeLensProvider();
+        TestSupport.SetImport( provider, "MetalamaServiceProvider", services );
+        TestSupport.SetImport( provider, "WorkspaceProvider", TestSupport.StartWorkspaceProvider( workspace ) );
+        var hubs = await provider.GetNotificationHubInfoAsync( document.Project.Id.Id, CancellationToken.None );
+
+        using var client = new PostSharp.VisualStudio.CodeLens.CodeLensProcessClientEndpoint( TestSupport.Ide, hubs.PipeNames.Single() );
+        await client.ConnectAsync();
+        var changed = new TaskCompletionSource<Guid>();
+        client.Client.EventReceived += e => changed.TrySetResult( ( (EndpointChangedEventData) e ).ProjectId );
+        await TestSupport.InitializeAsync( services );
+        workspace.RenameProject( document.Project.Id, "App2" );
+
+        Assert.Same( changed.Task, await Task.WhenAny( changed.Task, Task.Delay( 10000 ) ) );
+        Assert.Equal( document.Project.Id.Id, changed.Task.Result );
     }
 
     [Fact]

@@ -227,8 +227,8 @@ namespace PostSharp.VisualStudio.Metalama.CodeLens
 
 
         /// <summary>
-        /// Reports the pipes the lens should listen on for refresh notifications. An empty list
-        /// with a null version means the project has no locator service. A null return means the
+        /// Reports the pipes the lens should listen on for refresh notifications. The pipe of the
+        /// unregistered-projects hub with a null version means the project has no locator service. A null return means the
         /// project is not in the current solution.
         /// </summary>
         public async Task<NotificationHubInfo> GetNotificationHubInfoAsync(Guid projectGuid, CancellationToken cancellationToken)
@@ -253,6 +253,10 @@ namespace PostSharp.VisualStudio.Metalama.CodeLens
             {
                 pipeNames.Add( workbenchCodeLensHelper.ServiceHubInfo.PipeName);
                 version = workbenchCodeLensHelper.ServiceHubInfo.Version;
+            }
+            else
+            {
+                pipeNames.Add( UnregisteredProjectsNotificationHubService.PipeName );
             }
 
             return new NotificationHubInfo(pipeNames, version);

@@ -14,14 +14,19 @@ namespace PostSharp.VisualStudio.Metalama.CodeLens
     [DependentService( typeof(IInitializedService) )]
     internal class UnregisteredProjectsNotificationHubService : AsyncInitializedObject, IAsyncAutoStartService
     {
+        /// <summary>
+        /// The hub's pipe name, which the CodeLens provider hands to the lenses of the projects whose compiler
+        /// has no service hub. A fresh GUID keeps it from colliding with the pipe of another instance or an earlier run.
+        /// </summary>
+        internal static string PipeName { get; } = $"Metalama_UnregisteredProjects_{Guid.NewGuid()}";
+
         [Import] private MetalamaServiceProvider? MetalamaServiceProvider { get; set; }
 
         public Task StartServiceAsync( CancellationToken cancellationToken )
         {
-            // A fresh GUID in the pipe name keeps each start from colliding with the pipe of
-            // another instance or an earlier run. The hub is not stored anywhere, so it is
-            // reachable only through the event subscription it makes on the service provider.
-            new UnregisteredProjectsNotificationHub( $"Metalama_UnregisteredProjects_{Guid.NewGuid()}", this.MetalamaServiceProvider! ).Start();
+            // The hub is not stored anywhere, so it is reachable only through its pipe name and the
+            // event subscription it makes on the service provider.
+            new UnregisteredProjectsNotificationHub( PipeName, this.MetalamaServiceProvider! ).Start();
 
             return Task.CompletedTask;
         }
