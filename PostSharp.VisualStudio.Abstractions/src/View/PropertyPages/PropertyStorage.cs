@@ -344,11 +344,10 @@ internal sealed class PropertyStorage : IPropertyStorage
 
         foreach ( var configurationName in configurationNames )
         {
-            // The old value is read across the whole name set on every pass, not just this
-            // configuration, so once they all agree on newValue the remaining configurations are
-            // not rewritten; while they still differ, each one is written.
-            var oldValue = this.GetProperty( msbuildProject, property, configurationNames );
-            if ( oldValue.Value != newValue || ( newValue == null && this.GetMsBuildPropertyValue( msbuildProject, property, configurationName ) != null ) )
+            // The old value is read for this configuration alone, so each configuration whose
+            // explicit value differs from newValue is written, one without an explicit value included.
+            var oldValue = this.GetMsBuildPropertyValue( msbuildProject, property, configurationName );
+            if ( oldValue != newValue )
             {
                 this.SetMsBuildProperty( msbuildProject, property, configurationName, newValue );
             }
