@@ -34,6 +34,10 @@ internal static class TestSupport
 {
     public static void StartBackstage() => VsxBackstageInitializer.Initialize( "Tests" );
 
+    /// <summary>MSBuild, when no IDE hosts it, finds itself through this variable: the assembly beside the tests.</summary>
+    public static void LocateMSBuild()
+        => Environment.SetEnvironmentVariable( "MSBUILD_EXE_PATH", System.IO.Directory.GetFiles( System.IO.Path.GetDirectoryName( typeof(Microsoft.Build.Evaluation.ProjectCollection).Assembly.Location )!, "Microsoft.Build.dll" )[0] );
+
     /// <summary>The types of the extension's assemblies that load here (those built on WPF do not).</summary>
     public static readonly Type[] ProductTypes = new[]
         {

@@ -15,7 +15,7 @@ public class PropertyPageTests
     [Fact]
     public void AValueSetForEveryConfigurationReachesTheOneThatHadNoExplicitValue()
     {
-        System.Environment.SetEnvironmentVariable( "MSBUILD_EXE_PATH", System.IO.Directory.GetFiles( System.IO.Path.GetDirectoryName( typeof(ProjectCollection).Assembly.Location )!, "Microsoft.Build.dll" )[0] );
+        TestSupport.LocateMSBuild();
         var xml = ProjectRootElement.Create();
         var debug = xml.AddPropertyGroup();
         debug.Condition = "'$(Configuration)|$(Platform)'=='Debug|AnyCPU'";

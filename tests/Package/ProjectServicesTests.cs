@@ -111,7 +111,7 @@ public class ProjectServicesTests
     public async Task ABuildStartedFromTheIdeGetsTheExtensionsGlobalProperties()
     {
         TestSupport.StartBackstage();
-        System.Environment.SetEnvironmentVariable( "MSBUILD_EXE_PATH", System.IO.Directory.GetFiles( System.IO.Path.GetDirectoryName( typeof(ProjectCollection).Assembly.Location )!, "Microsoft.Build.dll" )[0] );
+        TestSupport.LocateMSBuild();
         var observer = new BuildEventsObserver();
         var provider = new LegacyGlobalBuildPropertiesProvider();
         TestSupport.SetImport( provider, "BuildEventsObserver", observer );
